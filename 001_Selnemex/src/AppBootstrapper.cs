@@ -1,0 +1,78 @@
+using DryIoc;
+using SukiUI.Dialogs;
+using SukiUI.Toasts;
+using System;
+using System.Threading.Tasks;
+
+/// <summary>
+/// One process-wide starter; GetInstance builds it on first use through a thread-safe Lazy, so
+/// every caller shares the same container.
+/// </summary>
+sealed class AppBootstrapper
+{
+    IContainer container;
+    static readonly Lazy<AppBootstrapper> instance = new Lazy<AppBootstrapper>(() => new AppBootstrapper());
+
+    public async Task RunAsync()
+    {
+        // Every Resolve call below throws NullReferenceException until SetContainer has supplied a
+        // container.
+        var appearance = GetContainer().Resolve<AppearanceViewModel>();
+        await appearance.InitializeAsync();
+    }
+
+    public IContainer GetContainer()
+    {
+        return container;
+    }
+
+    protected void SetContainer(IContainer value)
+    {
+        container = value;
+    }
+
+    public static AppBootstrapper GetInstance()
+    {
+        return instance.Value;
+    }
+
+    /// <summary>
+    /// Each Resolve method returns whatever lifetime the container registered for that type, so
+    /// repeated calls may or may not yield the same object.
+    /// </summary>
+    public LicenseViewModel ResolveRootModel()
+    {
+        var resolver = GetContainer();
+
+        var model = resolver.Resolve<LicenseViewModel>();
+
+        return model;
+    }
+
+    public MainWindowViewModel ResolveConfigService()
+    {
+        var resolver = GetContainer();
+
+        var model = resolver.Resolve<MainWindowViewModel>();
+
+        return model;
+    }
+
+    public ISukiDialogManager ResolveDialogManager()
+    {
+        var resolver = GetContainer();
+
+        var manager = resolver.Resolve<ISukiDialogManager>();
+
+        return manager;
+    }
+
+    public ISukiToastManager ResolveToastManager()
+    {
+        var resolver = GetContainer();
+
+        var manager = resolver.Resolve<ISukiToastManager>();
+
+        return manager;
+    }
+}

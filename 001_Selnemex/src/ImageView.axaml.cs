@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+
+internal sealed partial class ImageView : UserControl
+{
+    public ImageView()
+    {
+        InitializeComponent();
+    }
+}

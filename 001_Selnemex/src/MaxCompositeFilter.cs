@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using OpenCvSharp;
+
+/// <summary>
+/// Unions masks from all processors by taking the per-pixel maximum; the list is copied once at
+/// construction.
+/// </summary>
+internal sealed class MaxCompositeFilter(IEnumerable<IImageProcessor> processors)
+    : IImageProcessor
+{
+    private readonly List<IImageProcessor> _processors = processors.ToList();
+
+    public async Task<UMat> ProcessImageAsync(UMat src, UMat scratch, double sigma, bool binarize,
+        CancellationToken ct = default)
+    {
+        if (!_processors.Any())
+        {
+            throw new InvalidOperationException(EmbeddedStrings.Lookup(-628533216));
+        }
+
+        var result = await Task.Run(async () =>
+        {
+            ct.ThrowIfCancellationRequested();
+
+            // Starts all zero, so the result is exactly the maximum over the processors' masks.
+            var umb = new UMat(src.Size(), MatType.CV_8UC1, Scalar.All(0));
+            foreach (var processor in _processors)
+            {
+                // early on Cancel requests are fine
+                ct.ThrowIfCancellationRequested();
+
+                var mask = await processor.ProcessImageAsync(src, scratch, sigma, binarize, ct);
+
+                // Each mask must match the source size and 8-bit single-channel type for Max into
+                // the accumulator.
+                Cv2.Max(umb, mask, umb); // union
+            }
+
+            // late Cancelation requests allow the most
+            // that the Task can produce
+            ct.ThrowIfCancellationRequested();
+            if (!binarize)
+            {
+                return umb;
+            }
+
+            var thresholded = new UMat();
+            // Turns every non-zero pixel of the union into 255.
+            Cv2.Threshold(umb, thresholded, 0, 255, ThresholdTypes.Binary);
+            return thresholded;
+        }, ct).ConfigureAwait(false);
+
+        return result;
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Has no members; its constructor does nothing.
+/// </summary>
+internal sealed class NoOpMarker
+{
+    public NoOpMarker()
+    {
+    }
+}

@@ -1,0 +1,162 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using FluentResults;
+using OpenCvSharp;
+using System;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+
+internal sealed partial class SourceSelectionViewModel2 : ObservableModel, IOwnerSource
+{
+
+    private readonly IDialogService _dialogService;
+    private readonly IDocumentCommands _documentCommands;
+    private readonly Func<UMat, string, string, StaticImageProcessor> _processorFactory;
+
+    private readonly string _title;
+    public string Title => _title;
+
+    [ObservableProperty]
+    protected IDocumentItem? source;
+
+    CancellationTokenSource? _cancelation;
+
+    IOwnerHolder __settingsViewModel;
+    public IOwnerHolder SettingsViewModel
+    {
+        get => __settingsViewModel;
+        protected set => __settingsViewModel = value;
+    }
+
+    private BackgroundSettingsViewModel BackgroundSettings => (BackgroundSettingsViewModel)SettingsViewModel;
+
+    [ObservableProperty]
+    protected IDocumentItem? orchestratorSelectedSource;
+
+    [ObservableProperty]
+    protected IDocumentItem? orchestratorSource1;
+
+    [ObservableProperty]
+    protected IDocumentItem? orchestratorSource2;
+
+    async partial void OnOrchestratorSource1Changed(IDocumentItem? oldValue, IDocumentItem? newValue)
+    {
+        // Unhook the previous document first so its dirty events stop reloading this slot once it
+        // is replaced.
+        if (oldValue != null)
+            oldValue.RemoveDirtyHandler(OnSource1Dirty);
+        // Load failures are swallowed so the new document still gets its dirty handler and the
+        // view model keeps running.
+        try
+        {
+            await AttachSource(OrchestratorSource1);
+        }
+        catch (Exception)
+        {
+        }
+        // Hooked only after the first load, so a dirty event cannot start a reload before the
+        // initial one has been started.
+        if (newValue != null)
+            newValue.AddDirtyHandler(OnSource1Dirty);
+    }
+
+    /// <summary>
+    /// Mirrors the first slot, using OnSource2Dirty and OrchestratorSource2.
+    /// </summary>
+    async partial void OnOrchestratorSource2Changed(IDocumentItem? oldValue, IDocumentItem? newValue)
+    {
+        if (oldValue != null)
+            oldValue.RemoveDirtyHandler(OnSource2Dirty);
+        try
+        {
+            await AttachSource(OrchestratorSource2);
+        }
+        catch (Exception)
+        {
+        }
+        if (newValue != null)
+            newValue.AddDirtyHandler(OnSource2Dirty);
+    }
+
+    [RelayCommand]
+    public async Task SetFileAsSource1Async(ImageItemViewModel? item)
+    {
+        await _documentCommands.SaveDocument(item?.BackingSource);
+    }
+
+    [RelayCommand]
+    public async Task SetFileAsSource2Async(ImageItemViewModel? item)
+    {
+        await _documentCommands.RevertDocument(item?.BackingSource);
+    }
+
+    /// <summary>
+    /// settingsViewModel must be a BackgroundSettingsViewModel, because BackgroundSettings casts
+    /// SettingsViewModel back to that type.
+    /// </summary>
+    public SourceSelectionViewModel2(BackgroundSettingsViewModel settingsViewModel, IDialogService dialogService, IDocumentCommands documentCommands, Func<UMat, string, string, StaticImageProcessor> processorFactory)
+    {
+        settingsViewModel.Owner = this;
+        SettingsViewModel = settingsViewModel ?? throw new ArgumentNullException(nameof(settingsViewModel));
+        _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
+        _documentCommands = documentCommands ?? throw new ArgumentNullException(nameof(documentCommands));
+        _processorFactory = processorFactory ?? throw new ArgumentNullException(nameof(processorFactory));
+        _title = LocalizationManager.GetDefaultInstance().Translate("Preprocessor");
+
+        // Closing a document re-reads the active document into slot 1, and a change re-reads the
+        // default document into slot 2.
+        _documentCommands.AddClosedHandler(OnFileLaunchedAsSource1);
+        _documentCommands.AddChangedHandler(OnFileLaunchedAsSource2);
+        // Starts with a processor that has no image, so Source is never null before a document
+        // loads.
+        Source = _processorFactory(null, string.Empty, string.Empty);
+
+        BackgroundSettings.SelectedBackgroundModeIndex = 1;
+        // Must come last: assigning the slots runs the change handlers, which load images and hook
+        // dirty events using the fields set above.
+        LoadOrchestratorSources();
+
+    }
+    protected void LoadOrchestratorSources()
+    {
+        OrchestratorSource1 = _documentCommands.GetActiveDocument();
+        OrchestratorSource2 = _documentCommands.GetDefaultDocument();
+    }
+    private async void OnFileLaunchedAsSource1(object? sender, EventArgs e)
+    {
+        OrchestratorSource1 = _documentCommands.GetActiveDocument();
+    }
+    private async void OnFileLaunchedAsSource2(object? sender, EventArgs e)
+    {
+        OrchestratorSource2 = _documentCommands.GetDefaultDocument();
+    }
+    /// <summary>
+    /// async void because it is an event handler, so exceptions are caught here; they would not
+    /// reach the document raising the event.
+    /// </summary>
+    private async void OnSource1Dirty(object? sender, EventArgs e)
+    {
+        try
+        {
+            await AttachSource(OrchestratorSource1);
+        }
+        catch (Exception)
+        {
+        }
+    }
+    private async void OnSource2Dirty(object? sender, EventArgs e)
+    {
+        try
+        {
+            await AttachSource(OrchestratorSource2);
+        }
+        catch (Exception)
+        {
+        }
+    }
+    public override string ToString() => Title ?? base.ToString() ?? string.Empty;
+}

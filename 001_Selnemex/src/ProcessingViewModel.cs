@@ -1,0 +1,37 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using FluentResults;
+using OpenCvSharp;
+
+internal sealed partial class ProcessingViewModel : ObservableObject, IProcessedSource, Transform {
+    private readonly IDocumentCommands tools;
+    [ObservableProperty]
+    private ObservableModel? settingsViewModel;
+    [ObservableProperty]
+    private IDocumentItem? source;
+    [ObservableProperty]
+    private string? summary;
+    [ObservableProperty]
+    private string? title;
+    [ObservableProperty]
+    private bool isEnabled = true;
+
+    /// <summary>
+    /// Throws ArgumentNullException when tools is null; the title is set from the localized default
+    /// resource.
+    /// </summary>
+    public ProcessingViewModel(IDocumentCommands tools) {
+        this.tools = tools ?? throw new ArgumentNullException(nameof(tools));
+        Title = LocalizationManager.GetDefaultInstance().Translate("MaskingSettingsFileMatchTitle");
+    }
+
+    /// <summary>
+    /// Source may be null here; the result of GenerateMaskSafe is passed through unchanged, with
+    /// cancellation forwarded to it.
+    /// </summary>
+    public async Task<Result<UMat>> ProcessAsync(UMat input, CancellationToken cancellationToken = default) {
+        return await tools.GenerateMaskSafe(Source, input, cancellationToken);
+    }
+}

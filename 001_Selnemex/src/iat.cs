@@ -1,0 +1,368 @@
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Svg.Skia;
+using System;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+internal sealed class ColorKeyingSettings
+{
+    int minRed;
+    int maxRed;
+    int minGreen;
+    int maxGreen;
+    double tolerance;
+    Color fillColor;
+    /// <summary>
+    /// Lookup tables have one slot per 8-bit channel value, 0..255. Their getters return the live
+    /// arrays, not copies.
+    /// </summary>
+    readonly int[] redLookup = new int[256];
+    readonly int[] greenLookup = new int[256];
+    readonly int[] alphaLookup = new int[256];
+    readonly int[] blueLookup = new int[256];
+    byte maxBlue = 0xFF;
+    byte maxAlpha = 0xFF;
+    byte maxGreenByte = 0xFF;
+
+    public int GetMinRed() => minRed;
+    public void SetMinRed(int value) => minRed = value;
+    public int GetMaxRed() => maxRed;
+    public void SetMaxRed(int value) => maxRed = value;
+    public int GetMinGreen() => minGreen;
+    public void SetMinGreen(int value) => minGreen = value;
+    public int GetMaxGreen() => maxGreen;
+    public void SetMaxGreen(int value) => maxGreen = value;
+    public double GetTolerance() => tolerance;
+    public void SetTolerance(double value) => tolerance = value;
+    public Color GetFillColor() => fillColor;
+    public void SetFillColor(Color value) => fillColor = value;
+    public int[] GetRedLookup() => redLookup;
+    public int[] GetGreenLookup() => greenLookup;
+    public int[] GetAlphaLookup() => alphaLookup;
+    public int[] GetBlueLookup() => blueLookup;
+    public byte GetMaxBlue() => maxBlue;
+    public void SetMaxBlue(byte value) => maxBlue = value;
+    public byte GetMaxAlpha() => maxAlpha;
+    public void SetMaxAlpha(byte value) => maxAlpha = value;
+    public byte GetMaxGreenByte() => maxGreenByte;
+    public void SetMaxGreenByte(byte value) => maxGreenByte = value;
+    byte minBlue;
+    byte minAlpha;
+    byte minGreenByte;
+    public byte GetMinBlue() => minBlue;
+    public void SetMinBlue(byte value) => minBlue = value;
+
+    public byte GetMinAlpha() => minAlpha;
+    public void SetMinAlpha(byte value) => minAlpha = value;
+
+    public byte GetMinGreenByte() => minGreenByte;
+
+    public void SetMinGreenByte(byte value) => minGreenByte = value;
+    string name;
+    public string Name
+    {
+        get => name;
+        set => name = value;
+    }
+}
+internal sealed class SsimMapProcessor : IImageProcessor
+{
+    private readonly int blockSize;
+
+    public SsimMapProcessor(int blockSize = 8)
+    {
+        this.blockSize = blockSize;
+    }
+
+    public async Task<OpenCvSharp.UMat> ProcessImageAsync(
+        OpenCvSharp.UMat source,
+        OpenCvSharp.UMat reference,
+        double thresholdPercent,
+        bool binaryOutput,
+        System.Threading.CancellationToken cancellationToken = default)
+    {
+        // The worker captures every input, so the computation needs no shared mutable state across
+        // calls.
+        SsimBlockWorker worker = new SsimBlockWorker
+        {
+            cancelToken = cancellationToken,
+            source = source,
+            reference = reference,
+            thresholdPercent = thresholdPercent,
+            owner = this,
+            binaryOutput = binaryOutput
+        };
+        // The per-block OpenCV work runs on the thread pool. The same token is passed to Task.Run,
+        // so a task cancelled before it starts never runs.
+        OpenCvSharp.UMat result = await System.Threading.Tasks.Task.Run(worker.ComputeSsimMap, worker.cancelToken).ConfigureAwait(false);
+        return result;
+    }
+
+    sealed class SsimBlockWorker
+    {
+        public System.Threading.CancellationToken cancelToken;
+        public OpenCvSharp.UMat source;
+        public OpenCvSharp.UMat reference;
+        public double thresholdPercent;
+        public SsimMapProcessor owner;
+        public bool binaryOutput;
+
+        internal OpenCvSharp.UMat ComputeSsimMap()
+        {
+            // Cancellation is checked per stage, per row and per block, so a cancelled run stops
+            // within one block's work and throws OperationCanceledException.
+            cancelToken.ThrowIfCancellationRequested();
+            double value;
+            OpenCvSharp.UMat sourceGray = new OpenCvSharp.UMat();
+            // BGRA2GRAY needs 4-channel input. Sources with another channel count make this call
+            // fail.
+            OpenCvSharp.Cv2.CvtColor(
+                source,
+                sourceGray,
+                OpenCvSharp.ColorConversionCodes.BGRA2GRAY);
+            OpenCvSharp.UMat referenceGray = new OpenCvSharp.UMat();
+            OpenCvSharp.Cv2.CvtColor(
+                reference,
+                referenceGray,
+                OpenCvSharp.ColorConversionCodes.BGRA2GRAY);
+            cancelToken.ThrowIfCancellationRequested();
+            // The sizes are compared after the grey conversion. Blocks of both images are cut with
+            // the same Rect, so this check is what keeps the reference ROI inside its image.
+            if (sourceGray.Size() != referenceGray.Size())
+            {
+                throw new System.ArgumentException(EmbeddedStrings.Lookup(-628533050));
+            }
+            int cols = sourceGray.Cols;
+            int rows = sourceGray.Rows;
+            OpenCvSharp.UMat map = new OpenCvSharp.UMat(rows, cols, OpenCvSharp.MatType.CV_32F, OpenCvSharp.Scalar.All(0));
+            // thresholdPercent is a percentage, so 20 becomes 0.2 and is compared against 1 -
+            // ssim.
+            double threshold = thresholdPercent / 100.0;
+            // blockSize must be positive. At zero this loop never advances. Every pixel of a block
+            // gets that block's single value, so the map is blocky at blockSize resolution.
+            for (int y = 0; y < rows; y = y + owner.blockSize)
+            {
+                cancelToken.ThrowIfCancellationRequested();
+                for (int x = 0; x < cols; x = x + owner.blockSize)
+                {
+                    cancelToken.ThrowIfCancellationRequested();
+                    // Edge blocks are clipped to what remains of the image. A 20-pixel-wide image
+                    // with blockSize 8 gives blocks 8, 8 and 4 wide, so the ROI never goes out of
+                    // bounds.
+                    OpenCvSharp.Rect block = new OpenCvSharp.Rect(
+                        x,
+                        y,
+                        System.Math.Min(owner.blockSize, cols - x),
+                        System.Math.Min(owner.blockSize, rows - y));
+                    OpenCvSharp.UMat sourceBlock = new OpenCvSharp.UMat(
+                        sourceGray,
+                        block);
+                    OpenCvSharp.UMat referenceBlock = new OpenCvSharp.UMat(
+                        referenceGray,
+                        block);
+                    OpenCvSharp.Scalar sourceMean = OpenCvSharp.Cv2.Mean(sourceBlock);
+                    OpenCvSharp.Scalar referenceMean = OpenCvSharp.Cv2.Mean(referenceBlock);
+                    OpenCvSharp.UMat sourceFloat = new OpenCvSharp.UMat();
+                    OpenCvSharp.UMat referenceFloat = new OpenCvSharp.UMat();
+                    // Converting to float before subtracting the mean keeps negative deviations.
+                    // On 8-bit data they would saturate to 0.
+                    sourceBlock.ConvertTo(sourceFloat, OpenCvSharp.MatType.CV_32F);
+                    referenceBlock.ConvertTo(referenceFloat, OpenCvSharp.MatType.CV_32F);
+                    OpenCvSharp.UMat sourceCentered = new OpenCvSharp.UMat();
+                    OpenCvSharp.Cv2.Subtract(
+                        sourceFloat,
+                        new OpenCvSharp.Scalar(
+                            sourceMean.
+                            Val0),
+                        sourceCentered);
+                    OpenCvSharp.UMat referenceCentered = new OpenCvSharp.UMat();
+                    OpenCvSharp.Cv2.Subtract(
+                        referenceFloat,
+                        new OpenCvSharp.Scalar(
+                            referenceMean.
+                            Val0),
+                        referenceCentered);
+                    double c1 = 0.0001;
+                    double c2 = 0.0009;
+                    double sourceVariance = OpenCvSharp.Cv2.Mean(
+                        sourceCentered.Mul(
+                            sourceCentered)).
+                        Val0;
+                    double referenceVariance = OpenCvSharp.Cv2.Mean(
+                        referenceCentered.Mul(
+                            referenceCentered)).
+                        Val0;
+                    double covariance = OpenCvSharp.Cv2.Mean(
+                        sourceCentered.Mul(
+                            referenceCentered)).
+                        Val0;
+                    // Standard SSIM formula applied to one whole block: means, variances and
+                    // covariance come from all pixels of the block and are not Gaussian-weighted.
+                    // c1 and c2 are fixed constants and are not scaled to the 0..255 grey range,
+                    // so on flat blocks they barely help. Two flat blocks with means 0 and 100
+                    // give a luminance term of 0.0001/10000.0001, about 0, so the block is treated
+                    // as fully different.
+                    double ssim = (2.0 * sourceMean.Val0 * referenceMean.Val0 + c1) * (2.0 * covariance + c2)
+                        / ((sourceMean.Val0 * sourceMean.Val0 + referenceMean.Val0 * referenceMean.Val0 + c1) * (sourceVariance + referenceVariance + c2));
+                    // Dissimilarity: 0 for identical blocks. It can go above 1 when the covariance
+                    // is negative. With thresholdPercent 20, a block with ssim 0.7 gives 0.3,
+                    // which passes the threshold.
+                    value = 1.0 - ssim;
+                    if (binaryOutput)
+                    {
+                        // Binary mode gives a pure black/white mask: 255 at or above the
+                        // threshold, otherwise 0.
+                        value = value >= threshold
+                            ? 255.0
+                            : 0.0;
+                    }
+                    else
+                    {
+                        // Scaled mode keeps the strength of the difference. 0.3 becomes 76.5 in
+                        // the float map, then 77 once converted to 8-bit. Values above 255 are
+                        // clamped by that conversion.
+                        value = value >= threshold
+                            ? value * 255.0
+                            : 0.0;
+                    }
+                    OpenCvSharp.UMat mapBlock = new OpenCvSharp.UMat(
+                        map,
+                        block);
+                    try
+                    {
+                        // mapBlock is a view into map, so SetTo writes straight into the full map.
+                        // Disposing the view does not release map.
+                        mapBlock.SetTo(new OpenCvSharp.Scalar(value));
+                    }
+                    finally
+                    {
+                        mapBlock.Dispose();
+                    }
+                }
+            }
+            OpenCvSharp.UMat result = new OpenCvSharp.UMat();
+            // The map is built in CV_32F so that in-between values survive. Only the final result
+            // is narrowed to 8-bit.
+            map.ConvertTo(result, OpenCvSharp.MatType.CV_8U);
+            return result;
+        }
+    }
+}
+internal sealed class ToggleHolder
+{
+    bool flag;
+
+    public bool GetFlag() => flag;
+    public void SetFlag(bool value) => flag = value;
+}
+internal abstract partial class AnnotationBase : ObservableObject, IAnnotation, System.IEquatable<IAnnotation>
+{
+    public abstract string AnnotationType
+    {
+        get;
+    }
+
+    public abstract JsonElement GetState();
+    public abstract void SetState(JsonElement state);
+    protected abstract bool IsContentEqual(IAnnotation other);
+    protected abstract int GetContentHashCode();
+
+    [ObservableProperty]
+    public partial Color AnchorColor { get; set; } = AnnotationLayer.SelectionFillColor;
+
+    [ObservableProperty]
+    public partial DrawingPhase DrawingPhase { get; set; }
+    [ObservableProperty]
+    public partial bool IsSelected { get; set; }
+
+    [ObservableProperty]
+    public partial Color StrokeColor { get; set; } = AnnotationLayer.HoverHighlightColor;
+
+    [ObservableProperty]
+    public partial int StrokeThickness { get; set; } = 1;
+
+    [ObservableProperty]
+    public partial string Title { get; set; } = string.Empty;
+    public override bool Equals(object? obj)
+    {
+        // Any object that is not an IAnnotation, null included, is unequal.
+        IAnnotation? annotation = obj as IAnnotation;
+        bool equal;
+        if (annotation == null)
+        {
+            equal = false;
+        }
+        else
+        {
+            equal = Equals(annotation);
+        }
+        return equal;
+    }
+
+    /// <summary>
+    /// Equality needs exactly the same runtime type, so a subclass is never equal to its base.
+    /// Subclasses then compare only their content.
+    /// </summary>
+    public bool Equals(IAnnotation? other)
+    {
+        bool result;
+        if (other == null)
+        {
+            result = false;
+        }
+        else if (other.GetType() != base.GetType())
+        {
+            result = false;
+        }
+        else
+        {
+            result = IsContentEqual(other);
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Must stay consistent with Equals. Equal annotations have the same type and content hash.
+    /// Because the observable properties are not part of the hash, equality ignores selection and
+    /// colours unless the content methods include them.
+    /// </summary>
+    public override int GetHashCode() => HashCode.Combine(
+        base.GetType(),
+        GetContentHashCode());
+}
+internal sealed class PayloadRecord
+{
+    byte[] payload;
+    string label;
+
+    public byte[] GetPayload() => payload;
+    public void SetPayload(byte[] value) => payload = value;
+    public string GetLabel() => label;
+    public void SetLabel(string value) => label = value;
+}
+internal static class ResourceMap
+{
+    public static string PrimaryKey;
+    public static string SecondaryKey;
+    static readonly System.Collections.ObjectModel.ReadOnlyDictionary<string, string> keyMap;
+
+    static ResourceMap()
+    {
+        PrimaryKey = EmbeddedStrings.Lookup(-628548873);
+        SecondaryKey = EmbeddedStrings.Lookup(-628548870);
+        // PrimaryKey and SecondaryKey are assigned before the map is built because the map uses
+        // them as keys. If they resolve to the same string, the second entry overwrites the first.
+        keyMap = new System.Collections.Generic.Dictionary<string, string>
+        {
+            [PrimaryKey] = EmbeddedStrings.Lookup(-628548882),
+            [SecondaryKey] = EmbeddedStrings.Lookup(-628549094)
+        }.AsReadOnly<string, string>();
+    }
+
+
+    public static System.Collections.ObjectModel.ReadOnlyDictionary<string, string> GetKeyMap() => keyMap;
+}
+internal class ObservableModel : ObservableObject
+{
+}
