@@ -92,7 +92,7 @@ internal sealed class AboutView2 : UserControl
         versionText.FontSize = 16d;
         versionText.FontWeight = FontWeight.Medium;
         versionText.Margin = new Thickness(3d, 6d, 3d, 3d);
-        BindCompiled(context, versionText, TextBlock.TextProperty, PropertyInfoCache.ApplicationVersionInfo(), binding =>
+        BindCompiled(context, versionText, TextBlock.TextProperty, PropertyInfoCache.ApplicationVersionAndEditionInfo(), binding =>
         {
             binding.StringFormat = EmbeddedStrings.Lookup(-628529394);
             // TargetNullValue is used instead of the formatted text when the version is null.

@@ -38,7 +38,7 @@ internal sealed partial class AboutViewModel : ObservableModel {
         // during construction still triggers a refresh.
         RegisterMessages();
 
-        (var licenseType, var subscriptionState) = _licenseService.GetSubscriptionStatus();
+        (var licenseType, var subscriptionState) = _licenseService.GetStates();
         // Professional needs both a licence type other than None and an active subscription. Any
         // other combination falls back to community.
         if (licenseType != LicenseType.None && subscriptionState == ActivationState.Active) {
@@ -120,11 +120,11 @@ internal sealed partial class AboutViewModel : ObservableModel {
             // The status query only runs when the message bus also implements IDocumentSource.
             // Otherwise name stays null and the anonymous labels are shown.
             if (_messageBus is IDocumentSource source) {
-                var status = await source.RetrieveStatusAsync(default);
+                var status = await source.LoadAsync(default);
 
                 // A name is taken only for a perpetual licence that carries a "name" entry. A
                 // non-string value turns into null through the as cast.
-                if (status.GetLicenseState() == LicenseType.Perpetual
+                if (status.GetLicenseType() == LicenseType.Perpetual
                     && status.GetAdditionalProperties().ContainsKey("name")) {
                     name = status.GetAdditionalProperties()["name"] as string;
                 }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using CommunityToolkit.Mvvm.Input;
 using UVtools.AvaloniaControls;
 
 /// <summary>
@@ -19,6 +20,14 @@ internal sealed partial class ActionBar : UserControl
     {
         AnnotationEditor?.InvalidateVisual();
     }
+
+	/// <summary>The image box that shows <see cref="ImageSource"/>.</summary>
+	public AdvancedImageBox ImageBox => imageBox;
+
+	private AnnotationLayer AnnotationEditor => this.FindControl<AnnotationLayer>(EmbeddedStrings.Lookup(-628551204))!;
+
+	/// <summary>The toolbar button that opens the annotations flyout.</summary>
+	private Button ActionButton => this.FindControl<Button>(EmbeddedStrings.Lookup(-628551249))!;
 
 	public IReadOnlyList<IconMapping> ToolDescriptors
 	{
@@ -133,11 +142,9 @@ internal sealed partial class ActionBar : UserControl
 		InvalidateAnnotations();
 	}
 
-	private bool IsCurrentToolMode(IconMapping descriptor) => descriptor.GetSource() == ToolMode;
+	private bool IsCurrentToolMode(IconMapping descriptor) => descriptor.ToolCategory == ToolMode;
 
     private bool HasImageSource() => ImageSource is not null;
-
-	private bool HasImageLoaded() => ImageSource is not null;
 
 	private void SetToolMode(AnnotationKind mode)
 	{
@@ -181,11 +188,26 @@ internal sealed partial class ActionBar : UserControl
 		if (e.Property == ToolModeProperty)
 		{
 			// Picks the first descriptor matching the new mode, or null if none does.
-			ToolDescriptor = ToolDescriptors.Where(IsToolModeSelected).FirstOrDefault();
+			ToolDescriptor = ToolDescriptors.Where(IsCurrentToolMode).FirstOrDefault();
+			return;
+		}
+
+		if (e.Property == ImageSourceProperty)
+		{
+			// The annotation file commands are enabled only while an image is shown.
+			((RelayCommand)ExportAnnotationsCommand!).NotifyCanExecuteChanged();
+			((RelayCommand)ImportAnnotationsCommand!).NotifyCanExecuteChanged();
 		}
 	}
 
-	private bool IsToolModeSelected(IconMapping descriptor) => descriptor.GetSource() == ToolMode;
+	/// <summary>
+	/// Shows the colour of the pixel under the pointer; off the image the brush is cleared.
+	/// </summary>
+	private void OnImagePositionChanged()
+	{
+		var color = ImagePosition is { } position ? GetColorAtPoint(position) : null;
+		PointerOverBrush = color is { } value ? new SolidColorBrush(value) : null;
+	}
 
 	Color? GetColorAtPoint(Point points)
 	{

@@ -50,7 +50,7 @@ internal sealed partial class ActionBar : UserControl
                 Annotations.Add(annotation);
             }
         }
-        NotifyAnnotationsChanged();
+        InvalidateAnnotations();
     }
 
     private async void Export_OnClick(object? sender, RoutedEventArgs e)
@@ -124,7 +124,7 @@ internal sealed partial class ActionBar : UserControl
     {
         // The editor window gets the image currently shown by the preview; with no image loaded
         // nothing opens.
-        var imageBox = this.FindControl<AdvancedImageBox>("SliderPreview");
+        var imageBox = this.FindControl<AdvancedImageBox>(EmbeddedStrings.Lookup(-628548636));
         if (imageBox?.Image is null) return;
         var editor = ShellApplication.GetContainer().Resolve<ImageItemViewModel2>();
         if (editor is null) return;
@@ -182,6 +182,8 @@ internal sealed partial class ActionBar : UserControl
         contextMenu.ItemContainerTheme = itemTheme;
         return contextMenu;
     }
+
+    private Control BuildToolIcon() => (Control)ActionBarFactory.BuildIcon(CreateMarkupContext());
 
     #endregion
 }

@@ -36,7 +36,7 @@ internal sealed partial class ActionBar : UserControl
         // The control is looked up by name from the XAML loaded just before. If the name in the
         // markup changes, construction fails at once instead of handing back a control with no
         // image box.
-        imageBox = this.FindControl<AdvancedImageBox>(nameof(ImageBox)) ?? throw new Exception();
+        imageBox = this.FindControl<AdvancedImageBox>(EmbeddedStrings.Lookup(-628548636)) ?? throw new Exception();
         // Commands are created before any binding can read them, and WireEvents runs
         // RefreshViewPort, which needs imageBox to be set.
         InitializeCommands();
@@ -46,14 +46,14 @@ internal sealed partial class ActionBar : UserControl
         // offered in. Empty tooltip strings mean the tool shows no tooltip text.
         ToolDescriptors = [
             new(AnnotationKind.Info, MaterialIconKind.InfoCircleOutline, ""),
-            new(AnnotationKind.Edit, MaterialIconKind.DrawingPen, Localizer.Translation.Tool_PenTooltip),
+            new(AnnotationKind.Edit, MaterialIconKind.DrawPen, Localizer.Translation.Tool_PenTooltip),
             new(AnnotationKind.Line, MaterialIconKind.VectorLine, ""),
             new(AnnotationKind.Rectangle, MaterialIconKind.VectorRectangle, ""),
             new(AnnotationKind.Circle, MaterialIconKind.CircleSlice4, ""),
             new(AnnotationKind.Angle, MaterialIconKind.AngleObtuse, ""),
             new(AnnotationKind.Polygon, MaterialIconKind.VectorPolygon, ""),
             new(AnnotationKind.Text, MaterialIconKind.Text, ""),
-            new(AnnotationKind.Color, MaterialIconKind.EyeDropperVariant, Localizer.Translation.Tool_ColorPickerTooltip),
+            new(AnnotationKind.Color, MaterialIconKind.EyedropperVariant, Localizer.Translation.Tool_ColorPickerTooltip),
             new(AnnotationKind.Delete, MaterialIconKind.Eraser, Localizer.Translation.Tool_DrawingEraserNormal),
         ];
 #pragma warning restore CA1861
@@ -412,13 +412,13 @@ internal sealed partial class ActionBar : UserControl
 
     private void InitializeCommands()
     {
-        ClearAnnotationsCommand = new RelayCommand(LoadImageAsync);
-        ExportCommand = new RelayCommand(ZoomToFitAsync);
+        ClearAnnotationsCommand = new RelayCommand(() => Clear_OnClick(this, new RoutedEventArgs()));
+        ExportCommand = new RelayCommand(() => Copy_OnClick(this, new RoutedEventArgs()));
         // The second argument is the can-execute check. While it returns false, the command
         // reports itself as disabled to whatever is bound to it.
-        ExportAnnotationsCommand = new RelayCommand(SaveAnnotationsAsync, HasImageSource);
-        ImportAnnotationsCommand = new RelayCommand(ExportImageAsync, HasImageLoaded);
-        PopOutImageCommand = new RelayCommand(ReloadAsync);
+        ExportAnnotationsCommand = new RelayCommand(() => Export_OnClick(this, new RoutedEventArgs()), HasImageSource);
+        ImportAnnotationsCommand = new RelayCommand(() => Import_OnClick(this, new RoutedEventArgs()), HasImageSource);
+        PopOutImageCommand = new RelayCommand(() => Fullscreen_OnClick(this, new RoutedEventArgs()));
         // The tool kind arrives as the command parameter, so each tool button binds this command
         // with its own AnnotationKind.
         SelectToolCommand = new RelayCommand<AnnotationKind>(SetToolMode);
@@ -472,7 +472,7 @@ internal sealed partial class ActionBar : UserControl
         // The document service comes from the application container. If it cannot be resolved,
         // this control still works, but the primary and secondary annotation sources are never
         // updated.
-        var documentCommands = DryIoc.Resolver.Resolve<IDocumentCommands>(ShellApplication.GetContainer());
+        var documentCommands = DryIoc.Resolver.Resolve<IDocumentCommands>(ShellApplication.GetContainer(), DryIoc.IfUnresolved.ReturnDefault);
         if (documentCommands is not null)
         {
             // The closed handler is the one that refreshes the primary source, and the changed
@@ -491,7 +491,7 @@ internal sealed partial class ActionBar : UserControl
 
     private void OnPrimarySourceChanged(object? sender, EventArgs e)
     {
-        var documentCommands = DryIoc.Resolver.Resolve<IDocumentCommands>(ShellApplication.GetContainer());
+        var documentCommands = DryIoc.Resolver.Resolve<IDocumentCommands>(ShellApplication.GetContainer(), DryIoc.IfUnresolved.ReturnDefault);
         if (documentCommands is null)
         {
             return;
@@ -504,7 +504,7 @@ internal sealed partial class ActionBar : UserControl
 
     private void OnSecondarySourceChanged(object? sender, EventArgs e)
     {
-        var documentCommands = DryIoc.Resolver.Resolve<IDocumentCommands>(ShellApplication.GetContainer());
+        var documentCommands = DryIoc.Resolver.Resolve<IDocumentCommands>(ShellApplication.GetContainer(), DryIoc.IfUnresolved.ReturnDefault);
         if (documentCommands is null)
         {
             return;
@@ -562,6 +562,14 @@ internal sealed partial class ActionBar : UserControl
         }
     }
 
+    private void HandlePointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (ShowAnnotations)
+        {
+            AnnotationEditor.HandlePointerPressed(e);
+        }
+    }
+
     private void HandlePointerReleased(object? sender, PointerReleasedEventArgs e)
     {
         if (ShowAnnotations)
@@ -606,7 +614,7 @@ internal sealed partial class ActionBar : UserControl
         {
             // The flyout is looked up in this control's resources by key. If it is missing or is
             // not a Flyout, the press does nothing.
-            if (Resources["ActionFlyout"] is Flyout flyout)
+            if (Resources[EmbeddedStrings.Lookup(-628551234)] is Flyout flyout)
             {
                 if (flyout.IsOpen)
                 {
@@ -625,7 +633,7 @@ internal sealed partial class ActionBar : UserControl
     /// </summary>
     private bool HideFlyout(Flyout? flyout)
     {
-        flyout ??= Resources["ActionFlyout"] as Flyout;
+        flyout ??= Resources[EmbeddedStrings.Lookup(-628551234)] as Flyout;
         if (flyout is null)
         {
             return false;
@@ -646,7 +654,7 @@ internal sealed partial class ActionBar : UserControl
     /// </summary>
     private bool ShowFlyout(Flyout? flyout)
     {
-        flyout ??= Resources["ActionFlyout"] as Flyout;
+        flyout ??= Resources[EmbeddedStrings.Lookup(-628551234)] as Flyout;
         if (flyout is null)
         {
             return false;

@@ -31,13 +31,17 @@ internal sealed partial class ActionBar : UserControl
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
+        var resources = (ResourceDictionary)Resources;
+        // The deferred builders get this bar as their root and first parent, as compiled XAML hands
+        // them its root context, so their static resources resolve from this bar upwards.
+        var markupContext = CreateMarkupContext();
 
-        Resources.AddDeferred(EmbeddedStrings.Lookup(-628551178), ActionBarFactory.CreateHost);
-        Resources.AddDeferred(EmbeddedStrings.Lookup(-628548259), ActionBarFactory.CreateTemplateHost);
-        Resources.AddDeferred(EmbeddedStrings.Lookup(-628551404), ActionBarFactory.CreateResources);
-        Resources.AddDeferred(EmbeddedStrings.Lookup(-628547980), ActionBarFactory.CreateStyles);
-        Resources.AddDeferred(EmbeddedStrings.Lookup(-628551373), ActionBarFactory.CreateItemContextMenu);
-        Resources.AddDeferred(EmbeddedStrings.Lookup(-628551234), ActionBarFactory.CreateExtraResource);
+        resources.AddDeferred(EmbeddedStrings.Lookup(-628551178), _ => ActionBarFactory.CreateHost(markupContext));
+        resources.AddDeferred(EmbeddedStrings.Lookup(-628548259), _ => ActionBarFactory.CreateTemplateHost(markupContext));
+        resources.AddDeferred(EmbeddedStrings.Lookup(-628551404), _ => ActionBarFactory.CreateResources(markupContext));
+        resources.AddDeferred(EmbeddedStrings.Lookup(-628547980), _ => ActionBarFactory.CreateStyles(markupContext));
+        resources.AddDeferred(EmbeddedStrings.Lookup(-628551373), _ => ActionBarFactory.CreateItemContextMenu(markupContext));
+        resources.AddDeferred(EmbeddedStrings.Lookup(-628551234), _ => ActionBarFactory.CreateExtraResource(markupContext));
 
         var borderBrushKey = EmbeddedStrings.Lookup(-628555588);
         var infoIconSize = FindStaticResource(EmbeddedStrings.Lookup(-628555051));
@@ -227,12 +231,19 @@ internal sealed partial class ActionBar : UserControl
         nameScope.Complete();
     }
 
+    private MarkupContext.ServiceProviderContext<ActionBar> CreateMarkupContext()
+    {
+        var context = new MarkupContext.ServiceProviderContext<ActionBar>(null, null, null) { RootObjectValue = this };
+        context.PushParent(this);
+        return context;
+    }
+
     /// <summary>
     /// Binds to a property of this control by name. BindingMode.Default leaves the direction to the
     /// target property's own default.
     /// </summary>
     private Binding BindTo(AvaloniaProperty property, BindingMode mode = BindingMode.Default) =>
-        new(property.Name, mode) { Source = this };
+        new(property.Name) { Mode = mode, Source = this };
 
     /// <summary>
     /// Looks in this control's resource scope first, then the application's. Returns null when

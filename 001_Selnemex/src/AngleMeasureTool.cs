@@ -274,7 +274,7 @@ internal sealed class AngleMeasureTool : ElementVisualBase, IInputHandler
         }
     }
 
-    public override void OnDragEnded(Point original, Point current)
+    public override void OnDragCompleted(Point original, Point current)
     {
         dragTarget = DragTarget.None;
     }
@@ -357,7 +357,7 @@ internal sealed class AngleMeasureTool : ElementVisualBase, IInputHandler
     /// including 360. Example: P1 at (1,0) and P2 at (0,1) around the origin give 90, and with the
     /// points swapped give 270.
     /// </summary>
-    private double GetSweepAngle(Point start, Point vertex, Point end)
+    internal double GetSweepAngle(Point start, Point vertex, Point end)
     {
         var first = new Vector(start.X - vertex.X, start.Y - vertex.Y);
         var second = new Vector(end.X - vertex.X, end.Y - vertex.Y);

@@ -3,6 +3,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
+using Avalonia.Reactive;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -30,11 +31,11 @@ internal sealed class AnnotationLayer : TemplatedControl
 
     public static readonly StyledProperty<AdvancedImageBox?> ImageBoxProperty = AvaloniaProperty.Register<AnnotationLayer, AdvancedImageBox?>(nameof(ImageBox));
     public static readonly StyledProperty<IList<IAnnotation>?> AnnotationsProperty = AvaloniaProperty.Register<AnnotationLayer, IList<IAnnotation>?>(nameof(Annotations));
-    public static readonly StyledProperty<Color> AnnotationAnchorColorProperty = AvaloniaProperty.Register<ActionBar, Color>(nameof(AnnotationAnchorColor), Colors.DarkMagenta);
-    public static readonly StyledProperty<Color?> AnnotationDrawingAnchorColorProperty = AvaloniaProperty.Register<ActionBar, Color?>(nameof(AnnotationDrawingAnchorColor));
-    public static readonly StyledProperty<Color?> AnnotationDrawingStrokeColorProperty = AvaloniaProperty.Register<ActionBar, Color?>(nameof(AnnotationDrawingStrokeColor));
-    public static readonly StyledProperty<Color> AnnotationStrokeColorProperty = AvaloniaProperty.Register<ActionBar, Color>(nameof(AnnotationStrokeColor), Colors.Magenta);
-    public static readonly StyledProperty<AnnotationKind> ToolModeProperty = AvaloniaProperty.Register<AnnotationLayer, AnnotationKind>(nameof(AnnotationKind.Info), AnnotationKind.Info);
+    public static readonly StyledProperty<Color> AnnotationAnchorColorProperty = AvaloniaProperty.Register<AnnotationLayer, Color>(nameof(AnnotationAnchorColor), Colors.DarkMagenta);
+    public static readonly StyledProperty<Color?> AnnotationDrawingAnchorColorProperty = AvaloniaProperty.Register<AnnotationLayer, Color?>(nameof(AnnotationDrawingAnchorColor));
+    public static readonly StyledProperty<Color?> AnnotationDrawingStrokeColorProperty = AvaloniaProperty.Register<AnnotationLayer, Color?>(nameof(AnnotationDrawingStrokeColor));
+    public static readonly StyledProperty<Color> AnnotationStrokeColorProperty = AvaloniaProperty.Register<AnnotationLayer, Color>(nameof(AnnotationStrokeColor), Colors.Magenta);
+    public static readonly StyledProperty<AnnotationKind> ToolModeProperty = AvaloniaProperty.Register<AnnotationLayer, AnnotationKind>(nameof(ToolMode), AnnotationKind.Info);
     public static readonly StyledProperty<ElementVisualBase?> HoverItemProperty = AvaloniaProperty.Register<AnnotationLayer, ElementVisualBase?>(nameof(HoverItem));
 
     public bool IsDrawing => _drawingItem is not null;
@@ -118,13 +119,17 @@ internal sealed class AnnotationLayer : TemplatedControl
     #endregion
 
     #region Constructor
+    static AnnotationLayer()
+    {
+        ToolModeProperty.Changed.AddClassHandler<AnnotationLayer>((item, _) => item.OnToolModeChanged());
+    }
+
     public AnnotationLayer()
     {
         Focusable = true;
 
-        this.GetObservable(ImageBoxProperty).Subscribe(SubscribeImageBoxPropertyChanges);
-        this.GetObservable(AnnotationsProperty).Subscribe(AnnotationsPropertyChanged);
-        ToolModeProperty.Changed.AddClassHandler<AnnotationLayer>((item, _) => item.OnToolModeChanged());
+        this.GetObservable(ImageBoxProperty).Subscribe(new AnonymousObserver<AdvancedImageBox?>(SubscribeImageBoxPropertyChanges));
+        this.GetObservable(AnnotationsProperty).Subscribe(new AnonymousObserver<IList<IAnnotation>?>(AnnotationsPropertyChanged));
 
         // Ensure the control receives pointer events even on transparent areas
         // and participates in hit testing.
@@ -747,7 +752,7 @@ internal sealed class AnnotationLayer : TemplatedControl
         // Finish anchor drag
         if (_isDragging && _dragItem is not null && _dragAnchor.HasValue)
         {
-            _dragItem.OnDragEnd(_dragAnchor.Value, imagePos);
+            _dragItem.OnDragCompleted(_dragAnchor.Value, imagePos);
             _isDragging = false;
             _dragItem = null;
             _dragAnchor = null;

@@ -8,15 +8,18 @@ using System.Threading.Tasks;
 /// One process-wide starter; GetInstance builds it on first use through a thread-safe Lazy, so
 /// every caller shares the same container.
 /// </summary>
-sealed class AppBootstrapper
+sealed partial class AppBootstrapper
 {
     IContainer container;
     static readonly Lazy<AppBootstrapper> instance = new Lazy<AppBootstrapper>(() => new AppBootstrapper());
 
-    public async Task RunAsync()
+    public AppBootstrapper()
     {
-        // Every Resolve call below throws NullReferenceException until SetContainer has supplied a
-        // container.
+        SetContainer(CreateContainer());
+    }
+
+    public async Task StartAsync()
+    {
         var appearance = GetContainer().Resolve<AppearanceViewModel>();
         await appearance.InitializeAsync();
     }
@@ -67,7 +70,7 @@ sealed class AppBootstrapper
         return manager;
     }
 
-    public ISukiToastManager ResolveToastManager()
+    public ISukiToastManager GetToastManager()
     {
         var resolver = GetContainer();
 

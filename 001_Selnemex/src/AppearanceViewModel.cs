@@ -100,6 +100,18 @@ internal sealed partial class AppearanceViewModel : ObservableModel
     catch (Exception) { }
   }
 
+  /// <summary>
+  /// Selects and applies the theme whose key text matches; an unknown key changes nothing.
+  /// </summary>
+  private void ApplyThemeKey(string key)
+  {
+    var theme = Array.Find(AppThemes, t => t.Key.ToString() == key);
+    if (theme is null || Application.Current is null) return;
+
+    Application.Current.RequestedThemeVariant = theme;
+    SelectedAppTheme = theme;
+  }
+
   public async Task SaveSelectedThemeAsync()
   {
     if (Application.Current is null) return;
@@ -157,6 +169,12 @@ internal sealed partial class AppearanceViewModel : ObservableModel
                                   if (Color.TryParse(b, out var color))
                                     CanvasBackground2 = color;
                                 });
+
+      // Stored colours also go into the resources the canvas reads, as the save does.
+      if (Application.Current is not null && canvasBackground1 is not null)
+        Application.Current.Resources[EmbeddedStrings.Lookup(-628551969)] = CanvasBackground1;
+      if (Application.Current is not null && canvasBackground2 is not null)
+        Application.Current.Resources[EmbeddedStrings.Lookup(-628552185)] = CanvasBackground2;
     }
     catch (Exception) { }
   }

@@ -108,7 +108,7 @@ internal sealed partial class CircleAnnotation : AnnotationBase
         return this.StrokeColor.Equals(other.StrokeColor) && this.AnchorColor.Equals(other.AnchorColor);
     }
 
-    protected override int __n3306e0fcef0d0068bae0cfca()
+    protected override int GetContentHashCode()
     {
         // Hashes the same four fields IsContentEqual compares, so equal annotations hash alike.
         return HashCode.Combine(this.Center, this.Radius, this.StrokeColor, this.AnchorColor);

@@ -206,7 +206,7 @@ internal sealed class CircleTool : ElementVisualBase, IInputHandler {
     /// <summary>
     /// Completes the anchor drag operation.
     /// </summary>
-    public override void CommitAnchorChange(Point originalPos, Point newPos) {
+    public override void OnDragCompleted(Point originalPos, Point newPos) {
         // Clears the drag mode, so further drag events change nothing until the next hover picks
         // an anchor.
         dragMode = DragHandle.None;

@@ -106,6 +106,24 @@ internal sealed class ClipboardService(IWindowProvider windowProvider) : IClipbo
     }
 
     /// <summary>
+    /// Returns whether the clipboard offers the named format. When exact is false, a format whose
+    /// name contains the given one, in any case, also counts.
+    /// </summary>
+    public async Task<bool> HasFormatAsync(string format, bool exact)
+    {
+        var clipboard = _windowProvider.GetTopLevel()?.Clipboard ?? throw new System.Exception("Clipboard is unavailable.");
+        foreach (var dataFormat in await clipboard.GetDataFormatsAsync())
+        {
+            if (string.Equals(dataFormat.Identifier, format, System.StringComparison.Ordinal) ||
+                (!exact && dataFormat.Identifier.Contains(format, System.StringComparison.OrdinalIgnoreCase)))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
     /// Places the text on the system clipboard, or clears the clipboard when the text is empty.
     /// Returns true if the clipboard was changed; false otherwise.
     /// </summary>

@@ -121,7 +121,7 @@ internal sealed partial class ColorPointAnnotation : AnnotationBase
         return true;
     }
 
-    protected override int GetUniqueParametersHashCode()
+    protected override int GetContentHashCode()
     {
         var hashCode = new HashCode();
         hashCode.Add(this.StrokeColor);

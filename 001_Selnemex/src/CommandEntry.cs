@@ -50,4 +50,11 @@ internal sealed class CommandEntry
     {
         header = value;
     }
+
+    // Read by the dialog's button template, which binds to properties.
+    public ICommand? Command => command;
+
+    public object? Parameter => parameter;
+
+    public string? Text => header;
 }

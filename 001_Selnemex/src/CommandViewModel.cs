@@ -7,6 +7,11 @@ internal sealed class CommandViewModel : ObservableModel {
         this.dialogService = dialogService ?? throw new System.ArgumentNullException(EmbeddedStrings.Lookup(-628529946));
     }
 
+    /// <summary>
+    /// Cancels the running work; the progress view shows its cancel button only when one is set.
+    /// </summary>
+    public System.Windows.Input.ICommand? CancelCommand { get; set; }
+
     public async System.Threading.Tasks.Task RunAsync(System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> callback, System.Threading.CancellationToken token) {
         System.Threading.Tasks.Task work = System.Threading.Tasks.Task.Run(() => callback(token), token);
         System.Threading.Tasks.Task dialog = dialogService.ShowAsync(this, null, null, null, null, false, null);

@@ -36,7 +36,7 @@ internal sealed partial class ComparisonViewModel : ObservableModel
         _comparePageOrchestrator = comparePageOrchestrator ?? throw new ArgumentNullException(nameof(comparePageOrchestrator));
         // Handlers are attached before the three source contexts are built, so an event raised
         // during construction finds those contexts still null.
-        _comparePageOrchestrator.AddSelectedHandler(LoadSelectedSource);
+        _comparePageOrchestrator.AddActiveChangedHandler(LoadSelectedSource);
         _comparePageOrchestrator.AddClosedHandler(LoadSource1);
         _comparePageOrchestrator.AddChangedHandler(LoadSource2);
         // Each context comes from the factory with its own ComparisonKind, giving three separate

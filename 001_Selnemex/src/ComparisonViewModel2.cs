@@ -10,6 +10,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using PritaRio;
 
 /// <summary>
 /// Comparison view and view model for interacting with comparing two images and selecting a comparison method.
@@ -277,7 +278,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
             return;
         }
         
-        var (licenseType, activationState) = _stateHolder.GetCurrentStatus();
+        var (licenseType, activationState) = _stateHolder.GetStates();
         // Without a licence type or an active activation, a message is sent instead of exporting,
         // and no file dialog is shown.
         if (licenseType is LicenseType.None || activationState is not ActivationState.Active)
@@ -335,6 +336,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
             var progressDialog = this.progressDialogFactory();
             
             progressDialog.Text = LocalizationManager.GetDefaultInstance().Translate("Comparison.Export.TextProcess");
+            progressDialog.CancelCommand = this.ExportComparisonCancelCommand;
             await progressDialog.RunAsync(async (cToken) =>
             {
                 IImageComparer comparer;
@@ -347,7 +349,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
                 }
                 else if(!OperatingSystem.IsWindows() && file.Path.LocalPath.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase))
                 {
-                    comparer = new TransitionVideoWriter();
+                    comparer = new TransitionVideoExporter();
                 }
                 else
                 {
@@ -361,7 +363,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
                     12,
                     TimeSpan.FromSeconds(1.2),
                     true,
-                    default
+                    cToken
                 );
                 var result = await comparison;
 
@@ -372,7 +374,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
                 {
                     throw new Exception(result.Reasons.First().Message);
                 }
-            }, default);
+            }, token);
 
             _logWriter.WriteLog(LocalizationManager.GetDefaultInstance().Translate("Comparison.Export.MessageBox"), null, true, null, NotificationKind.Information, null);
         }
@@ -411,6 +413,72 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
         get
         {
             return SecondComparisonSettingsContext is not null && SecondKind == ComparisonKind.TwoD;
+        }
+    }
+
+    /// <summary>
+    /// Each side shows its source's image with the source's transforms applied, and reloads it
+    /// whenever that source becomes dirty.
+    /// </summary>
+    partial void OnFirstSourceChanged(IDocumentItem? oldValue, IDocumentItem? newValue)
+    {
+        oldValue?.RemoveDirtyHandler(OnFirstSourceDirty);
+        newValue?.AddDirtyHandler(OnFirstSourceDirty);
+        OnFirstSourceDirty(newValue, EventArgs.Empty);
+    }
+
+    partial void OnSecondSourceChanged(IDocumentItem? oldValue, IDocumentItem? newValue)
+    {
+        oldValue?.RemoveDirtyHandler(OnSecondSourceDirty);
+        newValue?.AddDirtyHandler(OnSecondSourceDirty);
+        OnSecondSourceDirty(newValue, EventArgs.Empty);
+    }
+
+    private async void OnFirstSourceDirty(object? sender, EventArgs e)
+    {
+        var source = this.FirstSource;
+        var image = await LoadSourceImageAsync(source);
+        // A later source may have replaced this one while it loaded; its own load sets the image.
+        if (source == this.FirstSource)
+        {
+            this.FirstImage = image;
+        }
+    }
+
+    private async void OnSecondSourceDirty(object? sender, EventArgs e)
+    {
+        var source = this.SecondSource;
+        var image = await LoadSourceImageAsync(source);
+        if (source == this.SecondSource)
+        {
+            this.SecondImage = image;
+        }
+    }
+
+    /// <summary>
+    /// No source, or one whose image fails to load, gives no image.
+    /// </summary>
+    private static async Task<Bitmap?> LoadSourceImageAsync(IDocumentItem? source)
+    {
+        if (source is null)
+        {
+            return null;
+        }
+
+        try
+        {
+            var result = await source.LoadImageAsync(default);
+            if (result.IsFailed || result.Value is null)
+            {
+                return null;
+            }
+
+            using var image = result.Value;
+            return await ImageConversions.UMatToBitmapAsync(image, default);
+        }
+        catch (Exception)
+        {
+            return null;
         }
     }
 

@@ -9,6 +9,11 @@ using System.Text.Json.Nodes;
 /// </summary>
 internal sealed class ConnectorAnnotation : AnnotationBase
 {
+    private const string AttrAnchorColor = "anchorColor";
+    private const string AttrStrokeColor = "strokeColor";
+    private const string AttrP1 = "p1";
+    private const string AttrP2 = "p2";
+
     private Point StartPointValue = new(120, 120);
     private Point EndPointValue = new(220, 170);
 
@@ -17,13 +22,13 @@ internal sealed class ConnectorAnnotation : AnnotationBase
         Title = LocalizationManager.GetDefaultInstance().Translate("Vector");
     }
 
-    public Point StartPoint
+    public Point P1
     {
         get => StartPointValue;
         set => SetProperty(ref StartPointValue, value);
     }
 
-    public Point EndPoint
+    public Point P2
     {
         get => EndPointValue;
         set => SetProperty(ref EndPointValue, value);
@@ -38,8 +43,8 @@ internal sealed class ConnectorAnnotation : AnnotationBase
     {
         [AttrAnchorColor] = AnchorColor.ToString(),
         [AttrStrokeColor] = StrokeColor.ToString(),
-        [AttrP1] = StartPoint.ToString(),
-        [AttrP2] = EndPoint.ToString(),
+        [AttrP1] = P1.ToString(),
+        [AttrP2] = P2.ToString(),
     });
 
     /// <summary>
@@ -66,7 +71,7 @@ internal sealed class ConnectorAnnotation : AnnotationBase
             }
         }
 
-        // A point string Point.Parse rejects is swallowed here, keeping the previous StartPoint.
+        // A point string Point.Parse rejects is swallowed here, keeping the previous P1.
         if (element.TryGetProperty(AttrP1, out JsonElement jP1))
         {
             var str = jP1.GetString();
@@ -74,7 +79,7 @@ internal sealed class ConnectorAnnotation : AnnotationBase
             {
                 try
                 {
-                    StartPoint = Point.Parse(str);
+                    P1 = Point.Parse(str);
                 }
                 catch
                 {
@@ -89,7 +94,7 @@ internal sealed class ConnectorAnnotation : AnnotationBase
             {
                 try
                 {
-                    EndPoint = Point.Parse(str);
+                    P2 = Point.Parse(str);
                 }
                 catch
                 {
@@ -104,11 +109,11 @@ internal sealed class ConnectorAnnotation : AnnotationBase
     protected override bool IsContentEqual(IAnnotation other)
     {
         ConnectorAnnotation o = (ConnectorAnnotation)other;
-        return StartPoint == o.StartPoint && EndPoint == o.EndPoint && StrokeColor.Equals(o.StrokeColor) && AnchorColor.Equals(o.AnchorColor);
+        return P1 == o.P1 && P2 == o.P2 && StrokeColor.Equals(o.StrokeColor) && AnchorColor.Equals(o.AnchorColor);
     }
 
     /// <summary>
     /// Combines the same four values IsContentEqual compares, so equal annotations hash alike.
     /// </summary>
-    protected override int HashCodeAnnotation() => HashCode.Combine(StartPoint, EndPoint, StrokeColor, AnchorColor);
+    protected override int GetContentHashCode() => HashCode.Combine(P1, P2, StrokeColor, AnchorColor);
 }

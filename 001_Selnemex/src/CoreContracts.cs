@@ -248,6 +248,7 @@ internal interface IDocumentCommands
   Task CloseDocument(IDocumentItem document);
   Task SaveDocument(IDocumentItem document);
   Task RevertDocument(IDocumentItem document);
+  Task<FluentResults.Result<OpenCvSharp.UMat>> GenerateMaskSafe(IDocumentItem document, OpenCvSharp.UMat input, CancellationToken cancellationToken);
 }
 
 internal interface IAsyncNotifier

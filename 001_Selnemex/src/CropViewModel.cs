@@ -100,8 +100,8 @@ internal sealed partial class CropViewModel : ObservableObject, IProcessedSource
 
                 // A max-reduce over rows gives one value per column, nonzero where any pixel in
                 // that column has alpha; the next line does the same per row.
-                Cv2.Reduce(isValid, sums,     ReduceDimension.Row,    ReduceTypes.Max, MatType.CV_8UC1);
-                Cv2.Reduce(isValid, nonZeros, ReduceDimension.Column, ReduceTypes.Max, MatType.CV_8UC1);
+                Cv2.Reduce(isValid, sums,     ReduceDimension.Row,    ReduceTypes.Max, (int)MatType.CV_8UC1);
+                Cv2.Reduce(isValid, nonZeros, ReduceDimension.Column, ReduceTypes.Max, (int)MatType.CV_8UC1);
 
                 ct.ThrowIfCancellationRequested();
 

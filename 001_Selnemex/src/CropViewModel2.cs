@@ -1,7 +1,9 @@
+using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
+using FluentResults;
 
 internal sealed partial class CropViewModel2 : ObservableModel, IAsyncNotifier, ITransformHost
 {
@@ -25,6 +27,21 @@ internal sealed partial class CropViewModel2 : ObservableModel, IAsyncNotifier, 
     public void ApplyTransforms()
     {
         ResetTransform(BackingTransform as ImageCropViewModel);
+    }
+
+    /// <summary>
+    /// Shows the crop step's document as loaded, before any step ran, so the region is picked in
+    /// its pixels. With no document, or when loading fails, the image is left as it is.
+    /// </summary>
+    protected async Task LoadSourceImageAsync()
+    {
+        if (BackingTransform?.Source is not { } document)
+            return;
+        Result<OpenCvSharp.UMat> image = await document.ReloadImageAsync(CancellationToken.None);
+        if (image.IsFailed || image.Value is null)
+            return;
+        using OpenCvSharp.UMat mat = image.Value;
+        SourceImage = await ImageConversions.UMatToBitmapAsync(mat, CancellationToken.None);
     }
 
     /// <summary>

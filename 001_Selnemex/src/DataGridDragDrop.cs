@@ -1038,4 +1038,30 @@ internal sealed partial class DataGridDragDrop : AvaloniaObject
 
         return default;
     }
+
+    /// <summary>
+    /// The row under the pointer and where the drop lands on it: the top quarter of the row drops
+    /// before it, the bottom quarter after it, the rest inside it. Off any row there is no target.
+    /// </summary>
+    public static (DataGridRow?, DropPosition) ResolveDropTarget(DragEventArgs e)
+    {
+        if (e.Source is not StyledElement source || FindAncestor<DataGridRow>(source) is not { } row)
+        {
+            return (null, DropPosition.None);
+        }
+
+        double y = e.GetPosition(row).Y;
+        double height = row.Bounds.Height;
+        if (y < height / 4)
+        {
+            return (row, DropPosition.Before);
+        }
+
+        if (y > height * 3 / 4)
+        {
+            return (row, DropPosition.After);
+        }
+
+        return (row, DropPosition.Inside);
+    }
 }

@@ -57,7 +57,7 @@ internal static class DocumentDetector
         Cv2.Dilate(preprocessed, preprocessed, null);
         Cv2.Erode(preprocessed, preprocessed, null);
 
-        using Mat preprocessedMat = preprocessed.GetMat();
+        using Mat preprocessedMat = preprocessed.GetMat(AccessFlag.READ);
 
         Cv2.FindContours(preprocessedMat, out Point[][] contours, out _,
             RetrievalModes.Tree, ContourApproximationModes.ApproxSimple);
@@ -112,7 +112,7 @@ internal static class DocumentDetector
         var pts = target.Select(e => new Point2f(e.X, e.Y)).ToArray();
         pts = Geometry.OrderQuadCorners(pts);
 
-        (int width, int height) = Geometry.ComputeScaledSize(pts, customBlockSize, customC, colorMode);
+        (int width, int height) = Geometry.ComputeScaledSize(pts, null, null, ScaleMode.Fit);
 
         // Destination corners use width - 1 and height - 1 so they land on the last pixel inside
         // the output of size width by height.
@@ -179,7 +179,7 @@ internal static class DocumentDetector
         {
             original.CopyTo(originalCopy);
         }
-        using Mat originalCopyMat = originalCopy.GetMat(AccessFlag.Write);
+        using Mat originalCopyMat = originalCopy.GetMat(AccessFlag.WRITE);
 
         var pts = target.Select(e => new Point2f(e.X, e.Y)).ToArray();
         pts = Geometry.OrderQuadCorners(pts);

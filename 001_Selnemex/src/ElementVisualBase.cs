@@ -157,7 +157,7 @@ internal abstract class ElementVisualBase : IDisposable
 	/// Handles the key pressed event.
 	/// </summary>
 	/// <param name="e">The <see cref="KeyEventArgs"/> instances containing the event data.</param>
-	public virtual void OnKeyPressed(KeyEventArgs e) { }
+	public virtual void OnKeyDown(KeyEventArgs e) { }
 	/// <summary>
 	/// Handles text input.
 	/// </summary>

@@ -69,6 +69,8 @@ internal static partial class EmbeddedStrings {
                     num6 = (keyA ^ -702800370) - keyB;
                     sb.Append((char)(byte)num6).Append((char)(byte)(num6 >> 8));
                     Stream input = assembly.GetManifestResourceStream(sb.ToString());
+                    // Without the string table nothing is decoded: the key's token stands in.
+                    if (input == null) return "Str" + ((long)key).ToString().TrimStart('-');
                     _reader = new ResourceStreamReader(input);
 
                     // A nonzero header value means one key block shared by every entry. Zero means

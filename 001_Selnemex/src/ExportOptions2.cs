@@ -31,5 +31,5 @@ internal class ExportOptions2 : ITimestamped
   /// </summary>
   public required IReadOnlyDictionary<string, object> Metadata { get; init; }
 
-  public FormatInfo Format { get; init; }
+  public FormatInfo Details { get; init; }
 }

@@ -9,27 +9,27 @@ using Avalonia.Platform.Storage;
 
 internal sealed class FileDropBehavior : AvaloniaObject
 {
-	public static readonly AttachedProperty<ICommand?> DropCommand
+	public static readonly AttachedProperty<ICommand?> DropCommandProperty
 		= AvaloniaProperty.RegisterAttached<FileDropBehavior, Control, ICommand?>(
-			"RecieveDropCommand"
+			"DropCommand"
 		);
 
-	public static readonly AttachedProperty<ActivationMode> DropMode
+	public static readonly AttachedProperty<ActivationMode> DropModeProperty
 		= AvaloniaProperty.RegisterAttached<FileDropBehavior, Control, ActivationMode>(
-			"TargetDropMode",
+			"DropMode",
 			ActivationMode.Both
 		);
 
-	public static readonly AttachedProperty<bool> IsFileDropEnabled
+	public static readonly AttachedProperty<bool> IsFileDropEnabledProperty
 		= AvaloniaProperty.RegisterAttached<FileDropBehavior, Control, bool>(
-			"IsReceivingDrop"
+			"IsFileDropEnabled"
 		);
 
 	/*****************************************************************************/
 
 	static FileDropBehavior()
 	{
-		DropCommand.Changed.AddClassHandler<Control>(OnDropCommandChanged);
+		DropCommandProperty.Changed.AddClassHandler<Control>(OnDropCommandChanged);
 	}
 
 	/*****************************************************************************/
@@ -42,32 +42,32 @@ internal sealed class FileDropBehavior : AvaloniaObject
 
 	public static void SetDropCommand(AvaloniaObject obj, ICommand? value)
 	{
-		obj.SetValue(DropCommand, value);
+		obj.SetValue(DropCommandProperty, value);
 	}
 
 	public static ICommand? GetDropCommand(AvaloniaObject obj)
 	{
-		return obj.GetValue(DropCommand);
+		return obj.GetValue(DropCommandProperty);
 	}
 
 	public static void SetDropMode(AvaloniaObject obj, ActivationMode value)
 	{
-		obj.SetValue(DropMode, value);
+		obj.SetValue(DropModeProperty, value);
 	}
 
 	public static ActivationMode GetDropMode(AvaloniaObject obj)
 	{
-		return obj.GetValue(DropMode);
+		return obj.GetValue(DropModeProperty);
 	}
 
 	public static void SetIsFileDropEnabled(AvaloniaObject obj, bool value)
 	{
-		obj.SetValue(IsFileDropEnabled, value);
+		obj.SetValue(IsFileDropEnabledProperty, value);
 	}
 
 	public static bool GetIsFileDropEnabled(AvaloniaObject obj)
 	{
-		return obj.GetValue(IsFileDropEnabled);
+		return obj.GetValue(IsFileDropEnabledProperty);
 	}
 
 	/*****************************************************************************/
@@ -124,7 +124,7 @@ internal sealed class FileDropBehavior : AvaloniaObject
 
 		// IsFileDropEnabled mirrors whether the current drag would be accepted, so the view can
 		// show feedback; leave and drop reset it to false.
-		c.SetValue(IsFileDropEnabled, success);
+		c.SetValue(IsFileDropEnabledProperty, success);
 		e.DragEffects
 			= success ? DragDropEffects.Copy : DragDropEffects.None;
 
@@ -136,7 +136,7 @@ internal sealed class FileDropBehavior : AvaloniaObject
 		if (s is not Control c)
 			return;
 
-		c.SetValue(IsFileDropEnabled, false);
+		c.SetValue(IsFileDropEnabledProperty, false);
 	}
 
 	/// <summary>
@@ -148,7 +148,7 @@ internal sealed class FileDropBehavior : AvaloniaObject
 		if (s is not Control c)
 			return;
 
-		c.SetValue(IsFileDropEnabled, false);
+		c.SetValue(IsFileDropEnabledProperty, false);
 
 		var cmd = GetDropCommand(c);
 		if (cmd == null)

@@ -33,6 +33,7 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     protected IDocumentItem? orchestratorSource2;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PasteImageCommand))]
     private bool canPaste;
 
     [ObservableProperty]

@@ -24,7 +24,7 @@ public sealed partial class XamlNamespaceProviders
         /// </summary>
         public static object BuildGrid(IServiceProvider serviceProvider)
         {
-            MarkupContext.ServiceProviderContext<ResourceDictionary> context = LoadResources(serviceProvider);
+            MarkupContext.ServiceProviderContext<ResourceDictionary> context = BrushResources.CreateResourceContext(serviceProvider);
             context.IntermediateRootValue = new Grid();
             object root = context.IntermediateRootValue;
             ((ISupportInitialize)root).BeginInit();

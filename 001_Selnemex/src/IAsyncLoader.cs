@@ -4,7 +4,7 @@ using System;
 
 internal interface IAsyncLoader
 {
-    Func<object, Task> NextStep { get; set; }
+    Func<object, Task> CloseCallbackAsync { get; set; }
 
     object? Result { get; set; }
 

@@ -10,9 +10,9 @@ internal sealed class IconMapping {
 
     public IconMapping(AnnotationKind kind, MaterialIconKind iconKind, string title) { this._kind = kind; this._iconKind = iconKind; this._label = title; }
 
-    public AnnotationKind GetSource() => _kind;
+    public AnnotationKind ToolCategory => _kind;
 
-    public MaterialIconKind GetKind() => _iconKind;
+    public MaterialIconKind IconKind => _iconKind;
 
-    public string GetLabel() => _label;
+    public string ToolName => _label;
 }

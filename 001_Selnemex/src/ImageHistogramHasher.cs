@@ -54,7 +54,7 @@ internal static class ImageHistogramHasher
                 // Channel index 2 is red, 1 is green and 0 is blue, because OpenCV stores pixels
                 // in BGRA order.
                 channels[2].CopyTo(redMask);
-                Cv2.MinMaxLoc(redMask, out var min, out var max);
+                Cv2.MinMaxLoc(redMask, out double min, out double max);
                 stats.SetUpperRed((byte)min);
                 stats.SetChannelR((byte)max);
             }
@@ -62,7 +62,7 @@ internal static class ImageHistogramHasher
             using (var greenMask = new UMat())
             {
                 channels[1].CopyTo(greenMask);
-                Cv2.MinMaxLoc(greenMask, out var min, out var max);
+                Cv2.MinMaxLoc(greenMask, out double min, out double max);
                 stats.SetUpperGreen((byte)min);
                 stats.SetChannelG((byte)max);
             }
@@ -70,7 +70,7 @@ internal static class ImageHistogramHasher
             using (var blueMask = new UMat())
             {
                 channels[0].CopyTo(blueMask);
-                Cv2.MinMaxLoc(blueMask, out var min, out var max);
+                Cv2.MinMaxLoc(blueMask, out double min, out double max);
                 stats.SetUpperBlue((byte)min);
                 stats.SetChannelB((byte)max);
             }
@@ -143,7 +143,7 @@ internal static class ImageHistogramHasher
             if (!BitConverter.IsLittleEndian)
                 Array.Reverse(hashBytes);
 
-            stats.Hash = BitConverter.ToString(hashBytes).Replace("-", string.Empty).ToLowerInvariant();
+            stats.Label = BitConverter.ToString(hashBytes).Replace("-", string.Empty).ToLowerInvariant();
 
             // The split channels are disposed only on the success path, so a cancellation thrown
             // earlier skips this step.

@@ -159,7 +159,7 @@ internal static class ImagePipeline
             using var thresh = new Mat();
             // With Otsu the threshold is picked from the histogram, so the 0 passed in is ignored.
             // The result holds only 0 or 255.
-            Cv2.Threshold(diff, thresh, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu);
+            Cv2.Threshold(diff, thresh, 0, 255, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
             Cv2.FindContours(thresh, out var contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
             var resultImg = new UMat(img2.Size(), MatType.CV_8UC4);
@@ -253,7 +253,7 @@ internal static class ImagePipeline
             cancellationToken.ThrowIfCancellationRequested();
             using var diff = ssimMap;
             using var thresh = new Mat();
-            Cv2.Threshold(diff, thresh, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu);
+            Cv2.Threshold(diff, thresh, 0, 255, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
             Cv2.FindContours(thresh, out var contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
             var resultImg = new UMat(img2.Size(), MatType.CV_8UC4);

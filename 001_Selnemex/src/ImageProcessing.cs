@@ -32,8 +32,8 @@ internal static class ImageProcessing
                 maskBgr,
                 new ImageDiffProcessor(default(ImageDiffProcessor.DiffMode)),
                 delta,
-                highlightColor,
                 highlightTolerance,
+                highlightColor,
                 showColor,
                 default(CancellationToken));
             cancellationToken.ThrowIfCancellationRequested();

@@ -12,9 +12,8 @@ internal static class ImageProcessor
         return await Task.Run(async () =>
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // The colors go in as mid, end, start, an order that differs from this method's
-            // parameters.
-            var outlines = await ImagePipeline.DrawGroupOutlinesAsync(source, target, FeatureMethod.Fast, strength, midColor, endColor, startColor, true, cancellationToken);
+            // The colors go in order: start outlines, mid fills and end is the background.
+            var outlines = await ImagePipeline.DrawGroupOutlinesAsync(source, target, FeatureMethod.Fast, strength, startColor, midColor, endColor, true, cancellationToken);
             var difference = outlines.Item1;
             cancellationToken.ThrowIfCancellationRequested();
             var result = difference;

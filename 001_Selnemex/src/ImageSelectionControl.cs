@@ -16,7 +16,8 @@ internal sealed class ImageSelectionControl : Control
     public static readonly DirectProperty<ImageSelectionControl, Rect?> PixelRectProperty =
         AvaloniaProperty.RegisterDirect<ImageSelectionControl, Rect?>(
             EmbeddedStrings.Lookup(-628549636),
-            control => control.PixelRect);
+            control => control.PixelRect,
+            (control, value) => control.PixelRect = value);
 
     public static readonly StyledProperty<IBrush?> DragRectangleBrushProperty =
         AvaloniaProperty.Register<ImageSelectionControl, IBrush?>(
@@ -61,6 +62,15 @@ internal sealed class ImageSelectionControl : Control
         SourceProperty.Changed.AddClassHandler<ImageSelectionControl>((control, args) => control.UpdatePixelRect());
         StretchProperty.Changed.AddClassHandler<ImageSelectionControl>((control, args) => control.UpdatePixelRect());
         StretchDirectionProperty.Changed.AddClassHandler<ImageSelectionControl>((control, args) => control.UpdatePixelRect());
+        BoundsProperty.Changed.AddClassHandler<ImageSelectionControl>((control, args) => control.OnBoundsChanged(control.Bounds));
+    }
+
+    public ImageSelectionControl()
+    {
+        clearSelectionCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ExecuteClearSelection);
+        PointerPressed += HandlePointerPressed;
+        PointerMoved += HandlePointerMoved;
+        PointerReleased += HandlePointerReleased;
     }
 
     public IImage? Source

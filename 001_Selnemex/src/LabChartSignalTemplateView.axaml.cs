@@ -14,7 +14,7 @@ internal sealed partial class AnnotationView : UserControl
     /// </summary>
     public AnnotationView()
     {
-        // Loads the markup, which binds the preview to InverseImage on the DataContext.
+        // Loads the markup, which binds the preview to Image on the DataContext.
         this.InitializeComponent();
     }
 }

@@ -149,19 +149,19 @@ internal sealed partial class LicenseViewModel2
                     // Reload precedes the read so the checks below see the state the loader just
                     // wrote, not a cached licence.
                     await documentSource.ReloadAsync(default);
-                    LicenseInfo? currentLicense = await documentSource.GetCurrentAsync(default);
+                    LicenseInfo? currentLicense = await documentSource.LoadAsync(default);
 
                     // The trial is saved only when the reloaded licence can run, is of trial type
                     // and carries an expiry date still in the future; a trial without a date, or
                     // already past it, leaves started false.
-                    if (currentLicense != null && currentLicense.CanRun() && currentLicense.GetLicenseType() == LicenseType.Trial && currentLicense.GetExpiresAt() is { } expirationDate && expirationDate > DateTimeOffset.UtcNow) {
+                    if (currentLicense != null && currentLicense.IsValid() && currentLicense.GetLicenseType() == LicenseType.Trial && currentLicense.GetExpirationDate() is { } expirationDate && expirationDate > DateTimeOffset.UtcNow) {
                         started = await itemLoader.SaveItem(currentLicense, default);
                     }
 
                     if (started) {
                         // Set only after a successful save; the change handler then rebuilds both
                         // trial descriptions from this date.
-                        TrialExpirationDate = currentLicense!.GetExpiresAt();
+                        TrialExpirationDate = currentLicense!.GetExpirationDate();
                     }
                 }
             }
@@ -274,16 +274,16 @@ internal sealed partial class LicenseViewModel2
                     // Reload precedes the read so the checks below see the licence the handler
                     // just stored.
                     await documentSource.ReloadAsync(default);
-                    LicenseInfo? license = await documentSource.GetCurrentAsync(default);
+                    LicenseInfo? license = await documentSource.LoadAsync(default);
 
                     // A licence counts as activated only if it can run, is perpetual or
                     // subscription, and either has no expiry date or one still in the future. A
                     // trial licence in the imported file therefore reports failure even when the
                     // handler accepted it.
                     activated = license != null
-                        && license.CanRun()
+                        && license.IsValid()
                         && (license.GetLicenseType() == LicenseType.Perpetual || license.GetLicenseType() == LicenseType.Subscription)
-                        && (license.GetExpiresAt() is not { } expiresAt || expiresAt > DateTimeOffset.UtcNow);
+                        && (license.GetExpirationDate() is not { } expiresAt || expiresAt > DateTimeOffset.UtcNow);
 
                     if (activated) {
                         CurrentLicenseKind = license!.GetLicenseType();

@@ -1,9 +1,19 @@
 using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Avalonia.Input;
 
-internal sealed class LicensedProduct : IMessageBus
+/// <summary>
+/// The licensing provider. The licence text is kept in the licence file; what it grants, and any
+/// new trial or licence, comes from the licence server through IRemoteCaller.
+/// </summary>
+internal sealed class LicensedProduct : IMessageBus, IDocumentSource, IItemLoader, IRequestHandler
 {
     private EventHandler<StateEventArgs>? validationChanged;
+    private readonly IRemoteCaller remoteCaller;
+    private string filePath;
+    private LicenseInfo? current;
     private short majorVersion;
     private short minorVersion;
     private string productName;
@@ -13,7 +23,7 @@ internal sealed class LicensedProduct : IMessageBus
     private string licenseKey;
     private string displayName;
 
-    public event EventHandler<StateEventArgs> ValidationChanged
+    public event EventHandler<StateEventArgs> Saved
     {
         add => validationChanged += value;
         remove => validationChanged -= value;
@@ -27,8 +37,10 @@ internal sealed class LicensedProduct : IMessageBus
         string productCode,
         string ownerName,
         string productName,
+        IRemoteCaller remoteCaller,
         ITextResolver? textResolver = null)
     {
+        this.remoteCaller = remoteCaller ?? throw new ArgumentNullException(nameof(remoteCaller));
         InitializeProduct(
             majorVersion,
             minorVersion,
@@ -129,6 +141,96 @@ internal sealed class LicensedProduct : IMessageBus
         SetProductCode(productCode);
         SetOwnerName(ownerName);
         SetOwnerEmail(ownerEmail);
+        this.filePath = filePath;
+    }
+
+    public Task CloseAsync(CancellationToken cancellationToken)
+    {
+        current = null;
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Null when no licence file exists or the licence server does not confirm its text.
+    /// </summary>
+    public async Task<LicenseInfo> LoadAsync(CancellationToken cancellationToken)
+    {
+        if (current is null && File.Exists(filePath))
+        {
+            SetLicenseKey(await File.ReadAllTextAsync(filePath, cancellationToken));
+            var response = await CallServerAsync(nameof(LoadAsync), GetLicenseKey(), cancellationToken);
+            current = response.GetStatus() == RequestStatus.Success ? response.GetOwner() as LicenseInfo : null;
+        }
+
+        return current;
+    }
+
+    public Task<LicenseInfo> ReloadAsync(CancellationToken cancellationToken)
+    {
+        current = null;
+        return LoadAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Asks the licence server for a trial; a granted trial's licence text comes back as the
+    /// details and is written to the licence file.
+    /// </summary>
+    public async Task<IRequestContext> LoadItem(object argument, CancellationToken cancellationToken)
+    {
+        var response = await CallServerAsync(nameof(LoadItem), argument, cancellationToken);
+        if (response.GetStatus() == RequestStatus.Success)
+        {
+            SetLicenseKey(response.GetDetails());
+            await WriteLicenseKeyAsync(cancellationToken);
+        }
+
+        return response;
+    }
+
+    public async Task<bool> SaveItem(LicenseInfo item, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await WriteLicenseKeyAsync(cancellationToken);
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+
+        current = item;
+        validationChanged?.Invoke(this, new StateEventArgs(item));
+        return true;
+    }
+
+    /// <summary>
+    /// Sends a licence text to the licence server; an accepted text is written to the licence file.
+    /// </summary>
+    public async Task<IRequestContext> HandleAsync(object request, CancellationToken cancellationToken)
+    {
+        var response = await CallServerAsync(nameof(HandleAsync), request, cancellationToken);
+        if (response.GetStatus() == RequestStatus.Success)
+        {
+            SetLicenseKey(request as string);
+            await WriteLicenseKeyAsync(cancellationToken);
+        }
+
+        return response;
+    }
+
+    /// <summary>
+    /// Every request names the product, its version and this machine.
+    /// </summary>
+    private Task<IRequestContext> CallServerAsync(string name, object? content, CancellationToken cancellationToken)
+    {
+        var machineName = PlatformFactory.CreatePlatformService().GetName();
+        return remoteCaller.CallAsync(name, (GetProductCode(), GetMajorVersion(), GetMinorVersion(), machineName, content), cancellationToken);
+    }
+
+    private async Task WriteLicenseKeyAsync(CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
+        await File.WriteAllTextAsync(filePath, GetLicenseKey(), cancellationToken);
     }
 }
 

@@ -227,7 +227,7 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
     }
   }
 
-  public override void OnDragEnd(Point hitPoint, Point startPoint)
+  public override void OnDragCompleted(Point hitPoint, Point startPoint)
   {
     _dragMode = DragHandle.None;
   }

@@ -10,8 +10,8 @@ using System.IO;
 internal sealed class LinuxFileTextReader : INameProvider
 {
 	private static readonly string[] properDirNames = [
-		"/var/run/user",
-		"/tmp",
+		"/etc/machine-id",
+		"/var/lib/dbus/machine-id",
 	];
 
 	/// <inheritdoc cref="INameProvider.GetName"/>

@@ -99,7 +99,7 @@ internal sealed class LocalizationManager : INotifyPropertyChanged
         }
     }
 
-    public string Format(string key, object[] p)
+    public string Format(string key, params object[] p)
     {
         if (!_initialized)
         {

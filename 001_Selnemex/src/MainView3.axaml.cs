@@ -52,6 +52,18 @@ internal sealed partial class MainView3 : UserControl
         return themeVariants;
     }
 
+    /// <summary>
+    /// Applies the theme variant whose key text matches; an unknown key changes nothing.
+    /// </summary>
+    private void ApplyTheme(string key)
+    {
+        var theme = Array.Find(GetThemeVariants(), t => t.Key.ToString() == key);
+        if (theme != null && Application.Current != null)
+        {
+            Application.Current.RequestedThemeVariant = theme;
+        }
+    }
+
     private async Task LoadThemeAsync()
     {
         try

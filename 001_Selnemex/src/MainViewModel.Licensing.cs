@@ -26,7 +26,6 @@ internal sealed partial class LicenseViewModel : ObservableModel
     protected readonly IUriChecker networkProbe;
     protected readonly IDialogService dialogService;
     protected readonly IFilePicker filePicker;
-    protected readonly IStorageBookmarks clockService;
     protected readonly IMessageBus licensingProvider;
     protected readonly IStateHolder licenseStateTracker;
     protected readonly ILogWriter appCache;
@@ -123,7 +122,6 @@ internal sealed partial class LicenseViewModel : ObservableModel
         IUriChecker networkProbe,
         IDialogService dialogService,
         IFilePicker filePicker,
-        IStorageBookmarks clockService,
         IMessageBus licensingProvider,
         IStateHolder licenseStateTracker,
         ILogWriter appCache,
@@ -140,7 +138,6 @@ internal sealed partial class LicenseViewModel : ObservableModel
         this.networkProbe = networkProbe ?? throw new ArgumentNullException(nameof(networkProbe));
         this.dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
         this.filePicker = filePicker ?? throw new ArgumentNullException(nameof(filePicker));
-        this.clockService = clockService ?? throw new ArgumentNullException(nameof(clockService));
         this.licensingProvider = licensingProvider ?? throw new ArgumentNullException(nameof(licensingProvider));
         this.licenseStateTracker = licenseStateTracker ?? throw new ArgumentNullException(nameof(licenseStateTracker));
         this.appCache = appCache ?? throw new ArgumentNullException(nameof(appCache));
@@ -252,7 +249,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
     }
 
     [RelayCommand]
-    public async Task ShowProFeatureDialogAsync()
+    public async Task ShowProFeatureAsync()
     {
         var result = await dialogService.ChooseAsync(
             LocalizationManager.GetDefaultInstance().GetOrDefault(EmbeddedStrings.Lookup(-628530847), null),
@@ -284,7 +281,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
             // closing or reading leaves the record null, and the method then returns (Unknown,
             // Unknown) instead of throwing.
             await documentSource.CloseAsync(default);
-            record = await documentSource.ReadRecordAsync(default);
+            record = await documentSource.LoadAsync(default);
         }
         catch (Exception)
         {
@@ -358,7 +355,10 @@ internal sealed partial class LicenseViewModel : ObservableModel
     [RelayCommand]
     public async Task ShowPurchaseAsync()
     {
-        await BuyOnlineAsync();
+        // The upgrade notice lists the purchase items; buying one comes back as EmptyRecord.
+        var upgradeNotice = dialogModelFactory();
+        await upgradeNotice.NotifyAsync();
+        await dialogService.ShowAsync(upgradeNotice, null, null, null, null, false, null);
     }
 
     [RelayCommand]
@@ -437,7 +437,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
                 if ((status == RequestStatus.Success || status == RequestStatus.Unchanged) &&
                     licensingProvider is IDocumentSource documentSource)
                 {
-                    var record = await documentSource.ReadRecordAsync(default);
+                    var record = await documentSource.LoadAsync(default);
                     var expirationDate = record?.GetExpirationDate();
 
                     // Activation succeeds only for a valid, unexpired Perpetual or Subscription
@@ -518,7 +518,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
             // The save runs only when the closing command's tag matches the save button's tag,
             // compared without regard to case. Cancel, or closing with no command, returns without
             // saving.
-            if (!string.Equals(args.GetCommand()?.GetTag()?.ToString(), EmbeddedStrings.Lookup(-628531018),
+            if (!string.Equals(args.GetButton()?.GetTag()?.ToString(), EmbeddedStrings.Lookup(-628531018),
                     StringComparison.OrdinalIgnoreCase))
             {
                 return;
@@ -558,7 +558,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
                 // The 5-second delay runs before the banner update. The update itself is started
                 // without being awaited, so InitializeAsync does not wait for it to finish.
                 await Task.Delay(TimeSpan.FromSeconds(5));
-                _ = UpdateBannerAsync(false, false);
+                _ = CheckForUpdatesAsync(false, false);
             }
         }
         catch (Exception exception)
@@ -573,12 +573,12 @@ internal sealed partial class LicenseViewModel : ObservableModel
     /// </summary>
     private async void OnProFeatureRequested(object recipient, TypeIdentity message)
     {
-        await ShowProFeatureDialogAsync();
+        await ShowProFeatureAsync();
     }
 
     private async void OnPurchaseRequested(object recipient, EmptyRecord message)
     {
-        await ShowPurchaseAsync();
+        await BuyOnlineAsync();
     }
 
     private async void OnUpgradeRequested(object recipient, ValueRecord message)

@@ -141,6 +141,41 @@ internal sealed partial class MainWindowViewModel : ObservableModel
     private int? SetTop(int value) => Top = value;
     private double? SetWidth(double value) => Width = value;
 
+    /// <summary>
+    /// Restores the geometry saved on the last close: size through the bound properties, position
+    /// and maximised state through the messages the window answers. Unsaved values are left as
+    /// they are, and a read failure is ignored like a save failure.
+    /// </summary>
+    private async Task LoadSettingsAsync()
+    {
+        try
+        {
+            var height = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.Text05(), null, null);
+            var left = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.Text06(), null, null);
+            var isMaximized = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<bool?>(MessageStrings.Text07(), null, null);
+            var top = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.Text08(), null, null);
+            var width = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.Text09(), null, null);
+
+            if (height.HasValue)
+                SetHeight(height.Value);
+            if (width.HasValue)
+                SetWidth(width.Value);
+            if (left.HasValue && top.HasValue)
+            {
+                SetLeft(left.Value);
+                SetTop(top.Value);
+                WeakReferenceMessenger.Default.Send(new IntPair(left.Value, top.Value));
+            }
+            if (isMaximized == true)
+            {
+                SetIsMaximized(true);
+                WeakReferenceMessenger.Default.Send(new Placeholder());
+            }
+        }
+        catch
+        { /* Do nothing. */ }
+    }
+
     private async Task SaveSettingAsync()
     {
         try

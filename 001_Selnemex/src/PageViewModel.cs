@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
+using FluentResults;
 using OpenCvSharp;
+using PritaRio;
 
 internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
 {
@@ -18,6 +21,8 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
 
   protected IDocumentItem? orchestratorSource2Value;
 
+  private CancellationTokenSource? attachCancellation;
+
   public PageViewModel(BackgroundSettingsViewModel2 settings, IDialogService dialogService, IDocumentCommands documentCommands, Func<UMat?, string, string, StaticImageProcessor> createProcessor)
   {
     // The owner is assigned before the null check, so a null settings argument throws
@@ -29,7 +34,7 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
     this.createProcessor = createProcessor ?? throw new ArgumentNullException(nameof(createProcessor));
     // The title is translated once at construction and is not refreshed if the language changes
     // later.
-    Title = LocalizationManager.GetDefaultInstance().Translate(EmbeddedStrings.Lookup(-628548882));
+    Label = LocalizationManager.GetDefaultInstance().Translate(EmbeddedStrings.Lookup(-628548882));
     this.documentCommands.AddClosedHandler(OnDocumentClosed);
     this.documentCommands.AddChangedHandler(OnDocumentChanged);
     // Starts with an empty processor so Source is never null after construction.
@@ -44,7 +49,7 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
 
   public IOwnerHolder SettingsViewModel { get; protected set; }
 
-  public string Title { get; }
+  public string Label { get; }
 
   private BackgroundSettingsViewModel2 BackgroundSettings => (BackgroundSettingsViewModel2)SettingsViewModel;
 
@@ -168,7 +173,51 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
   }
 
   /// <summary>
-  /// Falls back to the base text only if Title is null.
+  /// Redraws the difference of the two orchestrator sources with the current background settings
+  /// into Source. The argument names the document that changed, or is null when only a setting
+  /// changed; both sources are read again either way. A newer call cancels an older one, and a
+  /// failed redraw leaves the last image in place, because the callers are event handlers.
   /// </summary>
-  public override string ToString() => Title ?? base.ToString() ?? string.Empty;
+  public async Task AttachSource(IDocumentItem? source)
+  {
+    attachCancellation?.Cancel();
+    var cancellation = attachCancellation = new CancellationTokenSource();
+    var processor = (StaticImageProcessor)Source!;
+    if (OrchestratorSource1 is null || OrchestratorSource2 is null)
+    {
+      processor.StaticImage = null;
+      return;
+    }
+
+    try
+    {
+      Result<UMat> first = await OrchestratorSource1.LoadImageAsync(cancellation.Token);
+      Result<UMat> second = await OrchestratorSource2.LoadImageAsync(cancellation.Token);
+      if (first.IsFailed || second.IsFailed)
+        return;
+      using UMat image1 = first.Value;
+      using UMat image2 = second.Value;
+      // Source background mode lays the difference over source 1 (index 0) or source 2 (index 1).
+      UMat? background = BackgroundSettings.IsSourceBackgroundMode
+        ? (BackgroundSettings.SelectedBackgroundSourceIndex == 0 ? image1 : image2)
+        : null;
+      UMat difference = await ImageProcessor.ProcessAsync(image1, image2, background,
+        BackgroundSettings.Highlight ? BackgroundSettings.HighlightColor : null,
+        BackgroundSettings.HighlightBackgroundColor,
+        BackgroundSettings.IsColorBackgroundMode ? BackgroundSettings.BackgroundColor : Avalonia.Media.Colors.Transparent,
+        (float?)BackgroundSettings.SourceBackgroundGrayPercent,
+        (int)BackgroundSettings.Tolerance,
+        cancellation.Token);
+      if (!cancellation.IsCancellationRequested)
+        processor.StaticImage = difference;
+    }
+    catch (Exception)
+    {
+    }
+  }
+
+  /// <summary>
+  /// Falls back to the base text only if Label is null.
+  /// </summary>
+  public override string ToString() => Label ?? base.ToString() ?? string.Empty;
 }

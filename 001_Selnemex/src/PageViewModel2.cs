@@ -46,7 +46,9 @@ internal sealed partial class PageViewModel2 : ObservableObject,
     public async Task<Result<UMat>> ProcessAsync(UMat image,
                                                  CancellationToken cancellationToken = default)
     {
-        var src = await Source!.LoadImageAsync(cancellationToken);
+        // The reference is the document as loaded, before its steps: its altered image is the one
+        // this step is helping to build.
+        var src = await Source!.ReloadImageAsync(cancellationToken);
         if (src.IsFailed)
         {
             return src;

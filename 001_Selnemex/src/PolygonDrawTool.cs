@@ -418,17 +418,15 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
         }
         else if (result?.StartsWith(EmbeddedStrings.Lookup(-628550650)) == true)
         {
-            // The index is parsed after a fixed-length prefix of one character for vertices and
-            // three for edges. These lengths must match the lookup keys used when the tags are
-            // built.
-            int index = int.Parse(result.Substring(1));
+            // The index is parsed after the prefix the tag was built with.
+            int index = int.Parse(result.Substring(EmbeddedStrings.Lookup(-628550650).Length));
             var p = PolyItem.Points[index];
             properties.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628546679), index + 1, p.X, p.Y));
             DrawLabel(context, properties, screenPoint);
         }
         else if (result?.StartsWith(EmbeddedStrings.Lookup(-628550492)) == true)
         {
-            int index = int.Parse(result.Substring(3));
+            int index = int.Parse(result.Substring(EmbeddedStrings.Lookup(-628550492).Length));
             var p1 = PolyItem.Points[index];
             var p2 = PolyItem.Points[(index + 1) % count];
             double dist = PointMath.DistanceBetween(p1, p2);
@@ -439,7 +437,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
         }
     }
 
-    double GetPerimeter()
+    internal double GetPerimeter()
     {
         double total = 0;
         for (int i = 0; i < PolyItem.Points.Count; i++)
@@ -455,7 +453,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
     /// Shoelace formula. Abs makes the result independent of winding order. A self-intersecting
     /// polygon gives the net signed area, not the covered area.
     /// </summary>
-    double GetArea()
+    internal double GetArea()
     {
         // Shoelace formula
         double total = 0;

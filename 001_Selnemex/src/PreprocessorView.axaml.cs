@@ -18,7 +18,7 @@ internal sealed partial class SourceSelectionViewModel2 : ObservableModel, IOwne
     private readonly Func<UMat, string, string, StaticImageProcessor> _processorFactory;
 
     private readonly string _title;
-    public string Title => _title;
+    public string Label => _title;
 
     [ObservableProperty]
     protected IDocumentItem? source;
@@ -158,5 +158,43 @@ internal sealed partial class SourceSelectionViewModel2 : ObservableModel, IOwne
         {
         }
     }
-    public override string ToString() => Title ?? base.ToString() ?? string.Empty;
+    /// <summary>
+    /// Redraws the mask overlay of the two orchestrator sources with the current background
+    /// settings into Source. The argument names the document that changed, or is null when only a
+    /// setting changed; both sources are read again either way, and a newer call cancels an older
+    /// one.
+    /// </summary>
+    public async Task AttachSource(IDocumentItem? source)
+    {
+        _cancelation?.Cancel();
+        var cancelation = _cancelation = new CancellationTokenSource();
+        var processor = (StaticImageProcessor)Source!;
+        if (OrchestratorSource1 is null || OrchestratorSource2 is null)
+        {
+            processor.StaticImage = null;
+            return;
+        }
+
+        Result<UMat> first = await OrchestratorSource1.LoadImageAsync(cancelation.Token);
+        Result<UMat> second = await OrchestratorSource2.LoadImageAsync(cancelation.Token);
+        if (first.IsFailed || second.IsFailed)
+            return;
+        using UMat image1 = first.Value;
+        using UMat image2 = second.Value;
+        // Source background mode lays the mask over source 1 (index 0) or source 2 (index 1).
+        UMat? background = BackgroundSettings.IsSourceBackgroundMode
+            ? (BackgroundSettings.SelectedBackgroundSourceIndex == 0 ? image1 : image2)
+            : null;
+        UMat overlay = await ImageProcessing.ProcessImageAsync(image1, image2, background,
+            BackgroundSettings.Highlight ? BackgroundSettings.HighlightColor : null,
+            BackgroundSettings.IsColorBackgroundMode ? BackgroundSettings.BackgroundColor : null,
+            (float?)BackgroundSettings.SourceBackgroundGrayPercent,
+            (int)BackgroundSettings.Tolerance,
+            BackgroundSettings.Inverse,
+            cancelation.Token);
+        if (!cancelation.IsCancellationRequested)
+            processor.StaticImage = overlay;
+    }
+
+    public override string ToString() => Label ?? base.ToString() ?? string.Empty;
 }

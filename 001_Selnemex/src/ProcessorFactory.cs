@@ -4,15 +4,16 @@ internal static class ProcessorFactory
 {
     public static IAnnotation CreateProcessor(string fileType)
     {
-        // Keys match exactly, including case and the leading dot; any other value throws.
+        // Keys are the models' AnnotationType values and match exactly, including case; any other
+        // value throws.
         IAnnotation feature = fileType switch
         {
-            ".bmp" => new LineAnnotation2(),
-            ".phash_v2.1" => new ConnectorAnnotation(),
-            ".phash_simple" => new CircleAnnotation(),
-            ".dhash_v2.1" => new LineAnnotation(),
-            ".feature-comp-image" => new ColorPointAnnotation(),
-            "TEXT_ANNOTATION_KEY" => new TextAnnotation(),
+            "line" => new LineAnnotation2(),
+            "vector" => new ConnectorAnnotation(),
+            "Cross" => new CircleAnnotation(),
+            _ when fileType == EmbeddedStrings.Lookup(-628549594) => new LineAnnotation(),
+            DeviceCalibrationTransform.ProcessMetadata.AnnotationType => new ColorPointAnnotation(),
+            _ when fileType == EmbeddedStrings.Lookup(-628540940) => new TextAnnotation(),
             _ => throw new Exception("Unknown file type: " + fileType)
         };
 

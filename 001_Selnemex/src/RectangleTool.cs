@@ -364,7 +364,7 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
         MakeLinePointsNeat();
     }
 
-    public override void OnDragEnded(Point startPoint, Point currentPoint) {
+    public override void OnDragCompleted(Point startPoint, Point currentPoint) {
         dragType = DragHandle.None;
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using Selnemex.Bradelix.Serialization;
 
 internal sealed class ResourceLoader
 {
@@ -90,5 +91,41 @@ internal sealed class ResourceLoader
 
         var adjustedResource = safeResourceName ? ToResourceName(path) : path;
         return (currentAssembly ?? Assembly.GetExecutingAssembly()).GetManifestResourceStream($"{internalAssemblyName}.{adjustedResource}.{resourceName}");
+    }
+
+    /// <summary>
+    /// Whether the embedded resource exists.
+    /// </summary>
+    public bool Exists(string path, string resourceName, bool safeResourceName, Assembly? currentAssembly)
+    {
+        using var stream = GetEmbeddedResourceStream(path, resourceName, safeResourceName, currentAssembly);
+        return stream != null;
+    }
+
+    /// <summary>
+    /// Reads an embedded resource as text, UTF-8 unless an encoding is given.
+    /// </summary>
+    /// <returns>The text; null if not found.</returns>
+    public string? Load(string path, string resourceName, bool safeResourceName, Assembly? currentAssembly, Encoding? encoding)
+    {
+        using var stream = GetEmbeddedResourceStream(path, resourceName, safeResourceName, currentAssembly);
+        if (stream == null) return null;
+
+        using var reader = new StreamReader(stream, encoding ?? Encoding.UTF8);
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>
+    /// Reads an embedded image into an ImageBinary of the given MIME type, size and compression hint.
+    /// </summary>
+    /// <returns>The image; null if not found or not decodable.</returns>
+    public ImageBinary? LoadImage(string resourceName, string path, string mimeType, int compressionHint, int width, int height, Assembly? currentAssembly)
+    {
+        using var stream = GetEmbeddedResourceStream(path, resourceName, true, currentAssembly);
+        if (stream == null) return null;
+
+        using var ms = new MemoryStream();
+        stream.CopyTo(ms);
+        return ImageHelper.FromBytes(ms.ToArray(), mimeType, compressionHint, width, height, true);
     }
 }

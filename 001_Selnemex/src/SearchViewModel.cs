@@ -29,6 +29,12 @@ internal sealed partial class SearchViewModel : ObservableModel
     [ObservableProperty]
     private ObservableCollection<ClusterListViewModel> _clusters = new();
 
+    /// <summary>
+    /// Every cluster of the last search, unmatched ones included; Clusters shows the part of it
+    /// that ShowUnmatched allows.
+    /// </summary>
+    private readonly List<ClusterListViewModel> _allClusters = new();
+
     [ObservableProperty]
     private IStorageFolder? _folder;
 
@@ -248,7 +254,7 @@ internal sealed partial class SearchViewModel : ObservableModel
     [RelayCommand]
     public async Task SearchAsync()
     {
-        (LicenseType licenseType, ActivationState activationState) = _stateHolder.GetLicenseState();
+        (LicenseType licenseType, ActivationState activationState) = _stateHolder.GetStates();
 
         // Any license other than an active, non-None one stops the search and sends a message to
         // the rest of the app instead of searching.
@@ -274,6 +280,142 @@ internal sealed partial class SearchViewModel : ObservableModel
             await FindDataImagesAsync();
         else if (CurrentImageSearchMode() == SearchMode.FindExactFileMatches)
             await FindFileMatchesAsync();
+    }
+
+    /// <summary>
+    /// Groups look-alike images by structure, palette, features and hash.
+    /// </summary>
+    public Task FindSimilarAccurateAsync()
+    {
+        return RunSearchAsync((files, ct) =>
+            new SimilarityClusterer(new ImageComparer(), SimilarityThresholdPercent).StitchAsync(files, null, ct));
+    }
+
+    /// <summary>
+    /// Groups look-alike images by hash and colour signature, comparing only files that share a
+    /// hash bucket.
+    /// </summary>
+    public Task FindSimilarFastAsync()
+    {
+        var similarityService = new ImageSimilarityService();
+        return RunSearchAsync((files, ct) =>
+            new FileClusterer(similarityService, new SimilarityClusterer(similarityService, SimilarityThresholdPercent)).StitchAsync(files, null, ct));
+    }
+
+    /// <summary>
+    /// One group: the reference image followed by the folder's images that resemble it.
+    /// </summary>
+    public Task SearchSimilarToReference()
+    {
+        if (ReferenceImageFile is not { } reference)
+            return Task.CompletedTask;
+
+        return RunSearchAsync(async (files, ct) =>
+            [await new FileScoreRanker(new ImageComparer(), SimilarityThresholdPercent).RankFilesAsync(reference, files, null, null, ct)]);
+    }
+
+    /// <summary>
+    /// Groups images whose pixels are identical, whatever their file format.
+    /// </summary>
+    public Task FindDataImagesAsync()
+    {
+        return RunSearchAsync((files, ct) =>
+            new SimilarityClusterer(new ImageHashComparer(), 100d).StitchAsync(files, null, ct));
+    }
+
+    /// <summary>
+    /// Groups files whose bytes are identical.
+    /// </summary>
+    public Task FindFileMatchesAsync()
+    {
+        return RunSearchAsync((files, ct) =>
+            new SimilarityClusterer(new FileSimilarityMetric(), 100d).StitchAsync(files, null, ct));
+    }
+
+    /// <summary>
+    /// Runs one search over the folder's images while IsBusy is set, and turns its groups into
+    /// clusters. Cancelling keeps the previous results cleared; a folder with no images and any
+    /// failure end in the error message.
+    /// </summary>
+    private async Task RunSearchAsync(Func<IReadOnlyList<IStorageFile>, CancellationToken, Task<List<List<ScaleContext>>>> search)
+    {
+        IsBusy = true;
+        _searchCts = new CancellationTokenSource();
+        CancellationToken ct = _searchCts.Token;
+        Clusters.Clear();
+        _allClusters.Clear();
+
+        try
+        {
+            List<IStorageFile> files = [];
+            await CollectImageFilesAsync(Folder!, files, ct);
+            if (files.Count == 0)
+                throw new FileNotFoundException();
+
+            List<List<ScaleContext>> groups = await Task.Run(() => search(files, ct), ct);
+
+            foreach (List<ScaleContext> group in groups)
+            {
+                ClusterListViewModel cluster = _clusterFactory();
+                foreach (ScaleContext context in group)
+                {
+                    ImageItemViewModel3 item = _imageItemFactory();
+                    item.File = context.GetSource().File;
+                    item.SimilarityPercent = context.GetScale();
+                    item.Image = await ImageConverter2.LoadBitmapAsync(item.File, 256, true, ct);
+                    cluster.Items.Add(item);
+                }
+
+                // A cluster is named after its best-scoring image until the user renames it.
+                cluster.Title = cluster.Items.FirstOrDefault()?.FormattedDisplayText;
+                cluster.Count = cluster.Items.Count;
+                _allClusters.Add(cluster);
+            }
+
+            ShowClusters();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception)
+        {
+            await _dialogService.ChooseAsync(
+                LocalizationManager.GetDefaultInstance().Translate(EmbeddedStrings.Lookup(-628528856)),
+                LocalizationManager.GetDefaultInstance().Translate(EmbeddedStrings.Lookup(-628529743)),
+                null, DialogIcon.None, DialogButton.Ok, false);
+        }
+        finally
+        {
+            _searchCts.Dispose();
+            _searchCts = null;
+            IsBusy = false;
+        }
+    }
+
+    private async Task CollectImageFilesAsync(IStorageFolder folder, List<IStorageFile> files, CancellationToken ct)
+    {
+        await foreach (IStorageItem item in folder.GetItemsAsync().WithCancellation(ct))
+        {
+            if (item is IStorageFile file && ImageFormats.IsSupportedExtension(file.Name))
+                files.Add(file);
+            else if (item is IStorageFolder subfolder && Subdirectories)
+                await CollectImageFilesAsync(subfolder, files, ct);
+        }
+    }
+
+    /// <summary>
+    /// A cluster of one image is an unmatched image, listed only while ShowUnmatched is on.
+    /// </summary>
+    private void ShowClusters()
+    {
+        Clusters.Clear();
+        foreach (ClusterListViewModel cluster in _allClusters.Where(cluster => ShowUnmatched || cluster.Items.Count > 1))
+            Clusters.Add(cluster);
+    }
+
+    partial void OnShowUnmatchedChanged(bool value)
+    {
+        ShowClusters();
     }
 
     partial void OnFolderChanged(IStorageFolder? oldValue, IStorageFolder? newValue)

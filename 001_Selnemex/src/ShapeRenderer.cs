@@ -38,8 +38,8 @@ internal sealed class ShapeRenderer {
     }
 
     private void RenderRectangle(DrawingContext context, ConnectorAnnotation rectangle) {
-        var p1 = rectangle.StartPoint;
-        var p2 = rectangle.EndPoint;
+        var p1 = rectangle.P1;
+        var p2 = rectangle.P2;
         // Normalises the corners so a drag in any direction gives positive width and height.
         var bounds = new Rect(
             new Point(System.Math.Min(p1.X, p2.X), System.Math.Min(p1.Y, p2.Y)),

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 
 using DryIoc;
 
@@ -35,6 +36,15 @@ public sealed class ShellApplication : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+
+        // The control themes, icon sizes, canvas colours and control styles built in code.
+        var serviceProvider = XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
+        Resources.MergedDictionaries.Add(XamlNamespaceProviders.CreateTsResources(serviceProvider));
+        Resources.MergedDictionaries.Add(XamlNamespaceProviders.CreateAdwResources(serviceProvider));
+        Resources.MergedDictionaries.Add(XamlNamespaceProviders.CreateExpanderResources(serviceProvider));
+        Resources.MergedDictionaries.Add(XamlNamespaceProviders.CreateColorResources(serviceProvider));
+        Resources.MergedDictionaries.Add(XamlNamespaceProviders.CreateDoubleResources(serviceProvider));
+        Styles.Add(XamlNamespaceProviders.CreateStyles(serviceProvider));
     }
 
     public override void OnFrameworkInitializationCompleted()

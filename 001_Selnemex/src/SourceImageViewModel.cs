@@ -1,5 +1,6 @@
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
+using FluentResults;
 
 internal sealed partial class SourceImageViewModel : ObservableObject, IProcessedSource, Transform {
     private readonly IDocumentCommands _transformer;
@@ -63,5 +64,33 @@ internal sealed partial class SourceImageViewModel : ObservableObject, IProcesse
         _transformer = transformer ?? throw new ArgumentNullException(nameof(transformer));
         // The title is translated once here and does not follow later language changes.
         Title = LocalizationManager.GetDefaultInstance().Translate("_converter_batch_results");
+    }
+
+    /// <summary>
+    /// Crops the image to the pixel region picked for its side: the Source1 region when this
+    /// step's document is the active document (source 1), the Source2 region otherwise. With no
+    /// region picked the image passes through; the region is clamped to the image.
+    /// </summary>
+    public async Task<Result<OpenCvSharp.UMat>> ProcessAsync(OpenCvSharp.UMat source, CancellationToken cancellationToken = default) {
+        try {
+            if (cancellationToken.IsCancellationRequested) {
+                return Result.Fail(string.Empty);
+            }
+
+            Rect? region = Source == _transformer.GetActiveDocument() ? Source1RoiPixelSpaceRect : Source2RoiPixelSpaceRect;
+            if (source is null || region is not { } r) {
+                return Result.Ok(source);
+            }
+
+            OpenCvSharp.Rect rect = Geometry.ClampRectToBounds(
+                new OpenCvSharp.Rect((int)r.X, (int)r.Y, (int)r.Width, (int)r.Height),
+                new OpenCvSharp.Size(source.Width, source.Height));
+            using OpenCvSharp.UMat view = new OpenCvSharp.UMat(source, rect);
+            OpenCvSharp.UMat copy = new OpenCvSharp.UMat(OpenCvSharp.UMatUsageFlags.None);
+            view.CopyTo(copy);
+            return Result.Ok(copy);
+        } catch (Exception ex) {
+            return Result.Fail(ex.Message);
+        }
     }
 }

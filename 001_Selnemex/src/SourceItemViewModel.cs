@@ -35,7 +35,7 @@ internal sealed partial class SourceItemViewModel : ObservableModel {
 
         // The handlers are registered before Kind is assigned, so each one checks Kind on every
         // call, and only the event that fits the slot kind reloads Source.
-        this.documentCommands.AddCurrentChangedHandler(OnCurrentDocumentChanged);
+        this.documentCommands.AddActiveChangedHandler(OnCurrentDocumentChanged);
         this.documentCommands.AddClosedHandler(OnDocumentClosed);
         this.documentCommands.AddChangedHandler(OnDocumentsChanged);
         Kind = kind;
@@ -95,6 +95,47 @@ internal sealed partial class SourceItemViewModel : ObservableModel {
     private async void OnDocumentsChanged(object? sender, EventArgs e) {
         if (Kind == ComparisonKind.Source2) {
             Source = documentCommands.GetDefaultDocument();
+        }
+    }
+
+    /// <summary>
+    /// The transforms panel edits this source, and the image shown is the source with its
+    /// transforms applied, reloaded whenever the source becomes dirty.
+    /// </summary>
+    partial void OnSourceChanged(IDocumentItem? oldValue, IDocumentItem? newValue) {
+        oldValue?.RemoveDirtyHandler(OnSourceDirty);
+        newValue?.AddDirtyHandler(OnSourceDirty);
+        TransformsContext.Source = newValue;
+        OnSourceDirty(newValue, EventArgs.Empty);
+    }
+
+    private async void OnSourceDirty(object? sender, EventArgs e) {
+        IDocumentItem? source = Source;
+        Bitmap? image = null;
+        try {
+            if (source != null) {
+                var result = await source.LoadImageAsync(default);
+                if (result.IsSuccess && result.Value != null) {
+                    using var mat = result.Value;
+                    image = await ImageConversions.UMatToBitmapAsync(mat, default);
+                }
+            }
+        } catch (Exception) {
+        }
+
+        // A later source may have replaced this one while it loaded; its own load sets the image.
+        if (source == Source) {
+            SourceImage = image;
+        }
+    }
+
+    /// <summary>
+    /// Runs the source's transforms again; the dirty notification that follows reloads the image.
+    /// </summary>
+    [RelayCommand]
+    public async Task RefreshItemAsync() {
+        if (Source != null) {
+            await Source.SaveAsync(default);
         }
     }
 

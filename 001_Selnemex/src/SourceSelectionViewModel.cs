@@ -31,7 +31,7 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
     public SourceSelectionViewModel(IDocumentCommands source)
     {
         _source = source ?? throw new ArgumentNullException(nameof(source));
-        _source.AddCurrentChangedHandler(OnCurrentDocumentChanged);
+        _source.AddActiveChangedHandler(OnCurrentDocumentChanged);
         _source.AddClosedHandler(OnActiveDocumentChanged);
         _source.AddChangedHandler(OnDefaultDocumentChanged);
     }
@@ -145,6 +145,35 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
         catch (Exception)
         {
         }
+    }
+
+    /// <summary>
+    /// Lists path, type and geometry of the inspected image; UseAltered reads the image with its
+    /// transforms applied. No image gives no rows, and a failed load is returned as the failure.
+    /// </summary>
+    private async Task<Result<List<NameValueViewModel>>> FetchPropertiesAsync(CancellationToken token)
+    {
+        List<NameValueViewModel> rows = [];
+        IDocumentItem? source = ActiveSource;
+        if (source == null)
+        {
+            return Result.Ok(rows);
+        }
+
+        Result<OpenCvSharp.UMat> image = UseAltered ? await source.LoadImageAsync(token) : await source.ReloadImageAsync(token);
+        if (image.IsFailed)
+        {
+            return Result.Fail(image.Errors);
+        }
+
+        using OpenCvSharp.UMat mat = image.Value;
+        var localizer = LocalizationManager.GetDefaultInstance();
+        rows.Add(new NameValueViewModel { Name = localizer.Translate("Properties.Path"), Value = source.DisplayPath });
+        rows.Add(new NameValueViewModel { Name = localizer.Translate("Properties.Type"), Value = source.MimeType });
+        rows.Add(new NameValueViewModel { Name = localizer.Translate("Properties.Width"), Value = mat.Width });
+        rows.Add(new NameValueViewModel { Name = localizer.Translate("Properties.Height"), Value = mat.Height });
+        rows.Add(new NameValueViewModel { Name = localizer.Translate("Properties.Channels"), Value = mat.Channels() });
+        return Result.Ok(rows);
     }
 
     /// <summary>

@@ -91,8 +91,8 @@ internal sealed class SukiDialogService : IDialogService
         dialog.Content = content;
         dialog.Title = title;
 
-        // Content implementing IAsyncLoader receives this runner as NextStep and can close the
-        // dialog with its own result.
+        // Content implementing IAsyncLoader receives this runner as CloseCallbackAsync and can close
+        // the dialog with its own result.
         var runner = new AsyncActionRunner(result =>
         {
             DialogManager.DismissDialog();
@@ -102,7 +102,7 @@ internal sealed class SukiDialogService : IDialogService
 
         if (content is IAsyncLoader loader)
         {
-            loader.NextStep = runner.InvokeAsync;
+            loader.CloseCallbackAsync = runner.InvokeAsync;
         }
 
         // The callback is installed only when the view model has none, and it clears itself after
@@ -132,7 +132,7 @@ internal sealed class SukiDialogService : IDialogService
         return runner;
     }
 
-    public async Task<object?> ShowContentAsync(string title, string? text, object content,
+    public async Task<object?> ShowOptionsAsync(string title, string? text, object content,
         IEnumerable<CommandEntry>? buttons = null, DialogIconKind? icon = null,
         bool hideOkButton = false)
     {
@@ -191,8 +191,8 @@ internal sealed class SukiDialogService : IDialogService
         return await tcs.Task;
     }
 
-    public async Task<DialogResult?> ChooseAsync(string title, string header, string? message = null, DialogIcon buttons = DialogIcon.Ok,
-        DialogButton? icon = null, bool lockWindow = false)
+    public async Task<DialogResult?> ChooseAsync(string title, string header, string? message = null, DialogIcon icon = DialogIcon.None,
+        DialogButton? buttons = DialogButton.Ok, bool lockWindow = false)
     {
         if (WindowSource.GetWindow() is null)
         {
@@ -200,26 +200,27 @@ internal sealed class SukiDialogService : IDialogService
         }
 
         // Several presets map onto a smaller set. For example, OkCancel shows Yes/No buttons, so a
-        // "Cancel" choice comes back as No. Any unlisted value throws.
+        // "Cancel" choice comes back as No, and Close shows the OK button.
         var messageButton = buttons switch
         {
-            DialogIcon.Ok => SukiMessageBoxButtons.OK,
-            DialogIcon.OkCancel => SukiMessageBoxButtons.YesNo,
-            DialogIcon.YesNo => SukiMessageBoxButtons.YesNo,
-            DialogIcon.YesNoCancel => SukiMessageBoxButtons.YesNoCancel,
-            DialogIcon.AbortRetryIgnore => SukiMessageBoxButtons.RetryCancel,
-            DialogIcon.RetryCancel => SukiMessageBoxButtons.RetryCancel,
+            DialogButton.Ok => SukiMessageBoxButtons.OK,
+            DialogButton.OkCancel => SukiMessageBoxButtons.YesNo,
+            DialogButton.YesNo => SukiMessageBoxButtons.YesNo,
+            DialogButton.YesNoCancel => SukiMessageBoxButtons.YesNoCancel,
+            DialogButton.AbortRetryIgnore => SukiMessageBoxButtons.RetryCancel,
+            DialogButton.RetryCancel => SukiMessageBoxButtons.RetryCancel,
+            DialogButton.Close => SukiMessageBoxButtons.OK,
             _ => throw new NotImplementedException()
         };
 
-        // Unmapped or null icon values leave the box without an icon.
+        // None and unmapped icon values leave the box without an icon.
         SukiMessageBoxIcons? messageIcon = icon switch
         {
-            DialogButton.Error => SukiMessageBoxIcons.Error,
-            DialogButton.Success => SukiMessageBoxIcons.Success,
-            DialogButton.Information => SukiMessageBoxIcons.Information,
-            DialogButton.Question => SukiMessageBoxIcons.Question,
-            DialogButton.Warning => SukiMessageBoxIcons.Warning,
+            DialogIcon.Error => SukiMessageBoxIcons.Error,
+            DialogIcon.Success => SukiMessageBoxIcons.Success,
+            DialogIcon.Information => SukiMessageBoxIcons.Information,
+            DialogIcon.Question => SukiMessageBoxIcons.Question,
+            DialogIcon.Warning => SukiMessageBoxIcons.Warning,
             _ => null
         };
 

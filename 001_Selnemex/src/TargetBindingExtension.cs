@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 
@@ -46,17 +48,19 @@ internal sealed class TargetBindingExtension : MarkupExtension
             var path = key;
             if (!string.IsNullOrWhiteSpace(this.GetPathOverride()))
             {
-                // With an override the path becomes "override.key", so "Menu" and "Open" bind to
-                // Localizer.Menu.Open.
+                // With an override the key becomes "override.key", so "Menu" and "Open" look up
+                // Menu.Open.
                 path = $"{this.GetPathOverride()}.{this.GetTarget()}";
             }
 
-            var localizedBinding = new ReflectionBindingExtension("Localizer." + path + ", Mode=OneTime");
-            // This assignment sets the mode after the path text is parsed, so the binding ends up
-            // one-way, not one-time.
+            // The key itself is the source and TemplateResources looks it up, so any key text
+            // binds (an empty key or one with spaces would not parse as a path); with an explicit
+            // source no service provider is needed, and null is accepted.
+            var localizedBinding = new ReflectionBinding();
             localizedBinding.Mode = BindingMode.OneWay;
-            localizedBinding.Source = LocalizationManager.GetDefaultInstance();
-            return localizedBinding.ProvideValue(serviceProvider);
+            localizedBinding.Source = path;
+            localizedBinding.Converter = new TemplateResources();
+            return localizedBinding;
         }
         else if (this.GetTarget() is Binding binding)
         {
@@ -82,5 +86,21 @@ internal sealed class TargetBindingExtension : MarkupExtension
         {
             return AvaloniaProperty.UnsetValue;
         }
+    }
+}
+
+/// <summary>Converts a localization key into its translation, or the manager's fallback text.</summary>
+internal sealed class TemplateResources : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        // Anything that is not a key passes through unchanged.
+        return value is string key ? LocalizationManager.GetDefaultInstance().Translate(key) : value;
+    }
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        // Only one-way binding is supported.
+        throw new NotSupportedException();
     }
 }

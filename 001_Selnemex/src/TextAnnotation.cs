@@ -137,7 +137,7 @@ sealed partial class TextAnnotation : AnnotationBase
     /// <summary>
     /// Must combine the same members IsContentEqual compares, so equal annotations hash alike.
     /// </summary>
-    protected override int GetHashCodeMember() => HashCode.Combine(Content, FontSize, Position, StrokeColor, AnchorColor);
+    protected override int GetContentHashCode() => HashCode.Combine(Content, FontSize, Position, StrokeColor, AnchorColor);
 
     #endregion
 }

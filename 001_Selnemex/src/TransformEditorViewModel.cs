@@ -2,6 +2,7 @@
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using System.Collections.ObjectModel;
 
 internal sealed partial class TransformEditorViewModel : ObservableModel
@@ -44,7 +45,7 @@ internal sealed partial class TransformEditorViewModel : ObservableModel
         {
             // Adding needs a licence type other than None and an Active state; otherwise a
             // TypeIdentity message is sent and nothing is added.
-            var (licenseType, activationState) = StateHolder.GetCurrentState();
+            var (licenseType, activationState) = StateHolder.GetStates();
             if (licenseType == LicenseType.None || activationState != ActivationState.Active)
             {
                 CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Send(new TypeIdentity());

@@ -1,6 +1,9 @@
 using Avalonia;
+using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
+using FluentResults;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 internal sealed partial class TransformRoiViewModel : ObservableModel, IAsyncNotifier, ITransformHost
@@ -30,6 +33,27 @@ internal sealed partial class TransformRoiViewModel : ObservableModel, IAsyncNot
     }
 
     public void ApplyTransforms() => CopyRois(BackingTransform as SourceImageViewModel);
+
+    /// <summary>
+    /// Shows source 1 (the active document) and source 2 (the default document) as loaded, before
+    /// any step ran, so each region is picked in the pixels of its own image.
+    /// </summary>
+    protected async Task LoadImagesAsync()
+    {
+        Source1Image = await LoadImageAsync(_commands.GetActiveDocument());
+        Source2Image = await LoadImageAsync(_commands.GetDefaultDocument());
+    }
+
+    private static async Task<Bitmap?> LoadImageAsync(IDocumentItem? document)
+    {
+        if (document is null)
+            return null;
+        Result<OpenCvSharp.UMat> image = await document.ReloadImageAsync(CancellationToken.None);
+        if (image.IsFailed || image.Value is null)
+            return null;
+        using OpenCvSharp.UMat mat = image.Value;
+        return await ImageConversions.UMatToBitmapAsync(mat, CancellationToken.None);
+    }
 
     /// <summary>
     /// Switching transforms pulls that transform's regions into this view model.

@@ -37,14 +37,25 @@ internal sealed class TransitionVideoExporter : IImageComparer
     Channel<Mat> channel = Channel.CreateUnbounded<Mat>(
       new UnboundedChannelOptions { SingleReader = true, SingleWriter = true });
 
-    // The frame size comes from the first bitmap only.
-    var writer = new VideoWriter(outputPath, FourCC.MP4V, rate,
-      new Size(first.PixelSize.Width, first.PixelSize.Height));
+    // The frame size comes from the first bitmap; frames of another size are resized to it.
+    var size = new Size(first.PixelSize.Width, first.PixelSize.Height);
+    // OpenCV picks the container from the file name, so the MP4 is written under a temporary
+    // .mp4 name and moved to the output path only once it is complete.
+    string videoPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".mp4");
+    var writer = new VideoWriter(videoPath, FourCC.MP4V, rate, size);
 
     // The producer and the consumer run together over a single-reader, single-writer channel. The
     // writer is completed in a finally block so the reader's loop always ends, even on
     // cancellation.
-    await Task.WhenAll(WriteFramesAsync(), RecordFramesAsync());
+    try
+    {
+      await Task.WhenAll(WriteFramesAsync(), RecordFramesAsync());
+      File.Move(videoPath, outputPath, true);
+    }
+    finally
+    {
+      File.Delete(videoPath);
+    }
 
     return Result.Ok();
 
@@ -57,6 +68,8 @@ internal sealed class TransitionVideoExporter : IImageComparer
           ct.ThrowIfCancellationRequested();
           Mat mat = new();
           frame.CopyTo(mat);
+          if (mat.Size() != size)
+            Cv2.Resize(mat, mat, size);
           for (int i = 0; i < frameCount; i++)
             await channel.Writer.WriteAsync(mat.Clone(), ct);
           mat.Dispose();

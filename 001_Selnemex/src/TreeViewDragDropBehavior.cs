@@ -810,5 +810,29 @@ internal sealed partial class TreeViewDragDropBehavior : AvaloniaObject {
         return default;
     }
 
+    /// <summary>
+    /// The item under the pointer and where the drop lands on it: the top quarter of the item
+    /// drops before it, the bottom quarter after it, the rest inside it. Off any item there is no
+    /// target.
+    /// </summary>
+    public static (TreeViewItem?, DropPosition) GetDraggedItems(DragEventArgs e) {
+        if (e.Source is not StyledElement source || FindAncestor<TreeViewItem>(source) is not { } item) {
+            return (null, DropPosition.None);
+        }
+
+        var y = e.GetPosition(item).Y;
+        var height = item.Bounds.Height;
+
+        if (y < height / 4) {
+            return (item, DropPosition.Before);
+        }
+
+        if (y > height * 3 / 4) {
+            return (item, DropPosition.After);
+        }
+
+        return (item, DropPosition.Inside);
+    }
+
     #endregion
 }

@@ -48,14 +48,14 @@ internal sealed class TrimmedImageViewModel : ObservableObject, IProcessedSource
             int cropH = srcH - (int)thick.Top - (int)thick.Bottom;
             // Margins that meet or overlap leave no area, and that is reported as a failed result.
             if (cropW <= 0 || cropH <= 0)
-                throw new ArgumentException(Strings.ImageProcessing_Trim_ArgumentException, nameof(thick));
+                throw new ArgumentException(LocalizationManager.GetDefaultInstance().Translate("ImageProcessing_Trim_ArgumentException"), nameof(thick));
             if (cancel.IsCancellationRequested) return Result.Fail(string.Empty);
             var roi = new OpenCvSharp.Rect(left, top, cropW, cropH);
             // Clamping keeps the region inside the image even when a margin is negative. The size
             // is checked again because clamping can shrink it to nothing.
             roi = Geometry.ClampRectToBounds(roi, new OpenCvSharp.Size(source!.Width, source!.Height));
             if (roi.Width <= 0 || roi.Height <= 0)
-                throw new ArgumentException(Strings.ImageProcessing_Trim_ArgumentException, nameof(thick));
+                throw new ArgumentException(LocalizationManager.GetDefaultInstance().Translate("ImageProcessing_Trim_ArgumentException"), nameof(thick));
             if (cancel.IsCancellationRequested) return Result.Fail(string.Empty);
             // The view shares the source's pixels, so it is copied out to make the returned image
             // independent of the source.

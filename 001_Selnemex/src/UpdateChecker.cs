@@ -20,7 +20,7 @@ internal sealed class UpdateChecker : ITokenFetcher
         this.channel = channel;
         this.platform = platform;
         this.currentVersion = currentVersion;
-        this.tokenLoader = tokenLoader ?? throw new ArgumentNullException("settingsService");
+        this.tokenLoader = tokenLoader ?? throw new ArgumentNullException(nameof(tokenLoader));
     }
     /// <summary>
     /// Every outcome, including failures, comes back as a ReleaseInfo: the first flag is false only
@@ -36,9 +36,9 @@ internal sealed class UpdateChecker : ITokenFetcher
             }
             
             // The manifest is keyed by platform first, then by channel inside each platform.
-            ChannelManifest updatePage = await tokenLoader.GetUpdateDtoAsync(ct);
+            ChannelManifest updatePage = await tokenLoader.LoadManifestAsync(ct);
             if (updatePage.Channels is null || !updatePage.Channels.TryGetValue(platform, out var platforms))
-                return new ReleaseInfo(true, false, $"No Channel for Channel {platform}", currentVersion, null, null, null);
+                return new ReleaseInfo(true, false, $"No Channel for Platform {platform}", currentVersion, null, null, null);
 
             if (platforms is null || !platforms.TryGetValue(channel, out var info))
                 return new ReleaseInfo(true, false, $"No channel of type {channel} for platform {platform}", currentVersion, null, null, null);

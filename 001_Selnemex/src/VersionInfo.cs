@@ -30,4 +30,12 @@ internal static partial class VersionInfo
             return null;
         }
     }
+
+    /// <summary>
+    /// Formats a version: all four parts when detailed, otherwise major.minor.build.
+    /// </summary>
+    private static string FormatVersion(Version version, bool detailed)
+    {
+        return detailed ? version.ToString() : version.ToString(3);
+    }
 }

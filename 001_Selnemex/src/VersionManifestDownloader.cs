@@ -43,7 +43,7 @@ internal sealed class VersionManifestDownloader : ITokenLoader
             _httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("Framework", userAgentFramework));
     }
 
-    public async Task<ChannelManifest> GetAsync(CancellationToken cancellationToken = default)
+    public async Task<ChannelManifest> LoadManifestAsync(CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(_updateSource))
             throw new ApplicationException("Update source is invalid or has not been defined.");

@@ -34,6 +34,14 @@ internal sealed partial class ViewModelCloseState : ObservableModel, IAsyncNotif
 
     public async Task NotifyAsync(object? parameter = null)
     {
+        // Buying is handed to the licence view model, which opens the purchase page.
+        var item = _iapItemFactory();
+        item.BuyCallbackAsync = () =>
+        {
+            WeakReferenceMessenger.Default.Send(new EmptyRecord());
+            return Task.CompletedTask;
+        };
+        IapItems = [item];
     }
 
     [RelayCommand]

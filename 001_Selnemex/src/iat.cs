@@ -255,6 +255,15 @@ internal sealed class ToggleHolder
 
     public bool GetFlag() => flag;
     public void SetFlag(bool value) => flag = value;
+
+    /// <summary>
+    /// Lets markup set the flag (Flag="False").
+    /// </summary>
+    public bool Flag
+    {
+        get => GetFlag();
+        set => SetFlag(value);
+    }
 }
 internal abstract partial class AnnotationBase : ObservableObject, IAnnotation, System.IEquatable<IAnnotation>
 {

@@ -47,7 +47,7 @@ internal sealed partial class BackgroundSettingsViewModel2 : ObservableModel, IO
         }
     }
 
-    async partial void OnHighlightBackgroundColorChanging(Color? oldValue, Color? newValue) {
+    async partial void OnHighlightBackgroundColorChanged(Color? oldValue, Color? newValue) {
         try {
             await ProcessAsync(null);
         } catch (Exception) {

@@ -1,0 +1,6 @@
+/// <summary>
+/// Format details of a timestamped record.
+/// </summary>
+internal class FormatInfo
+{
+}

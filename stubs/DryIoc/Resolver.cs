@@ -1,0 +1,45 @@
+// Stand-in for the DryIoc package (not served by any registry here), written from this project's calls.
+// Extension methods used by the app (Resolve) and by its composition root (Register...).
+namespace DryIoc;
+
+public static class Resolver
+{
+    public static T Resolve<T>(this IContainer container) =>
+        (T)container.Resolve(typeof(T), null, IfUnresolved.Throw)!;
+
+    public static T Resolve<T>(this IContainer container, IfUnresolved ifUnresolved) =>
+        (T)container.Resolve(typeof(T), null, ifUnresolved)!;
+
+    public static T Resolve<T>(this IContainer container, object serviceKey) =>
+        (T)container.Resolve(typeof(T), serviceKey, IfUnresolved.Throw)!;
+
+    public static object Resolve(this IContainer container, Type serviceType, IfUnresolved ifUnresolved) =>
+        container.Resolve(serviceType, null, ifUnresolved)!;
+}
+
+public static class Registrator
+{
+    public static void Register<TService, TImplementation>(this IContainer container, IReuse? reuse = null, object? serviceKey = null)
+        where TImplementation : TService =>
+        Impl(container).AddType([typeof(TService)], typeof(TImplementation), reuse, serviceKey);
+
+    public static void Register<TImplementation>(this IContainer container, IReuse? reuse = null, object? serviceKey = null) =>
+        Impl(container).AddType([typeof(TImplementation)], typeof(TImplementation), reuse, serviceKey);
+
+    /// <summary>One registration per service type; with Reuse.Singleton they all share one instance.</summary>
+    public static void RegisterMany<TImplementation>(this IContainer container, Type[] serviceTypes, IReuse? reuse = null) =>
+        Impl(container).AddType(serviceTypes, typeof(TImplementation), reuse, null);
+
+    /// <summary>The container hands out this instance but does not dispose it.</summary>
+    public static void RegisterInstance<T>(this IContainer container, T instance, object? serviceKey = null) =>
+        Impl(container).AddInstance(typeof(T), instance, serviceKey);
+
+    public static void RegisterDelegate<T>(this IContainer container, Func<IContainer, T> factory, IReuse? reuse = null, object? serviceKey = null)
+    {
+        ArgumentNullException.ThrowIfNull(factory);
+        Impl(container).AddDelegate(typeof(T), c => factory(c), reuse, serviceKey);
+    }
+
+    private static Container Impl(IContainer container) =>
+        container as Container ?? throw new ContainerException("Registration needs a DryIoc.Container instance.");
+}

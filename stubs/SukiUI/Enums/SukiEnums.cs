@@ -1,0 +1,33 @@
+// Stand-in for the SukiUI package (not served by any registry here), written from the project's calls.
+namespace SukiUI.Enums;
+
+/// <summary>What SukiWindow draws behind its content.</summary>
+public enum SukiBackgroundStyle
+{
+    /// <summary>Only the plain window background.</summary>
+    Flat,
+    /// <summary>A soft diagonal gradient from the primary to the accent colour.</summary>
+    Gradient,
+    /// <summary>Large blurred circles in the primary and accent colours.</summary>
+    Bubble,
+}
+
+/// <summary>Look of a toast's action button.</summary>
+public enum SukiButtonStyles
+{
+    /// <summary>Ordinary button look.</summary>
+    Standard,
+    /// <summary>Filled with the primary colour.</summary>
+    Flat,
+    /// <summary>Pill-shaped corners.</summary>
+    Rounded,
+}
+
+/// <summary>Look of the <see cref="SukiUI.Controls.Loading"/> spinner.</summary>
+public enum LoadingStyle
+{
+    /// <summary>A plain rotating arc over a faint track.</summary>
+    Simple,
+    /// <summary>The rotating arc with a wide soft halo behind it.</summary>
+    Glow,
+}

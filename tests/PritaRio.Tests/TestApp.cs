@@ -1,0 +1,21 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+
+/// <summary>
+/// Starts the program's own application class headless, as Program.Main does on a desktop, with the
+/// user's configuration folder in a fresh temporary folder.
+/// </summary>
+public static class TestApp
+{
+    [ModuleInitializer]
+    internal static void UseTemporaryConfigFolder()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("pritario-").FullName);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<ShellApplication>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
