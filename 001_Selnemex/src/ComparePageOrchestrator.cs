@@ -82,7 +82,7 @@ internal sealed class ComparePageOrchestrator : IDocumentCommands
 
         try
         {
-            Result<UMat> reference = await document.LoadImageAsync(cancellationToken);
+            Result<UMat> reference = await document.ReloadImageAsync(cancellationToken);
             if (reference.IsFailed)
             {
                 return reference;

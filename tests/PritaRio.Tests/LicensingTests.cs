@@ -27,7 +27,7 @@ public class LicensingTests
     public async Task Pro_gated_action_shows_the_Pro_prompt_and_Yes_opens_the_licence_dialog()
     {
         var window = ShowMainWindow();
-        var boxes = WatchMessageBoxes("Yes");
+        var boxes = new MessageBoxes("Yes");
 
         WeakReferenceMessenger.Default.Send(new TypeIdentity());
 
@@ -51,7 +51,7 @@ public class LicensingTests
     {
         var window = ShowMainWindow();
         var licence = NewLicenceDialog(new Uris());
-        using var boxes = WatchMessageBoxes("OK");
+        using var boxes = new MessageBoxes("OK");
 
         await licence.StartTrialCommand.ExecuteAsync(null);
         await licence.EnterLicenseCommand.ExecuteAsync(null);
@@ -90,7 +90,7 @@ public class LicensingTests
     {
         var window = ShowMainWindow();
         var dialogs = Container.Resolve<ISukiDialogManager>();
-        using var boxes = WatchMessageBoxes("OK");
+        using var boxes = new MessageBoxes("OK");
 
         var shown = Container.Resolve<LicenseViewModel>().ShowPurchaseCommand.ExecuteAsync(null);
         await Until(() => window.GetVisualDescendants().OfType<UpgradeNoticeView>().Any());
@@ -138,8 +138,6 @@ public class LicensingTests
     }
 
     /// <summary>Answers every message box that opens with the given button.</summary>
-    static MessageBoxes WatchMessageBoxes(string button) => new(button);
-
     sealed class MessageBoxes : IDisposable
     {
         public readonly List<SukiMessageBoxHost> Opened = [];

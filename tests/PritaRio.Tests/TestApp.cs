@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+// Licence and toast messages reach every live view model, so the test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Starts the program's own application class headless, as Program.Main does on a desktop, with the

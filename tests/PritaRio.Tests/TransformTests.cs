@@ -1,5 +1,6 @@
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.VisualTree;
@@ -14,20 +15,26 @@ using Xunit;
 /// </summary>
 public class TransformTests
 {
-    private static StaticImageProcessor Document(int border = 0)
+    private static Mat Pattern(int border = 0)
     {
-        using var mat = new Mat(30, 40, MatType.CV_8UC4);
+        var mat = new Mat(30, 40, MatType.CV_8UC4);
         for (var y = 0; y < 30; y++)
             for (var x = 0; x < 40; x++)
                 mat.Set(y, x, new Vec4b((byte)(5 * x), (byte)(5 * y), 200, (byte)(x < border || y < border || x >= 40 - border || y >= 30 - border ? 0 : 255)));
-        return Document(mat, "test.png");
+        return mat;
     }
 
-    private static StaticImageProcessor Document(Mat mat, string name)
+    private static StaticImageProcessor Document(int border = 0)
+    {
+        using var mat = Pattern(border);
+        return Document(mat);
+    }
+
+    private static StaticImageProcessor Document(Mat mat)
     {
         var image = new UMat();
         mat.CopyTo(image);
-        return new StaticImageProcessor(image, name, "image/png");
+        return new StaticImageProcessor(image, "test.png", "image/png");
     }
 
     private static Vec4b Pixel(int x, int y) => new((byte)(5 * x), (byte)(5 * y), 200, 255);
@@ -145,7 +152,7 @@ public class TransformTests
                 using (var page = new Mat(160, 200, MatType.CV_8UC4, new Scalar(0, 0, 0, 255)))
                 {
                     Cv2.Rectangle(page, new Rect(40, 50, 120, 80), Scalar.All(255), -1);
-                    document = Document(page, "page.png");
+                    document = Document(page);
                 }
                 Add<ProcessImageViewModel>(document);
                 check = m => Assert.InRange(m.Width * 1000 / m.Height, 1400, 1600);
@@ -225,6 +232,51 @@ public class TransformTests
         WeakReferenceMessenger.Default.UnregisterAll(recipient);
         Assert.True(asked);
         Assert.Empty(document.Transforms);
+    }
+
+    [AvaloniaFact]
+    public async Task The_transforms_panel_offers_every_step_and_binds_each_row_to_the_editor()
+    {
+        var document = Document();
+        var editor = Editor(document);
+        var flip = Add<ImageEditorViewModel>(document);
+        var window = new Avalonia.Controls.Window { Content = new SourceSelector { DataContext = editor } };
+        window.Show();
+
+        var menus = window.GetVisualDescendants().OfType<MenuItem>().ToList();
+        menus[0].Open();
+        Assert.Equal(editor.TransformsMenu.Select(m => m.Text), menus[0].GetRealizedContainers().Cast<MenuItem>().Select(m => m.Header));
+        var disable = menus[1].Items.OfType<MenuItem>().ElementAt(1);
+        disable.Command!.Execute(disable.CommandParameter);
+        await Task.Delay(10);
+
+        Assert.False(flip.IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Dragging_over_the_crop_preview_picks_the_crop_region()
+    {
+        // 800x600, each pattern pixel drawn as a 20x20 block, so the preview lays out at one size.
+        using var pattern = Pattern();
+        using var large = pattern.Resize(new Size(800, 600), 0, 0, InterpolationFlags.Nearest);
+        var document = Document(large);
+        var settings = (CropViewModel2)Add<ImageCropViewModel>(document).SettingsViewModel;
+        await settings.NotifyAsync(null!);
+        var window = new Avalonia.Controls.Window { Content = settings, Width = 800, Height = 700 };
+        window.Show();
+        var preview = window.GetVisualDescendants().OfType<ImageSelectionControl>().Single();
+        var scale = Math.Min(preview.Bounds.Width / 800, preview.Bounds.Height / 600);
+        var origin = Avalonia.VisualExtensions.TranslatePoint(preview, new Avalonia.Point((preview.Bounds.Width - 800 * scale) / 2, (preview.Bounds.Height - 600 * scale) / 2), window)!.Value;
+
+        window.MouseDown(origin + new Avalonia.Point(100 * scale, 80 * scale), Avalonia.Input.MouseButton.Left);
+        window.MouseMove(origin + new Avalonia.Point(300 * scale, 200 * scale));
+        window.MouseUp(origin + new Avalonia.Point(300 * scale, 200 * scale), Avalonia.Input.MouseButton.Left);
+
+        using var output = await Output(document);
+        Assert.Equal(new Size(200, 120), output.Size());
+        Assert.Equal(Pixel(5, 4), output.At<Vec4b>(0, 0));
+        window.Close();
     }
 
     [AvaloniaTheory]

@@ -72,9 +72,11 @@ public class UpdateTests
         WeakReferenceMessenger.Default.Register<ExportOptions>(recipient, (_, m) => reports.Add(m));
 
         // A new start reads the manifest address and key from the settings.
-        await new AppBootstrapper().UpdateService().CheckForUpdatesAsync(true, true);
+        var licensing = new AppBootstrapper().UpdateService();
+        await licensing.CheckForUpdatesAsync(true, true);
 
         WeakReferenceMessenger.Default.UnregisterAll(recipient);
+        WeakReferenceMessenger.Default.UnregisterAll(licensing);
         var report = Assert.Single(reports);
         Assert.Equal(kind, report.GetLevel().ToString());
         if (detail != null)
