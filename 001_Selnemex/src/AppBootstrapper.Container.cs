@@ -19,6 +19,7 @@ partial class AppBootstrapper
         container.Register<ISukiDialogManager, SukiDialogManager>(Reuse.Singleton);
         container.Register<ISukiToastManager, SukiToastManager>(Reuse.Singleton);
         container.Register<ILogWriter, MessagePublisher>(Reuse.Singleton);
+        container.Register<IStorageBookmarks, StorageBookmarks>(Reuse.Singleton);
 
         // B. Licensing and dialogs
         container.Register<LicenseViewModel>(Reuse.Singleton);

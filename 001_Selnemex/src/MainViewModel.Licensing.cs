@@ -26,6 +26,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
     protected readonly IUriChecker networkProbe;
     protected readonly IDialogService dialogService;
     protected readonly IFilePicker filePicker;
+    protected readonly IStorageBookmarks clockService;
     protected readonly IMessageBus licensingProvider;
     protected readonly IStateHolder licenseStateTracker;
     protected readonly ILogWriter appCache;
@@ -122,6 +123,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
         IUriChecker networkProbe,
         IDialogService dialogService,
         IFilePicker filePicker,
+        IStorageBookmarks clockService,
         IMessageBus licensingProvider,
         IStateHolder licenseStateTracker,
         ILogWriter appCache,
@@ -138,6 +140,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
         this.networkProbe = networkProbe ?? throw new ArgumentNullException(nameof(networkProbe));
         this.dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
         this.filePicker = filePicker ?? throw new ArgumentNullException(nameof(filePicker));
+        this.clockService = clockService ?? throw new ArgumentNullException(nameof(clockService));
         this.licensingProvider = licensingProvider ?? throw new ArgumentNullException(nameof(licensingProvider));
         this.licenseStateTracker = licenseStateTracker ?? throw new ArgumentNullException(nameof(licenseStateTracker));
         this.appCache = appCache ?? throw new ArgumentNullException(nameof(appCache));

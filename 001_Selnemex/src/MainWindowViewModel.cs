@@ -97,7 +97,13 @@ internal sealed partial class MainWindowViewModel : ObservableModel
     public async Task OnClosingAsync(CancelEventArgs args)
     {
         // Settings are saved on every closing attempt, including cancelled ones, and a save
-        // failure never blocks the close.
+        // failure never blocks the close. An unconfirmed close is cancelled before the save is
+        // awaited: a cancel set after the first await comes too late to keep the window open.
+        if (!_confirmCloseAllowed)
+        {
+            args.Cancel = true;
+        }
+
         try
         {
             await SaveSettingAsync();

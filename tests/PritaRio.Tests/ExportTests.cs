@@ -156,7 +156,7 @@ public class ExportTests
     }
 
     /// <summary>The program's own dialogs, with the message box recording its details instead.</summary>
-    sealed class Dialogs(IDialogService real, List<string?> errors) : IDialogService
+    internal sealed class Dialogs(IDialogService real, List<string?> errors) : IDialogService
     {
         public Task<DialogResult?> ChooseAsync(string title, string message, string details, DialogIcon icon, DialogButton? b, bool c)
         {

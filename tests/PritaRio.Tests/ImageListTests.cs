@@ -36,6 +36,7 @@ public class ImageListTests
         }
 
         public FileImportViewModel Files => Container.Resolve<FileImportViewModel>();
+        public IDocumentCommands Documents => Container.Resolve<IDocumentCommands>();
 
         /// <summary>Writes a BGR image of the given size with OpenCV and returns it as a storage file.</summary>
         public async Task<IStorageFile> Image(int width, int height, string ext = ".png")
@@ -47,7 +48,6 @@ public class ImageListTests
         }
 
         public async Task<IStorageFile> FileAt(string path) => (await Window.StorageProvider.TryGetFileFromPathAsync(path))!;
-        public IDocumentCommands Documents => Container.Resolve<IDocumentCommands>();
     }
 
     internal static async Task WaitUntil(Func<bool> done)

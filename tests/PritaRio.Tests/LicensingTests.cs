@@ -76,13 +76,14 @@ public class LicensingTests
     }
 
     [AvaloniaFact]
-    public void Exit_in_the_licence_dialog_closes_the_main_window()
+    public async Task Exit_in_the_licence_dialog_closes_the_main_window()
     {
         var window = ShowMainWindow();
 
         NewLicenceDialog(new Uris()).ExitApplicationCommand.Execute(null);
 
-        Assert.False(window.IsVisible);
+        // The window saves its settings before it closes.
+        await Until(() => !window.IsVisible);
     }
 
     [AvaloniaFact]

@@ -54,7 +54,7 @@ public class SearchTests
         public Search(string folder, string? reference = null)
         {
             Container.RegisterDelegate<IFilePicker>(_ => new Picker(folder, reference));
-            Container.RegisterDelegate<IDialogService>(_ => new Dialogs(Messages));
+            Container.RegisterDelegate<IDialogService>(_ => new ExportTests.Dialogs(null!, Messages));
             // The test begins behind the licence gate.
             Container.Resolve<IStateHolder>().SetStates(LicenseType.Perpetual, ActivationState.Active);
             View = Container.Resolve<SearchViewModel>();
@@ -142,7 +142,7 @@ public class SearchTests
 
         var empty = new Search(Directory.CreateTempSubdirectory().FullName);
         Assert.Empty(await empty.RunAsync(SearchMode.FindExactFileMatches));
-        Assert.Equal(2, empty.Messages.Count(m => m != null));
+        Assert.Single(empty.Messages);
     }
 
     /// <summary>
@@ -175,19 +175,6 @@ public class SearchTests
         public Task<IReadOnlyList<IStorageFolder>> OpenFoldersAsync(IStorageFolder s, string t, bool multiple) =>
             Task.FromResult<IReadOnlyList<IStorageFolder>>([DiskItem.At<IStorageFolder>(folder)]);
         public Task<IStorageFile> SaveFileAsync(IStorageFolder s, string t, string n, IReadOnlyList<FilePickerFileType> types, bool o) => throw new NotSupportedException();
-    }
-
-    sealed class Dialogs(List<string?> messages) : IDialogService
-    {
-        public Task<DialogResult?> ChooseAsync(string title, string message, string details, DialogIcon icon, DialogButton? b, bool c)
-        {
-            messages.AddRange([title, message, details]);
-            return Task.FromResult<DialogResult?>(DialogResult.Ok);
-        }
-        public void ShowDialog() { }
-        public Task<AsyncActionRunner> ShowAsync(object c, string t, CommandEntry p, CommandEntry s, CommandEntry x, bool cc, Action<ClosingArgs> cl) => throw new NotSupportedException();
-        public Task<object> ShowOptionsAsync(string t, string m, object d, IEnumerable<CommandEntry> o, DialogIconKind? i, bool c) => throw new NotSupportedException();
-        public Task<string> ValidateAsync(string t, string m, bool ml, string i, int max, Func<string, Tuple<bool, string>> v) => throw new NotSupportedException();
     }
 }
 

@@ -255,6 +255,22 @@ public class TransformTests
     }
 
     [AvaloniaFact]
+    public void Opening_a_steps_settings_shows_its_panel_in_a_dialog()
+    {
+        var window = new MainWindow { DataContext = ShellApplication.GetAppHost().ResolveConfigService() };
+        window.Show();
+        var document = Document();
+        var step = Add<ImageResizeViewModel>(document);
+
+        _ = Editor(document).ShowTransformSettingsCommand.ExecuteAsync(step);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        Assert.Same(step.SettingsViewModel, window.GetVisualDescendants().OfType<FontView>().Single().DataContext);
+        ShellApplication.GetContainer().Resolve<SukiUI.Dialogs.ISukiDialogManager>().DismissDialog();
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Dragging_over_the_crop_preview_picks_the_crop_region()
     {
         // 800x600, each pattern pixel drawn as a 20x20 block, so the preview lays out at one size.
