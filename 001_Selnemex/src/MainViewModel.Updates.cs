@@ -17,7 +17,7 @@ internal sealed partial class LicenseViewModel
             Log.Error("Failed to check for a new version of the software: {Error}", error);
             if (notifyErrors)
             {
-                appCache.WriteLog(LocalizationManager.GetDefaultInstance().GetOrDefault("update_checkFailed", "The update check failed"),
+                appCache.WriteLog(LocalizationManager.GetDefaultInstance().GetOrDefault("update_checkFailed", null),
                     error, true, null, NotificationKind.Error, null);
             }
             return;
@@ -28,16 +28,16 @@ internal sealed partial class LicenseViewModel
             var downloadUrl = release.GetDownloadUrl();
             var entries = string.IsNullOrEmpty(downloadUrl) ? null : new List<DeferredEntry>
             {
-                new(LocalizationManager.GetDefaultInstance().GetOrDefault("update_download", "Download"),
+                new(LocalizationManager.GetDefaultInstance().GetOrDefault("update_download", null),
                     async () => await networkProbe.CheckUriAsync(new Uri(downloadUrl), false), true)
             };
             // A zero timeout keeps the notification until it is dismissed.
-            appCache.WriteLog(LocalizationManager.GetDefaultInstance().GetOrDefault("update_newVersion", "A newer version is available"),
+            appCache.WriteLog(LocalizationManager.GetDefaultInstance().GetOrDefault("update_newVersion", null),
                 release.GetMaxVersion()?.ToString(), true, TimeSpan.Zero, NotificationKind.Information, entries);
         }
         else if (notifyUpToDate)
         {
-            appCache.WriteLog(LocalizationManager.GetDefaultInstance().GetOrDefault("update_upToDate", "The software is up to date"),
+            appCache.WriteLog(LocalizationManager.GetDefaultInstance().GetOrDefault("update_upToDate", null),
                 release.GetMinVersion()?.ToString(), true, null, NotificationKind.Success, null);
         }
     }
