@@ -100,7 +100,7 @@ internal sealed partial class ActionBar : UserControl
                     Grid.SetColumn(actions, 3);
                     // The clear, import and export buttons are disabled rather than hidden when
                     // IsPro is false, so the header layout stays the same for every license.
-                    BindPath(context, actions, InputElement.IsEnabledProperty, LicensePath(PropertyInfoCache.IsProInfo()));
+                    BindPath(context, actions, InputElement.IsEnabledProperty, LicensePath(PropertyInfoCache.IsProInfo()), false);
                     actions.Orientation = Orientation.Horizontal;
                     actions.Spacing = 8;
                     // A divider separates clear from import and export. The order of these Add
@@ -168,7 +168,7 @@ internal sealed partial class ActionBar : UserControl
             {
                 // When IsPro is false, the whole options block is disabled, which covers the
                 // toggle, tool list and colour pickers together.
-                BindPath(context, options, InputElement.IsEnabledProperty, LicensePath(PropertyInfoCache.IsProInfo()));
+                BindPath(context, options, InputElement.IsEnabledProperty, LicensePath(PropertyInfoCache.IsProInfo()), false);
                 options.Spacing = 18;
 
                 options.Children.Add(Build(context, new StackPanel(), row =>
@@ -273,8 +273,12 @@ internal sealed partial class ActionBar : UserControl
         private static void BindResource(RootContext context, AvaloniaObject target, AvaloniaProperty property, string key) =>
             target.Bind(property, Provide(context, property, provider => new DynamicResourceExtension(key).ProvideValue(provider)));
 
-        private static void BindPath(RootContext context, AvaloniaObject target, AvaloniaProperty property, CompiledBindingPath path) =>
-            target.Bind(property, Provide(context, property, provider => new CompiledBindingExtension(path).ProvideValue(provider)));
+        /// <summary>
+        /// A fallback value stands while the path cannot be read, e.g. a licence path in a window
+        /// with no MainView3.
+        /// </summary>
+        private static void BindPath(RootContext context, AvaloniaObject target, AvaloniaProperty property, CompiledBindingPath path, object? fallbackValue = null) =>
+            target.Bind(property, Provide(context, property, provider => new CompiledBindingExtension(path) { FallbackValue = fallbackValue ?? AvaloniaProperty.UnsetValue }.ProvideValue(provider)));
 
         private static CompiledBindingPath OwnerPath(AvaloniaProperty property) =>
             new CompiledBindingPathBuilder()

@@ -275,7 +275,10 @@ public class AnnotationTests
         viewer.Window.MouseDown(button.TranslatePoint(new Point(5, 5), viewer.Window)!.Value, MouseButton.Left);
         viewer.Window.MouseUp(button.TranslatePoint(new Point(5, 5), viewer.Window)!.Value, MouseButton.Left);
 
-        Assert.True(Assert.IsType<Flyout>(viewer.Bar.Resources[EmbeddedStrings.Lookup(-628551234)]).IsOpen);
+        var flyout = Assert.IsType<Flyout>(viewer.Bar.Resources[EmbeddedStrings.Lookup(-628551234)]);
+        Assert.True(flyout.IsOpen);
+        // Out of reach of the licence (no MainView3 here, as in the pop-out window), no tool can be used.
+        Assert.DoesNotContain(((Control)flyout.Content!).GetVisualDescendants().OfType<Button>(), b => b.IsEffectivelyEnabled);
     }
 
     [AvaloniaFact]
