@@ -558,7 +558,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
             // A missing setting counts as enabled.
             if (isEnabled ?? true)
             {
-                // The 5-second delay runs before the banner update. The update itself is started
+                // The 5-second delay runs before the update check. The check itself is started
                 // without being awaited, so InitializeAsync does not wait for it to finish.
                 await Task.Delay(TimeSpan.FromSeconds(5));
                 _ = CheckForUpdatesAsync(false, false);
