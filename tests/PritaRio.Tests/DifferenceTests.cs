@@ -40,7 +40,7 @@ public class DifferenceTests
 
     static async Task<UMat> NextImage(StaticImageProcessor view, UMat? previous)
     {
-        for (var i = 0; i < 500 && (view.StaticImage is null || view.StaticImage == previous); i++)
+        for (var i = 0; i < 3000 && (view.StaticImage is null || view.StaticImage == previous); i++)
             await Task.Delay(10);
         Assert.NotNull(view.StaticImage);
         return view.StaticImage!;

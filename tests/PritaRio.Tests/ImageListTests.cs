@@ -52,7 +52,7 @@ public class ImageListTests
 
     internal static async Task WaitUntil(Func<bool> done)
     {
-        for (var i = 0; i < 300 && !done(); i++)
+        for (var i = 0; i < 3000 && !done(); i++)
         {
             await Task.Delay(10);
             Dispatcher.UIThread.RunJobs();

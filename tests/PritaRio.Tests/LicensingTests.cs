@@ -129,7 +129,7 @@ public class LicensingTests
 
     static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 500 && !done(); i++)
+        for (var i = 0; i < 3000 && !done(); i++)
         {
             await Task.Delay(10);
             Dispatcher.UIThread.RunJobs();

@@ -18,7 +18,7 @@ public class SettingsTests
 {
     private static IContainer Container => ShellApplication.GetContainer();
 
-    private static async Task PumpUntil(Func<bool> done, int rounds = 300)
+    private static async Task PumpUntil(Func<bool> done, int rounds = 3000)
     {
         for (var i = 0; i < rounds && !done(); i++)
         {

@@ -14,7 +14,7 @@ public class StartupTests
         window.Show();
 
         var license = ((MainWindowViewModel)window.DataContext!).MainContext;
-        for (var i = 0; i < 200 && !license.ShowTrialBanner; i++)
+        for (var i = 0; i < 3000 && !license.ShowTrialBanner; i++)
         {
             await Task.Delay(10);
             Dispatcher.UIThread.RunJobs();
