@@ -124,12 +124,21 @@ public class ExportTests
     {
         var e = await new Export("out.jpg", 1920).ShowImagesAsync();
 
-        var export = e.Workspace.ExportComparisonCommand.ExecuteAsync(null);
-        await WaitUntil(() => e.Window.GetVisualDescendants().OfType<LoadingView>().Any());
-        var cancel = e.Window.GetVisualDescendants().OfType<LoadingView>().Single().GetVisualDescendants().OfType<Button>().Single();
-        cancel.Command!.Execute(null);
-        await export;
+        // The progress dialog's cancel runs as soon as the dialog shows, before the export can end.
+        var dialogs = e.Container.Resolve<ISukiDialogManager>();
+        CommandViewModel? progress = null;
+        dialogs.DialogsChanged += (_, _) =>
+        {
+            if (progress is null && (dialogs.ActiveDialog?.ViewModel as DialogViewModel)?.Content is CommandViewModel shown)
+            {
+                progress = shown;
+                shown.CancelCommand!.Execute(null);
+            }
+        };
 
+        await e.Workspace.ExportComparisonCommand.ExecuteAsync(null);
+
+        Assert.Same(e.Workspace.ExportComparisonCancelCommand, progress!.CancelCommand);
         Assert.False(File.Exists(e.Path));
         Assert.Single(e.Errors);
         Assert.Empty(e.Toasts);
