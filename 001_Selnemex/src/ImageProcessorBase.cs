@@ -162,10 +162,13 @@ internal abstract partial class ImageProcessorBase : ObservableObject, IDocument
             _taskForAlteredImage = ApplyTransformsAsync(_cancellationTokenSourceForAlteredImage.Token);
             Result<UMat> result = await _taskForAlteredImage;
 
-            // On failure the old cached image stays in place, and the cleared flag lets the next
-            // call return that stale copy.
+            // On failure the cached image is dropped, so neither its viewers nor the next call get
+            // a stale copy.
             if (result.IsFailed)
+            {
+                CachedAlteredImage = null;
                 return result;
+            }
             // The cache keeps its own clone, and the caller receives the original result value.
             CachedAlteredImage = result.Value?.Clone();
             return result;

@@ -175,8 +175,9 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
   /// <summary>
   /// Redraws the difference of the two orchestrator sources with the current background settings
   /// into Source. The argument names the document that changed, or is null when only a setting
-  /// changed; both sources are read again either way. A newer call cancels an older one, and a
-  /// failed redraw leaves the last image in place, because the callers are event handlers.
+  /// changed; both sources are read again either way. A newer call cancels an older one. A failed
+  /// load or redraw clears the image, so no earlier difference stays on screen, and a failed redraw
+  /// is shown to the user; nothing is thrown, because the callers are event handlers.
   /// </summary>
   public async Task AttachSource(IDocumentItem? source)
   {
@@ -189,31 +190,41 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
       return;
     }
 
+    UMat? difference = null;
+    Exception? failure = null;
     try
     {
       Result<UMat> first = await OrchestratorSource1.LoadImageAsync(cancellation.Token);
       Result<UMat> second = await OrchestratorSource2.LoadImageAsync(cancellation.Token);
-      if (first.IsFailed || second.IsFailed)
-        return;
-      using UMat image1 = first.Value;
-      using UMat image2 = second.Value;
-      // Source background mode lays the difference over source 1 (index 0) or source 2 (index 1).
-      UMat? background = BackgroundSettings.IsSourceBackgroundMode
-        ? (BackgroundSettings.SelectedBackgroundSourceIndex == 0 ? image1 : image2)
-        : null;
-      UMat difference = await ImageProcessor.ProcessAsync(image1, image2, background,
-        BackgroundSettings.Highlight ? BackgroundSettings.HighlightColor : null,
-        BackgroundSettings.HighlightBackgroundColor,
-        BackgroundSettings.IsColorBackgroundMode ? BackgroundSettings.BackgroundColor : Avalonia.Media.Colors.Transparent,
-        (float?)BackgroundSettings.SourceBackgroundGrayPercent,
-        (int)BackgroundSettings.Tolerance,
-        cancellation.Token);
-      if (!cancellation.IsCancellationRequested)
-        processor.StaticImage = difference;
+      if (first.IsSuccess && second.IsSuccess)
+      {
+        using UMat image1 = first.Value;
+        using UMat image2 = second.Value;
+        // Source background mode lays the difference over source 1 (index 0) or source 2 (index 1).
+        UMat? background = BackgroundSettings.IsSourceBackgroundMode
+          ? (BackgroundSettings.SelectedBackgroundSourceIndex == 0 ? image1 : image2)
+          : null;
+        difference = await ImageProcessor.ProcessAsync(image1, image2, background,
+          BackgroundSettings.Highlight ? BackgroundSettings.HighlightColor : null,
+          BackgroundSettings.HighlightBackgroundColor,
+          BackgroundSettings.IsColorBackgroundMode ? BackgroundSettings.BackgroundColor : Avalonia.Media.Colors.Transparent,
+          (float?)BackgroundSettings.SourceBackgroundGrayPercent,
+          (int)BackgroundSettings.Tolerance,
+          cancellation.Token);
+      }
     }
-    catch (Exception)
+    catch (Exception ex)
     {
+      failure = ex;
     }
+    if (cancellation.IsCancellationRequested)
+      return;
+    processor.StaticImage = difference;
+    if (failure != null)
+      await dialogService.ChooseAsync(
+        LocalizationManager.GetDefaultInstance().Translate(EmbeddedStrings.Lookup(-628528856)),
+        LocalizationManager.GetDefaultInstance().Translate("General.AfterError"),
+        failure.Message, DialogIcon.Error, DialogButton.Ok, false);
   }
 
   /// <summary>

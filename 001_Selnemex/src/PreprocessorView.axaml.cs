@@ -175,25 +175,43 @@ internal sealed partial class SourceSelectionViewModel2 : ObservableModel, IOwne
             return;
         }
 
-        Result<UMat> first = await OrchestratorSource1.LoadImageAsync(cancelation.Token);
-        Result<UMat> second = await OrchestratorSource2.LoadImageAsync(cancelation.Token);
-        if (first.IsFailed || second.IsFailed)
+        // A failed load or redraw clears the overlay, so no earlier one stays on screen, and the
+        // failure is shown to the user.
+        UMat? overlay = null;
+        Exception? failure = null;
+        try
+        {
+            Result<UMat> first = await OrchestratorSource1.LoadImageAsync(cancelation.Token);
+            Result<UMat> second = await OrchestratorSource2.LoadImageAsync(cancelation.Token);
+            if (first.IsSuccess && second.IsSuccess)
+            {
+                using UMat image1 = first.Value;
+                using UMat image2 = second.Value;
+                // Source background mode lays the mask over source 1 (index 0) or source 2 (index 1).
+                UMat? background = BackgroundSettings.IsSourceBackgroundMode
+                    ? (BackgroundSettings.SelectedBackgroundSourceIndex == 0 ? image1 : image2)
+                    : null;
+                overlay = await ImageProcessing.ProcessImageAsync(image1, image2, background,
+                    BackgroundSettings.Highlight ? BackgroundSettings.HighlightColor : null,
+                    BackgroundSettings.IsColorBackgroundMode ? BackgroundSettings.BackgroundColor : null,
+                    (float?)BackgroundSettings.SourceBackgroundGrayPercent,
+                    (int)BackgroundSettings.Tolerance,
+                    BackgroundSettings.Inverse,
+                    cancelation.Token);
+            }
+        }
+        catch (Exception ex)
+        {
+            failure = ex;
+        }
+        if (cancelation.IsCancellationRequested)
             return;
-        using UMat image1 = first.Value;
-        using UMat image2 = second.Value;
-        // Source background mode lays the mask over source 1 (index 0) or source 2 (index 1).
-        UMat? background = BackgroundSettings.IsSourceBackgroundMode
-            ? (BackgroundSettings.SelectedBackgroundSourceIndex == 0 ? image1 : image2)
-            : null;
-        UMat overlay = await ImageProcessing.ProcessImageAsync(image1, image2, background,
-            BackgroundSettings.Highlight ? BackgroundSettings.HighlightColor : null,
-            BackgroundSettings.IsColorBackgroundMode ? BackgroundSettings.BackgroundColor : null,
-            (float?)BackgroundSettings.SourceBackgroundGrayPercent,
-            (int)BackgroundSettings.Tolerance,
-            BackgroundSettings.Inverse,
-            cancelation.Token);
-        if (!cancelation.IsCancellationRequested)
-            processor.StaticImage = overlay;
+        processor.StaticImage = overlay;
+        if (failure != null)
+            await _dialogService.ChooseAsync(
+                LocalizationManager.GetDefaultInstance().Translate(EmbeddedStrings.Lookup(-628528856)),
+                LocalizationManager.GetDefaultInstance().Translate("General.AfterError"),
+                failure.Message, DialogIcon.Error, DialogButton.Ok, false);
     }
 
     public override string ToString() => Label ?? base.ToString() ?? string.Empty;

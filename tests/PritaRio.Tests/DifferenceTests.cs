@@ -90,6 +90,37 @@ public class DifferenceTests
         Assert.Equal(0, shownMat.At<Vec4b>(2, 2).Item3);
     }
 
+    [AvaloniaFact]
+    public async Task Sources_of_different_sizes_clear_the_difference_and_tell_the_user()
+    {
+        using var first = Image(64, 48);
+        using var second = Image(64, 48, (new Rect(10, 8, 20, 12), new Scalar(90, 90, 200, 255)));
+        using var smaller = Image(40, 30);
+        var errors = new List<string?>();
+        var documents = new ComparePageOrchestrator();
+        var settings = new BackgroundSettingsViewModel();
+        var owner = new SourceSelectionViewModel2(settings, new ExportTests.Dialogs(ShellApplication.GetAppHost().GetContainer().Resolve<IDialogService>(), errors), documents,
+            (image, path, type) => new StaticImageProcessor(image, path, type));
+        var view = (StaticImageProcessor)owner.Source!;
+        await documents.SaveDocument(new StaticImageProcessor(first, "1", string.Empty));
+        await documents.RevertDocument(new StaticImageProcessor(second, "2", string.Empty));
+        await NextImage(view, null);
+
+        // Source 2 replaced by a smaller image, then a setting changed: each redraw fails, is
+        // told, and leaves no earlier difference on screen.
+        await documents.RevertDocument(new StaticImageProcessor(smaller, "2", string.Empty));
+        for (var i = 0; i < 3000 && errors.Count < 1; i++)
+            await Task.Delay(10);
+        Assert.Single(errors);
+        Assert.Null(view.StaticImage);
+
+        settings.Tolerance = 20;
+        for (var i = 0; i < 3000 && errors.Count < 2; i++)
+            await Task.Delay(10);
+        Assert.Equal(2, errors.Count);
+        Assert.Null(view.StaticImage);
+    }
+
     [Fact]
     public async Task Mask_rules()
     {

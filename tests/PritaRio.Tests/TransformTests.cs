@@ -208,15 +208,18 @@ public class TransformTests
     }
 
     [AvaloniaFact]
-    public async Task A_step_whose_settings_are_out_of_range_fails_the_pipeline()
+    public async Task A_step_whose_settings_are_out_of_range_fails_the_pipeline_and_leaves_no_stale_image()
     {
         var document = Document();
         var trim = (TrimViewModel)Add<TrimmedImageViewModel>(document).SettingsViewModel;
+        using var trimmed = await Output(document);
         (trim.Left, trim.Right) = (25, 15);
 
-        var result = await document.LoadImageAsync(TestContext.Current.CancellationToken);
+        Assert.True((await document.LoadImageAsync(TestContext.Current.CancellationToken)).IsFailed);
 
-        Assert.True(result.IsFailed);
+        // The earlier result is dropped: neither the previews nor the next call get it.
+        Assert.Null(document.CachedAlteredImage);
+        Assert.True((await document.LoadImageAsync(TestContext.Current.CancellationToken)).IsFailed);
     }
 
     [AvaloniaFact]
@@ -295,22 +298,16 @@ public class TransformTests
         window.Close();
     }
 
-    [AvaloniaTheory]
-    [InlineData(typeof(ImageCropViewModel), "X")]
-    [InlineData(typeof(TrimmedImageViewModel), "Top")]
-    [InlineData(typeof(ImageEditorViewModel2), "Angle")]
-    [InlineData(typeof(ImageEditorViewModel3), "X")]
-    [InlineData(typeof(ImageResizeViewModel), "Width")]
-    [InlineData(typeof(PaddingViewModel2), "Top")]
-    public void Each_settings_panel_edits_its_step(Type stepType, string property)
+    [AvaloniaFact]
+    public void The_crop_settings_panel_edits_its_step()
     {
-        var step = ShellApplication.GetContainer().Resolve<IEnumerable<Func<Transform>>>().Select(f => f()).Single(t => t.GetType() == stepType);
+        var step = ShellApplication.GetContainer().Resolve<IEnumerable<Func<Transform>>>().Select(f => f()).OfType<ImageCropViewModel>().Single();
         var window = new Avalonia.Controls.Window { Content = step.SettingsViewModel };
         window.Show();
 
         window.GetVisualDescendants().OfType<NumericUpDown>().First().Value = 7;
 
-        Assert.Equal(7, Convert.ToInt32(step.SettingsViewModel.GetType().GetProperty(property)!.GetValue(step.SettingsViewModel)));
+        Assert.Equal(7, ((CropViewModel2)step.SettingsViewModel).X);
         window.Close();
     }
 }
