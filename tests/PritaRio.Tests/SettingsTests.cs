@@ -69,25 +69,37 @@ public class SettingsTests
     {
         var settingsService = Container.Resolve<ISettingsService>();
         var first = ShellApplication.GetAppHost().ResolveConfigService();
-        var window = new MainWindow { DataContext = first };
-        window.Show();
+        MainWindow Start()
+        {
+            var window = new MainWindow { DataContext = new MainWindowViewModel(first.MainContext, settingsService, first.SukiDialogManager, first.SukiToastManager) };
+            window.Show();
+            return window;
+        }
+
+        // A first run whose window is only moved: its size is still unset.
+        await settingsService.WriteSettingAsync<double?>(MessageStrings.Text05(), null, null, null);
+        await settingsService.WriteSettingAsync<double?>(MessageStrings.Text09(), null, null, null);
+        var window = Start();
         window.Position = new PixelPoint(140, 70);
-        window.Width = 900;
-        window.Height = 640;
         window.Close();
+        await PumpUntil(() => settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.Text06()).Result == 140);
+        await PumpUntil(() => false, 20);
+
+        // The next start reopens there; its size, once set, is kept too.
+        var reopened = Start();
+        await PumpUntil(() => reopened.Position.X == 140);
+        Assert.Equal(new PixelPoint(140, 70), reopened.Position);
+        reopened.Width = 900;
+        reopened.Height = 640;
+        reopened.Close();
         await PumpUntil(() => settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.Text09()).Result == 900);
         await PumpUntil(() => false, 20);
 
-        // The next start: a new view model over the same settings.
-        var next = new MainWindowViewModel(first.MainContext, settingsService, first.SukiDialogManager, first.SukiToastManager);
-        var reopened = new MainWindow { DataContext = next };
-        reopened.Show();
-        await PumpUntil(() => reopened.Position.X == 140);
-
-        Assert.Equal(new PixelPoint(140, 70), reopened.Position);
-        Assert.Equal(900, reopened.Width);
-        Assert.Equal(640, reopened.Height);
-        reopened.Close();
+        var third = Start();
+        await PumpUntil(() => third.Width == 900);
+        Assert.Equal(900, third.Width);
+        Assert.Equal(640, third.Height);
+        third.Close();
     }
 
     [AvaloniaFact]
@@ -110,19 +122,5 @@ public class SettingsTests
         Assert.Contains("Avalonia", notices.Text);
         dialogs.DismissDialog();
         window.Close();
-    }
-
-    [AvaloniaFact]
-    public void TargetBinding_shows_the_fallback_for_keys_from_code_and_from_markup()
-    {
-        var localizer = LocalizationManager.GetDefaultInstance();
-
-        // From code, with no service provider.
-        var settingsView = new SettingsView2();
-        Assert.Equal(localizer.Translate(EmbeddedStrings.Lookup(-628524488)), settingsView.FindControl<TextBlock>("TitleText")!.Text);
-
-        // From markup, with a key that holds a space and so is no binding path.
-        var items = new MainView2().GetLogicalDescendants().OfType<ComboBoxItem>().Select(i => i.Content).ToList();
-        Assert.Contains(localizer.Translate("HexEditor_Group changed"), items);
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -16,6 +17,9 @@ internal sealed class JsonSettingsService : ISettingsService
 {
     private readonly string path;
     private readonly SemaphoreSlim gate = new(1, 1);
+    // NaN and the infinities are written and read as named literals, so an unset window size
+    // does not stop the settings beside it from being saved.
+    private static readonly JsonSerializerOptions Options = new() { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
     public JsonSettingsService()
         : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PritaRio", "settings.json"))
@@ -33,7 +37,7 @@ internal sealed class JsonSettingsService : ISettingsService
         try
         {
             var node = (await LoadAsync().ConfigureAwait(false))[FullKey(key, scope)];
-            return node is null ? fallback : node.Deserialize<T>() ?? fallback;
+            return node is null ? fallback : node.Deserialize<T>(Options) ?? fallback;
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
         {
@@ -51,7 +55,7 @@ internal sealed class JsonSettingsService : ISettingsService
         try
         {
             var settings = await LoadAsync().ConfigureAwait(false);
-            settings[FullKey(key, scope)] = JsonSerializer.SerializeToNode(value);
+            settings[FullKey(key, scope)] = JsonSerializer.SerializeToNode(value, Options);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             await File.WriteAllTextAsync(path, settings.ToJsonString(new JsonSerializerOptions { WriteIndented = true })).ConfigureAwait(false);
             return true;
