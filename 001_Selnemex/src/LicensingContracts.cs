@@ -79,14 +79,14 @@ internal sealed class ProcessingException : Exception
 /// </summary>
 internal static class K
 {
-    public const string AlternativeLicenseFilePattern = nameof(AlternativeLicenseFilePattern);
+    public const string AlternativeLicenseFilePattern = "*";
     public const string AlternativeLicenseFileType = nameof(AlternativeLicenseFileType);
     public const string LicenseActivatedDetails = nameof(LicenseActivatedDetails);
     public const string LicenseActivatedMessage = nameof(LicenseActivatedMessage);
     public const string LicenseActivatedTitle = nameof(LicenseActivatedTitle);
     public const string LicenseActivationFailed = nameof(LicenseActivationFailed);
     public const string LicenseActivationFailedDetails = nameof(LicenseActivationFailedDetails);
-    public const string LicenseFilePattern = nameof(LicenseFilePattern);
+    public const string LicenseFilePattern = "*.lic";
     public const string LicenseFileType = nameof(LicenseFileType);
     public const string Licensing = nameof(Licensing);
     public const string SelectLicenseFile = nameof(SelectLicenseFile);
