@@ -28,14 +28,16 @@ internal sealed class AnimatedGifExporter : IImageComparer
 
     try
     {
+      // The animation is built in memory, so a cancelled export writes no file at all. The morph
+      // cannot be stopped part way, so a cancel stops waiting for it at once and the morph still
+      // running then writes nothing.
       await Task.Run(() =>
       {
-        // The animation is built in memory, so a cancelled export writes no file at all.
         using var stream = new MemoryStream();
         ImageFormats.WriteMorphAnimation(first, second, stream, morphFrames, delay, 0, looped);
         ct.ThrowIfCancellationRequested();
         File.WriteAllBytes(outputPath, stream.ToArray());
-      }, ct);
+      }, ct).WaitAsync(ct);
     }
     catch (Exception ex) when (ex is not OperationCanceledException)
     {
