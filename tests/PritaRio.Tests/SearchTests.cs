@@ -1,6 +1,11 @@
 using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DryIoc;
 using OpenCvSharp;
 using Xunit;
@@ -118,9 +123,24 @@ public class SearchTests
         var cluster = s.View.Clusters.Single(c => c.Items.Count == 2);
 
         await s.View.AddToFilesCommand.ExecuteAsync(cluster.Items[0]);
-        cluster.RenameClusterCommand.Execute(null);
-        cluster.TitleEdit = "duplicates";
-        cluster.EndRenameClusterCommand.Execute(null);
+        // The rename box takes Escape to cancel and Enter to end.
+        var window = new Avalonia.Controls.Window { Content = new ControlPanelView { DataContext = s.View }, Width = 900, Height = 700 };
+        window.Show();
+        TextBox Rename(string text)
+        {
+            cluster.RenameClusterCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            var box = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.IsEffectivelyVisible && t.DataContext == cluster);
+            box.Focus();
+            box.Text = text;
+            return box;
+        }
+        var title = cluster.Title;
+        Rename("discarded");
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Equal((title, false), (cluster.Title, cluster.IsRenaming));
+        Rename("duplicates");
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
 
         Assert.Single(s.Container.Resolve<FileImportViewModel>().Files);
         Assert.Equal("duplicates", cluster.Title);
