@@ -6,17 +6,7 @@ using Avalonia.Markup.Xaml;
 
 partial class AboutView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
-partial class AnnotationView
-{
-    internal ActionBar PreviewControl;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        PreviewControl = scope?.Find<ActionBar>("PreviewControl");
-    }
-}
+partial class AnnotationView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
 partial class ColorDemoView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
@@ -26,49 +16,13 @@ partial class ConnectorEditor { public void InitializeComponent(bool loadXaml = 
 
 partial class ControlPanelView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
-partial class DashboardView
-{
-    internal Avalonia.Controls.Expander LeftExpander;
-    internal Avalonia.Controls.Expander MiddleExpander;
-    internal Avalonia.Controls.Expander RightExpander;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        LeftExpander = scope?.Find<Avalonia.Controls.Expander>("LeftExpander");
-        MiddleExpander = scope?.Find<Avalonia.Controls.Expander>("MiddleExpander");
-        RightExpander = scope?.Find<Avalonia.Controls.Expander>("RightExpander");
-    }
-}
+partial class DashboardView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
 partial class FontView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
-partial class ImageComparisonControl
-{
-    internal ImageSelectionControl LeftImage;
-    internal ImageSelectionControl RightImage;
+partial class ImageComparisonControl { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        LeftImage = scope?.Find<ImageSelectionControl>("LeftImage");
-        RightImage = scope?.Find<ImageSelectionControl>("RightImage");
-    }
-}
-
-partial class ImageView
-{
-    internal ImageComparer2 previewImage;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        previewImage = scope?.Find<ImageComparer2>("previewImage");
-    }
-}
+partial class ImageView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
 partial class ItemListView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
@@ -88,35 +42,11 @@ partial class MainView
     }
 }
 
-partial class MainView2
-{
-    internal Avalonia.Controls.Expander PrimaryExpander;
-    internal Avalonia.Controls.Expander SecondaryExpander;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        PrimaryExpander = scope?.Find<Avalonia.Controls.Expander>("PrimaryExpander");
-        SecondaryExpander = scope?.Find<Avalonia.Controls.Expander>("SecondaryExpander");
-    }
-}
+partial class MainView2 { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
 partial class MainView3 { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
-partial class MainView4
-{
-    internal ActionBar PrimaryHost;
-    internal ActionBar SecondaryHost;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        PrimaryHost = scope?.Find<ActionBar>("PrimaryHost");
-        SecondaryHost = scope?.Find<ActionBar>("SecondaryHost");
-    }
-}
+partial class MainView4 { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
 partial class MainWindow { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
@@ -156,17 +86,7 @@ partial class SettingsView2
     }
 }
 
-partial class SliderIconView
-{
-    internal RevealImageControl previewControl;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        previewControl = scope?.Find<RevealImageControl>("previewControl");
-    }
-}
+partial class SliderIconView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
 partial class SliderPanel { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
@@ -174,16 +94,6 @@ partial class SourceSelector { public void InitializeComponent(bool loadXaml = t
 
 partial class TrimSettingsView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
-partial class UnitValuesControl
-{
-    internal ImageSelectionControl Preview;
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var scope = this.FindNameScope();
-        Preview = scope?.Find<ImageSelectionControl>("Preview");
-    }
-}
+partial class UnitValuesControl { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
 
 partial class UpgradeNoticeView { public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); } }
