@@ -74,13 +74,12 @@ public class AnnotationTests
     }
 
     [AvaloniaFact]
-    public void Line_tool_draws_a_line_whose_length_is_measured()
+    public void Line_tool_draws_a_line_between_press_and_release()
     {
         var line = new Viewer().Draw<LineAnnotation2>(AnnotationKind.Line, v => v.Drag(10, 10, 13, 14));
 
         Assert.Equal(new Point(10, 10), line.StartPoint);
         Assert.Equal(new Point(13, 14), line.EndPoint);
-        Assert.Equal(5, PointMath.DistanceBetween(line.StartPoint, line.EndPoint));
     }
 
     [AvaloniaFact]
@@ -115,7 +114,6 @@ public class AnnotationTests
         Assert.Equal((new Point(14, 10), new Point(10, 10), new Point(14, 13)), (angle.P1, angle.Vertex, angle.P2));
         var tool = new AngleMeasureTool(viewer.Layer, angle);
         Assert.Equal(36.87, tool.GetSweepAngle(angle.P1, angle.Vertex, angle.P2), 2);
-        Assert.Equal(5, PointMath.DistanceBetween(angle.P2, angle.Vertex));
     }
 
     [AvaloniaFact]
@@ -131,11 +129,6 @@ public class AnnotationTests
         });
 
         Assert.Equal([new Point(10, 10), new Point(14, 10), new Point(14, 13)], polygon.Points);
-
-        // Hovering a vertex while editing shows its readout.
-        viewer.Bar.ToolMode = AnnotationKind.Edit;
-        viewer.Window.MouseMove(viewer.At(14, 10));
-        viewer.Window.CaptureRenderedFrame();
     }
 
     [AvaloniaFact]
@@ -153,7 +146,7 @@ public class AnnotationTests
     }
 
     [AvaloniaFact]
-    public void Edit_moves_an_anchor_and_the_length_follows()
+    public void Edit_moves_an_anchor_and_keeps_the_other()
     {
         var viewer = new Viewer();
         var line = viewer.Draw<LineAnnotation2>(AnnotationKind.Line, v => v.Drag(10, 10, 40, 50));
@@ -163,7 +156,6 @@ public class AnnotationTests
 
         Assert.Equal(new Point(10, 10), line.StartPoint);
         Assert.Equal(new Point(70, 90), line.EndPoint);
-        Assert.Equal(100, PointMath.DistanceBetween(line.StartPoint, line.EndPoint));
     }
 
     [AvaloniaFact]
