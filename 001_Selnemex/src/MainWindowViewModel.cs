@@ -97,8 +97,12 @@ internal sealed partial class MainWindowViewModel : ObservableModel
     public async Task OnClosingAsync(CancelEventArgs args)
     {
         // Settings are saved on every closing attempt, including cancelled ones, and a save
-        // failure never blocks the close.
-        HandleClosingAsync(args);
+        // failure never blocks the close. An unconfirmed close is cancelled before the save is
+        // awaited: a cancel set after the first await comes too late to keep the window open.
+        if (!_confirmCloseAllowed)
+        {
+            args.Cancel = true;
+        }
 
         try
         {
@@ -106,6 +110,8 @@ internal sealed partial class MainWindowViewModel : ObservableModel
         }
         catch
         { /* Do nothing. */ }
+
+        HandleClosingAsync(args);
     }
 
     /// <summary>
