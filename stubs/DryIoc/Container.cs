@@ -7,15 +7,13 @@ namespace DryIoc;
 
 public enum IfUnresolved { Throw, ReturnDefault }
 
-/// <summary>Lifetime of a registration; see <see cref="Reuse"/>.</summary>
+/// <summary>Lifetime of a registration; see <see cref="Reuse"/>. Without one (null) every resolve creates a new instance.</summary>
 public interface IReuse { }
 
 public static class Reuse
 {
     /// <summary>One instance per container, created on first resolve.</summary>
     public static readonly IReuse Singleton = new Kind("Singleton");
-    /// <summary>A new instance on every resolve (the default).</summary>
-    public static readonly IReuse Transient = new Kind("Transient");
 
     private sealed class Kind(string name) : IReuse
     {
@@ -29,7 +27,7 @@ public class ContainerException : InvalidOperationException
     public ContainerException(string message, Exception inner) : base(message, inner) { }
 }
 
-public interface IContainer : IDisposable
+public interface IContainer
 {
     /// <summary>Resolves <paramref name="serviceType"/> (optionally by key). With ReturnDefault an
     /// unregistered service gives null/default; a registered one whose dependencies fail still throws.</summary>
@@ -39,13 +37,10 @@ public interface IContainer : IDisposable
 public sealed class Container : IContainer
 {
     private const BindingFlags AnyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-    private static readonly Type[] FuncDefs = [typeof(Func<>), typeof(Func<,>), typeof(Func<,,>), typeof(Func<,,,>)];
-    private static readonly Type[] ManyDefs = [typeof(IEnumerable<>), typeof(IReadOnlyCollection<>), typeof(IReadOnlyList<>)];
+    private static readonly Type[] FuncDefs = [typeof(Func<>), typeof(Func<,>), typeof(Func<,,,>)];
 
     private readonly List<Registration> _registrations = new();
-    private readonly List<IDisposable> _owned = new();
     private readonly ThreadLocal<List<(object Marker, Type Shown)>> _path = new(() => new());
-    private volatile bool _disposed;
 
     internal sealed class Cell { public volatile bool Created; public object? Value; }
 
@@ -60,17 +55,13 @@ public sealed class Container : IContainer
 
     // ---------------------------------------------------------------- registration
 
-    internal void AddType(Type[] serviceTypes, Type implType, IReuse? reuse, object? key)
+    internal void AddType(Type serviceType, Type implType, IReuse? reuse, object? key)
     {
         if (!IsConcrete(implType))
             throw new ContainerException($"Cannot register {Name(implType)}: it is not a concrete class.");
-        var cell = reuse == Reuse.Singleton ? new Cell() : null; // one cell shared by all service types
-        foreach (var serviceType in serviceTypes)
-        {
-            if (!serviceType.IsAssignableFrom(implType))
-                throw new ContainerException($"Cannot register {Name(implType)} as {Name(serviceType)}: it does not implement it.");
-            Add(new Registration(serviceType, key, implType, null, cell));
-        }
+        if (!serviceType.IsAssignableFrom(implType))
+            throw new ContainerException($"Cannot register {Name(implType)} as {Name(serviceType)}: it does not implement it.");
+        Add(new Registration(serviceType, key, implType, null, reuse == Reuse.Singleton ? new Cell() : null));
     }
 
     internal void AddInstance(Type serviceType, object? instance, object? key) =>
@@ -81,7 +72,6 @@ public sealed class Container : IContainer
 
     private void Add(Registration registration)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         lock (_registrations) _registrations.Add(registration);
     }
 
@@ -107,7 +97,6 @@ public sealed class Container : IContainer
     public object? Resolve(Type serviceType, object? serviceKey, IfUnresolved ifUnresolved)
     {
         ArgumentNullException.ThrowIfNull(serviceType);
-        ObjectDisposedException.ThrowIf(_disposed, this);
         if (TryResolve(serviceType, serviceKey, true, out var result))
             return result;
         if (ifUnresolved == IfUnresolved.ReturnDefault)
@@ -129,18 +118,13 @@ public sealed class Container : IContainer
             result = this;
             return true;
         }
-        if (type.IsArray && type.GetArrayRank() == 1)
-        {
-            if (create) result = Many(type.GetElementType()!);
-            return true;
-        }
         if (!type.IsGenericType)
             return false;
 
         var def = type.GetGenericTypeDefinition();
         var args = type.GetGenericArguments();
         bool ok;
-        if (ManyDefs.Contains(def))
+        if (def == typeof(IEnumerable<>))
         {
             if (create) result = Many(args[0]);
             return true;
@@ -186,9 +170,6 @@ public sealed class Container : IContainer
     private Func<A1, T> MakeFunc1<A1, T>(object? key, Registration? bound) =>
         a1 => (T)Produce(typeof(T), key, bound, [a1], [typeof(A1)])!;
 
-    private Func<A1, A2, T> MakeFunc2<A1, A2, T>(object? key, Registration? bound) =>
-        (a1, a2) => (T)Produce(typeof(T), key, bound, [a1, a2], [typeof(A1), typeof(A2)])!;
-
     private Func<A1, A2, A3, T> MakeFunc3<A1, A2, A3, T>(object? key, Registration? bound) =>
         (a1, a2, a3) => (T)Produce(typeof(T), key, bound, [a1, a2, a3], [typeof(A1), typeof(A2), typeof(A3)])!;
 
@@ -196,7 +177,6 @@ public sealed class Container : IContainer
     /// there are no arguments), otherwise constructs a concrete T, passing the runtime arguments.</summary>
     private object? Produce(Type type, object? key, Registration? registration, object?[] args, Type[] argTypes)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         registration ??= Find(type, key);
         if (args.Length == 0)
         {
@@ -222,10 +202,7 @@ public sealed class Container : IContainer
         {
             if (!cell.Created)
             {
-                var value = Build(registration);
-                if (value is IDisposable disposable && !ReferenceEquals(value, this))
-                    lock (_owned) _owned.Add(disposable);
-                cell.Value = value;
+                cell.Value = Build(registration);
                 cell.Created = true;
             }
             return cell.Value;
@@ -289,7 +266,7 @@ public sealed class Container : IContainer
         throw new ContainerException($"Unable to construct {Name(type)}: " + (firstProblem ?? "it has no constructor."));
     })!;
 
-    // ---------------------------------------------------------------- helpers and disposal
+    // ---------------------------------------------------------------- helpers
 
     private static bool IsConcrete(Type type) =>
         type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && !typeof(Delegate).IsAssignableFrom(type);
@@ -305,24 +282,4 @@ public sealed class Container : IContainer
 
     private static string Describe(Type type, object? key) =>
         key is null ? Name(type) : $"{Name(type)} with service key '{key}'";
-
-    /// <summary>Disposes the disposable singletons this container created (not registered instances), newest first.</summary>
-    public void Dispose()
-    {
-        IDisposable[] owned;
-        lock (_owned)
-        {
-            if (_disposed) return;
-            _disposed = true;
-            owned = _owned.ToArray();
-            _owned.Clear();
-        }
-        var errors = new List<Exception>();
-        foreach (var disposable in owned.Reverse())
-        {
-            try { disposable.Dispose(); }
-            catch (Exception e) { errors.Add(e); }
-        }
-        if (errors.Count > 0) throw new AggregateException("Disposing container singletons failed.", errors);
-    }
 }

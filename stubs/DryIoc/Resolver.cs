@@ -21,16 +21,12 @@ public static class Registrator
 {
     public static void Register<TService, TImplementation>(this IContainer container, IReuse? reuse = null, object? serviceKey = null)
         where TImplementation : TService =>
-        Impl(container).AddType([typeof(TService)], typeof(TImplementation), reuse, serviceKey);
+        Impl(container).AddType(typeof(TService), typeof(TImplementation), reuse, serviceKey);
 
     public static void Register<TImplementation>(this IContainer container, IReuse? reuse = null, object? serviceKey = null) =>
-        Impl(container).AddType([typeof(TImplementation)], typeof(TImplementation), reuse, serviceKey);
+        Impl(container).AddType(typeof(TImplementation), typeof(TImplementation), reuse, serviceKey);
 
-    /// <summary>One registration per service type; with Reuse.Singleton they all share one instance.</summary>
-    public static void RegisterMany<TImplementation>(this IContainer container, Type[] serviceTypes, IReuse? reuse = null) =>
-        Impl(container).AddType(serviceTypes, typeof(TImplementation), reuse, null);
-
-    /// <summary>The container hands out this instance but does not dispose it.</summary>
+    /// <summary>The container hands out this instance on every resolve.</summary>
     public static void RegisterInstance<T>(this IContainer container, T instance, object? serviceKey = null) =>
         Impl(container).AddInstance(typeof(T), instance, serviceKey);
 

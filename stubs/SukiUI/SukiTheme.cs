@@ -24,7 +24,6 @@ public class SukiTheme : Styles
     private static readonly Color DefaultAccent = Color.FromRgb(0xD5, 0x78, 0x53);
 
     private static SukiTheme? _instance;
-    private readonly List<SukiColorTheme> _colorThemes = new();
 
     public SukiTheme()
     {
@@ -52,12 +51,10 @@ public class SukiTheme : Styles
     /// <summary>The shared theme instance; one is created when none exists yet.</summary>
     public static SukiTheme GetInstance() => _instance ?? new SukiTheme();
 
-    /// <summary>Registers a colour theme; a theme with the same name is replaced.</summary>
+    /// <summary>Accepts a colour theme; the stand-in keeps no list of themes, <see cref="ChangeColorTheme"/> applies one.</summary>
     public void AddColorTheme(SukiColorTheme theme)
     {
         ArgumentNullException.ThrowIfNull(theme);
-        _colorThemes.RemoveAll(t => t.DisplayName == theme.DisplayName);
-        _colorThemes.Add(theme);
     }
 
     /// <summary>
@@ -68,7 +65,6 @@ public class SukiTheme : Styles
     public void ChangeColorTheme(SukiColorTheme theme)
     {
         ArgumentNullException.ThrowIfNull(theme);
-        if (!_colorThemes.Contains(theme)) AddColorTheme(theme);
         IResourceDictionary target = Application.Current?.Resources ?? Resources;
         WriteColors(target, theme.Primary, theme.Accent);
     }
@@ -78,7 +74,6 @@ public class SukiTheme : Styles
         target[Res.PrimaryColor] = primary;
         target[Res.AccentColor] = accent;
         target[Res.PrimaryBrush] = new SolidColorBrush(primary);
-        target[Res.AccentBrush] = new SolidColorBrush(accent);
 
         target["SystemAccentColor"] = primary;
         target["SystemAccentColorLight1"] = Mix(primary, Colors.White, 0.15);
@@ -102,7 +97,6 @@ public class SukiTheme : Styles
             ? new ResourceDictionary
             {
                 [Res.Text] = B(0xFFEDEDF2),
-                [Res.LowText] = B(0xA0EDEDF2),
                 [Res.Background] = B(0xFF1C1C23),
                 [Res.CardBackground] = B(0x26FFFFFF),
                 [Res.OpaqueCardBackground] = B(0xFF2A2A33),
@@ -112,7 +106,6 @@ public class SukiTheme : Styles
             : new ResourceDictionary
             {
                 [Res.Text] = B(0xFF1F1F26),
-                [Res.LowText] = B(0xA01F1F26),
                 [Res.Background] = B(0xFFF2F2F6),
                 [Res.CardBackground] = B(0x9EFFFFFF),
                 [Res.OpaqueCardBackground] = B(0xFFFFFFFF),

@@ -7,12 +7,11 @@ public partial class AdvancedImageBox
 {
     /// <summary>
     /// Mouse buttons that may start a pan by dragging (see <see cref="PanWithMouseButtons"/>).
-    /// The app sets <see cref="MiddleButton"/>; <see cref="LeftButton"/> is the other drag button the box honours.
+    /// The app sets <see cref="MiddleButton"/>, the only drag button the box honours.
     /// </summary>
     [Flags]
     public enum MouseButtons
     {
-        LeftButton = 1 << 0,
         MiddleButton = 1 << 1,
     }
 

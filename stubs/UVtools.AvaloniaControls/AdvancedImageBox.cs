@@ -100,7 +100,6 @@ public partial class AdvancedImageBox : TemplatedControl, INotifyPropertyChanged
     private bool _zoomToFitPending;
 
     private bool _isPanning;
-    private MouseButtons _panButton;
     private Point _panStartPointer;
     private Vector _panStartOffset;
     private Cursor? _panCursor;
@@ -202,7 +201,7 @@ public partial class AdvancedImageBox : TemplatedControl, INotifyPropertyChanged
     public bool PanWithArrows { get; set; } = true;
 
     /// <summary>The mouse buttons that pan when dragged.</summary>
-    public MouseButtons PanWithMouseButtons { get; set; } = MouseButtons.LeftButton | MouseButtons.MiddleButton;
+    public MouseButtons PanWithMouseButtons { get; set; } = MouseButtons.MiddleButton;
 
     /// <summary>How the mouse wheel zooms.</summary>
     public MouseWheelZoomBehaviours ZoomWithMouseWheelBehaviour { get; set; } = MouseWheelZoomBehaviours.ZoomLevelsAltNative;
@@ -637,16 +636,10 @@ public partial class AdvancedImageBox : TemplatedControl, INotifyPropertyChanged
         if (_isPanning || !AutoPan || Image is null) return;
 
         var point = e.GetCurrentPoint(this);
-        MouseButtons? button = point.Properties.PointerUpdateKind switch
-        {
-            PointerUpdateKind.LeftButtonPressed => MouseButtons.LeftButton,
-            PointerUpdateKind.MiddleButtonPressed => MouseButtons.MiddleButton,
-            _ => null
-        };
-        if (button is not { } pressed || !PanWithMouseButtons.HasFlag(pressed)) return;
+        if (point.Properties.PointerUpdateKind != PointerUpdateKind.MiddleButtonPressed
+            || !PanWithMouseButtons.HasFlag(MouseButtons.MiddleButton)) return;
 
         _isPanning = true;
-        _panButton = pressed;
         _panStartPointer = point.Position;
         _panStartOffset = _offset;
         _panCursor ??= new Cursor(StandardCursorType.SizeAll);
@@ -670,14 +663,7 @@ public partial class AdvancedImageBox : TemplatedControl, INotifyPropertyChanged
         base.OnPointerReleased(e);
         UpdatePointerPosition(e);
 
-        if (!_isPanning) return;
-        MouseButtons? released = e.InitialPressMouseButton switch
-        {
-            MouseButton.Left => MouseButtons.LeftButton,
-            MouseButton.Middle => MouseButtons.MiddleButton,
-            _ => null
-        };
-        if (released != _panButton) return;
+        if (!_isPanning || e.InitialPressMouseButton != MouseButton.Middle) return;
 
         StopPanning(e.Pointer);
         e.Handled = true;

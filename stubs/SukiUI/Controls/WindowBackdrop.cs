@@ -55,19 +55,6 @@ internal sealed class WindowBackdrop : Control
 
         switch (BackdropStyle)
         {
-            case SukiBackgroundStyle.Gradient:
-                context.FillRectangle(new LinearGradientBrush
-                {
-                    StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
-                    EndPoint = new RelativePoint(1, 1, RelativeUnit.Relative),
-                    GradientStops =
-                    {
-                        new GradientStop(Primary.WithAlpha(0.22), 0),
-                        new GradientStop(Accent.WithAlpha(0.12), 1),
-                    },
-                }, bounds);
-                break;
-
             case SukiBackgroundStyle.Bubble:
                 var size = Math.Max(bounds.Width, bounds.Height);
                 DrawBubble(context, Primary, bounds.Width * 0.12, bounds.Height * 0.18, size * 0.45, 0.30);

@@ -19,9 +19,6 @@ public interface ISukiDialogManager
     /// <summary>Shows the dialog on top of any open ones; false when it is already open.</summary>
     bool TryShowDialog(ISukiDialog dialog);
 
-    /// <summary>Removes the given dialog; false when it is not open.</summary>
-    bool TryDismissDialog(ISukiDialog dialog);
-
     /// <summary>Removes the dialog on top, revealing the one below it, if any.</summary>
     void DismissDialog();
 }

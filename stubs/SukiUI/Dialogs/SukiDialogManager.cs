@@ -31,16 +31,6 @@ public class SukiDialogManager : ISukiDialogManager
         return true;
     }
 
-    public bool TryDismissDialog(ISukiDialog dialog)
-    {
-        lock (_gate)
-        {
-            if (!_dialogs.Remove(dialog)) return false;
-        }
-        DialogsChanged?.Invoke(this, EventArgs.Empty);
-        return true;
-    }
-
     public void DismissDialog()
     {
         lock (_gate)

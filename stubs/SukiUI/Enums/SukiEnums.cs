@@ -4,10 +4,6 @@ namespace SukiUI.Enums;
 /// <summary>What SukiWindow draws behind its content.</summary>
 public enum SukiBackgroundStyle
 {
-    /// <summary>Only the plain window background.</summary>
-    Flat,
-    /// <summary>A soft diagonal gradient from the primary to the accent colour.</summary>
-    Gradient,
     /// <summary>Large blurred circles in the primary and accent colours.</summary>
     Bubble,
 }
@@ -15,8 +11,6 @@ public enum SukiBackgroundStyle
 /// <summary>Look of a toast's action button.</summary>
 public enum SukiButtonStyles
 {
-    /// <summary>Ordinary button look.</summary>
-    Standard,
     /// <summary>Filled with the primary colour.</summary>
     Flat,
     /// <summary>Pill-shaped corners.</summary>

@@ -9,7 +9,6 @@ namespace SukiUI.Internal;
 internal static class Res
 {
     public const string Text = "SukiText";
-    public const string LowText = "SukiLowText";
     public const string Background = "SukiBackground";
     public const string CardBackground = "SukiCardBackground";
     public const string OpaqueCardBackground = "SukiOpaqueCardBackground";
@@ -18,7 +17,6 @@ internal static class Res
     public const string PrimaryColor = "SukiPrimaryColor";
     public const string AccentColor = "SukiAccentColor";
     public const string PrimaryBrush = "SukiPrimaryBrush";
-    public const string AccentBrush = "SukiAccentBrush";
 
     /// <summary>Binds <paramref name="property"/> to a resource, following later changes like DynamicResource.</summary>
     public static T Follow<T>(this T control, AvaloniaProperty property, string key) where T : Control

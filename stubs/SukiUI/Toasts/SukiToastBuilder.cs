@@ -42,7 +42,7 @@ public class SukiToastBuilder
     /// Adds a button below the content; <paramref name="onClicked"/> receives the toast, and with
     /// <paramref name="dismissOnClick"/> the toast is dismissed after the click.
     /// </summary>
-    public SukiToastBuilder AddActionButton(object buttonContent, Action<ISukiToast> onClicked, bool dismissOnClick = true, SukiButtonStyles style = SukiButtonStyles.Standard)
+    public SukiToastBuilder AddActionButton(object buttonContent, Action<ISukiToast> onClicked, bool dismissOnClick, SukiButtonStyles style)
     {
         ArgumentNullException.ThrowIfNull(onClicked);
         _toast.AddAction(new ToastAction(buttonContent, onClicked, dismissOnClick, style));
