@@ -483,10 +483,9 @@ internal sealed partial class ActionBar : UserControl
         }
 
         // handledEventsToo is false, so a press the button has already marked handled never
-        // reaches this handler. Listening on both tunnel and bubble means a single click can reach
-        // HandleFlyoutPointerPressed twice, and the second call undoes the toggle made by the
-        // first.
-        ActionButton.AddHandler(InputElement.PointerPressedEvent, HandleFlyoutPointerPressed, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, false);
+        // reaches this handler. Listening on the tunnel route only means a single click reaches
+        // HandleFlyoutPointerPressed once, so the toggle it makes stays in place.
+        ActionButton.AddHandler(InputElement.PointerPressedEvent, HandleFlyoutPointerPressed, RoutingStrategies.Tunnel, false);
     }
 
     private void OnPrimarySourceChanged(object? sender, EventArgs e)
