@@ -167,8 +167,7 @@ internal sealed class AnnotationLayer : TemplatedControl
     {
         if (_drawingItem is IInputHandler handler && handler.GetDrawingPhase() == DrawingPhase.InProgress)
         {
-            handler.ResetInput();
-            _drawingItem = null;
+            CancelEditing();
         }
 
         HoverItem?.OnHoverChanged(false);

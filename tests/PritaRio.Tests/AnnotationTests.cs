@@ -132,6 +132,18 @@ public class AnnotationTests
     }
 
     [AvaloniaFact]
+    public void Changing_the_tool_mid_shape_drops_the_unfinished_shape()
+    {
+        var viewer = new Viewer();
+        viewer.Bar.ToolMode = AnnotationKind.Polygon;
+        viewer.Click(10, 10);
+        viewer.Click(14, 10);
+        viewer.Bar.ToolMode = AnnotationKind.Line;
+
+        Assert.Empty(viewer.Bar.Annotations);
+    }
+
+    [AvaloniaFact]
     public void Text_tool_places_typed_text_and_commits_on_enter()
     {
         var text = new Viewer().Draw<TextAnnotation>(AnnotationKind.Text, v =>
