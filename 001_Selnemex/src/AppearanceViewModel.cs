@@ -109,6 +109,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
     if (theme is null || Application.Current is null) return;
 
     Application.Current.RequestedThemeVariant = theme;
+    CurrentAppTheme = theme;
     SelectedAppTheme = theme;
   }
 
@@ -118,10 +119,13 @@ internal sealed partial class AppearanceViewModel : ObservableModel
 
     try
     {
-      // The requested theme is only reassigned when the selection differs from the theme captured
-      // at construction.
+      // The requested theme is only reassigned when the selection differs from the theme last
+      // applied.
       if (CurrentAppTheme != SelectedAppTheme)
+      {
         Application.Current.RequestedThemeVariant = SelectedAppTheme;
+        CurrentAppTheme = SelectedAppTheme;
+      }
 
       // A failed write is only logged; the error dialog below is reserved for failures while
       // applying the theme.

@@ -41,6 +41,11 @@ public class SettingsTests
         await ShellApplication.GetAppHost().StartAsync();
         Assert.Equal(ThemeVariant.Dark, Application.Current.ActualThemeVariant);
 
+        // Going back to the first theme in the same session applies it too.
+        settings.SelectedAppTheme = ThemeVariant.Light;
+        await settings.SaveSelectedThemeAsync();
+        Assert.Equal(ThemeVariant.Light, Application.Current.ActualThemeVariant);
+
         settings.SelectedAppTheme = ThemeVariant.Default;
         await settings.SaveSelectedThemeAsync();
     }
