@@ -147,9 +147,8 @@ internal static class BitArrayExtensions
             for (int i = 0; i < tmp.Length; i += 4)
             {
                 int h = (tmp[i] ? 8 : 0) + (tmp[i + 1] ? 4 : 0) + (tmp[i + 2] ? 2 : 0) + (tmp[i + 3] ? 1 : 0);
-                // The "X2" format writes two digits for each nibble, so every nibble produces a
-                // leading 0, e.g. "0A".
-                foo.Append(h.ToString("X2"));
+                // The "X" format writes one digit for each nibble, e.g. "A".
+                foo.Append(h.ToString("X"));
             }
             retVal = foo.ToString();
         }
