@@ -58,9 +58,18 @@ internal sealed class CompareConverter : IValueConverter
       return Evaluate(string.Compare(valueText, otherText, StringComparison.OrdinalIgnoreCase));
 
     // CompareTo can throw when the parameter is a different comparable type that could not be
-    // converted.
+    // converted; such a pair counts as unequal and has no ordering.
     if (value is IComparable comparable && parameter is IComparable)
-      return Evaluate(comparable.CompareTo(parameter));
+    {
+      try
+      {
+        return Evaluate(comparable.CompareTo(parameter));
+      }
+      catch (ArgumentException)
+      {
+        return GetMode() == CompareMode.NotEqual;
+      }
+    }
 
     // Reached only for non-comparable values; the result is plain equality whatever the mode, so
     // ordering modes also return equality here.
