@@ -340,6 +340,7 @@ internal sealed partial class DataGridDragDrop : AvaloniaObject
                     // The stored press args are passed instead of the current move args, so the
                     // drag payload reads the button state captured at the press. A right-button
                     // press therefore produces a payload with IsSecondaryButton set.
+                    SetDragRow(dataGrid, null);
                     StartDragAsync(dataGrid, originPoint);
                 }
             }
