@@ -77,6 +77,10 @@ internal sealed class FileDropBehavior : AvaloniaObject
 		// Dropping is switched on for the control as soon as a command is attached.
 		_ = c.SetValue(DragDrop.AllowDropProperty, true);
 
+		c.RemoveHandler(DragDrop.DragOverEvent, OnDragOver);
+		c.RemoveHandler(DragDrop.DropEvent, OnDrop);
+		c.RemoveHandler(DragDrop.DragLeaveEvent, OnDragLeave);
+
 		// Handlers are registered with handledEventsToo set to true, so they run even when a child
 		// has already handled the drag event.
 		c.AddHandler(
