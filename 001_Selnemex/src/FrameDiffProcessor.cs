@@ -30,8 +30,8 @@ internal sealed class FrameDiffProcessor(int kernelSize = 8) : IImageProcessor
             var rows = image1.Rows;
 
             // Both inputs must have four channels for BGRA2GRAY to accept them.
-            var gray1 = new OpenCvSharp.UMat();
-            var gray2 = new OpenCvSharp.UMat();
+            using var gray1 = new OpenCvSharp.UMat();
+            using var gray2 = new OpenCvSharp.UMat();
             OpenCvSharp.Cv2.CvtColor(image1, gray1, OpenCvSharp.ColorConversionCodes.BGRA2GRAY);
             OpenCvSharp.Cv2.CvtColor(image2, gray2, OpenCvSharp.ColorConversionCodes.BGRA2GRAY);
 
@@ -50,9 +50,9 @@ internal sealed class FrameDiffProcessor(int kernelSize = 8) : IImageProcessor
                     // Edge blocks are clipped: 100 columns with size 8 leaves a last block only 4
                     // columns wide.
                     var roi = new OpenCvSharp.Rect(x, y, Math.Min(kernelSize, cols - x), Math.Min(kernelSize, rows - y));
-                    var roiGray1 = new OpenCvSharp.UMat(gray1, roi);
-                    var roiGray2 = new OpenCvSharp.UMat(gray2, roi);
-                    var roiDiff = new OpenCvSharp.UMat();
+                    using var roiGray1 = new OpenCvSharp.UMat(gray1, roi);
+                    using var roiGray2 = new OpenCvSharp.UMat(gray2, roi);
+                    using var roiDiff = new OpenCvSharp.UMat();
                     OpenCvSharp.Cv2.Absdiff(roiGray1, roiGray2, roiDiff);
 
                     // Mean of the absolute gray difference, scaled to 0..1; 51 over a block gives
@@ -75,7 +75,8 @@ internal sealed class FrameDiffProcessor(int kernelSize = 8) : IImageProcessor
                     }
                     // Every pixel of the block receives the single block value, giving a blocky
                     // mask.
-                    resultImage[roi].SetTo(outputValue);
+                    using var roiResult = resultImage[roi];
+                    roiResult.SetTo(outputValue);
                 }
             }
 
