@@ -256,16 +256,19 @@ internal static class ImageAligner
             // warped template reaches left of or above the image. The cast truncates toward zero.
             int ox = Math.Max(0, (int)(-minX));
             int oy = Math.Max(0, (int)(-minY));
-            // The copy is clamped both to the image size and to what remains of combined past the
-            // offset.
-            int roiW = Math.Min(image.Width, combined.Width - ox);
-            int roiH = Math.Min(image.Height, combined.Height - oy);
+            // This is where the warped template starts inside the image when it lies right of or below it.
+            int dx = Math.Max(0, (int)minX);
+            int dy = Math.Max(0, (int)minY);
+            // The copy is clamped both to what remains of the image past its offset and to what
+            // remains of combined past its offset.
+            int roiW = Math.Min(image.Width - dx, combined.Width - ox);
+            int roiH = Math.Min(image.Height - dy, combined.Height - oy);
 
             // A non-positive size means there is no overlap, and templOut stays fully transparent.
             if (roiW > 0 && roiH > 0)
             {
                 Rect src = new Rect(ox, oy, roiW, roiH);
-                Rect dst = new Rect(0, 0, roiW, roiH);
+                Rect dst = new Rect(dx, dy, roiW, roiH);
                 using var src1 = new UMat(combined, src);
                 using var dst1 = new UMat(templOut, dst);
                 src1.CopyTo(dst1);
@@ -274,7 +277,8 @@ internal static class ImageAligner
         else
         {
             // ORIGINAL FRAME
-            templOut = new UMat(); combined.CopyTo(templOut);
+            templOut = new UMat();
+            Cv2.CopyMakeBorder(combined, templOut, Math.Max(0, (int)Math.Round(minY)), 0, Math.Max(0, (int)Math.Round(minX)), 0, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
             var img2 = new UMat();
 
             // Top padding is -minY and left padding is -minX. Bottom and right padding fill the
@@ -442,13 +446,15 @@ internal static class ImageAligner
 
             int ox = Math.Max(0, (int)(-minX));
             int oy = Math.Max(0, (int)(-minY));
-            int roiW = Math.Min(image.Width, combined.Width - ox);
-            int roiH = Math.Min(image.Height, combined.Height - oy);
+            int dx = Math.Max(0, (int)minX);
+            int dy = Math.Max(0, (int)minY);
+            int roiW = Math.Min(image.Width - dx, combined.Width - ox);
+            int roiH = Math.Min(image.Height - dy, combined.Height - oy);
 
             if (roiW > 0 && roiH > 0)
             {
                 Rect src = new Rect(ox, oy, roiW, roiH);
-                Rect dst = new Rect(0, 0, roiW, roiH);
+                Rect dst = new Rect(dx, dy, roiW, roiH);
 
                 using var srcMat = combined.GetMat(AccessFlag.READ);
                 using var dstMat = templOut.GetMat(AccessFlag.WRITE);
@@ -461,7 +467,8 @@ internal static class ImageAligner
         else
         {
             // ORIGINAL FRAME
-            templOut = new UMat(); combined.CopyTo(templOut);
+            templOut = new UMat();
+            Cv2.CopyMakeBorder(combined, templOut, Math.Max(0, (int)Math.Round(minY)), 0, Math.Max(0, (int)Math.Round(minX)), 0, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
             var img2 = new UMat();
 
             var shiftX = Math.Max(0, (int)Math.Round(-minY));
