@@ -110,8 +110,8 @@ internal sealed class ImageComparer : IDistanceCalculator, IDisposable
             }
         }
 
-        var bitmap = await ImageConverter2.LoadBitmapAsync(item.File, 256, true, cancellationToken);
-        var source = await ImageConversions.BitmapToUMatAsync(bitmap, 4, cancellationToken);
+        using var bitmap = await ImageConverter2.LoadBitmapAsync(item.File, 256, true, cancellationToken);
+        using var source = await ImageConversions.BitmapToUMatAsync(bitmap, 4, cancellationToken);
         var converted = ToBgr(source);
 
         // Scale down to max dimension 256
