@@ -58,12 +58,11 @@ internal sealed class ImageConverter
         var imageData = new byte[totalBytes];
         Marshal.Copy(mat.Data, imageData, 0, totalBytes);
 
-        // Channel order is passed as RGB/RGBA, not BGR/BGRA as produced by MagickImageToMat, so
-        // red and blue swap on a round trip through these two methods.
+        // Channel order is passed as BGR/BGRA, matching the order produced by MagickImageToMat.
         var map = channels switch
         {
-            3 => "RGB",
-            4 => "RGBA",
+            3 => "BGR",
+            4 => "BGRA",
             _ => throw new NotSupportedException($"Channels '{channels}' not supported.")
         };
 
@@ -120,8 +119,8 @@ internal sealed class ImageConverter
 
         var map = channels switch
         {
-            3 => "RGB",
-            4 => "RGBA",
+            3 => "BGR",
+            4 => "BGRA",
             _ => throw new NotSupportedException($"Channels '{channels}' not supported.")
         };
 
