@@ -92,24 +92,24 @@ internal sealed class ImageDiffProcessor(
                 case DiffMode.Euclidean:
                 {
                     using var tempSquare = new UMat();
-                    Cv2.Multiply(channel0, channel0, tempSquare);
+                    Cv2.Multiply(channel0, channel0, tempSquare, 1, MatType.CV_32FC1.Value);
 
                     using var temp2Square = new UMat();
-                    Cv2.Multiply(channel1, channel1, temp2Square);
+                    Cv2.Multiply(channel1, channel1, temp2Square, 1, MatType.CV_32FC1.Value);
 
                     using var temp3Square = new UMat();
-                    Cv2.Multiply(channel2, channel2, temp3Square);
+                    Cv2.Multiply(channel2, channel2, temp3Square, 1, MatType.CV_32FC1.Value);
 
                     using var temp4Square = new UMat();
-                    Cv2.Multiply(channel3, channel3, temp4Square);
+                    Cv2.Multiply(channel3, channel3, temp4Square, 1, MatType.CV_32FC1.Value);
 
                     using var squaredSum = new UMat();
                     Cv2.Add(tempSquare, temp2Square, squaredSum);
                     Cv2.Add(squaredSum, temp3Square, squaredSum);
                     Cv2.Add(squaredSum, temp4Square, squaredSum);
 
-                    // The squares are computed in the channel type, so byte values saturate at 255
-                    // before the sum and root.
+                    // The squares are computed as Float32, so they do not saturate before the sum
+                    // and root.
                     Cv2.Sqrt(squaredSum, resultMat);
                     break;
                 }
