@@ -235,15 +235,20 @@ internal static class ImageHelper
         }
 
         // The second test checks the base64 text itself for an SVG tag, so it only matches values
-        // stored without encoding; Convert.FromBase64String would then throw outside any try.
+        // stored without encoding; Convert.FromBase64String then throws and the call returns false.
         if (string.Equals(binaryValue.GetSecondValue(), "image/svg+xml", StringComparison.OrdinalIgnoreCase) || binaryValue.GetFirstValue().StartsWith("<svg ", StringComparison.OrdinalIgnoreCase))
         {
-            using var ms = new MemoryStream(Convert.FromBase64String(binaryValue.GetFirstValue()));
-            if (TryRenderSvg(ms, out Bitmap bitmap, width, height))
+            try
             {
-                result = bitmap;
-                return true;
+                using var ms = new MemoryStream(Convert.FromBase64String(binaryValue.GetFirstValue()));
+                if (TryRenderSvg(ms, out Bitmap bitmap, width, height))
+                {
+                    result = bitmap;
+                    return true;
+                }
             }
+            catch (FormatException)
+            { }
         }
 
         // Fallback
