@@ -237,7 +237,7 @@ internal sealed class ImageSelectionControl : Control
         double scale = Stretch switch
         {
             Stretch.None => 1.0,
-            Stretch.Fill => Math.Max(scaleX, scaleY),
+            Stretch.Fill => scaleX,
             Stretch.Uniform => Math.Min(scaleX, scaleY),
             Stretch.UniformToFill => Math.Max(scaleX, scaleY),
             _ => 1.0
@@ -250,8 +250,9 @@ internal sealed class ImageSelectionControl : Control
             StretchDirection.DownOnly when scale > 1.0 => 1.0,
             _ => scale
         };
+        double scaleV = Stretch == Stretch.Fill ? ClampToDirection(scaleY) : scale;
         double scaledWidth = imageSize.Width * scale;
-        double scaledHeight = imageSize.Height * scale;
+        double scaledHeight = imageSize.Height * scaleV;
         // The image is centred, so these offsets go negative when the scaled image is larger than
         // the control.
         double offsetX = (bounds.Width - scaledWidth) / 2.0;
@@ -260,9 +261,9 @@ internal sealed class ImageSelectionControl : Control
         // A 200-pixel image drawn at scale 0.5 in a 150-wide control has offsetX 25, so a
         // selection at X 75 maps to pixel (75 - 25) / 0.5 = 100.
         double x = (selection.X - offsetX) / scale;
-        double y = (selection.Y - offsetY) / scale;
+        double y = (selection.Y - offsetY) / scaleV;
         double width = selection.Width / scale;
-        double height = selection.Height / scale;
+        double height = selection.Height / scaleV;
 
         // The origin is clamped before the size, so width and height are limited to what is left
         // of the image past the clamped origin.
@@ -313,7 +314,7 @@ internal sealed class ImageSelectionControl : Control
         double scaleY = maxHeight / imageSize.Height;
         double scale = Stretch switch
         {
-            Stretch.Fill => Math.Max(scaleX, scaleY),
+            Stretch.Fill => scaleX,
             Stretch.Uniform => Math.Min(scaleX, scaleY),
             Stretch.UniformToFill => Math.Max(scaleX, scaleY),
             _ => 1.0
@@ -326,7 +327,7 @@ internal sealed class ImageSelectionControl : Control
         };
 
         double width = imageSize.Width * scale;
-        double height = imageSize.Height * scale;
+        double height = imageSize.Height * (Stretch == Stretch.Fill ? ClampToDirection(scaleY) : scale);
 
         return new Size(width, height);
     }
@@ -352,7 +353,7 @@ internal sealed class ImageSelectionControl : Control
             double scale = Stretch switch
             {
                 Stretch.None => 1.0,
-                Stretch.Fill => Math.Max(scaleX, scaleY),
+                Stretch.Fill => scaleX,
                 Stretch.Uniform => Math.Min(scaleX, scaleY),
                 Stretch.UniformToFill => Math.Max(scaleX, scaleY),
                 _ => 1.0
@@ -364,7 +365,8 @@ internal sealed class ImageSelectionControl : Control
                 _ => scale
             };
 
-            Size scaledSize = new(imageSize.Width * scale, imageSize.Height * scale);
+            Size scaledSize = new(imageSize.Width * scale,
+                imageSize.Height * (Stretch == Stretch.Fill ? ClampToDirection(scaleY) : scale));
             double offsetX = (boundsSize.Width - scaledSize.Width) / 2.0;
             double offsetY = (boundsSize.Height - scaledSize.Height) / 2.0;
             // The image is drawn centred in the bounds; it can spill past the bounds when the
@@ -394,6 +396,16 @@ internal sealed class ImageSelectionControl : Control
     private void ExecuteClearSelection()
     {
         ClearSelection();
+    }
+
+    private double ClampToDirection(double scale)
+    {
+        return StretchDirection switch
+        {
+            StretchDirection.UpOnly when scale < 1.0 => 1.0,
+            StretchDirection.DownOnly when scale > 1.0 => 1.0,
+            _ => scale
+        };
     }
 
     private void OnBoundsChanged(Rect bounds)
