@@ -10,7 +10,7 @@ internal static class JsonCanonicalizer
     /// </summary>
     public static string ToCanonicalJson(JsonNode? node)
     {
-        return SortObject(node)!.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
+        return SortObject(node)?.ToJsonString(new JsonSerializerOptions { WriteIndented = false }) ?? "null";
     }
 
     private static JsonNode? SortObject(JsonNode? node)
