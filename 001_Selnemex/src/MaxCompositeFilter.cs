@@ -28,21 +28,29 @@ internal sealed class MaxCompositeFilter(IEnumerable<IImageProcessor> processors
 
             // Starts all zero, so the result is exactly the maximum over the processors' masks.
             var umb = new UMat(src.Size(), MatType.CV_8UC1, Scalar.All(0));
-            foreach (var processor in _processors)
+            try
             {
-                // early on Cancel requests are fine
+                foreach (var processor in _processors)
+                {
+                    // early on Cancel requests are fine
+                    ct.ThrowIfCancellationRequested();
+
+                    using var mask = await processor.ProcessImageAsync(src, scratch, sigma, binarize, ct);
+
+                    // Each mask must match the source size and 8-bit single-channel type for Max into
+                    // the accumulator.
+                    Cv2.Max(umb, mask, umb); // union
+                }
+
+                // late Cancelation requests allow the most
+                // that the Task can produce
                 ct.ThrowIfCancellationRequested();
-
-                var mask = await processor.ProcessImageAsync(src, scratch, sigma, binarize, ct);
-
-                // Each mask must match the source size and 8-bit single-channel type for Max into
-                // the accumulator.
-                Cv2.Max(umb, mask, umb); // union
             }
-
-            // late Cancelation requests allow the most
-            // that the Task can produce
-            ct.ThrowIfCancellationRequested();
+            catch
+            {
+                umb.Dispose();
+                throw;
+            }
             if (!binarize)
             {
                 return umb;
@@ -51,6 +59,7 @@ internal sealed class MaxCompositeFilter(IEnumerable<IImageProcessor> processors
             var thresholded = new UMat();
             // Turns every non-zero pixel of the union into 255.
             Cv2.Threshold(umb, thresholded, 0, 255, ThresholdTypes.Binary);
+            umb.Dispose();
             return thresholded;
         }, ct).ConfigureAwait(false);
 
