@@ -36,6 +36,31 @@ internal sealed class RevealImageControl : TemplatedControl
     private DispatcherTimer? _debounceTimer;
     private readonly EventHandler _debounceTickHandler;
 
+    static RevealImageControl()
+    {
+        // Changes to the reveal amount or to either source all go through RequestUpdate, so they
+        // follow the debounce setting.
+        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(RevealProperty.Changed,
+            (control, _) => control.RequestUpdate());
+
+        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(BeforeSourceProperty.Changed,
+            (control, _) => control.RequestUpdate());
+
+        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(AfterSourceProperty.Changed,
+            (control, _) => control.RequestUpdate());
+
+        // This only changes a timer that already exists. A timer created later reads the current
+        // DebounceInterval itself.
+        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(DebounceIntervalProperty.Changed,
+            (control, _) =>
+            {
+                if (control._debounceTimer != null)
+                {
+                    control._debounceTimer.Interval = control.DebounceInterval;
+                }
+            });
+    }
+
     public RevealImageControl()
     {
         _debounceTickHandler = new EventHandler(OnDebounceTimerTick);
@@ -86,27 +111,6 @@ internal sealed class RevealImageControl : TemplatedControl
     protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
     {
         base.OnApplyTemplate(e);
-        // Changes to the reveal amount or to either source all go through RequestUpdate, so they
-        // follow the debounce setting.
-        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(RevealProperty.Changed,
-            (control, _) => control.RequestUpdate());
-
-        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(BeforeSourceProperty.Changed,
-            (control, _) => control.RequestUpdate());
-
-        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(AfterSourceProperty.Changed,
-            (control, _) => control.RequestUpdate());
-
-        // This only changes a timer that already exists. A timer created later reads the current
-        // DebounceInterval itself.
-        AvaloniaObjectExtensions.AddClassHandler<RevealImageControl>(DebounceIntervalProperty.Changed,
-            (control, _) =>
-            {
-                if (control._debounceTimer != null)
-                {
-                    control._debounceTimer.Interval = control.DebounceInterval;
-                }
-            });
 
         // The first composite is built at once, without waiting for the debounce timer.
         UpdateComposite();
