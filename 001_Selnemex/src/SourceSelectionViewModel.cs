@@ -60,6 +60,13 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
         if (Kind == ComparisonKind.Comparison)
         {
             ActiveSource = ComparisonSource;
+            try
+            {
+                await RefreshPropertiesAsync(default);
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 
