@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 
@@ -25,8 +26,14 @@ internal static class StringReaderExtensions
             }
             else
             {
-                // A mismatch restarts matching, yet this char may begin the marker anew.
-                toReadToPos = 0;
+                // A mismatch falls back to the longest shorter marker prefix that this char can still extend.
+                string before = result.ToString(0, result.Length - 1);
+                int k = toReadToPos - 1;
+                while (k > 0 && !(toReadTo[k] == c && before.EndsWith(toReadTo[..k], StringComparison.Ordinal)))
+                {
+                    k--;
+                }
+                toReadToPos = Math.Max(k, 0);
                 if (c == toReadTo[toReadToPos])
                 {
                     if (toReadToPos == toReadTo.Length - 1)
