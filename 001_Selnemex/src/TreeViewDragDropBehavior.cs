@@ -282,6 +282,7 @@ internal sealed partial class TreeViewDragDropBehavior : AvaloniaObject {
                     // (108,58) gives (8,8) and does not.
                     if (Math.Abs(delta.X) > 10 || Math.Abs(delta.Y) > 10) {
                         // Not awaited. BeginDragAsync is async void and logs its own failures.
+                        SetPendingPressArgs(treeView, null);
                         BeginDragAsync(treeView, pressArgs);
                     }
                 }
