@@ -34,7 +34,7 @@ internal sealed class VersionManifestDownloader : ITokenLoader
             _httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(userAgentName, userAgentVersion.ToString()));
 
         if (!string.IsNullOrEmpty(userAgentUrl))
-            _httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("+", userAgentUrl));
+            _httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue($"(+{userAgentUrl})"));
 
         if (!string.IsNullOrEmpty(userAgentOs))
             _httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue($"({userAgentOs}; {RuntimeInformation.FrameworkDescription})"));
