@@ -114,14 +114,14 @@ internal sealed class SsimMapProcessor : IImageProcessor
             // within one block's work and throws OperationCanceledException.
             cancelToken.ThrowIfCancellationRequested();
             double value;
-            OpenCvSharp.UMat sourceGray = new OpenCvSharp.UMat();
+            using OpenCvSharp.UMat sourceGray = new OpenCvSharp.UMat();
             // BGRA2GRAY needs 4-channel input. Sources with another channel count make this call
             // fail.
             OpenCvSharp.Cv2.CvtColor(
                 source,
                 sourceGray,
                 OpenCvSharp.ColorConversionCodes.BGRA2GRAY);
-            OpenCvSharp.UMat referenceGray = new OpenCvSharp.UMat();
+            using OpenCvSharp.UMat referenceGray = new OpenCvSharp.UMat();
             OpenCvSharp.Cv2.CvtColor(
                 reference,
                 referenceGray,
@@ -135,7 +135,7 @@ internal sealed class SsimMapProcessor : IImageProcessor
             }
             int cols = sourceGray.Cols;
             int rows = sourceGray.Rows;
-            OpenCvSharp.UMat map = new OpenCvSharp.UMat(rows, cols, OpenCvSharp.MatType.CV_32F, OpenCvSharp.Scalar.All(0));
+            using OpenCvSharp.UMat map = new OpenCvSharp.UMat(rows, cols, OpenCvSharp.MatType.CV_32F, OpenCvSharp.Scalar.All(0));
             // thresholdPercent is a percentage, so 20 becomes 0.2 and is compared against 1 -
             // ssim.
             double threshold = thresholdPercent / 100.0;
@@ -155,28 +155,28 @@ internal sealed class SsimMapProcessor : IImageProcessor
                         y,
                         System.Math.Min(owner.blockSize, cols - x),
                         System.Math.Min(owner.blockSize, rows - y));
-                    OpenCvSharp.UMat sourceBlock = new OpenCvSharp.UMat(
+                    using OpenCvSharp.UMat sourceBlock = new OpenCvSharp.UMat(
                         sourceGray,
                         block);
-                    OpenCvSharp.UMat referenceBlock = new OpenCvSharp.UMat(
+                    using OpenCvSharp.UMat referenceBlock = new OpenCvSharp.UMat(
                         referenceGray,
                         block);
                     OpenCvSharp.Scalar sourceMean = OpenCvSharp.Cv2.Mean(sourceBlock);
                     OpenCvSharp.Scalar referenceMean = OpenCvSharp.Cv2.Mean(referenceBlock);
-                    OpenCvSharp.UMat sourceFloat = new OpenCvSharp.UMat();
-                    OpenCvSharp.UMat referenceFloat = new OpenCvSharp.UMat();
+                    using OpenCvSharp.UMat sourceFloat = new OpenCvSharp.UMat();
+                    using OpenCvSharp.UMat referenceFloat = new OpenCvSharp.UMat();
                     // Converting to float before subtracting the mean keeps negative deviations.
                     // On 8-bit data they would saturate to 0.
                     sourceBlock.ConvertTo(sourceFloat, OpenCvSharp.MatType.CV_32F);
                     referenceBlock.ConvertTo(referenceFloat, OpenCvSharp.MatType.CV_32F);
-                    OpenCvSharp.UMat sourceCentered = new OpenCvSharp.UMat();
+                    using OpenCvSharp.UMat sourceCentered = new OpenCvSharp.UMat();
                     OpenCvSharp.Cv2.Subtract(
                         sourceFloat,
                         new OpenCvSharp.Scalar(
                             sourceMean.
                             Val0),
                         sourceCentered);
-                    OpenCvSharp.UMat referenceCentered = new OpenCvSharp.UMat();
+                    using OpenCvSharp.UMat referenceCentered = new OpenCvSharp.UMat();
                     OpenCvSharp.Cv2.Subtract(
                         referenceFloat,
                         new OpenCvSharp.Scalar(
@@ -185,17 +185,20 @@ internal sealed class SsimMapProcessor : IImageProcessor
                         referenceCentered);
                     double c1 = 0.0001;
                     double c2 = 0.0009;
+                    using var sourceSquared = sourceCentered.Mul(
+                            sourceCentered);
                     double sourceVariance = OpenCvSharp.Cv2.Mean(
-                        sourceCentered.Mul(
-                            sourceCentered)).
+                        sourceSquared).
                         Val0;
+                    using var referenceSquared = referenceCentered.Mul(
+                            referenceCentered);
                     double referenceVariance = OpenCvSharp.Cv2.Mean(
-                        referenceCentered.Mul(
-                            referenceCentered)).
+                        referenceSquared).
                         Val0;
+                    using var crossProduct = sourceCentered.Mul(
+                            referenceCentered);
                     double covariance = OpenCvSharp.Cv2.Mean(
-                        sourceCentered.Mul(
-                            referenceCentered)).
+                        crossProduct).
                         Val0;
                     // Standard SSIM formula applied to one whole block: means, variances and
                     // covariance come from all pixels of the block and are not Gaussian-weighted.
