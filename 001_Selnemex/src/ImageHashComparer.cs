@@ -62,7 +62,7 @@ internal sealed class ImageHashComparer : IDistanceCalculator
 
         // Loading happens outside the lock because await cannot occur inside a lock; two callers
         // may both load, and the recheck below keeps only the first result.
-        var bitmap = await ImageConverter2.LoadBitmapAsync(item.File, null, true, ct);
+        using var bitmap = await ImageConverter2.LoadBitmapAsync(item.File, null, true, ct);
 
         lock (loadLock)
         {
@@ -93,7 +93,7 @@ internal sealed class ImageHashComparer : IDistanceCalculator
                 return;
         }
 
-        var bitmap = await ImageConverter2.LoadBitmapAsync(item.File, null, true, ct);
+        using var bitmap = await ImageConverter2.LoadBitmapAsync(item.File, null, true, ct);
         // The 64-bit hash is stored in little-endian byte order on every platform, so stored bytes
         // compare the same regardless of host.
         byte[] hash = BitConverter.GetBytes(XxHash64.HashToUInt64(BitmapToBytes(bitmap)));
