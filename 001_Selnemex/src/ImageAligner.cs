@@ -283,12 +283,12 @@ internal static class ImageAligner
 
             // Top padding is -minY and left padding is -minX. Bottom and right padding fill the
             // rest up to newSize, so the image sits in the warped template's frame.
-            int shiftX = Math.Max(0, (int)Math.Round(-minY));
-            int shiftY = Math.Max(0, newSize.Height - image.Height - shiftX);
-            int shiftX2 = Math.Max(0, (int)Math.Round(-minX));
-            int shiftY2 = Math.Max(0, newSize.Width - image.Width - shiftX2);
+            int padTop = Math.Max(0, (int)Math.Round(-minY));
+            int padBottom = Math.Max(0, newSize.Height - image.Height - padTop);
+            int padLeft = Math.Max(0, (int)Math.Round(-minX));
+            int padRight = Math.Max(0, newSize.Width - image.Width - padLeft);
 
-            Cv2.CopyMakeBorder(image, img2, shiftX, shiftY, shiftX2, shiftY2, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
+            Cv2.CopyMakeBorder(image, img2, padTop, padBottom, padLeft, padRight, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
             imageOut = img2;
         }
 
@@ -471,14 +471,14 @@ internal static class ImageAligner
             Cv2.CopyMakeBorder(combined, templOut, Math.Max(0, (int)Math.Round(minY)), 0, Math.Max(0, (int)Math.Round(minX)), 0, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
             var img2 = new UMat();
 
-            var shiftX = Math.Max(0, (int)Math.Round(-minY));
+            var padTop = Math.Max(0, (int)Math.Round(-minY));
             // The bottom and right padding are clamped at zero, so they never go negative when the
             // image is larger than the warped frame.
-            var shiftY = Math.Max(0, (int)Math.Round((double)newSize.Height - image.Height - shiftX));
-            var shiftX2 = Math.Max(0, (int)Math.Round(-minX));
-            var shiftY2 = Math.Max(0, (int)Math.Round((double)newSize.Width - image.Width - shiftX2));
+            var padBottom = Math.Max(0, (int)Math.Round((double)newSize.Height - image.Height - padTop));
+            var padLeft = Math.Max(0, (int)Math.Round(-minX));
+            var padRight = Math.Max(0, (int)Math.Round((double)newSize.Width - image.Width - padLeft));
 
-            Cv2.CopyMakeBorder(image, img2, shiftX, shiftY, shiftX2, shiftY2, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
+            Cv2.CopyMakeBorder(image, img2, padTop, padBottom, padLeft, padRight, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
             imageOut = img2;
         }
 
