@@ -92,10 +92,10 @@ internal static class ImageOps
         Cv2.ExtractChannel(m2, alphaSrcChan, 3); // 1 channel
 
         using var alphaAdjusted = new UMat();
-        // Scales the 8-bit source alpha into a float weight. With alphaIntensity = 255, a source
+        // Scales the 8-bit source alpha into a float weight. With alphaIntensity = 1, a source
         // alpha of 128 gives about 0.502. With alphaIntensity = 0 the expected render passes
         // through unchanged.
-        alphaSrcChan.ConvertTo(alphaAdjusted, MatType.CV_32FC1, alphaIntensity / 255.0); // 1 channel, values in [0, alphaIntensity / 255]
+        alphaSrcChan.ConvertTo(alphaAdjusted, MatType.CV_32FC1, alphaIntensity / 255.0); // 1 channel, values in [0, alphaIntensity]
 
         using var alphaChan = new UMat();
         // Replicates the weight across three channels so that Multiply can apply it to the BGR
