@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 internal sealed class ItemsEventArgs : EventArgs {
     private IReadOnlyList<IDescribed> _items;
     public ItemsEventArgs(IEnumerable<IDescribed> items) {
@@ -14,18 +11,5 @@ internal sealed class ItemsEventArgs : EventArgs {
 
     public void SetItems(IReadOnlyList<IDescribed> items) {
         this._items = items;
-    }
-}
-
-internal sealed class HandlerDispatcher {
-    /// <summary>
-    /// Target must be the expected view model or the cast throws; args is ignored.
-    /// </summary>
-    public static void RunFirstHandler(object target, object args) {
-        ((ComparisonViewModel2)target).SwapSourcesAsync();
-    }
-
-    public static void RunSecondHandler(object target, object args) {
-        ((SearchViewModel)target).ToggleShowUnmatched();
     }
 }

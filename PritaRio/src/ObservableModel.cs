@@ -1,0 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+internal class ObservableModel : ObservableObject
+{
+}
