@@ -475,11 +475,11 @@ internal sealed partial class ActionBar : UserControl
         var documentCommands = DryIoc.Resolver.Resolve<IDocumentCommands>(ShellApplication.GetContainer(), DryIoc.IfUnresolved.ReturnDefault);
         if (documentCommands is not null)
         {
-            // The closed handler is the one that refreshes the primary source, and the changed
+            // The active-document handler refreshes the primary source, and the default-document
             // handler refreshes the secondary one. Each handler resolves the service again rather
             // than keeping this reference.
-            documentCommands.AddClosedHandler(OnPrimarySourceChanged);
-            documentCommands.AddChangedHandler(OnSecondarySourceChanged);
+            documentCommands.AddActiveDocumentChangedHandler(OnPrimarySourceChanged);
+            documentCommands.AddDefaultDocumentChangedHandler(OnSecondarySourceChanged);
         }
 
         // handledEventsToo is false, so a press the button has already marked handled never

@@ -17,9 +17,9 @@ internal sealed class ComparePageOrchestrator : IDocumentCommands
     private IDocumentItem? _activeDocument;
     private IDocumentItem? _defaultDocument;
 
-    private EventHandler? _activeChanged;
-    private EventHandler? _closed;
-    private EventHandler? _changed;
+    private EventHandler? _currentDocumentChanged;
+    private EventHandler? _activeDocumentChanged;
+    private EventHandler? _defaultDocumentChanged;
 
     public IDocumentItem GetCurrentDocument() => _currentDocument!;
 
@@ -27,45 +27,45 @@ internal sealed class ComparePageOrchestrator : IDocumentCommands
 
     public IDocumentItem GetDefaultDocument() => _defaultDocument!;
 
-    public void AddActiveChangedHandler(EventHandler handler) => _activeChanged += handler;
+    public void AddCurrentDocumentChangedHandler(EventHandler handler) => _currentDocumentChanged += handler;
 
-    public void RemoveActiveChangedHandler(EventHandler handler) => _activeChanged -= handler;
+    public void RemoveCurrentDocumentChangedHandler(EventHandler handler) => _currentDocumentChanged -= handler;
 
-    public void AddClosedHandler(EventHandler handler) => _closed += handler;
+    public void AddActiveDocumentChangedHandler(EventHandler handler) => _activeDocumentChanged += handler;
 
-    public void RemoveClosedHandler(EventHandler handler) => _closed -= handler;
+    public void RemoveActiveDocumentChangedHandler(EventHandler handler) => _activeDocumentChanged -= handler;
 
-    public void AddChangedHandler(EventHandler handler) => _changed += handler;
+    public void AddDefaultDocumentChangedHandler(EventHandler handler) => _defaultDocumentChanged += handler;
 
-    public void RemoveChangedHandler(EventHandler handler) => _changed -= handler;
+    public void RemoveDefaultDocumentChangedHandler(EventHandler handler) => _defaultDocumentChanged -= handler;
 
     /// <summary>
     /// Sets the current (selected) document.
     /// </summary>
-    public Task CloseDocument(IDocumentItem document)
+    public Task SetCurrentDocument(IDocumentItem document)
     {
         _currentDocument = document;
-        _activeChanged?.Invoke(this, EventArgs.Empty);
+        _currentDocumentChanged?.Invoke(this, EventArgs.Empty);
         return Task.CompletedTask;
     }
 
     /// <summary>
     /// Sets the active document, source 1.
     /// </summary>
-    public Task SaveDocument(IDocumentItem document)
+    public Task SetActiveDocument(IDocumentItem document)
     {
         _activeDocument = document;
-        _closed?.Invoke(this, EventArgs.Empty);
+        _activeDocumentChanged?.Invoke(this, EventArgs.Empty);
         return Task.CompletedTask;
     }
 
     /// <summary>
     /// Sets the default document, source 2.
     /// </summary>
-    public Task RevertDocument(IDocumentItem document)
+    public Task SetDefaultDocument(IDocumentItem document)
     {
         _defaultDocument = document;
-        _changed?.Invoke(this, EventArgs.Empty);
+        _defaultDocumentChanged?.Invoke(this, EventArgs.Empty);
         return Task.CompletedTask;
     }
 

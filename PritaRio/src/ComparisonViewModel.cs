@@ -36,9 +36,9 @@ internal sealed partial class ComparisonViewModel : ObservableModel
         _comparePageOrchestrator = comparePageOrchestrator ?? throw new ArgumentNullException(nameof(comparePageOrchestrator));
         // Handlers are attached before the three source contexts are built, so an event raised
         // during construction finds those contexts still null.
-        _comparePageOrchestrator.AddActiveChangedHandler(LoadSelectedSource);
-        _comparePageOrchestrator.AddClosedHandler(LoadSource1);
-        _comparePageOrchestrator.AddChangedHandler(LoadSource2);
+        _comparePageOrchestrator.AddCurrentDocumentChangedHandler(LoadSelectedSource);
+        _comparePageOrchestrator.AddActiveDocumentChangedHandler(LoadSource1);
+        _comparePageOrchestrator.AddDefaultDocumentChangedHandler(LoadSource2);
         // Each context comes from the factory with its own ComparisonKind, giving three separate
         // instances.
         SelectedFileContext = contextFactory.Invoke(ComparisonKind.Selected);

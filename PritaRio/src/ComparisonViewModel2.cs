@@ -230,8 +230,8 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
 
         // Table sides follow the active document when one is closed, and SVG sides follow the
         // default document when documents change.
-        _documentCommands.AddClosedHandler(OnDocumentClosed);
-        _documentCommands.AddChangedHandler(OnDocumentChanged);
+        _documentCommands.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
+        _documentCommands.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
         
         // Order matters. The first side becomes Table while the second kind is still null, so no
         // exclusivity adjustment runs. Then the second side becomes SVG, which does not clash with
@@ -482,7 +482,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
         }
     }
 
-    private void OnDocumentClosed(object? sender, EventArgs e)
+    private void OnActiveDocumentChanged(object? sender, EventArgs e)
     {
         // Only Table sides are refreshed; TwoD sources come from their comparison and are left
         // untouched.
@@ -497,7 +497,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
         }
     }
 
-    private void OnDocumentChanged(object? sender, EventArgs e)
+    private void OnDefaultDocumentChanged(object? sender, EventArgs e)
     {
         if (FirstKind is ComparisonKind.SVG)
         {

@@ -239,15 +239,15 @@ internal interface IDocumentCommands
   IDocumentItem GetCurrentDocument();
   IDocumentItem GetActiveDocument();
   IDocumentItem GetDefaultDocument();
-  void AddActiveChangedHandler(EventHandler handler);
-  void RemoveActiveChangedHandler(EventHandler handler);
-  void AddClosedHandler(EventHandler handler);
-  void RemoveClosedHandler(EventHandler handler);
-  void AddChangedHandler(EventHandler handler);
-  void RemoveChangedHandler(EventHandler handler);
-  Task CloseDocument(IDocumentItem document);
-  Task SaveDocument(IDocumentItem document);
-  Task RevertDocument(IDocumentItem document);
+  void AddCurrentDocumentChangedHandler(EventHandler handler);
+  void RemoveCurrentDocumentChangedHandler(EventHandler handler);
+  void AddActiveDocumentChangedHandler(EventHandler handler);
+  void RemoveActiveDocumentChangedHandler(EventHandler handler);
+  void AddDefaultDocumentChangedHandler(EventHandler handler);
+  void RemoveDefaultDocumentChangedHandler(EventHandler handler);
+  Task SetCurrentDocument(IDocumentItem document);
+  Task SetActiveDocument(IDocumentItem document);
+  Task SetDefaultDocument(IDocumentItem document);
   Task<FluentResults.Result<OpenCvSharp.UMat>> GenerateMaskSafe(IDocumentItem document, OpenCvSharp.UMat input, CancellationToken cancellationToken);
 }
 

@@ -55,8 +55,8 @@ internal sealed partial class FileImportViewModel : ObservableModel {
         _imageDataFactory = imageDataFactory ?? throw new ArgumentNullException(nameof(imageDataFactory));
 
         // Subscribes for the lifetime of this view model; nothing here removes the handlers.
-        _appState.AddClosedHandler(WhenApplicationChanging);
-        _appState.AddChangedHandler(WhenApplicationChanged);
+        _appState.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
+        _appState.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
     }
 
     [RelayCommand]
@@ -95,7 +95,7 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     /// Keeps the local copy of the first source in step with the application state each time that
     /// state raises this event.
     /// </summary>
-    private async void WhenApplicationChanging(object? sender, EventArgs args) {
+    private async void OnActiveDocumentChanged(object? sender, EventArgs args) {
         OrchestratorSource1 = _appState.GetActiveDocument();
     }
 
@@ -103,7 +103,7 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     /// Keeps the local copy of the second source in step with the application state each time that
     /// state raises this event.
     /// </summary>
-    private async void WhenApplicationChanged(object? sender, EventArgs args) {
+    private async void OnDefaultDocumentChanged(object? sender, EventArgs args) {
         OrchestratorSource2 = _appState.GetDefaultDocument();
     }
 
@@ -159,10 +159,10 @@ internal sealed partial class FileImportViewModel : ObservableModel {
         // Removing an item that is set as a comparison source clears that slot. Both checks run,
         // so an item set as both sources clears both.
         if (_appState.GetActiveDocument() == fileToRemove!.BackingSource) {
-            await _appState.SaveDocument(null);
+            await _appState.SetActiveDocument(null);
         }
         if (_appState.GetDefaultDocument() == fileToRemove!.BackingSource) {
-            await _appState.RevertDocument(null);
+            await _appState.SetDefaultDocument(null);
         }
     }
 
@@ -207,9 +207,9 @@ internal sealed partial class FileImportViewModel : ObservableModel {
         // fills the second, and later images only join the list.
         Files.Add(file);
         if (_appState.GetActiveDocument() == null) {
-            await _appState.SaveDocument(file.BackingSource);
+            await _appState.SetActiveDocument(file.BackingSource);
         } else if (_appState.GetDefaultDocument() == null) {
-            await _appState.RevertDocument(file.BackingSource);
+            await _appState.SetDefaultDocument(file.BackingSource);
         }
 
         return true;
@@ -220,17 +220,17 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     /// null.
     /// </summary>
     async partial void OnSelectedFileChanged(ImageItemViewModel? oldValue, ImageItemViewModel? newValue) {
-        await _appState.CloseDocument(newValue?.BackingSource);
+        await _appState.SetCurrentDocument(newValue?.BackingSource);
     }
 
     [RelayCommand]
     public async Task SetFileAsSource1(ImageItemViewModel? fileToRemove) {
-        await _appState.SaveDocument(fileToRemove?.BackingSource);
+        await _appState.SetActiveDocument(fileToRemove?.BackingSource);
     }
 
     [RelayCommand]
     public async Task SetFileAsSource2(ImageItemViewModel? fileToRemove) {
-        await _appState.RevertDocument(fileToRemove?.BackingSource);
+        await _appState.SetDefaultDocument(fileToRemove?.BackingSource);
     }
 
     /// <summary>
@@ -282,9 +282,9 @@ internal sealed partial class FileImportViewModel : ObservableModel {
             // two entries.
             Files.Add(file);
             if (_appState.GetActiveDocument() == null) {
-                await _appState.SaveDocument(file.BackingSource);
+                await _appState.SetActiveDocument(file.BackingSource);
             } else if (_appState.GetDefaultDocument() == null) {
-                await _appState.RevertDocument(file.BackingSource);
+                await _appState.SetDefaultDocument(file.BackingSource);
             }
         } catch (Exception) {
         }

@@ -35,8 +35,8 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
     // The title is translated once at construction and is not refreshed if the language changes
     // later.
     Label = LocalizationManager.GetDefaultInstance().Translate(EmbeddedStrings.Lookup(-628548882));
-    this.documentCommands.AddClosedHandler(OnDocumentClosed);
-    this.documentCommands.AddChangedHandler(OnDocumentChanged);
+    this.documentCommands.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
+    this.documentCommands.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
     // Starts with an empty processor so Source is never null after construction.
     Source = this.createProcessor(null, string.Empty, string.Empty);
 
@@ -120,9 +120,9 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
   }
 
   /// <summary>
-  /// Closing a document only re-reads the active document; the second source is left as it is.
+  /// A new active document only re-reads the active document; the second source is left as it is.
   /// </summary>
-  private async void OnDocumentClosed(object? sender, EventArgs e)
+  private async void OnActiveDocumentChanged(object? sender, EventArgs e)
   {
     OrchestratorSource1 = documentCommands.GetActiveDocument();
   }
@@ -130,16 +130,16 @@ internal sealed partial class PageViewModel : ObservableModel, IOwnerSource
   /// <summary>
   /// Any document change re-reads only the default document; the first source is left as it is.
   /// </summary>
-  private async void OnDocumentChanged(object? sender, EventArgs e)
+  private async void OnDefaultDocumentChanged(object? sender, EventArgs e)
   {
     OrchestratorSource2 = documentCommands.GetDefaultDocument();
   }
 
   [RelayCommand]
-  public async Task SetFileAsSource1Async(ImageItemViewModel? item) => await documentCommands.SaveDocument(item?.BackingSource);
+  public async Task SetFileAsSource1Async(ImageItemViewModel? item) => await documentCommands.SetActiveDocument(item?.BackingSource);
 
   [RelayCommand]
-  public async Task SetFileAsSource2Async(ImageItemViewModel? item) => await documentCommands.RevertDocument(item?.BackingSource);
+  public async Task SetFileAsSource2Async(ImageItemViewModel? item) => await documentCommands.SetDefaultDocument(item?.BackingSource);
 
   /// <summary>
   /// Any dirty notification reloads whatever is currently the first source, not necessarily the

@@ -35,9 +35,9 @@ internal sealed partial class SourceItemViewModel : ObservableModel {
 
         // The handlers are registered before Kind is assigned, so each one checks Kind on every
         // call, and only the event that fits the slot kind reloads Source.
-        this.documentCommands.AddActiveChangedHandler(OnCurrentDocumentChanged);
-        this.documentCommands.AddClosedHandler(OnDocumentClosed);
-        this.documentCommands.AddChangedHandler(OnDocumentsChanged);
+        this.documentCommands.AddCurrentDocumentChangedHandler(OnCurrentDocumentChanged);
+        this.documentCommands.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
+        this.documentCommands.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
         Kind = kind;
         // The constructor sets Kind before calling this, so OnKindChanged has already passed the
         // slot kind to PropertiesContext.
@@ -86,13 +86,13 @@ internal sealed partial class SourceItemViewModel : ObservableModel {
         }
     }
 
-    private async void OnDocumentClosed(object? sender, EventArgs e) {
+    private async void OnActiveDocumentChanged(object? sender, EventArgs e) {
         if (Kind == ComparisonKind.Source1) {
             Source = documentCommands.GetActiveDocument();
         }
     }
 
-    private async void OnDocumentsChanged(object? sender, EventArgs e) {
+    private async void OnDefaultDocumentChanged(object? sender, EventArgs e) {
         if (Kind == ComparisonKind.Source2) {
             Source = documentCommands.GetDefaultDocument();
         }
@@ -158,11 +158,11 @@ internal sealed partial class SourceItemViewModel : ObservableModel {
     [RelayCommand]
     public async Task ClearSourceItemAsync() {
         if (Kind == ComparisonKind.Selected) {
-            await documentCommands.CloseDocument(null);
+            await documentCommands.SetCurrentDocument(null);
         } else if (Kind == ComparisonKind.Source1) {
-            await documentCommands.SaveDocument(null);
+            await documentCommands.SetActiveDocument(null);
         } else if (Kind == ComparisonKind.Source2) {
-            await documentCommands.RevertDocument(null);
+            await documentCommands.SetDefaultDocument(null);
         }
     }
 
@@ -171,11 +171,11 @@ internal sealed partial class SourceItemViewModel : ObservableModel {
     /// </summary>
     [RelayCommand]
     public async Task SetAsSource1ItemAsync() {
-        await documentCommands.SaveDocument(Source);
+        await documentCommands.SetActiveDocument(Source);
     }
 
     [RelayCommand]
     public async Task SetAsSource2ItemAsync() {
-        await documentCommands.RevertDocument(Source);
+        await documentCommands.SetDefaultDocument(Source);
     }
 }

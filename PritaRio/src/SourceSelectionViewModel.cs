@@ -31,9 +31,9 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
     public SourceSelectionViewModel(IDocumentCommands source)
     {
         _source = source ?? throw new ArgumentNullException(nameof(source));
-        _source.AddActiveChangedHandler(OnCurrentDocumentChanged);
-        _source.AddClosedHandler(OnActiveDocumentChanged);
-        _source.AddChangedHandler(OnDefaultDocumentChanged);
+        _source.AddCurrentDocumentChangedHandler(OnCurrentDocumentChanged);
+        _source.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
+        _source.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
     }
 
     public ComparisonKind? Kind

@@ -85,13 +85,13 @@ internal sealed partial class SourceSelectionViewModel2 : ObservableModel, IOwne
     [RelayCommand]
     public async Task SetFileAsSource1Async(ImageItemViewModel? item)
     {
-        await _documentCommands.SaveDocument(item?.BackingSource);
+        await _documentCommands.SetActiveDocument(item?.BackingSource);
     }
 
     [RelayCommand]
     public async Task SetFileAsSource2Async(ImageItemViewModel? item)
     {
-        await _documentCommands.RevertDocument(item?.BackingSource);
+        await _documentCommands.SetDefaultDocument(item?.BackingSource);
     }
 
     /// <summary>
@@ -107,10 +107,9 @@ internal sealed partial class SourceSelectionViewModel2 : ObservableModel, IOwne
         _processorFactory = processorFactory ?? throw new ArgumentNullException(nameof(processorFactory));
         _title = LocalizationManager.GetDefaultInstance().Translate("Preprocessor");
 
-        // Closing a document re-reads the active document into slot 1, and a change re-reads the
-        // default document into slot 2.
-        _documentCommands.AddClosedHandler(OnFileLaunchedAsSource1);
-        _documentCommands.AddChangedHandler(OnFileLaunchedAsSource2);
+        // A new active document is read into slot 1, and a new default document into slot 2.
+        _documentCommands.AddActiveDocumentChangedHandler(OnFileLaunchedAsSource1);
+        _documentCommands.AddDefaultDocumentChangedHandler(OnFileLaunchedAsSource2);
         // Starts with a processor that has no image, so Source is never null before a document
         // loads.
         Source = _processorFactory(null, string.Empty, string.Empty);

@@ -59,8 +59,8 @@ public class DifferenceTests
             (image, path, type) => new StaticImageProcessor(image, path, type));
         var view = (StaticImageProcessor)owner.Source!;
 
-        await documents.SaveDocument(new StaticImageProcessor(first, "1", string.Empty));
-        await documents.RevertDocument(new StaticImageProcessor(second, "2", string.Empty));
+        await documents.SetActiveDocument(new StaticImageProcessor(first, "1", string.Empty));
+        await documents.SetDefaultDocument(new StaticImageProcessor(second, "2", string.Empty));
         var shown = await NextImage(view, null);
 
         // Drawn over source 1: only the two changed regions differ from it.
@@ -102,13 +102,13 @@ public class DifferenceTests
         var owner = new SourceSelectionViewModel2(settings, new ExportTests.Dialogs(ShellApplication.GetAppHost().GetContainer().Resolve<IDialogService>(), errors), documents,
             (image, path, type) => new StaticImageProcessor(image, path, type));
         var view = (StaticImageProcessor)owner.Source!;
-        await documents.SaveDocument(new StaticImageProcessor(first, "1", string.Empty));
-        await documents.RevertDocument(new StaticImageProcessor(second, "2", string.Empty));
+        await documents.SetActiveDocument(new StaticImageProcessor(first, "1", string.Empty));
+        await documents.SetDefaultDocument(new StaticImageProcessor(second, "2", string.Empty));
         await NextImage(view, null);
 
         // Source 2 replaced by a smaller image, then a setting changed: each redraw fails, is
         // told, and leaves no earlier difference on screen.
-        await documents.RevertDocument(new StaticImageProcessor(smaller, "2", string.Empty));
+        await documents.SetDefaultDocument(new StaticImageProcessor(smaller, "2", string.Empty));
         for (var i = 0; i < 3000 && errors.Count < 1; i++)
             await Task.Delay(10);
         Assert.Single(errors);

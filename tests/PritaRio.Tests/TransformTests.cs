@@ -143,7 +143,7 @@ public class TransformTests
                 check = m => Assert.Equal(new Vec4b(255 - 5, 255 - 10, 55, 255), m.At<Vec4b>(2, 1));
                 break;
             case "roi":
-                await commands.SaveDocument(document);
+                await commands.SetActiveDocument(document);
                 var roi = (TransformRoiViewModel)Add<SourceImageViewModel>(document).SettingsViewModel;
                 (roi.Source1RoiPixelSpaceRect, roi.Source2RoiPixelSpaceRect) = (new Avalonia.Rect(5, 4, 10, 6), new Avalonia.Rect(0, 0, 3, 3));
                 check = m => { Assert.Equal(new Size(10, 6), m.Size()); Assert.Equal(Pixel(5, 4), m.At<Vec4b>(0, 0)); };
@@ -168,7 +168,7 @@ public class TransformTests
         }
 
         using var output = await Output(document);
-        await commands.SaveDocument(null!);
+        await commands.SetActiveDocument(null!);
         check(output);
     }
 
