@@ -58,7 +58,7 @@ internal sealed class AngleMeasureTool : ElementVisualBase, IInputHandler
     /// </summary>
     public override void OnPointerPressed(PointerPressedEventArgs e)
     {
-        var rawPt = ToHostPoint(e.GetPosition(Host));
+        var rawPt = ToImagePoint(e.GetPosition(Host));
         var imgPt = PointMath.FloorPoint(Host.ToCenteredImagePoint(rawPt));
 
         switch (GetDrawingPhase())
@@ -94,7 +94,7 @@ internal sealed class AngleMeasureTool : ElementVisualBase, IInputHandler
         if (AngleShape.DrawingPhase != DrawingPhase.FirstSet)
             return;
 
-        var rawPt = ToHostPoint(e.GetPosition(Host));
+        var rawPt = ToImagePoint(e.GetPosition(Host));
         var imgPt = PointMath.FloorPoint(Host.ToCenteredImagePoint(rawPt));
 
         if (drawingPoints == 1)
@@ -115,7 +115,7 @@ internal sealed class AngleMeasureTool : ElementVisualBase, IInputHandler
     /// True while either arm has zero length, which is the case while the shape is still being
     /// drawn.
     /// </summary>
-    public override bool CanStartDrag()
+    public override bool NeedsMoreInput()
     {
         return AngleShape.P1 == AngleShape.Vertex || AngleShape.P2 == AngleShape.Vertex;
     }
@@ -221,26 +221,26 @@ internal sealed class AngleMeasureTool : ElementVisualBase, IInputHandler
     /// Records the start positions for a later drag and picks a target. The centroid is tested
     /// first, so when points overlap it wins, then the vertex, then P1 and P2.
     /// </summary>
-    public override void OnPointerOver(Point hitScreenPos)
+    public override void OnDragStarted(Point anchorImagePoint)
     {
         dragStartP1 = AngleShape.P1;
         dragStartVertex = AngleShape.Vertex;
         dragStartP2 = AngleShape.P2;
-        dragStartPointer = hitScreenPos;
+        dragStartPointer = anchorImagePoint;
 
-        if (Distance(hitScreenPos, GetCentroid()) < 5.0)
+        if (Distance(anchorImagePoint, GetCentroid()) < 5.0)
         {
             dragTarget = DragTarget.Center; return;
         }
-        if (Distance(hitScreenPos, AngleShape.Vertex) < 5.0)
+        if (Distance(anchorImagePoint, AngleShape.Vertex) < 5.0)
         {
             dragTarget = DragTarget.Vertex; return;
         }
-        if (Distance(hitScreenPos, AngleShape.P1) < 5.0)
+        if (Distance(anchorImagePoint, AngleShape.P1) < 5.0)
         {
             dragTarget = DragTarget.P1; return;
         }
-        if (Distance(hitScreenPos, AngleShape.P2) < 5.0)
+        if (Distance(anchorImagePoint, AngleShape.P2) < 5.0)
         {
             dragTarget = DragTarget.P2; return;
         }

@@ -656,7 +656,7 @@ internal sealed class AnnotationLayer : TemplatedControl
             _dragItem = _selectClickedItem;
             _dragAnchor = _selectClickedAnchor;
             _isDragging = true;
-            _dragItem.OnPointerOver(_dragAnchor.Value);
+            _dragItem.OnDragStarted(_dragAnchor.Value);
             _selectClickedItem = null;
             _selectClickViewPos = null;
             _selectClickedAnchor = null;
@@ -871,9 +871,9 @@ internal sealed class AnnotationLayer : TemplatedControl
 
         if (handler is ElementVisualBase item)
         {
-            // When CanStartDrag is true, the item stays the drawing item after completion and
+            // When NeedsMoreInput is true, the item stays the drawing item after completion and
             // keeps receiving input.
-            if (item.CanStartDrag()) return;
+            if (item.NeedsMoreInput()) return;
 
             // Degenerate shapes, such as a click without any drag, are removed instead of being
             // kept.

@@ -32,7 +32,7 @@ internal sealed class CircleTool : ElementVisualBase, IInputHandler {
 
     public override void OnPointerPressed(PointerPressedEventArgs e) {
         if (CircleState.DrawingPhase == DrawingPhase.Idle) {
-            Point position = ToHostPoint(e.GetPosition(Host));
+            Point position = ToImagePoint(e.GetPosition(Host));
             // The center is floored to whole image pixels, e.g. (10.7, 3.2) becomes (10, 3).
             Point imagePos = PointMath.FloorPoint(Host.ToCenteredImagePoint(position));
 
@@ -49,7 +49,7 @@ internal sealed class CircleTool : ElementVisualBase, IInputHandler {
             return;
         }
 
-        Point currentPos = ToHostPoint(e.GetPosition(Host));
+        Point currentPos = ToImagePoint(e.GetPosition(Host));
 
         // The radius is the distance from the center to the pointer, rounded to an integer, e.g. a
         // 3-4 offset gives 5.
@@ -61,7 +61,7 @@ internal sealed class CircleTool : ElementVisualBase, IInputHandler {
             return;
         }
 
-        Point currentPos = ToHostPoint(e.GetPosition(Host));
+        Point currentPos = ToImagePoint(e.GetPosition(Host));
 
         // Release fixes the final radius and ends drawing; a release without a move still gets a
         // radius from the pointer position.
@@ -153,12 +153,12 @@ internal sealed class CircleTool : ElementVisualBase, IInputHandler {
     /// Initiates anchor dragging at the specified position.
     /// Detects whether Center or Radius anchor is being dragged.
     /// </summary>
-    public override void OnPointerOver(Point imagePos) {
+    public override void OnDragStarted(Point imagePos) {
         // Store the initial state for drag calculations
         anchorStartCenter = CircleState.Center;
         anchorStartRadius = CircleState.Radius;
-        // Start values are captured on every hover, so the drag deltas are measured from the last
-        // hover position.
+        // Start values are captured at every drag start, so the drag deltas are measured from the
+        // anchor where the drag began.
         anchorStartMousePos = imagePos;
 
         // Detect which anchor is being dragged

@@ -43,7 +43,7 @@ internal abstract class ElementVisualBase : IDisposable
 
 	protected bool IsInteractive() => isInteractive;
 
-	public virtual bool CanStartDrag() => false;
+	public virtual bool NeedsMoreInput() => false;
 
 	public IAnnotation GetModel() => _Parent;
 
@@ -133,7 +133,7 @@ internal abstract class ElementVisualBase : IDisposable
 	public virtual IEnumerable<Point>? GetPoints() => Enumerable.Empty<Point>();
 	public virtual Point? GetExtraPoint() => null;
 
-	public virtual void OnPointerOver(Point position) { }
+	public virtual void OnDragStarted(Point position) { }
 	public virtual void OnDragging(Point start, Point current) { }
 	public virtual void OnDragCompleted(Point start, Point end) { }
 
@@ -179,7 +179,7 @@ internal abstract class ElementVisualBase : IDisposable
 	/// </summary>
 	/// <param name="position">The position to convert.</param>
 	/// <returns>The converted image position.</returns>
-	protected Point ToHostPoint(Point position) => Host.ToImagePoint(position);
+	protected Point ToImagePoint(Point position) => Host.ToImagePoint(position);
 	/// <summary>
 	/// Converts an image position to a screen position.
 	/// </summary>

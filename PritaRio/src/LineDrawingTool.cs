@@ -43,7 +43,7 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
     {
       // The start point is converted to centered image coordinates and floored to whole pixels.
       // Start and end begin equal, so a click without a drag has no extent.
-      Point startPos = ToHostPoint(e.GetPosition(Host));
+      Point startPos = ToImagePoint(e.GetPosition(Host));
       var pixelPoint = PointMath.FloorPoint(Host.ToCenteredImagePoint(startPos));
       LineAnnotation.StartPoint = pixelPoint;
       LineAnnotation.EndPoint = pixelPoint;
@@ -57,7 +57,7 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
     if (LineAnnotation.DrawingPhase != DrawingPhase.Drawing)
       return;
 
-    Point cursorPos = ToHostPoint(e.GetPosition(Host));
+    Point cursorPos = ToImagePoint(e.GetPosition(Host));
     // Unlike the press and release handlers, this does not pass the cursor through
     // ToCenteredImagePoint.
     LineAnnotation.EndPoint = PointMath.FloorPoint(cursorPos);
@@ -68,7 +68,7 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
     if (LineAnnotation.DrawingPhase != DrawingPhase.Drawing)
       return;
 
-    Point endPos = ToHostPoint(e.GetPosition(Host));
+    Point endPos = ToImagePoint(e.GetPosition(Host));
     LineAnnotation.EndPoint = PointMath.FloorPoint(endPos);
     LineAnnotation.DrawingPhase = DrawingPhase.Done;
   }
@@ -154,7 +154,7 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
   /// Records the endpoints and the cursor position when hover begins. Dragging measures all
   /// movement against this snapshot rather than the last move.
   /// </summary>
-  public override void OnPointerOver(Point hitPoint)
+  public override void OnDragStarted(Point hitPoint)
   {
     _originalLeft = LineAnnotation.StartPoint;
     _originalRight = LineAnnotation.EndPoint;
@@ -227,7 +227,7 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
     }
   }
 
-  public override void OnDragCompleted(Point hitPoint, Point startPoint)
+  public override void OnDragCompleted(Point startPoint, Point endPoint)
   {
     _dragMode = DragHandle.None;
   }

@@ -36,7 +36,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
         // The snapped point comes from the centered image mapping, unlike OnPointerMoved, which
         // floors the host point without centering.
         var rawScreenPoint = e.GetPosition(Host);
-        var imagePoint = ToHostPoint(rawScreenPoint);
+        var imagePoint = ToImagePoint(rawScreenPoint);
         Avalonia.Point snappedPoint = PointMath.FloorPoint(Host.ToCenteredImagePoint(imagePoint));
 
         // A double click near the last fixed point finishes the polygon
@@ -95,7 +95,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
 
         // Sync Ghost Point
         var rawPoint = e.GetPosition(Host);
-        var imagePoint = ToHostPoint(rawPoint);
+        var imagePoint = ToImagePoint(rawPoint);
         PolyItem.Points[PolyItem.Points.Count - 1] = PointMath.FloorPoint(imagePoint);
     }
 
@@ -138,9 +138,9 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
     }
 
     /// <summary>
-    /// Only an unfinished shape with under three points can start a drag.
+    /// A shape with under three points needs more input.
     /// </summary>
-    public override bool CanStartDrag() => PolyItem.Points.Count < 3;
+    public override bool NeedsMoreInput() => PolyItem.Points.Count < 3;
 
     public override bool HasSignificantExtent() => PolyItem.Points.Count >= 3;
 
@@ -254,7 +254,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
     /// first match within 5 units wins, so a vertex that sits on the centre is translated, not
     /// moved.
     /// </summary>
-    public override void OnPointerOver(Avalonia.Point startPos)
+    public override void OnDragStarted(Avalonia.Point startPos)
     {
         _dragStartPoints = PolyItem.Points.Select(p => p).ToList();
         _dragStartPoint = startPos;

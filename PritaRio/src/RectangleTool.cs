@@ -24,7 +24,7 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     }
 
     /// <summary>
-    /// This is the hit distance, in image units, for picking a handle in OnPointerOver and for
+    /// This is the hit distance, in image units, for picking a handle in OnDragStarted and for
     /// showing a readout in OnRenderAt.
     /// </summary>
     private const double AnchorRadius = 5;
@@ -35,7 +35,7 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     private Point sLocal;
     private DragHandle dragType;
 
-    private ConnectorAnnotation ThisLine =>
+    private ConnectorAnnotation RectangleShape =>
         (ConnectorAnnotation)GetModel();
 
 
@@ -45,9 +45,9 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// press starts a fresh rectangle.
     /// </summary>
     public void ResetInput() {
-        ThisLine.DrawingPhase = DrawingPhase.NotStarted;
-        ThisLine.P1 = new Point();
-        ThisLine.P2 = new Point();
+        RectangleShape.DrawingPhase = DrawingPhase.NotStarted;
+        RectangleShape.P1 = new Point();
+        RectangleShape.P2 = new Point();
     }
 
     /// <summary>
@@ -55,16 +55,16 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// the same floored image point, so the shape starts with zero extent.
     /// </summary>
     public override void OnPointerPressed(PointerPressedEventArgs e) {
-        if (ThisLine.DrawingPhase != DrawingPhase.NotStarted) {
+        if (RectangleShape.DrawingPhase != DrawingPhase.NotStarted) {
             return;
         }
 
-        var visualPoint = ToHostPoint(e.GetPosition(Host));
-        var pointOnCanvas = PointMath.FloorPoint(Host.ToCenteredImagePoint(visualPoint));
+        var imagePoint = ToImagePoint(e.GetPosition(Host));
+        var pointOnCanvas = PointMath.FloorPoint(Host.ToCenteredImagePoint(imagePoint));
 
-        ThisLine.P1 = pointOnCanvas;
-        ThisLine.P2 = pointOnCanvas;
-        ThisLine.DrawingPhase = DrawingPhase.IsDrawing;
+        RectangleShape.P1 = pointOnCanvas;
+        RectangleShape.P2 = pointOnCanvas;
+        RectangleShape.DrawingPhase = DrawingPhase.IsDrawing;
         GetModel().IsSelected = true;
     }
 
@@ -73,27 +73,27 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// started drawing leaves the shape unchanged.
     /// </summary>
     public override void OnPointerMoved(PointerEventArgs e) {
-        if (ThisLine.DrawingPhase != DrawingPhase.IsDrawing) {
+        if (RectangleShape.DrawingPhase != DrawingPhase.IsDrawing) {
             return;
         }
 
-        var visualPoint = ToHostPoint(e.GetPosition(Host));
+        var imagePoint = ToImagePoint(e.GetPosition(Host));
 
         // Unlike the press, this point is not passed through ToCenteredImagePoint before flooring.
-        ThisLine.P2 = PointMath.FloorPoint(visualPoint);
+        RectangleShape.P2 = PointMath.FloorPoint(imagePoint);
     }
 
     public override void OnPointerReleased(PointerReleasedEventArgs e) {
-        if (ThisLine.DrawingPhase != DrawingPhase.IsDrawing) {
+        if (RectangleShape.DrawingPhase != DrawingPhase.IsDrawing) {
             return;
         }
 
-        var visualPoint = ToHostPoint(e.GetPosition(Host));
+        var imagePoint = ToImagePoint(e.GetPosition(Host));
 
         // The release fixes the last corner and ends drawing. Later moves are then ignored until
         // ResetInput.
-        ThisLine.P2 = PointMath.FloorPoint(visualPoint);
-        ThisLine.DrawingPhase = DrawingPhase.HasDrawn;
+        RectangleShape.P2 = PointMath.FloorPoint(imagePoint);
+        RectangleShape.DrawingPhase = DrawingPhase.HasDrawn;
     }
 
 
@@ -103,15 +103,15 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// P2 (3,4) qualifies, while P1 (3,3) and P2 (3.5,3.5) does not.
     /// </summary>
     public override bool HasSignificantExtent() {
-        var deltaX = Math.Abs(ThisLine.P2.X - ThisLine.P1.X);
-        var deltaY = Math.Abs(ThisLine.P2.Y - ThisLine.P1.Y);
+        var deltaX = Math.Abs(RectangleShape.P2.X - RectangleShape.P1.X);
+        var deltaY = Math.Abs(RectangleShape.P2.Y - RectangleShape.P1.Y);
         return deltaX >= 1 || deltaY >= 1;
     }
 
 
 
     public override void DrawContent(DrawingContext dc) {
-        Host.DrawRectangleOutline(dc, ThisLine.P1, ThisLine.P2, new SolidColorBrush(ThisLine.StrokeColor), ThisLine.StrokeThickness);
+        Host.DrawRectangleOutline(dc, RectangleShape.P1, RectangleShape.P2, new SolidColorBrush(RectangleShape.StrokeColor), RectangleShape.StrokeThickness);
     }
 
     public override void OnBeforeRender(DrawingContext dc) {
@@ -124,12 +124,12 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
 
     public override void Render(DrawingContext dc) {
         // The outline is an even mix of the stroke and anchor colors at 80% opacity.
-        var color = ColorExtensions2.Blend(ThisLine.StrokeColor, ThisLine.AnchorColor, 0.5);
+        var color = ColorExtensions2.Blend(RectangleShape.StrokeColor, RectangleShape.AnchorColor, 0.5);
         color = SukiUI.Extensions.ColorExtensions.WithAlpha(color, 0.8);
 
         var brush = new SolidColorBrush(color);
 
-        Host.DrawRectangleOutline(dc, ThisLine.P1, ThisLine.P2, brush, ThisLine.StrokeThickness);
+        Host.DrawRectangleOutline(dc, RectangleShape.P1, RectangleShape.P2, brush, RectangleShape.StrokeThickness);
     }
 
     public override void OnAfterRender(DrawingContext dc) {
@@ -137,10 +137,10 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
             return;
         }
 
-        var brush = new SolidColorBrush(ThisLine.AnchorColor);
+        var brush = new SolidColorBrush(RectangleShape.AnchorColor);
         // The selected outline is drawn 2 units thicker than the stroke, so it stands out around
         // the normal outline.
-        Host.DrawRectangleOutline(dc, ThisLine.P1, ThisLine.P2, brush, ThisLine.StrokeThickness + 2);
+        Host.DrawRectangleOutline(dc, RectangleShape.P1, RectangleShape.P2, brush, RectangleShape.StrokeThickness + 2);
     }
 
     private void DrawAnchors(DrawingContext dc) {
@@ -169,7 +169,7 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
         var scale = Host.ImageBox?.ZoomFactor ?? 1;
         var radius = AnnotationLayer.HitTolerance * scale;
 
-        dc.DrawEllipse(new SolidColorBrush(ThisLine.AnchorColor), null, visualPoint, radius, radius);
+        dc.DrawEllipse(new SolidColorBrush(RectangleShape.AnchorColor), null, visualPoint, radius, radius);
     }
 
 
@@ -198,8 +198,8 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// </summary>
     public override Point? GetExtraPoint() {
         return new Point(
-            (ThisLine.P1.X + ThisLine.P2.X) / 2,
-            (ThisLine.P1.Y + ThisLine.P2.Y) / 2
+            (RectangleShape.P1.X + RectangleShape.P2.X) / 2,
+            (RectangleShape.P1.Y + RectangleShape.P2.Y) / 2
         );
     }
 
@@ -208,10 +208,10 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// was dragged.
     /// </summary>
     private (Point, Point, Point, Point) GetOrderedAnchorPoints() {
-        var left = Math.Min(ThisLine.P1.X, ThisLine.P2.X);
-        var right = Math.Max(ThisLine.P1.X, ThisLine.P2.X);
-        var top = Math.Min(ThisLine.P1.Y, ThisLine.P2.Y);
-        var bottom = Math.Max(ThisLine.P1.Y, ThisLine.P2.Y);
+        var left = Math.Min(RectangleShape.P1.X, RectangleShape.P2.X);
+        var right = Math.Max(RectangleShape.P1.X, RectangleShape.P2.X);
+        var top = Math.Min(RectangleShape.P1.Y, RectangleShape.P2.Y);
+        var bottom = Math.Max(RectangleShape.P1.Y, RectangleShape.P2.Y);
 
         var topLeft = new Point(left, top);
         var topRight = new Point(right, top);
@@ -252,9 +252,9 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// offsets from these values and not from the live ones. The center is tested first, so on a
     /// tiny rectangle, where handles overlap, moving wins over resizing.
     /// </summary>
-    public override void OnPointerOver(Point startPoint) {
-        p1Local = ThisLine.P1;
-        p2Local = ThisLine.P2;
+    public override void OnDragStarted(Point startPoint) {
+        p1Local = RectangleShape.P1;
+        p2Local = RectangleShape.P2;
         sLocal = startPoint;
         var (tl, tr, bl, br) = GetOrderedAnchorPoints();
         var (top, bottom, left, right) = GetHalfWayAnchorPoints();
@@ -307,54 +307,54 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
                     var p1Calc = p1Local + diff;
                     var p1New = PointMath.FloorPoint(Host.ToCenteredImagePoint(p1Calc));
                     var p1Delta = p1New - p1Local;
-                    ThisLine.P1 = p1New;
-                    ThisLine.P2 = PointMath.FloorPoint(p2Local + p1Delta);
+                    RectangleShape.P1 = p1New;
+                    RectangleShape.P2 = PointMath.FloorPoint(p2Local + p1Delta);
                     break;
                 }
             case DragHandle.TopLeft:
-                ThisLine.P1 = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                ThisLine.P2 = p2Local;
+                RectangleShape.P1 = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
+                RectangleShape.P2 = p2Local;
                 break;
             // The top-right corner changes P1's Y and P2's X. This relies on the snapshot already
             // being normalized, with P1 top-left.
             case DragHandle.TopRight: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    ThisLine.P1 = PointMath.FloorPoint(new Point(p1Local.X, point.Y));
-                    ThisLine.P2 = PointMath.FloorPoint(new Point(point.X, p2Local.Y));
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(p1Local.X, point.Y));
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(point.X, p2Local.Y));
                     break;
                 }
             case DragHandle.BottomLeft: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    ThisLine.P1 = PointMath.FloorPoint(new Point(point.X, p1Local.Y));
-                    ThisLine.P2 = PointMath.FloorPoint(new Point(p2Local.X, point.Y));
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(point.X, p1Local.Y));
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(p2Local.X, point.Y));
                     break;
                 }
             case DragHandle.BottomRight:
-                ThisLine.P2 = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                ThisLine.P1 = p1Local;
+                RectangleShape.P2 = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
+                RectangleShape.P1 = p1Local;
                 break;
             case DragHandle.Top: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    ThisLine.P1 = PointMath.FloorPoint(new Point(p1Local.X, point.Y));
-                    ThisLine.P2 = p2Local;
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(p1Local.X, point.Y));
+                    RectangleShape.P2 = p2Local;
                     break;
                 }
             case DragHandle.Bottom: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    ThisLine.P2 = PointMath.FloorPoint(new Point(p2Local.X, point.Y));
-                    ThisLine.P1 = p1Local;
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(p2Local.X, point.Y));
+                    RectangleShape.P1 = p1Local;
                     break;
                 }
             case DragHandle.Left: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    ThisLine.P1 = PointMath.FloorPoint(new Point(point.X, p1Local.Y));
-                    ThisLine.P2 = p2Local;
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(point.X, p1Local.Y));
+                    RectangleShape.P2 = p2Local;
                     break;
                 }
             case DragHandle.Right: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    ThisLine.P2 = PointMath.FloorPoint(new Point(point.X, p2Local.Y));
-                    ThisLine.P1 = p1Local;
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(point.X, p2Local.Y));
+                    RectangleShape.P1 = p1Local;
                     break;
                 }
         }
@@ -415,8 +415,8 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
             return;
         }
 
-        var width = Math.Abs(ThisLine.P2.X - ThisLine.P1.X);
-        var height = Math.Abs(ThisLine.P2.Y - ThisLine.P1.Y);
+        var width = Math.Abs(RectangleShape.P2.X - RectangleShape.P1.X);
+        var height = Math.Abs(RectangleShape.P2.Y - RectangleShape.P1.Y);
         // Sizes count pixels inclusively, so corners at 0 and 9 give a width of 10. The diagonal
         // gets the same +1, so a width of 3 and height of 4 gives a length of 6.
         var widthCast = width + 1;
@@ -471,8 +471,8 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// counts as a hit even outside the handles.
     /// </summary>
     public override bool HitTest(Point point) {
-        var p1 = ToLocalPoint(ThisLine.P1);
-        var p2 = ToLocalPoint(ThisLine.P2);
+        var p1 = ToLocalPoint(RectangleShape.P1);
+        var p2 = ToLocalPoint(RectangleShape.P2);
         var left = Math.Min(p1.X, p2.X);
         var right = Math.Max(p1.X, p2.X);
         var top = Math.Min(p1.Y, p2.Y);
@@ -490,12 +490,12 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// on this order.
     /// </summary>
     private void MakeLinePointsNeat() {
-        var left = Math.Min(ThisLine.P1.X, ThisLine.P2.X);
-        var top = Math.Min(ThisLine.P1.Y, ThisLine.P2.Y);
-        var right = Math.Max(ThisLine.P1.X, ThisLine.P2.X);
-        var bottom = Math.Max(ThisLine.P1.Y, ThisLine.P2.Y);
+        var left = Math.Min(RectangleShape.P1.X, RectangleShape.P2.X);
+        var top = Math.Min(RectangleShape.P1.Y, RectangleShape.P2.Y);
+        var right = Math.Max(RectangleShape.P1.X, RectangleShape.P2.X);
+        var bottom = Math.Max(RectangleShape.P1.Y, RectangleShape.P2.Y);
 
-        ThisLine.P1 = new Point(left, top);
-        ThisLine.P2 = new Point(right, bottom);
+        RectangleShape.P1 = new Point(left, top);
+        RectangleShape.P2 = new Point(right, bottom);
     }
 }

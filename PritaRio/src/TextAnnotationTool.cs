@@ -18,7 +18,7 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
     private Point dragStart;
     private Point dragImageTranslateStart;
 
-    private TextAnnotation Tvisual => (TextAnnotation)GetModel();
+    private TextAnnotation TextShape => (TextAnnotation)GetModel();
 
     public TextAnnotationTool(AnnotationLayer canvas, TextAnnotation textTraceable) : base(canvas, textTraceable)
     {
@@ -30,15 +30,15 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
     public void ResetInput()
     {
         IsDrawingText = false;
-        Tvisual.DrawingPhase = DrawingPhase.None;
-        Tvisual.Content = string.Empty;
-        Tvisual.Position = default;
+        TextShape.DrawingPhase = DrawingPhase.None;
+        TextShape.Content = string.Empty;
+        TextShape.Position = default;
     }
 
     public override void OnPointerPressed(Avalonia.Input.PointerPressedEventArgs e)
     {
         // A double click on a committed note reopens it for typing instead of placing a new one.
-        if (Tvisual.DrawingPhase == DrawingPhase.NormalHold && e.ClickCount == 2)
+        if (TextShape.DrawingPhase == DrawingPhase.NormalHold && e.ClickCount == 2)
         {
             StartEditing();
             e.Handled = true;
@@ -46,17 +46,17 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         }
 
         // Only an idle annotation takes a new anchor; presses while typing are ignored.
-        if (Tvisual.DrawingPhase == DrawingPhase.None)
+        if (TextShape.DrawingPhase == DrawingPhase.None)
         {
-            var pos = ToHostPoint(e.GetPosition(Host));
+            var pos = ToImagePoint(e.GetPosition(Host));
             var realPos = Host.ToCenteredImagePoint(pos);
 
             // Position is floored to whole image pixels, e.g. (12.7, 3.2) becomes (12, 3).
-            Tvisual.Position = PointMath.FloorPoint(realPos);
-            Tvisual.Content = string.Empty;
+            TextShape.Position = PointMath.FloorPoint(realPos);
+            TextShape.Content = string.Empty;
 
             IsDrawingText = true;
-            Tvisual.DrawingPhase = DrawingPhase.Drawing;
+            TextShape.DrawingPhase = DrawingPhase.Drawing;
         }
     }
 
@@ -75,10 +75,10 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
     {
         IsDrawingText = true;
 
-        Tvisual.DrawingPhase = DrawingPhase.Drawing;
-        if (Tvisual.Content == null)
+        TextShape.DrawingPhase = DrawingPhase.Drawing;
+        if (TextShape.Content == null)
         {
-            Tvisual.Content = string.Empty;
+            TextShape.Content = string.Empty;
         }
         Host.ActivateItem(this);
     }
@@ -94,17 +94,17 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         // becomes 4 and stays there.
         if (e.Key == Avalonia.Input.Key.Up && (e.KeyModifiers & Avalonia.Input.KeyModifiers.Shift) == Avalonia.Input.KeyModifiers.Shift) // Shift + Up
         {
-            Tvisual.FontSize = Math.Min(Tvisual.FontSize + 4, 256);
+            TextShape.FontSize = Math.Min(TextShape.FontSize + 4, 256);
         }
         else if (e.Key == Avalonia.Input.Key.Down && (e.KeyModifiers & Avalonia.Input.KeyModifiers.Shift) == Avalonia.Input.KeyModifiers.Shift) // Shift + Down
         {
-            Tvisual.FontSize = Math.Max(Tvisual.FontSize - 4, 4);
+            TextShape.FontSize = Math.Max(TextShape.FontSize - 4, 4);
         }
         else if (e.Key == Avalonia.Input.Key.Enter) // Return
         {
             // Enter commits the text and stops key and text input until editing starts again.
             IsDrawingText = false;
-            Tvisual.DrawingPhase = DrawingPhase.NormalHold;
+            TextShape.DrawingPhase = DrawingPhase.NormalHold;
         }
         else if (e.Key == Avalonia.Input.Key.Escape) // Esc
         {
@@ -113,9 +113,9 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         else if (e.Key == Avalonia.Input.Key.Back) // backspace
         {
             // Backspace removes the last character and does nothing on empty content.
-            if (Tvisual.Content.Length > 0)
+            if (TextShape.Content.Length > 0)
             {
-                Tvisual.Content = Tvisual.Content[..^1];
+                TextShape.Content = TextShape.Content[..^1];
             }
         }
     }
@@ -130,16 +130,16 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         // Empty text events are ignored so Content only grows by real characters.
         if (!string.IsNullOrEmpty(e.Text))
         {
-            Tvisual.Content += e.Text;
+            TextShape.Content += e.Text;
         }
     }
 
     /// <summary>
-    /// Dragging is allowed only while the content is blank or whitespace.
+    /// More input is needed while the content is blank or whitespace.
     /// </summary>
-    public override bool CanStartDrag()
+    public override bool NeedsMoreInput()
     {
-        return string.IsNullOrWhiteSpace(Tvisual.Content);
+        return string.IsNullOrWhiteSpace(TextShape.Content);
     }
 
     /// <summary>
@@ -147,12 +147,12 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
     /// </summary>
     public override bool HasSignificantExtent()
     {
-        return !string.IsNullOrWhiteSpace(Tvisual.Content);
+        return !string.IsNullOrWhiteSpace(TextShape.Content);
     }
 
     public override void DrawContent(DrawingContext context)
     {
-        DrawText(context, Tvisual.Position, Tvisual.Content, Tvisual.StrokeColor);
+        DrawText(context, TextShape.Position, TextShape.Content, TextShape.StrokeColor);
     }
 
     public override void OnBeforeRender(DrawingContext context)
@@ -180,19 +180,19 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
             new Pen(
                 new SolidColorBrush(
                     ColorExtensions2.Blend(
-                        Tvisual.StrokeColor,
-                        Tvisual.AnchorColor,
+                        TextShape.StrokeColor,
+                        TextShape.AnchorColor,
                         0.5).WithAlpha(0.8),
                 1),
                 1, null, PenLineCap.Flat, PenLineJoin.Miter),
             realRect);
 
-        if (!string.IsNullOrEmpty(Tvisual.Content))
+        if (!string.IsNullOrEmpty(TextShape.Content))
         {
-            DrawText(context, Tvisual.Position, Tvisual.Content,
+            DrawText(context, TextShape.Position, TextShape.Content,
                 ColorExtensions2.Blend(
-                    Tvisual.StrokeColor,
-                    Tvisual.AnchorColor,
+                    TextShape.StrokeColor,
+                    TextShape.AnchorColor,
                     0.5).WithAlpha(0.8));
         }
 
@@ -215,7 +215,7 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         context.DrawRectangle(
             Brushes.Transparent,
             new Pen(
-                new SolidColorBrush(Tvisual.AnchorColor, 1),
+                new SolidColorBrush(TextShape.AnchorColor, 1),
                 1,
                 null,
                 PenLineCap.Flat,
@@ -225,7 +225,7 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
 
     private void DrawText(DrawingContext context, Point point, string text, Color color)
     {
-        Host.DrawLabel(context, point, text, new SolidColorBrush(color, 1), Tvisual.FontSize, 1, null);
+        Host.DrawLabel(context, point, text, new SolidColorBrush(color, 1), TextShape.FontSize, 1, null);
     }
 
     private void DrawControlPoints(DrawingContext context)
@@ -245,7 +245,7 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         // Handle radius scales with zoom, falling back to 1 when there is no image box.
         var zoom = Host.ImageBox?.ZoomFactor ?? 1;
         var radius = AnnotationLayer.HitTolerance * zoom;
-        context.DrawEllipse(new SolidColorBrush(Tvisual.AnchorColor, 1), null, realPoint, radius, radius);
+        context.DrawEllipse(new SolidColorBrush(TextShape.AnchorColor, 1), null, realPoint, radius, radius);
     }
 
     /// <summary>
@@ -272,12 +272,12 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
     /// </summary>
     private (Rect, Point) GetTextRect()
     {
-        var start = Tvisual.Position;
+        var start = TextShape.Position;
 
         var textLayout = new TextLayout(
-            Tvisual.Content,
+            TextShape.Content,
             Typeface.Default,
-            Tvisual.FontSize,
+            TextShape.FontSize,
             Brushes.White
         );
 
@@ -288,7 +288,7 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         // Empty or tiny text still gets a box at least 10 wide and one font size tall, so it stays
         // visible and hittable.
         width = Math.Max(width, 10);
-        height = Math.Max(height, Tvisual.FontSize);
+        height = Math.Max(height, TextShape.FontSize);
 
         // Sizes are rounded up to whole pixels, e.g. 37.2 by 18.4 becomes 38 by 19.
         width = Math.Ceiling(width);
@@ -305,10 +305,10 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
     /// Records the note position and grab point at the start of a drag, so later moves are relative
     /// to them.
     /// </summary>
-    public override void OnPointerOver(Point controlPoint)
+    public override void OnDragStarted(Point anchorImagePoint)
     {
-        dragStart = Tvisual.Position;
-        dragImageTranslateStart = controlPoint;
+        dragStart = TextShape.Position;
+        dragImageTranslateStart = anchorImagePoint;
     }
 
     public override void OnDragging(Point startPoint, Point point)
@@ -317,7 +317,7 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         // note keeps its grab offset while moving.
         var translated = PointMath.FloorPoint(Host.ToCenteredImagePoint(point)) - dragImageTranslateStart;
         var offset = dragStart + translated;
-        Tvisual.Position = PointMath.FloorPoint(Host.ToCenteredImagePoint(offset));
+        TextShape.Position = PointMath.FloorPoint(Host.ToCenteredImagePoint(offset));
     }
 
     public override void OnDragCompleted(Point startPoint, Point endPoint)
@@ -381,7 +381,7 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
             }
             else if (closestType == EmbeddedStrings.Lookup(-628546827))
             {
-                controlLines.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628529009), new object[] { Tvisual.Content }));
+                controlLines.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628529009), new object[] { TextShape.Content }));
                 controlLines.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628547021), new object[] { center.X, center.Y }));
             }
 
@@ -392,9 +392,9 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         // Away from every anchor, the hint shows the text and its top-left position.
         var lines = new List<string>
         {
-            LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628529009), new object[] { Tvisual.Content })
+            LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628529009), new object[] { TextShape.Content })
         };
-        lines.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628528938), new object[] { Tvisual.Position.X, Tvisual.Position.Y }));
+        lines.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628528938), new object[] { TextShape.Position.X, TextShape.Position.Y }));
         DrawLabel(context, lines, mousePosition);
     }
 
