@@ -52,8 +52,8 @@ partial class AppBootstrapper
         container.RegisterDelegate<ITokenLoader>(r =>
         {
             var settings = r.Resolve<ISettingsService>();
-            var updateSource = settings.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.Text03()).GetAwaiter().GetResult();
-            var publicKey = settings.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.Text04()).GetAwaiter().GetResult();
+            var updateSource = settings.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.UpdateManifestUrlKey()).GetAwaiter().GetResult();
+            var publicKey = settings.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.UpdatePublicKeyKey()).GetAwaiter().GetResult();
             return new VersionManifestDownloader(updateSource, System.Text.Encoding.UTF8.GetBytes(publicKey ?? string.Empty), "PritaRio", version, null, VersionManifestDownloader.GetPlatformId());
         }, Reuse.Singleton);
         container.RegisterDelegate<ITokenFetcher>(r => new UpdateChecker(version, "stable", UpdateChecker.GetPlatformKey(), r.Resolve<ITokenLoader>()), Reuse.Singleton);

@@ -93,7 +93,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
     try
     {
       // Read failures are swallowed, leaving the constructor defaults in place.
-      var theme = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.Text01());
+      var theme = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.ThemeKey());
       if (theme is not null)
         theme.Apply(ApplyThemeKey);
     }
@@ -133,7 +133,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
       {
         // The theme is stored by its key text, which LoadSelectedThemeAsync reads back as a
         // string.
-        await settingsService.WriteSettingAsync(MessageStrings.Text01(), value: SelectedAppTheme.Key.ToString());
+        await settingsService.WriteSettingAsync(MessageStrings.ThemeKey(), value: SelectedAppTheme.Key.ToString());
       }
       catch (Exception e)
       {
@@ -156,7 +156,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
   {
     try
     {
-      var canvasBackground1 = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.Text10());
+      var canvasBackground1 = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.CanvasBackground1Key());
       if (canvasBackground1 is not null)
         canvasBackground1.Apply(b =>
                                 {
@@ -166,7 +166,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
                                     CanvasBackground1 = color;
                                 });
 
-      var canvasBackground2 = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.Text11());
+      var canvasBackground2 = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.CanvasBackground2Key());
       if (canvasBackground2 is not null)
         canvasBackground2.Apply(b =>
                                 {
@@ -200,7 +200,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
       // persisting it fails.
       if (Application.Current is not null)
         Application.Current.Resources[EmbeddedStrings.Lookup(-628551969)] = CanvasBackground1;
-      await settingsService.WriteSettingAsync(MessageStrings.Text10(), value: CanvasBackground1.ToString());
+      await settingsService.WriteSettingAsync(MessageStrings.CanvasBackground1Key(), value: CanvasBackground1.ToString());
     }
     catch (Exception e)
     {
@@ -213,7 +213,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
     {
       if (Application.Current is not null)
         Application.Current.Resources[EmbeddedStrings.Lookup(-628552185)] = CanvasBackground2;
-      await settingsService.WriteSettingAsync(MessageStrings.Text11(), value: CanvasBackground2.ToString());
+      await settingsService.WriteSettingAsync(MessageStrings.CanvasBackground2Key(), value: CanvasBackground2.ToString());
     }
     catch (Exception e)
     {
@@ -232,7 +232,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
   {
     try
     {
-      var autoCheckForUpdates = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<bool?>(MessageStrings.Text02());
+      var autoCheckForUpdates = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<bool?>(MessageStrings.AutoCheckForUpdatesKey());
       // A null result means no stored value, so the default of true is kept.
       if (autoCheckForUpdates.HasValue)
         autoCheckForUpdates.Value.Apply(value => AutoCheckForUpdates = value);
@@ -244,7 +244,7 @@ internal sealed partial class AppearanceViewModel : ObservableModel
   {
     try
     {
-      await settingsService.WriteSettingAsync(MessageStrings.Text02(), value: AutoCheckForUpdates);
+      await settingsService.WriteSettingAsync(MessageStrings.AutoCheckForUpdatesKey(), value: AutoCheckForUpdates);
     }
     catch (Exception e)
     {

@@ -554,7 +554,7 @@ internal sealed partial class LicenseViewModel : ObservableModel
     {
         try
         {
-            var isEnabled = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<bool?>(MessageStrings.Text02(), null, null);
+            var isEnabled = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<bool?>(MessageStrings.AutoCheckForUpdatesKey(), null, null);
             // A missing setting counts as enabled.
             if (isEnabled ?? true)
             {

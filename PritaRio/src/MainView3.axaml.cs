@@ -76,7 +76,7 @@ internal sealed partial class MainView3 : UserControl
                 return;
             }
 
-            var theme = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.Text01(), null, null);
+            var theme = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<string>(MessageStrings.ThemeKey(), null, null);
             // A missing stored theme leaves the current variant unchanged.
             theme?.Apply(ApplyTheme);
 

@@ -156,11 +156,11 @@ internal sealed partial class MainWindowViewModel : ObservableModel
     {
         try
         {
-            var height = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.Text05(), null, null);
-            var left = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.Text06(), null, null);
-            var isMaximized = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<bool?>(MessageStrings.Text07(), null, null);
-            var top = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.Text08(), null, null);
-            var width = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.Text09(), null, null);
+            var height = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.WindowHeightKey(), null, null);
+            var left = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.WindowLeftKey(), null, null);
+            var isMaximized = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<bool?>(MessageStrings.WindowIsMaximizedKey(), null, null);
+            var top = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.WindowTopKey(), null, null);
+            var width = await settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.WindowWidthKey(), null, null);
 
             if (height.HasValue)
                 SetHeight(height.Value);
@@ -188,11 +188,11 @@ internal sealed partial class MainWindowViewModel : ObservableModel
         {
             // Each value is written separately; an exception stops the remaining writes, and the
             // catch ignores it.
-            var _ = await settingsService.WriteSettingAsync(MessageStrings.Text05(), null, null, Height);
-            var _2 = await settingsService.WriteSettingAsync(MessageStrings.Text06(), null, null, Left);
-            var _3 = await settingsService.WriteSettingAsync(MessageStrings.Text07(), null, null, IsMaximized);
-            var _4 = await settingsService.WriteSettingAsync(MessageStrings.Text08(), null, null, Top);
-            var _5 = await settingsService.WriteSettingAsync(MessageStrings.Text09(), null, null, Width);
+            var _ = await settingsService.WriteSettingAsync(MessageStrings.WindowHeightKey(), null, null, Height);
+            var _2 = await settingsService.WriteSettingAsync(MessageStrings.WindowLeftKey(), null, null, Left);
+            var _3 = await settingsService.WriteSettingAsync(MessageStrings.WindowIsMaximizedKey(), null, null, IsMaximized);
+            var _4 = await settingsService.WriteSettingAsync(MessageStrings.WindowTopKey(), null, null, Top);
+            var _5 = await settingsService.WriteSettingAsync(MessageStrings.WindowWidthKey(), null, null, Width);
         }
         catch
         { /* Do nothing. */ }

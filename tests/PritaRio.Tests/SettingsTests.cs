@@ -82,12 +82,12 @@ public class SettingsTests
         }
 
         // A first run whose window is only moved: its size is still unset.
-        await settingsService.WriteSettingAsync<double?>(MessageStrings.Text05(), null, null, null);
-        await settingsService.WriteSettingAsync<double?>(MessageStrings.Text09(), null, null, null);
+        await settingsService.WriteSettingAsync<double?>(MessageStrings.WindowHeightKey(), null, null, null);
+        await settingsService.WriteSettingAsync<double?>(MessageStrings.WindowWidthKey(), null, null, null);
         var window = Start();
         window.Position = new PixelPoint(140, 70);
         window.Close();
-        await PumpUntil(() => settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.Text06()).Result == 140);
+        await PumpUntil(() => settingsService.ReadEffectiveSettingValueOrFallbackAsync<int?>(MessageStrings.WindowLeftKey()).Result == 140);
         await PumpUntil(() => false, 20);
 
         // The next start reopens there; its size, once set, is kept too.
@@ -97,7 +97,7 @@ public class SettingsTests
         reopened.Width = 900;
         reopened.Height = 640;
         reopened.Close();
-        await PumpUntil(() => settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.Text09()).Result == 900);
+        await PumpUntil(() => settingsService.ReadEffectiveSettingValueOrFallbackAsync<double?>(MessageStrings.WindowWidthKey()).Result == 900);
         await PumpUntil(() => false, 20);
 
         var third = Start();

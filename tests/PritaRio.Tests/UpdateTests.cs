@@ -65,8 +65,8 @@ public class UpdateTests
         });
 
         var settings = ShellApplication.GetContainer().Resolve<ISettingsService>();
-        await settings.WriteSettingAsync(MessageStrings.Text03(), value: $"http://127.0.0.1:{(manifest == "unreachable" ? FreePort() : port)}/{manifest}");
-        await settings.WriteSettingAsync(MessageStrings.Text04(), value: rsa.ToXmlString(false));
+        await settings.WriteSettingAsync(MessageStrings.UpdateManifestUrlKey(), value: $"http://127.0.0.1:{(manifest == "unreachable" ? FreePort() : port)}/{manifest}");
+        await settings.WriteSettingAsync(MessageStrings.UpdatePublicKeyKey(), value: rsa.ToXmlString(false));
         var reports = new List<ExportOptions>();
         var recipient = new object();
         WeakReferenceMessenger.Default.Register<ExportOptions>(recipient, (_, m) => reports.Add(m));
