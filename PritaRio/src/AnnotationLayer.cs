@@ -651,7 +651,7 @@ internal sealed class AnnotationLayer : TemplatedControl
 
         // Start dragging the pressed anchor once the pointer moves far enough
         if (_selectClickedItem is not null && _selectClickViewPos.HasValue && _selectClickedAnchor.HasValue
-            && ViewPointDistance(viewMovePos, _selectClickViewPos.Value) > 1.0)
+            && PointDistance(viewMovePos, _selectClickViewPos.Value) > 1.0)
         {
             _dragItem = _selectClickedItem;
             _dragAnchor = _selectClickedAnchor;
@@ -912,12 +912,12 @@ internal sealed class AnnotationLayer : TemplatedControl
         foreach (var item in _visualMap.Values.Reverse())
         {
             var extraPoint = item.GetExtraPoint();
-            if (extraPoint.HasValue && ViewPointDistance(extraPoint.Value, content) <= hitRadius)
+            if (extraPoint.HasValue && PointDistance(extraPoint.Value, content) <= hitRadius)
                 return item;
 
             foreach (var point in item.GetPoints())
             {
-                if (ViewPointDistance(point, content) <= hitRadius)
+                if (PointDistance(point, content) <= hitRadius)
                     return item;
             }
         }
@@ -932,12 +932,12 @@ internal sealed class AnnotationLayer : TemplatedControl
         var extraPoint = item.GetExtraPoint();
         // The extra point is checked before the regular points and takes priority when both are
         // within tolerance.
-        if (extraPoint.HasValue && ViewPointDistance(extraPoint.Value, content) <= hitRadius)
+        if (extraPoint.HasValue && PointDistance(extraPoint.Value, content) <= hitRadius)
             return extraPoint.Value;
 
         foreach (var point in item.GetPoints())
         {
-            if (ViewPointDistance(point, content) <= hitRadius)
+            if (PointDistance(point, content) <= hitRadius)
             {
                 return point;
             }
@@ -951,10 +951,10 @@ internal sealed class AnnotationLayer : TemplatedControl
     #region Distance helpers
 
     /// <summary>
-    /// Despite its name, this function is also called with image-space points. It is plain
-    /// Euclidean distance in whatever units it is given.
+    /// Plain Euclidean distance in whatever units it is given; the hit tests pass image-space
+    /// points.
     /// </summary>
-    private static double ViewPointDistance(Point a, Point b)
+    private static double PointDistance(Point a, Point b)
     {
         var dx = a.X - b.X; var dy = a.Y - b.Y;
         return Math.Sqrt(dx * dx + dy * dy);
