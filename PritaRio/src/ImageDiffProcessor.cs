@@ -139,13 +139,13 @@ internal sealed class ImageDiffProcessor(
                 }
                 case DiffMode.Grayscale:
                 {
-                    using var momentaryMax = new UMat();
-                    using var momentaryMax2 = new UMat();
+                    using var gray1 = new UMat();
+                    using var gray2 = new UMat();
                     // Converts the original images rather than the difference, so this mode
                     // compares brightness; BGRA2GRAY expects four-channel input.
-                    Cv2.CvtColor(image1, momentaryMax, ColorConversionCodes.BGRA2GRAY);
-                    Cv2.CvtColor(image2, momentaryMax2, ColorConversionCodes.BGRA2GRAY);
-                    Cv2.Absdiff(momentaryMax, momentaryMax2, resultMat);
+                    Cv2.CvtColor(image1, gray1, ColorConversionCodes.BGRA2GRAY);
+                    Cv2.CvtColor(image2, gray2, ColorConversionCodes.BGRA2GRAY);
+                    Cv2.Absdiff(gray1, gray2, resultMat);
                     break;
                 }
             }

@@ -19,18 +19,18 @@ internal sealed class MaskedThresholdFilter(IImageProcessor maskProcessor, IImag
 
     private readonly double _maskThreshold = maskThreshold;
 
-    public async Task<UMat> ProcessImageAsync(UMat src, UMat scratch, double sigma = 20.0,
+    public async Task<UMat> ProcessImageAsync(UMat src, UMat reference, double threshold = 20.0,
         bool binarize = false, CancellationToken ct = default)
     {
-        // BitwiseAnd with a mask needs matching sizes, so mismatched scratch is rejected up front.
-        if (src.Size() != scratch.Size())
+        // BitwiseAnd with a mask needs matching sizes, so mismatched reference is rejected up front.
+        if (src.Size() != reference.Size())
         {
             throw new ArgumentException(EmbeddedStrings.Lookup(-628532827));
         }
 
         ct.ThrowIfCancellationRequested();
 
-        var srcMask = await _maskProcessor.ProcessImageAsync(src, scratch, _maskThreshold, true, ct);
+        var srcMask = await _maskProcessor.ProcessImageAsync(src, reference, _maskThreshold, true, ct);
 
         ct.ThrowIfCancellationRequested();
 
@@ -44,7 +44,7 @@ internal sealed class MaskedThresholdFilter(IImageProcessor maskProcessor, IImag
             srcMask = converted;
         }
 
-        var imageMask = await _imageProcessor.ProcessImageAsync(src, scratch, sigma, binarize, ct);
+        var imageMask = await _imageProcessor.ProcessImageAsync(src, reference, threshold, binarize, ct);
 
         ct.ThrowIfCancellationRequested();
 

@@ -14,7 +14,7 @@ internal sealed class MaxCompositeFilter(IEnumerable<IImageProcessor> processors
 {
     private readonly List<IImageProcessor> _processors = processors.ToList();
 
-    public async Task<UMat> ProcessImageAsync(UMat src, UMat scratch, double sigma, bool binarize,
+    public async Task<UMat> ProcessImageAsync(UMat src, UMat reference, double threshold, bool binarize,
         CancellationToken ct = default)
     {
         if (!_processors.Any())
@@ -27,7 +27,7 @@ internal sealed class MaxCompositeFilter(IEnumerable<IImageProcessor> processors
             ct.ThrowIfCancellationRequested();
 
             // Starts all zero, so the result is exactly the maximum over the processors' masks.
-            var umb = new UMat(src.Size(), MatType.CV_8UC1, Scalar.All(0));
+            var unionMask = new UMat(src.Size(), MatType.CV_8UC1, Scalar.All(0));
             try
             {
                 foreach (var processor in _processors)
@@ -35,11 +35,11 @@ internal sealed class MaxCompositeFilter(IEnumerable<IImageProcessor> processors
                     // early on Cancel requests are fine
                     ct.ThrowIfCancellationRequested();
 
-                    using var mask = await processor.ProcessImageAsync(src, scratch, sigma, binarize, ct);
+                    using var mask = await processor.ProcessImageAsync(src, reference, threshold, binarize, ct);
 
                     // Each mask must match the source size and 8-bit single-channel type for Max into
                     // the accumulator.
-                    Cv2.Max(umb, mask, umb); // union
+                    Cv2.Max(unionMask, mask, unionMask); // union
                 }
 
                 // late Cancelation requests allow the most
@@ -48,18 +48,18 @@ internal sealed class MaxCompositeFilter(IEnumerable<IImageProcessor> processors
             }
             catch
             {
-                umb.Dispose();
+                unionMask.Dispose();
                 throw;
             }
             if (!binarize)
             {
-                return umb;
+                return unionMask;
             }
 
             var thresholded = new UMat();
             // Turns every non-zero pixel of the union into 255.
-            Cv2.Threshold(umb, thresholded, 0, 255, ThresholdTypes.Binary);
-            umb.Dispose();
+            Cv2.Threshold(unionMask, thresholded, 0, 255, ThresholdTypes.Binary);
+            unionMask.Dispose();
             return thresholded;
         }, ct).ConfigureAwait(false);
 

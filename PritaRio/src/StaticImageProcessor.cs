@@ -7,7 +7,7 @@ internal sealed partial class StaticImageProcessor : ImageProcessorBase
     [ObservableProperty]
     private UMat? _staticImage;
 
-    public StaticImageProcessor(UMat img, string name, string todoViewTab) : base(name, todoViewTab)
+    public StaticImageProcessor(UMat img, string displayPath, string mimeType) : base(displayPath, mimeType)
     {
         StaticImage = img;
     }
