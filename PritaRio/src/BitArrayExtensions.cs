@@ -119,38 +119,38 @@ internal static class BitArrayExtensions
         string retVal;
         if (string.Equals(type, "bool", StringComparison.Ordinal))
         {
-            var foo = new System.Text.StringBuilder();
-            foreach (bool bar in input)
-                foo.Append(bar.ToString()).Append(" ");
-            retVal = foo.ToString();
+            var text = new System.Text.StringBuilder();
+            foreach (bool bit in input)
+                text.Append(bit.ToString()).Append(" ");
+            retVal = text.ToString();
         }
         else if (string.Equals(type, "binary", StringComparison.Ordinal))
         {
-            var foo = new System.Text.StringBuilder();
-            foreach (bool bar in input)
-                foo.Append(Convert.ToInt32(bar));
-            retVal = foo.ToString();
+            var text = new System.Text.StringBuilder();
+            foreach (bool bit in input)
+                text.Append(Convert.ToInt32(bit));
+            retVal = text.ToString();
         }
         else if (string.Equals(type, "hex", StringComparison.Ordinal))
         {
-            BitArray tmp;
+            BitArray padded;
             // Pads with zero bits on the right up to a multiple of 4, so each nibble maps to one
             // group.
             var filler = input.Count % 4;
             if (filler == 0)
-                tmp = input;
+                padded = input;
             else
-                tmp = input.AppendBits(0L, 4 - filler);
+                padded = input.AppendBits(0L, 4 - filler);
 
-            var foo = new System.Text.StringBuilder(tmp.Length / 4);
+            var text = new System.Text.StringBuilder(padded.Length / 4);
 
-            for (int i = 0; i < tmp.Length; i += 4)
+            for (int i = 0; i < padded.Length; i += 4)
             {
-                int h = (tmp[i] ? 8 : 0) + (tmp[i + 1] ? 4 : 0) + (tmp[i + 2] ? 2 : 0) + (tmp[i + 3] ? 1 : 0);
+                int h = (padded[i] ? 8 : 0) + (padded[i + 1] ? 4 : 0) + (padded[i + 2] ? 2 : 0) + (padded[i + 3] ? 1 : 0);
                 // The "X" format writes one digit for each nibble, e.g. "A".
-                foo.Append(h.ToString("X"));
+                text.Append(h.ToString("X"));
             }
-            retVal = foo.ToString();
+            retVal = text.ToString();
         }
         else
             retVal = input.ToString() ?? string.Empty;

@@ -11,24 +11,24 @@ using System.Text.Json;
  {
     public static Avalonia.Media.Imaging.Bitmap FitToSize(Avalonia.Media.Imaging.Bitmap source, Avalonia.PixelSize size)
     {
-        int tf = size.Width;
-        int th = size.Height;
+        int targetWidth = size.Width;
+        int targetHeight = size.Height;
         int iw = source.PixelSize.Width;
         int ih = source.PixelSize.Height;
         Avalonia.Media.Imaging.RenderTargetBitmap result = new(size);
-        double cx = ((double)tf) / iw;
-        double cy = ((double)th) / ih;
+        double cx = ((double)targetWidth) / iw;
+        double cy = ((double)targetHeight) / ih;
         // Taking the smaller ratio keeps proportions and fits both sides, e.g. 400x200 into
         // 100x100 gives 0.25, drawn 100x50.
-        double sf = System.Math.Min(cx, cy);
-        int sw = (int)(iw * sf);
-        int nh = (int)(ih * sf);
+        double scale = System.Math.Min(cx, cy);
+        int scaledWidth = (int)(iw * scale);
+        int scaledHeight = (int)(ih * scale);
         // Half the spare space on each side centres the image; with 50 rows spare, it starts at
         // row 25.
-        int x0 = (tf - sw) / 2;
-        int y0 = (th - nh) / 2;
+        int x0 = (targetWidth - scaledWidth) / 2;
+        int y0 = (targetHeight - scaledHeight) / 2;
         using Avalonia.Media.DrawingContext ctx = result.CreateDrawingContext();
-        ctx.DrawImage(source, new Avalonia.Rect(0, 0, iw, ih), new Avalonia.Rect(x0, y0, sw, nh));
+        ctx.DrawImage(source, new Avalonia.Rect(0, 0, iw, ih), new Avalonia.Rect(x0, y0, scaledWidth, scaledHeight));
         return result;
     }
 
