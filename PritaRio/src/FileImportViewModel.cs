@@ -16,7 +16,7 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     private readonly IClipboardService _clipboard;
     private readonly IFilePicker _filePicker;
     private readonly IDialogService _messageBox;
-    private readonly IDocumentCommands _appState;
+    private readonly IDocumentCommands _documentCommands;
     private readonly Func<IDocumentItem, ImageItemViewModel> _fileFactory;
     private readonly Func<UMat, string, string, StaticImageProcessor> _imageDataFactory;
 
@@ -43,20 +43,20 @@ internal sealed partial class FileImportViewModel : ObservableModel {
         IClipboardService clipboard,
         IDialogService messageBox,
         IFilePicker filePicker,
-        IDocumentCommands appState,
+        IDocumentCommands documentCommands,
         Func<IDocumentItem, ImageItemViewModel> fileFactory,
         Func<UMat, string, string, StaticImageProcessor> imageDataFactory
     ) {
         _clipboard = clipboard ?? throw new ArgumentNullException(nameof(clipboard));
         _filePicker = filePicker ?? throw new ArgumentNullException(nameof(filePicker));
         _messageBox = messageBox ?? throw new ArgumentNullException(nameof(messageBox));
-        _appState = appState ?? throw new ArgumentNullException(nameof(appState));
+        _documentCommands = documentCommands ?? throw new ArgumentNullException(nameof(documentCommands));
         _fileFactory = fileFactory ?? throw new ArgumentNullException(nameof(fileFactory));
         _imageDataFactory = imageDataFactory ?? throw new ArgumentNullException(nameof(imageDataFactory));
 
         // Subscribes for the lifetime of this view model; nothing here removes the handlers.
-        _appState.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
-        _appState.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
+        _documentCommands.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
+        _documentCommands.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
     }
 
     [RelayCommand]
@@ -96,7 +96,7 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     /// state raises this event.
     /// </summary>
     private async void OnActiveDocumentChanged(object? sender, EventArgs args) {
-        OrchestratorSource1 = _appState.GetActiveDocument();
+        OrchestratorSource1 = _documentCommands.GetActiveDocument();
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     /// state raises this event.
     /// </summary>
     private async void OnDefaultDocumentChanged(object? sender, EventArgs args) {
-        OrchestratorSource2 = _appState.GetDefaultDocument();
+        OrchestratorSource2 = _documentCommands.GetDefaultDocument();
     }
 
     [RelayCommand]
@@ -158,11 +158,11 @@ internal sealed partial class FileImportViewModel : ObservableModel {
         Files.Remove(fileToRemove!);
         // Removing an item that is set as a comparison source clears that slot. Both checks run,
         // so an item set as both sources clears both.
-        if (_appState.GetActiveDocument() == fileToRemove!.BackingSource) {
-            await _appState.SetActiveDocument(null);
+        if (_documentCommands.GetActiveDocument() == fileToRemove!.BackingSource) {
+            await _documentCommands.SetActiveDocument(null);
         }
-        if (_appState.GetDefaultDocument() == fileToRemove!.BackingSource) {
-            await _appState.SetDefaultDocument(null);
+        if (_documentCommands.GetDefaultDocument() == fileToRemove!.BackingSource) {
+            await _documentCommands.SetDefaultDocument(null);
         }
     }
 
@@ -206,10 +206,10 @@ internal sealed partial class FileImportViewModel : ObservableModel {
         // Auto-fill the comparison slots: the first image added fills the first source, the next
         // fills the second, and later images only join the list.
         Files.Add(file);
-        if (_appState.GetActiveDocument() == null) {
-            await _appState.SetActiveDocument(file.BackingSource);
-        } else if (_appState.GetDefaultDocument() == null) {
-            await _appState.SetDefaultDocument(file.BackingSource);
+        if (_documentCommands.GetActiveDocument() == null) {
+            await _documentCommands.SetActiveDocument(file.BackingSource);
+        } else if (_documentCommands.GetDefaultDocument() == null) {
+            await _documentCommands.SetDefaultDocument(file.BackingSource);
         }
 
         return true;
@@ -220,17 +220,17 @@ internal sealed partial class FileImportViewModel : ObservableModel {
     /// null.
     /// </summary>
     async partial void OnSelectedFileChanged(ImageItemViewModel? oldValue, ImageItemViewModel? newValue) {
-        await _appState.SetCurrentDocument(newValue?.BackingSource);
+        await _documentCommands.SetCurrentDocument(newValue?.BackingSource);
     }
 
     [RelayCommand]
     public async Task SetFileAsSource1(ImageItemViewModel? fileToRemove) {
-        await _appState.SetActiveDocument(fileToRemove?.BackingSource);
+        await _documentCommands.SetActiveDocument(fileToRemove?.BackingSource);
     }
 
     [RelayCommand]
     public async Task SetFileAsSource2(ImageItemViewModel? fileToRemove) {
-        await _appState.SetDefaultDocument(fileToRemove?.BackingSource);
+        await _documentCommands.SetDefaultDocument(fileToRemove?.BackingSource);
     }
 
     /// <summary>
@@ -281,10 +281,10 @@ internal sealed partial class FileImportViewModel : ObservableModel {
             // Pasted images get no duplicate check, so pasting the same clipboard image twice adds
             // two entries.
             Files.Add(file);
-            if (_appState.GetActiveDocument() == null) {
-                await _appState.SetActiveDocument(file.BackingSource);
-            } else if (_appState.GetDefaultDocument() == null) {
-                await _appState.SetDefaultDocument(file.BackingSource);
+            if (_documentCommands.GetActiveDocument() == null) {
+                await _documentCommands.SetActiveDocument(file.BackingSource);
+            } else if (_documentCommands.GetDefaultDocument() == null) {
+                await _documentCommands.SetDefaultDocument(file.BackingSource);
             }
         } catch (Exception) {
         }

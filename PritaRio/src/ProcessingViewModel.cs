@@ -6,7 +6,7 @@ using FluentResults;
 using OpenCvSharp;
 
 internal sealed partial class ProcessingViewModel : ObservableObject, IProcessedSource, Transform {
-    private readonly IDocumentCommands tools;
+    private readonly IDocumentCommands documentCommands;
     [ObservableProperty]
     private ObservableModel? settingsViewModel;
     [ObservableProperty]
@@ -19,11 +19,11 @@ internal sealed partial class ProcessingViewModel : ObservableObject, IProcessed
     private bool isEnabled = true;
 
     /// <summary>
-    /// Throws ArgumentNullException when tools is null; the title is set from the localized default
+    /// Throws ArgumentNullException when documentCommands is null; the title is set from the localized default
     /// resource.
     /// </summary>
-    public ProcessingViewModel(IDocumentCommands tools) {
-        this.tools = tools ?? throw new ArgumentNullException(nameof(tools));
+    public ProcessingViewModel(IDocumentCommands documentCommands) {
+        this.documentCommands = documentCommands ?? throw new ArgumentNullException(nameof(documentCommands));
         Title = LocalizationManager.GetDefaultInstance().Translate("MaskingSettingsFileMatchTitle");
     }
 
@@ -32,6 +32,6 @@ internal sealed partial class ProcessingViewModel : ObservableObject, IProcessed
     /// cancellation forwarded to it.
     /// </summary>
     public async Task<Result<UMat>> ProcessAsync(UMat input, CancellationToken cancellationToken = default) {
-        return await tools.GenerateMaskSafe(Source, input, cancellationToken);
+        return await documentCommands.GenerateMaskSafe(Source, input, cancellationToken);
     }
 }

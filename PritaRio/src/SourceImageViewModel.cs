@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using FluentResults;
 
 internal sealed partial class SourceImageViewModel : ObservableObject, IProcessedSource, Transform {
-    private readonly IDocumentCommands _transformer;
+    private readonly IDocumentCommands _documentCommands;
 
     [ObservableProperty]
     private bool _isEnabled = true;
@@ -50,10 +50,10 @@ internal sealed partial class SourceImageViewModel : ObservableObject, IProcesse
     /// <param name="settingsViewModel">
     /// The ViewModel whose backing transform is bound to this instance. Cannot be null.
     /// </param>
-    /// <param name="transformer">
+    /// <param name="documentCommands">
     /// The document commands used by this instance. Cannot be null.
     /// </param>
-    public SourceImageViewModel(TransformRoiViewModel settingsViewModel, IDocumentCommands transformer) {
+    public SourceImageViewModel(TransformRoiViewModel settingsViewModel, IDocumentCommands documentCommands) {
         // Setting the backing transform copies angle and crop from this instance into the
         // settings, so the subscription below is attached after that first load.
         SettingsViewModel = settingsViewModel ?? throw new ArgumentNullException(nameof(settingsViewModel));
@@ -61,7 +61,7 @@ internal sealed partial class SourceImageViewModel : ObservableObject, IProcesse
         // Any property change on this instance reloads the settings from it, whichever property
         // changed; the handler keeps the settings alive for as long as this instance lives.
         settingsViewModel.BackingTransform.PropertyChanged += (_, _) => settingsViewModel.ApplyTransforms();
-        _transformer = transformer ?? throw new ArgumentNullException(nameof(transformer));
+        _documentCommands = documentCommands ?? throw new ArgumentNullException(nameof(documentCommands));
         // The title is translated once here and does not follow later language changes.
         Title = LocalizationManager.GetDefaultInstance().Translate("_converter_batch_results");
     }
@@ -77,7 +77,7 @@ internal sealed partial class SourceImageViewModel : ObservableObject, IProcesse
                 return Result.Fail(string.Empty);
             }
 
-            Rect? region = Source == _transformer.GetActiveDocument() ? Source1RoiPixelSpaceRect : Source2RoiPixelSpaceRect;
+            Rect? region = Source == _documentCommands.GetActiveDocument() ? Source1RoiPixelSpaceRect : Source2RoiPixelSpaceRect;
             if (source is null || region is not { } r) {
                 return Result.Ok(source);
             }

@@ -9,7 +9,7 @@ using FluentResults;
 internal sealed partial class SourceSelectionViewModel : ObservableModel
 {
 
-    private readonly IDocumentCommands _source;
+    private readonly IDocumentCommands _documentCommands;
     [ObservableProperty]
     private IDocumentItem? _activeSource;
 
@@ -28,12 +28,12 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
     private Task<Result<List<NameValueViewModel>>>? _regenerateTask;
     private readonly SemaphoreSlim _work = new(1, 1);
 
-    public SourceSelectionViewModel(IDocumentCommands source)
+    public SourceSelectionViewModel(IDocumentCommands documentCommands)
     {
-        _source = source ?? throw new ArgumentNullException(nameof(source));
-        _source.AddCurrentDocumentChangedHandler(OnCurrentDocumentChanged);
-        _source.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
-        _source.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
+        _documentCommands = documentCommands ?? throw new ArgumentNullException(nameof(documentCommands));
+        _documentCommands.AddCurrentDocumentChangedHandler(OnCurrentDocumentChanged);
+        _documentCommands.AddActiveDocumentChangedHandler(OnActiveDocumentChanged);
+        _documentCommands.AddDefaultDocumentChangedHandler(OnDefaultDocumentChanged);
     }
 
     public ComparisonKind? Kind
@@ -85,7 +85,7 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
     {
         if (Kind == ComparisonKind.Current)
         {
-            ActiveSource = _source?.GetCurrentDocument();
+            ActiveSource = _documentCommands?.GetCurrentDocument();
         }
     }
 
@@ -93,7 +93,7 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
     {
         if (Kind == ComparisonKind.Active)
         {
-            ActiveSource = _source?.GetActiveDocument();
+            ActiveSource = _documentCommands?.GetActiveDocument();
         }
     }
 
@@ -101,7 +101,7 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
     {
         if (Kind == ComparisonKind.Default)
         {
-            ActiveSource = _source?.GetDefaultDocument();
+            ActiveSource = _documentCommands?.GetDefaultDocument();
         }
     }
 
@@ -137,9 +137,9 @@ internal sealed partial class SourceSelectionViewModel : ObservableModel
         // Any Kind outside the four cases, including null, clears the selection.
         ActiveSource = Kind switch
         {
-            ComparisonKind.Active => _source.GetActiveDocument(),
-            ComparisonKind.Default => _source.GetDefaultDocument(),
-            ComparisonKind.Current => _source.GetCurrentDocument(),
+            ComparisonKind.Active => _documentCommands.GetActiveDocument(),
+            ComparisonKind.Default => _documentCommands.GetDefaultDocument(),
+            ComparisonKind.Current => _documentCommands.GetCurrentDocument(),
             ComparisonKind.Comparison => ComparisonSource,
             _ => null
         };
