@@ -45,37 +45,21 @@ sealed partial class AppBootstrapper
     /// </summary>
     public LicenseViewModel ResolveRootModel()
     {
-        var resolver = GetContainer();
-
-        var model = resolver.Resolve<LicenseViewModel>();
-
-        return model;
+        return GetContainer().Resolve<LicenseViewModel>();
     }
 
     public MainWindowViewModel ResolveConfigService()
     {
-        var resolver = GetContainer();
-
-        var model = resolver.Resolve<MainWindowViewModel>();
-
-        return model;
+        return GetContainer().Resolve<MainWindowViewModel>();
     }
 
     public ISukiDialogManager ResolveDialogManager()
     {
-        var resolver = GetContainer();
-
-        var manager = resolver.Resolve<ISukiDialogManager>();
-
-        return manager;
+        return GetContainer().Resolve<ISukiDialogManager>();
     }
 
     public ISukiToastManager GetToastManager()
     {
-        var resolver = GetContainer();
-
-        var manager = resolver.Resolve<ISukiToastManager>();
-
-        return manager;
+        return GetContainer().Resolve<ISukiToastManager>();
     }
 }

@@ -54,8 +54,7 @@ internal static class BitArrayExtensions
         bool[] bits = new bool[source.Count + append.Count];
         append.CopyTo(bits, 0);
         source.CopyTo(bits, append.Count);
-        var retval = new BitArray(bits);
-        return retval;
+        return new BitArray(bits);
     }
 
     public static BitArray Append2(this BitArray source, BitArray concat)

@@ -46,8 +46,8 @@ internal static class Geometry
         float rightHeight = (float)Math.Sqrt(Math.Pow(corners[1].X - corners[2].X, 2) + Math.Pow(corners[1].Y - corners[2].Y, 2));
         float leftHeight = (float)Math.Sqrt(Math.Pow(corners[0].X - corners[3].X, 2) + Math.Pow(corners[0].Y - corners[3].Y, 2));
         float maxHeight = Math.Max(rightHeight, leftHeight);
-        float scaleX = ((!width.HasValue) ? 1f : ((float)width.Value / maxWidth));
-        float scaleY = ((!height.HasValue) ? 1f : ((float)height.Value / maxHeight));
+        float scaleX = ((!width.HasValue) ? 1f : (width.Value / maxWidth));
+        float scaleY = ((!height.HasValue) ? 1f : (height.Value / maxHeight));
         float scale = 1f;
         if (width.HasValue && height.HasValue)
         {

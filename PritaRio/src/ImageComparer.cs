@@ -211,8 +211,7 @@ internal sealed class ImageComparer : IDistanceCalculator, IDisposable
         var cached = item.GetThirdTimestamp();
         if (cached.HasValue)
         {
-            var result = cached.GetValueOrDefault();
-            return result;
+            return cached.GetValueOrDefault();
         }
 
         var computed = ComputeHash(item.GetColorMat());
@@ -346,8 +345,7 @@ internal sealed class ImageComparer : IDistanceCalculator, IDisposable
 
         // The result is the mean of the per-pixel map. Identical images give 1.0, and the value
         // can fall below 0 for inversely correlated regions.
-        var mean = Cv2.Mean(ssimMap);
-        return mean.Val0;
+        return Cv2.Mean(ssimMap).Val0;
     }
 
     private static double ComparePalette(FrameSnapshot first, FrameSnapshot second, int clusters)
@@ -396,8 +394,7 @@ internal sealed class ImageComparer : IDistanceCalculator, IDisposable
         // The mean nearest-centre Lab distance is mapped through exp(-d * 0.05). A distance of 0
         // gives 1.0, 20 gives about 0.37 and 60 gives about 0.05. An empty palette counts as
         // distance 0.
-        var result = Math.Exp(-(count > 0 ? totalDistance / count : 0) * 0.05);
-        return result;
+        return Math.Exp(-(count > 0 ? totalDistance / count : 0) * 0.05);
     }
 
     private static double CompareHash(FrameSnapshot first, FrameSnapshot second)

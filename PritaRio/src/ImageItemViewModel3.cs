@@ -24,9 +24,7 @@ internal sealed partial class ImageItemViewModel3 : ObservableModel
             return DisplayPath;
 
         // return just the file name
-        var fileName = System.IO.Path.GetFileName(DisplayPath);
-
-        return fileName;
+        return System.IO.Path.GetFileName(DisplayPath);
     }
 
     async partial void OnFileChanged(IStorageFile? oldValue, IStorageFile? newValue)

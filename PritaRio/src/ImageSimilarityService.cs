@@ -218,7 +218,7 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
         ulong value2 = second.GetThirdTimestamp().Value;
         int num = HammingDistance(value, value2);
         // 0 differing bits gives 1.0; all 64 differing gives 0.0.
-        return 1.0 - (double)num / 64.0;
+        return 1.0 - num / 64.0;
     }
 
     private static double GetColorSimilarity(FrameSnapshot first, FrameSnapshot second) {
@@ -230,7 +230,7 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
         for (int num2 = 0; num2 < array.Length; num2++)
         {
             int num3 = array[num2] - array2[num2];
-            num += (double)(num3 * num3);
+            num += num3 * num3;
         }
         // Maps Euclidean RGB distance to (0,1]. A distance of 0 gives 1.0; a distance of 100 gives
         // e^-1 ≈ 0.37.

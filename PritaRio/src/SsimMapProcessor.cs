@@ -27,8 +27,7 @@ internal sealed class SsimMapProcessor : IImageProcessor
         };
         // The per-block OpenCV work runs on the thread pool. The same token is passed to Task.Run,
         // so a task cancelled before it starts never runs.
-        OpenCvSharp.UMat result = await System.Threading.Tasks.Task.Run(worker.ComputeSsimMap, worker.cancelToken).ConfigureAwait(false);
-        return result;
+        return await System.Threading.Tasks.Task.Run(worker.ComputeSsimMap, worker.cancelToken).ConfigureAwait(false);
     }
 
     sealed class SsimBlockWorker

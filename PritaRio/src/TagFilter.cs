@@ -35,7 +35,6 @@ sealed class TagFilter
 
         // Each item gets a backslash prefix and the items are joined with no separator, so items a
         // and b under name t give "t : \a\b : ".
-        var new_ = string.Join("", GetItems().Select(v => @"\" + v));
-        return Name + " : " + new_ + " : ";
+        return Name + " : " + string.Join("", GetItems().Select(v => @"\" + v)) + " : ";
     }
 }

@@ -282,8 +282,8 @@ internal sealed class TextAnnotationTool : ElementVisualBase, IInputHandler
         );
 
         // Measure bounding box
-        var width = textLayout.TextLines.Max(line => (double)line.Width);
-        var height = textLayout.TextLines.Sum(line => (double)line.Height);
+        var width = textLayout.TextLines.Max(line => line.Width);
+        var height = textLayout.TextLines.Sum(line => line.Height);
 
         // Empty or tiny text still gets a box at least 10 wide and one font size tall, so it stays
         // visible and hittable.
