@@ -91,7 +91,7 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
             {
                 IgnoreAspectRatio = true
             });
-            byte[] array = new byte[48];
+            byte[] signature = new byte[48];
             index = 0;
             ImageMagick.IPixelCollection<byte> pixels = thumbnail.GetPixels();
             for (int j = 0; j < 4; j++)
@@ -99,12 +99,12 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
                 for (int k = 0; k < 4; k++)
                 {
                     ImageMagick.IPixel<byte> pixel = pixels.GetPixel(k, j);
-                    array[index++] = pixel.GetChannel(0u);
-                    array[index++] = pixel.GetChannel(1u);
-                    array[index++] = pixel.GetChannel(2u);
+                    signature[index++] = pixel.GetChannel(0u);
+                    signature[index++] = pixel.GetChannel(1u);
+                    signature[index++] = pixel.GetChannel(2u);
                 }
             }
-            return array;
+            return signature;
         }
         finally
         {
@@ -122,131 +122,131 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
     }
 
     private static ulong ComputeHashFromGray(ImageMagick.MagickImage image) {
-        double[,] array = new double[32, 32];
+        double[,] coefficients = new double[32, 32];
         ImageMagick.IPixelCollection<byte> pixels = image.GetPixels();
         for (int j = 0; j < 32; j++)
         {
             for (int k = 0; k < 32; k++)
             {
-                array[j, k] = pixels.GetPixel(k, j).GetChannel(0u);
+                coefficients[j, k] = pixels.GetPixel(k, j).GetChannel(0u);
             }
         }
         // This is a single-level Haar pass on each axis. The averages land in the first half of
         // each row and column, so the top-left block holds the low-frequency content.
-        Transform2D(array, 32, 32);
-        double[] array2 = new double[64];
-        int num = 0;
+        Transform2D(coefficients, 32, 32);
+        double[] lowFrequency = new double[64];
+        int next = 0;
         // Takes the 8x8 top-left block as the 64 hash inputs, stored row by row.
         for (int l = 0; l < 8; l++)
         {
             for (int m = 0; m < 8; m++)
             {
-                array2[num++] = array[l, m];
+                lowFrequency[next++] = coefficients[l, m];
             }
         }
-        double num6 = Median(array2);
-        ulong num7 = 0uL;
+        double median = Median(lowFrequency);
+        ulong hash = 0uL;
         for (int n = 0; n < 64; n++)
         {
-            if (array2[n] > num6)
+            if (lowFrequency[n] > median)
             {
                 // Bit n is set only when coefficient n is strictly above the median, so values
                 // equal to it stay 0.
-                num7 |= 1uL << n;
+                hash |= 1uL << n;
             }
         }
-        return num7;
+        return hash;
     }
 
     private static void Transform2D(double[,] values, int width, int height) {
-        int num;
+        int line;
         double[] row = new double[width];
         double[] column = new double[height];
-        for (num = 0; num < height; num++)
+        for (line = 0; line < height; line++)
         {
             for (int i = 0; i < width; i++)
             {
-                row[i] = values[num, i];
+                row[i] = values[line, i];
             }
             HaarTransform(row, width);
-            for (int num2 = 0; num2 < width; num2++)
+            for (int k = 0; k < width; k++)
             {
-                values[num, num2] = row[num2];
+                values[line, k] = row[k];
             }
         }
-        for (num = 0; num < width; num++)
+        for (line = 0; line < width; line++)
         {
             for (int j = 0; j < height; j++)
             {
-                column[j] = values[j, num];
+                column[j] = values[j, line];
             }
             HaarTransform(column, height);
-            for (int num3 = 0; num3 < height; num3++)
+            for (int k = 0; k < height; k++)
             {
-                values[num3, num] = column[num3];
+                values[k, line] = column[k];
             }
         }
     }
 
     private static void HaarTransform(double[] values, int length) {
-        int num;
-        double[] array = new double[length];
-        int num2 = length / 2;
-        for (num = 0; num < num2; num++)
+        int i;
+        double[] result = new double[length];
+        int half = length / 2;
+        for (i = 0; i < half; i++)
         {
-            double num3 = values[2 * num];
-            double num4 = values[2 * num + 1];
-            array[num] = (num3 + num4) / 2.0;
-            array[num + num2] = (num3 - num4) / 2.0;
+            double even = values[2 * i];
+            double odd = values[2 * i + 1];
+            result[i] = (even + odd) / 2.0;
+            result[i + half] = (even - odd) / 2.0;
         }
-        for (num = 0; num < length; num++)
+        for (i = 0; i < length; i++)
         {
-            values[num] = array[num];
+            values[i] = result[i];
         }
     }
 
     private static double Median(double[] values) {
-        double[] array = (double[])values.Clone();
-        System.Array.Sort(array);
+        double[] sorted = (double[])values.Clone();
+        System.Array.Sort(sorted);
         // For the 64 inputs this returns the upper-middle element (index 32) and does not average
         // two values.
-        return array[array.Length / 2];
+        return sorted[sorted.Length / 2];
     }
 
     private static double GetHashSimilarity(FrameSnapshot first, FrameSnapshot second) {
-        ulong value = first.GetThirdTimestamp().Value;
-        ulong value2 = second.GetThirdTimestamp().Value;
-        int num = HammingDistance(value, value2);
+        ulong firstHash = first.GetThirdTimestamp().Value;
+        ulong secondHash = second.GetThirdTimestamp().Value;
+        int differingBits = HammingDistance(firstHash, secondHash);
         // 0 differing bits gives 1.0; all 64 differing gives 0.0.
-        return 1.0 - num / 64.0;
+        return 1.0 - differingBits / 64.0;
     }
 
     private static double GetColorSimilarity(FrameSnapshot first, FrameSnapshot second) {
-        byte[] array = first.GetSecondBytes();
-        byte[] array2 = second.GetSecondBytes();
-        double num = 0.0;
+        byte[] firstSignature = first.GetSecondBytes();
+        byte[] secondSignature = second.GetSecondBytes();
+        double sumOfSquares = 0.0;
         // Assumes both signatures have the same length; 48 bytes when built by
         // ComputeColorSignature.
-        for (int num2 = 0; num2 < array.Length; num2++)
+        for (int i = 0; i < firstSignature.Length; i++)
         {
-            int num3 = array[num2] - array2[num2];
-            num += num3 * num3;
+            int delta = firstSignature[i] - secondSignature[i];
+            sumOfSquares += delta * delta;
         }
         // Maps Euclidean RGB distance to (0,1]. A distance of 0 gives 1.0; a distance of 100 gives
         // e^-1 ≈ 0.37.
-        return System.Math.Exp(0.0 - System.Math.Sqrt(num) * 0.01);
+        return System.Math.Exp(0.0 - System.Math.Sqrt(sumOfSquares) * 0.01);
     }
 
     private static int HammingDistance(ulong first, ulong second) {
-        ulong num = first ^ second;
-        int num2 = 0;
-        while (num != 0)
+        ulong differing = first ^ second;
+        int count = 0;
+        while (differing != 0)
         {
             // Clears the lowest set bit on each pass, so the loop runs once per differing bit.
-            num &= num - 1;
-            num2++;
+            differing &= differing - 1;
+            count++;
         }
-        return num2;
+        return count;
     }
 
     public void Dispose() {
