@@ -45,7 +45,7 @@ internal sealed class FileClusterer : IImageStitcher {
 		ulong mask = (1UL << hashBits) - 1UL;
 
 		foreach (var entry in entries) {
-			ulong hash = entry.GetThirdTimestamp().Value;
+			ulong hash = entry.GetPerceptualHash().Value;
 			if (bandCount >= 1) {
 				// The first band keys on the top hashBits bits; with 12 bits that is hash >> 52.
 				AddToBucket(bands[0], (int)(hash >> (64 - hashBits)), entry.File);
@@ -61,7 +61,7 @@ internal sealed class FileClusterer : IImageStitcher {
 				AddToBucket(bands[2], (int)(hash & mask), entry.File);
 			}
 			if (contentBuckets != null) {
-				AddToBucket(contentBuckets, (int)(HashBytes(entry.GetSecondBytes()) >> (64 - hashBits)), entry.File);
+				AddToBucket(contentBuckets, (int)(HashBytes(entry.GetColorSignature()) >> (64 - hashBits)), entry.File);
 			}
 		}
 

@@ -35,11 +35,11 @@ internal sealed class FileSimilarityMetric : IDistanceCalculator
         await EnsureSizedAsync(firstFile, ct);
         await EnsureSizedAsync(secondFile, ct);
 
-        var hasSize = firstFile.GetSecondTimestamp();
-        var hasImageSize = secondFile.GetSecondTimestamp();
+        var firstSize = firstFile.GetFileSize();
+        var secondSize = secondFile.GetFileSize();
 
         // Different sizes already prove the files differ, so hashing is skipped.
-        if (hasSize != hasImageSize)
+        if (firstSize != secondSize)
         {
             return 0;
         }
@@ -48,7 +48,7 @@ internal sealed class FileSimilarityMetric : IDistanceCalculator
         await EnsureHashedAsync(secondFile, ct);
 
         // Equal size and hash count as identical; a hash collision would also score 100.
-        return firstFile.GetFirstTimestamp() == secondFile.GetFirstTimestamp() ? 100 : 0;
+        return firstFile.GetFileHash() == secondFile.GetFileHash() ? 100 : 0;
     }
 
     // Load file Size if not stored,
@@ -68,7 +68,7 @@ internal sealed class FileSimilarityMetric : IDistanceCalculator
         // The lock is released before the await, since a lock cannot be held across an await.
         lock (fileLock)
         {
-            if (file.GetSecondTimestamp() is not null)
+            if (file.GetFileSize() is not null)
             {
                 return;
             }
@@ -81,9 +81,9 @@ internal sealed class FileSimilarityMetric : IDistanceCalculator
         // first stored value wins.
         lock (fileLock)
         {
-            if (file.GetSecondTimestamp() is null)
+            if (file.GetFileSize() is null)
             {
-                file.SetSecondTimestamp(size);
+                file.SetFileSize(size);
             }
         }
     }
@@ -102,7 +102,7 @@ internal sealed class FileSimilarityMetric : IDistanceCalculator
 
         lock (fileLock)
         {
-            if (file.GetFirstTimestamp() is not null)
+            if (file.GetFileHash() is not null)
             {
                 return;
             }
@@ -114,9 +114,9 @@ internal sealed class FileSimilarityMetric : IDistanceCalculator
 
         lock (fileLock)
         {
-            if (file.GetFirstTimestamp() is null)
+            if (file.GetFileHash() is null)
             {
-                file.SetFirstTimestamp(hash);
+                file.SetFileHash(hash);
             }
         }
     }

@@ -15,17 +15,17 @@ internal sealed class FrameSnapshot : IDisposable
     /// <summary>
     /// All cached values start null, meaning not computed yet.
     /// </summary>
-    private ulong? _firstTimestamp = null;
-    private ulong? _secondTimestamp = null;
-    private byte[] _firstBytes = null;
+    private ulong? _fileHash = null;
+    private ulong? _fileSize = null;
+    private byte[] _pixelHash = null;
     private PixelSize? _pixelSize = null;
     private PixelFormat? _pixelFormat = null;
     private AlphaFormat? _alphaFormat = null;
-    private ulong? _thirdTimestamp = null;
-    private byte[] _secondBytes = null;
+    private ulong? _perceptualHash = null;
+    private byte[] _colorSignature = null;
     private UMat _colorMat = null;
     private UMat _grayMat = null;
-    private UMat _blurredMat = null;
+    private UMat _paletteMat = null;
     private ulong? _fourthTimestamp = null;
     private UMat _descriptorMat = null;
     private KeyPoint[] _keyPoints = null;
@@ -37,34 +37,34 @@ internal sealed class FrameSnapshot : IDisposable
 
     public IStorageFile File => this._file;
 
-    public ulong? GetFirstTimestamp()
+    public ulong? GetFileHash()
     {
-        return this._firstTimestamp;
+        return this._fileHash;
     }
 
-    public void SetFirstTimestamp(ulong? value)
+    public void SetFileHash(ulong? value)
     {
-        this._firstTimestamp = value;
+        this._fileHash = value;
     }
 
-    public ulong? GetSecondTimestamp()
+    public ulong? GetFileSize()
     {
-        return this._secondTimestamp;
+        return this._fileSize;
     }
 
-    public void SetSecondTimestamp(ulong? value)
+    public void SetFileSize(ulong? value)
     {
-        this._secondTimestamp = value;
+        this._fileSize = value;
     }
 
-    public byte[] GetFirstBytes()
+    public byte[] GetPixelHash()
     {
-        return this._firstBytes;
+        return this._pixelHash;
     }
 
-    public void SetFirstBytes(byte[] value)
+    public void SetPixelHash(byte[] value)
     {
-        this._firstBytes = value;
+        this._pixelHash = value;
     }
 
     public PixelSize? GetPixelSize()
@@ -97,24 +97,24 @@ internal sealed class FrameSnapshot : IDisposable
         this._alphaFormat = value;
     }
 
-    public ulong? GetThirdTimestamp()
+    public ulong? GetPerceptualHash()
     {
-        return this._thirdTimestamp;
+        return this._perceptualHash;
     }
 
-    public void SetThirdTimestamp(ulong? value)
+    public void SetPerceptualHash(ulong? value)
     {
-        this._thirdTimestamp = value;
+        this._perceptualHash = value;
     }
 
-    public byte[] GetSecondBytes()
+    public byte[] GetColorSignature()
     {
-        return this._secondBytes;
+        return this._colorSignature;
     }
 
-    public void SetSecondBytes(byte[] value)
+    public void SetColorSignature(byte[] value)
     {
-        this._secondBytes = value;
+        this._colorSignature = value;
     }
 
     public UMat GetColorMat()
@@ -137,14 +137,14 @@ internal sealed class FrameSnapshot : IDisposable
         this._grayMat = value;
     }
 
-    public UMat GetBlurredMat()
+    public UMat GetPaletteMat()
     {
-        return this._blurredMat;
+        return this._paletteMat;
     }
 
-    public void SetBlurredMat(UMat value)
+    public void SetPaletteMat(UMat value)
     {
-        this._blurredMat = value;
+        this._paletteMat = value;
     }
 
     public ulong? GetFourthTimestamp()
@@ -186,7 +186,7 @@ internal sealed class FrameSnapshot : IDisposable
         // Getters can return null when a stage never ran, hence the null checks.
         this.GetColorMat()?.Dispose();
         this.GetGrayMat()?.Dispose();
-        this.GetBlurredMat()?.Dispose();
+        this.GetPaletteMat()?.Dispose();
         // Dispose does not clear the fields, so the snapshot must not be used after disposal.
         this.GetDescriptorMat()?.Dispose();
     }

@@ -193,7 +193,7 @@ internal sealed class ImageComparer : IDistanceCalculator, IDisposable
 
     private static UMat GetPalette(FrameSnapshot item, int clusters)
     {
-        var cached = item.GetBlurredMat();
+        var cached = item.GetPaletteMat();
         if (cached is not null)
         {
             return cached;
@@ -202,20 +202,20 @@ internal sealed class ImageComparer : IDistanceCalculator, IDisposable
         using var lab = new UMat();
         Cv2.CvtColor(item.GetColorMat(), lab, ColorConversionCodes.BGR2Lab);
         var palette = ComputePalette(lab, clusters);
-        item.SetBlurredMat(palette);
+        item.SetPaletteMat(palette);
         return palette;
     }
 
     private static ulong GetHash(FrameSnapshot item)
     {
-        var cached = item.GetThirdTimestamp();
+        var cached = item.GetPerceptualHash();
         if (cached.HasValue)
         {
             return cached.GetValueOrDefault();
         }
 
         var computed = ComputeHash(item.GetColorMat());
-        item.SetThirdTimestamp(computed);
+        item.SetPerceptualHash(computed);
         return computed;
     }
 

@@ -37,7 +37,7 @@ internal sealed class ImageHashComparer : IDistanceCalculator
 
         // Score is 100 only for equal pixel hashes and 0 otherwise; there are no intermediate
         // values.
-        return itemOne.GetFirstBytes()!.AsSpan().SequenceEqual(itemTwo.GetFirstBytes()) ? 100 : 0;
+        return itemOne.GetPixelHash()!.AsSpan().SequenceEqual(itemTwo.GetPixelHash()) ? 100 : 0;
     }
 
     private async Task LoadMetadataAsync(FrameSnapshot item, CancellationToken ct)
@@ -89,7 +89,7 @@ internal sealed class ImageHashComparer : IDistanceCalculator
 
         lock (loadLock)
         {
-            if (item.GetFirstBytes() != null)
+            if (item.GetPixelHash() != null)
                 return;
         }
 
@@ -102,9 +102,9 @@ internal sealed class ImageHashComparer : IDistanceCalculator
 
         lock (loadLock)
         {
-            if (item.GetFirstBytes() == null)
+            if (item.GetPixelHash() == null)
             {
-                item.SetFirstBytes(hash);
+                item.SetPixelHash(hash);
             }
         }
     }

@@ -42,7 +42,7 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
         // callers can both compute; the second write block keeps whichever result lands first.
         lock (imageLock)
         {
-            if (image.GetThirdTimestamp().HasValue && image.GetSecondBytes() != null)
+            if (image.GetPerceptualHash().HasValue && image.GetColorSignature() != null)
             {
                 return;
             }
@@ -56,8 +56,8 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
             IgnoreAspectRatio = true
         });
         magickImage.ColorType = ImageMagick.ColorType.TrueColor;
-        byte[] colorSignature = image.GetSecondBytes();
-        ulong? hash = image.GetThirdTimestamp();
+        byte[] colorSignature = image.GetColorSignature();
+        ulong? hash = image.GetPerceptualHash();
         if (colorSignature == null)
         {
             colorSignature = ComputeColorSignature(magickImage);
@@ -70,13 +70,13 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
         // never overwritten.
         lock (imageLock)
         {
-            if (image.GetSecondBytes() == null)
+            if (image.GetColorSignature() == null)
             {
-                image.SetSecondBytes(colorSignature);
+                image.SetColorSignature(colorSignature);
             }
-            if (!image.GetThirdTimestamp().HasValue)
+            if (!image.GetPerceptualHash().HasValue)
             {
-                image.SetThirdTimestamp(hash);
+                image.SetPerceptualHash(hash);
             }
         }
     }
@@ -214,16 +214,16 @@ internal sealed class ImageSimilarityService : IDistanceCalculator, System.IDisp
     }
 
     private static double GetHashSimilarity(FrameSnapshot first, FrameSnapshot second) {
-        ulong firstHash = first.GetThirdTimestamp().Value;
-        ulong secondHash = second.GetThirdTimestamp().Value;
+        ulong firstHash = first.GetPerceptualHash().Value;
+        ulong secondHash = second.GetPerceptualHash().Value;
         int differingBits = HammingDistance(firstHash, secondHash);
         // 0 differing bits gives 1.0; all 64 differing gives 0.0.
         return 1.0 - differingBits / 64.0;
     }
 
     private static double GetColorSimilarity(FrameSnapshot first, FrameSnapshot second) {
-        byte[] firstSignature = first.GetSecondBytes();
-        byte[] secondSignature = second.GetSecondBytes();
+        byte[] firstSignature = first.GetColorSignature();
+        byte[] secondSignature = second.GetColorSignature();
         double sumOfSquares = 0.0;
         // Assumes both signatures have the same length; 48 bytes when built by
         // ComputeColorSignature.
