@@ -14,8 +14,8 @@ using SukiUI.Extensions;
 internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
 {
   private bool _isHoveringCanvas;
-  private Point _originalLeft;
-  private Point _originalRight;
+  private Point _originalStart;
+  private Point _originalEnd;
   private Point _dragStartCursor;
   private DragHandle _dragMode;
     
@@ -156,8 +156,8 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
   /// </summary>
   public override void OnDragStarted(Point hitPoint)
   {
-    _originalLeft = LineAnnotation.StartPoint;
-    _originalRight = LineAnnotation.EndPoint;
+    _originalStart = LineAnnotation.StartPoint;
+    _originalEnd = LineAnnotation.EndPoint;
     _dragStartCursor = hitPoint;
 
     // Determine drag mode based on what was hit
@@ -196,33 +196,33 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
     }
   }
 
-  public override void OnDragging(Point startPoint, Point hitPoint)
+  public override void OnDragging(Point startPoint, Point currentPoint)
   {
-    Point cursorPos = PointMath.FloorPoint(hitPoint);
+    Point cursorPos = PointMath.FloorPoint(currentPoint);
     switch (_dragMode)
     {
       case DragHandle.DragMiddlePoint:
         // The whole line is moved by the cursor delta. The new start is snapped first, and the end
         // gets the same snapped offset, so the line's length and direction are kept.
         Point dragDelta = cursorPos - _dragStartCursor;
-        Point newP1 = _originalLeft + dragDelta;
+        Point newP1 = _originalStart + dragDelta;
         newP1 = PointMath.FloorPoint(Host.ToCenteredImagePoint(newP1));
-        Point adjustment = newP1 - _originalLeft;
+        Point adjustment = newP1 - _originalStart;
         LineAnnotation.StartPoint = newP1;
-        LineAnnotation.EndPoint = PointMath.FloorPoint(_originalRight+adjustment);
+        LineAnnotation.EndPoint = PointMath.FloorPoint(_originalEnd+adjustment);
         break;
 
       case DragHandle.DragLeft:
         Point adjustedLeft = PointMath.FloorPoint(Host.ToCenteredImagePoint(cursorPos));
         LineAnnotation.StartPoint = adjustedLeft;
         // The opposite endpoint is restored from the snapshot so only the dragged end moves.
-        LineAnnotation.EndPoint = PointMath.FloorPoint(_originalRight);
+        LineAnnotation.EndPoint = PointMath.FloorPoint(_originalEnd);
         break;
 
       case DragHandle.DragRight:
         Point adjustedRight = PointMath.FloorPoint(Host.ToCenteredImagePoint(cursorPos));
         LineAnnotation.EndPoint = adjustedRight;
-        LineAnnotation.StartPoint = PointMath.FloorPoint(_originalLeft);
+        LineAnnotation.StartPoint = PointMath.FloorPoint(_originalStart);
         break;
     }
   }
@@ -300,25 +300,25 @@ internal sealed class LineDrawingTool : ElementVisualBase, IInputHandler
   }
 
 
-  private static double GetDistanceFromPointToLine(Point p1, Point p2, Point p3)
+  private static double GetDistanceFromPointToLine(Point point, Point segmentStart, Point segmentEnd)
   {
-    Point lineVector = p3- p2;
-    Point pointVector = p1 - p2;
+    Point lineVector = segmentEnd- segmentStart;
+    Point pointVector = point - segmentStart;
     
-    double lineLength = lineVector.X * lineVector.X + lineVector.Y * lineVector.Y;
+    double lengthSquared = lineVector.X * lineVector.X + lineVector.Y * lineVector.Y;
     
     // For a degenerate segment, the distance falls back to the distance from the point.
-    if (lineLength == 0)
-      return Distance(p1, p2);
+    if (lengthSquared == 0)
+      return Distance(point, segmentStart);
 
-    double t = (pointVector.X * lineVector.X + pointVector.Y * lineVector.Y) / lineLength;
+    double t = (pointVector.X * lineVector.X + pointVector.Y * lineVector.Y) / lengthSquared;
     // Clamping the projection parameter to [0,1] measures distance to the segment rather than the
     // infinite line. For example, for a segment from (0,0) to (10,0), the point (15,3) gives
     // t=1.5, clamped to 1, so the distance is 5.83.
     t = Math.Clamp(t, 0, 1);
     
-    Point projection = new(p2.X + lineVector.X * t, p2.Y + lineVector.Y * t);
-    return Distance(p1, projection);
+    Point projection = new(segmentStart.X + lineVector.X * t, segmentStart.Y + lineVector.Y * t);
+    return Distance(point, projection);
   }
 
   public override void OnHoverChanged(bool value)

@@ -322,8 +322,8 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
             case DragKind.Move:
                 {
                     // Snap
-                    var targetScreenPoint = PointMath.FloorPoint(Host.ToCenteredImagePoint(current));
-                    points[_hoveredPointIndex] = targetScreenPoint;
+                    var snappedImagePoint = PointMath.FloorPoint(Host.ToCenteredImagePoint(current));
+                    points[_hoveredPointIndex] = snappedImagePoint;
                     break;
                 }
             // Moves both ends of the edge by the same snapped offset, so the edge keeps its length
@@ -362,7 +362,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
     /// Shows a label for the nearest feature within 5 units: the centroid gives count, perimeter
     /// and area; a vertex gives its position; an edge gives its length.
     /// </summary>
-    public override void OnRenderAt(DrawingContext context, Avalonia.Point screenPoint)
+    public override void OnRenderAt(DrawingContext context, Avalonia.Point hoverImagePoint)
     {
         if (PolyItem.Points.Count < 3) return;
 
@@ -390,31 +390,30 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
         }
 
         // Closest Check
-        double minSqDist = double.MaxValue;
+        double minDist = double.MaxValue;
 
         foreach (var item in vertices)
         {
-            var sqDist = Distance(screenPoint, item.Item1);
+            var dist = Distance(hoverImagePoint, item.Item1);
 
-            if (sqDist < minSqDist)
+            if (dist < minDist)
             {
-                minSqDist = sqDist;
+                minDist = dist;
                 result = item.Item2;
             }
         }
 
-        // Distance returns a plain distance despite the variable name, so 5 is a radius, the same
-        // as the drag thresholds.
-        if (minSqDist > 5) return;
+        // Distance returns a plain distance, so 5 is a radius, the same as the drag thresholds.
+        if (minDist > 5) return;
 
         if (result == EmbeddedStrings.Lookup(-628546827))
         {
-            double padding = GetPerimeter();
+            double perimeter = GetPerimeter();
             double area = GetArea();
             properties.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628550642), count));
-            properties.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628550573), padding));
+            properties.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628550573), perimeter));
             properties.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628548571), area));
-            DrawLabel(context, properties, screenPoint);
+            DrawLabel(context, properties, hoverImagePoint);
         }
         else if (result?.StartsWith(EmbeddedStrings.Lookup(-628550650)) == true)
         {
@@ -422,7 +421,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
             int index = int.Parse(result.Substring(EmbeddedStrings.Lookup(-628550650).Length));
             var p = PolyItem.Points[index];
             properties.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628546679), index + 1, p.X, p.Y));
-            DrawLabel(context, properties, screenPoint);
+            DrawLabel(context, properties, hoverImagePoint);
         }
         else if (result?.StartsWith(EmbeddedStrings.Lookup(-628550492)) == true)
         {
@@ -433,7 +432,7 @@ internal sealed class PolygonDrawTool : ElementVisualBase, IInputHandler
             // The edge label uses 1-based vertex numbers, so the closing edge of a triangle reads
             // 3 to 1.
             properties.Add(LocalizationManager.GetDefaultInstance().Format(EmbeddedStrings.Lookup(-628550553), index + 1, (index + 1) % count + 1, dist));
-            DrawLabel(context, properties, screenPoint);
+            DrawLabel(context, properties, hoverImagePoint);
         }
     }
 

@@ -30,9 +30,9 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     private const double AnchorRadius = 5;
 
     private bool isSelfOnCursor;
-    private Point p1Local;
-    private Point p2Local;
-    private Point sLocal;
+    private Point dragStartP1;
+    private Point dragStartP2;
+    private Point dragStartPointer;
     private DragHandle dragType;
 
     private ConnectorAnnotation RectangleShape =>
@@ -253,9 +253,9 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// tiny rectangle, where handles overlap, moving wins over resizing.
     /// </summary>
     public override void OnDragStarted(Point startPoint) {
-        p1Local = RectangleShape.P1;
-        p2Local = RectangleShape.P2;
-        sLocal = startPoint;
+        dragStartP1 = RectangleShape.P1;
+        dragStartP2 = RectangleShape.P2;
+        dragStartPointer = startPoint;
         var (tl, tr, bl, br) = GetOrderedAnchorPoints();
         var (top, bottom, left, right) = GetHalfWayAnchorPoints();
         var castMidPoint = GetExtraPoint();
@@ -303,65 +303,65 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
             case DragHandle.Moving: {
                     // Shifts P1 by the cursor travel, then shifts P2 by the same snapped delta, so
                     // the size stays the same when the position is floored.
-                    var diff = logicPoint - sLocal;
-                    var p1Calc = p1Local + diff;
+                    var diff = logicPoint - dragStartPointer;
+                    var p1Calc = dragStartP1 + diff;
                     var p1New = PointMath.FloorPoint(Host.ToCenteredImagePoint(p1Calc));
-                    var p1Delta = p1New - p1Local;
+                    var p1Delta = p1New - dragStartP1;
                     RectangleShape.P1 = p1New;
-                    RectangleShape.P2 = PointMath.FloorPoint(p2Local + p1Delta);
+                    RectangleShape.P2 = PointMath.FloorPoint(dragStartP2 + p1Delta);
                     break;
                 }
             case DragHandle.TopLeft:
                 RectangleShape.P1 = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                RectangleShape.P2 = p2Local;
+                RectangleShape.P2 = dragStartP2;
                 break;
             // The top-right corner changes P1's Y and P2's X. This relies on the snapshot already
             // being normalized, with P1 top-left.
             case DragHandle.TopRight: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    RectangleShape.P1 = PointMath.FloorPoint(new Point(p1Local.X, point.Y));
-                    RectangleShape.P2 = PointMath.FloorPoint(new Point(point.X, p2Local.Y));
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(dragStartP1.X, point.Y));
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(point.X, dragStartP2.Y));
                     break;
                 }
             case DragHandle.BottomLeft: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    RectangleShape.P1 = PointMath.FloorPoint(new Point(point.X, p1Local.Y));
-                    RectangleShape.P2 = PointMath.FloorPoint(new Point(p2Local.X, point.Y));
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(point.X, dragStartP1.Y));
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(dragStartP2.X, point.Y));
                     break;
                 }
             case DragHandle.BottomRight:
                 RectangleShape.P2 = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                RectangleShape.P1 = p1Local;
+                RectangleShape.P1 = dragStartP1;
                 break;
             case DragHandle.Top: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    RectangleShape.P1 = PointMath.FloorPoint(new Point(p1Local.X, point.Y));
-                    RectangleShape.P2 = p2Local;
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(dragStartP1.X, point.Y));
+                    RectangleShape.P2 = dragStartP2;
                     break;
                 }
             case DragHandle.Bottom: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    RectangleShape.P2 = PointMath.FloorPoint(new Point(p2Local.X, point.Y));
-                    RectangleShape.P1 = p1Local;
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(dragStartP2.X, point.Y));
+                    RectangleShape.P1 = dragStartP1;
                     break;
                 }
             case DragHandle.Left: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    RectangleShape.P1 = PointMath.FloorPoint(new Point(point.X, p1Local.Y));
-                    RectangleShape.P2 = p2Local;
+                    RectangleShape.P1 = PointMath.FloorPoint(new Point(point.X, dragStartP1.Y));
+                    RectangleShape.P2 = dragStartP2;
                     break;
                 }
             case DragHandle.Right: {
                     var point = PointMath.FloorPoint(Host.ToCenteredImagePoint(logicPoint));
-                    RectangleShape.P2 = PointMath.FloorPoint(new Point(point.X, p2Local.Y));
-                    RectangleShape.P1 = p1Local;
+                    RectangleShape.P2 = PointMath.FloorPoint(new Point(point.X, dragStartP2.Y));
+                    RectangleShape.P1 = dragStartP1;
                     break;
                 }
         }
 
         // Dragging a handle past the opposite edge can invert the corners, so normalize before the
         // next event reads them.
-        MakeLinePointsNeat();
+        NormalizeCorners();
     }
 
     public override void OnDragCompleted(Point startPoint, Point currentPoint) {
@@ -489,7 +489,7 @@ internal sealed class RectangleTool(AnnotationLayer canvasVM, ConnectorAnnotatio
     /// Rewrites the points so P1 is the min corner and P2 is the max corner. The drag cases depend
     /// on this order.
     /// </summary>
-    private void MakeLinePointsNeat() {
+    private void NormalizeCorners() {
         var left = Math.Min(RectangleShape.P1.X, RectangleShape.P2.X);
         var top = Math.Min(RectangleShape.P1.Y, RectangleShape.P2.Y);
         var right = Math.Max(RectangleShape.P1.X, RectangleShape.P2.X);
