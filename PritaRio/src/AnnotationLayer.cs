@@ -191,8 +191,8 @@ internal sealed class AnnotationLayer : TemplatedControl
 
     #region Coordinate helpers
 
-    internal Point ToScreenPoint(Point view)
-        => ToScreenPoint(view.X, view.Y, true);
+    internal Point ToScreenPoint(Point imagePoint)
+        => ToScreenPoint(imagePoint.X, imagePoint.Y, true);
 
     internal Point ToScreenPoint(double x, double y, bool withOffset)
     {
@@ -902,7 +902,7 @@ internal sealed class AnnotationLayer : TemplatedControl
     /// Hit tolerance is in image pixels and only anchor points are tested, never edges or
     /// interiors. A click on a segment away from its anchors does not hit the item.
     /// </summary>
-    private ElementVisualBase? HitTestItem(Point content)
+    private ElementVisualBase? HitTestItem(Point imagePoint)
     {
         EnsureVisualItems();
 
@@ -912,12 +912,12 @@ internal sealed class AnnotationLayer : TemplatedControl
         foreach (var item in _visualMap.Values.Reverse())
         {
             var extraPoint = item.GetExtraPoint();
-            if (extraPoint.HasValue && PointDistance(extraPoint.Value, content) <= hitRadius)
+            if (extraPoint.HasValue && PointDistance(extraPoint.Value, imagePoint) <= hitRadius)
                 return item;
 
             foreach (var point in item.GetPoints())
             {
-                if (PointDistance(point, content) <= hitRadius)
+                if (PointDistance(point, imagePoint) <= hitRadius)
                     return item;
             }
         }
@@ -925,19 +925,19 @@ internal sealed class AnnotationLayer : TemplatedControl
         return null;
     }
 
-    private Point? HitTestAnchor(ElementVisualBase item, Point content)
+    private Point? HitTestAnchor(ElementVisualBase item, Point imagePoint)
     {
         var hitRadius = HitTolerance;
 
         var extraPoint = item.GetExtraPoint();
         // The extra point is checked before the regular points and takes priority when both are
         // within tolerance.
-        if (extraPoint.HasValue && PointDistance(extraPoint.Value, content) <= hitRadius)
+        if (extraPoint.HasValue && PointDistance(extraPoint.Value, imagePoint) <= hitRadius)
             return extraPoint.Value;
 
         foreach (var point in item.GetPoints())
         {
-            if (PointDistance(point, content) <= hitRadius)
+            if (PointDistance(point, imagePoint) <= hitRadius)
             {
                 return point;
             }

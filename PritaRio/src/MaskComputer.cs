@@ -23,35 +23,35 @@ sealed class MaskComputer : IImageProcessor
     /// <summary>
     /// Computes the similarity mask.
     /// </summary>
-    /// <param name="progress">The image to compare.</param>
-    /// <param name="blend">The reference image.</param>
+    /// <param name="source">The image to compare.</param>
+    /// <param name="reference">The reference image.</param>
     /// <param name="thresholdPercent">The percent threshold (0-100) used for filtering.</param>
     /// <param name="keepWhiteBlackOnly">If <c>true</c>, returns a binary mask; otherwise returns a single channel similarity image.</param>
     /// <param name="cancellationToken">A cancellation token to observe while waiting for the task to complete.</param>
     /// <returns>The resulting filtered image.</returns>
-    public async Task<UMat> ProcessImageAsync(UMat progress, UMat blend, double thresholdPercent, bool keepWhiteBlackOnly, CancellationToken cancellationToken = default)
+    public async Task<UMat> ProcessImageAsync(UMat source, UMat reference, double thresholdPercent, bool keepWhiteBlackOnly, CancellationToken cancellationToken = default)
     {
         return await Task.Run(() =>
         {
             cancellationToken.ThrowIfCancellationRequested();
-            using var grayProgress = new UMat();
-            using var grayBlend = new UMat();
+            using var graySource = new UMat();
+            using var grayReference = new UMat();
 
             // Both inputs are assumed to be four-channel BGRA; the SSIM step below then compares
             // single-channel images only.
-            Cv2.CvtColor(progress, grayProgress, ColorConversionCodes.BGRA2GRAY);
-            Cv2.CvtColor(blend, grayBlend, ColorConversionCodes.BGRA2GRAY);
+            Cv2.CvtColor(source, graySource, ColorConversionCodes.BGRA2GRAY);
+            Cv2.CvtColor(reference, grayReference, ColorConversionCodes.BGRA2GRAY);
 
             cancellationToken.ThrowIfCancellationRequested();
-            Geometry.ComputeSsimScoreUMat(grayProgress, grayBlend, out var grayAbs, _filterType);
+            Geometry.ComputeSsimScoreUMat(graySource, grayReference, out var ssimMap, _filterType);
 
             cancellationToken.ThrowIfCancellationRequested();
 
             var grayFiltered = new UMat();
             // Inverts the similarity map so identical pixels become 0 and differing pixels
             // approach 1; with a score of 0.8 the result is 0.2.
-            Cv2.Subtract(new Scalar(1), grayAbs, grayFiltered);
-            grayAbs.Dispose();
+            Cv2.Subtract(new Scalar(1), ssimMap, grayFiltered);
+            ssimMap.Dispose();
             // Maps the 0-100 percent onto the 0-1 range of the inverted map, so 30 becomes 0.3.
             var threshold = thresholdPercent / 100.0;
 
