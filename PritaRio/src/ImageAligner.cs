@@ -52,15 +52,14 @@ internal static class ImageAligner
 
         // This is a match-quality ratio in 0..1, not a geometric scale. For example, 120 matches
         // with 500 and 400 keypoints give 120 / 500 = 0.24. Every failure path returns 0.
-        double scale = (double)matches.Length / Math.Max(kp1.Length, kp2.Length);
-        var pts1 = matches.Select(m => kp2[m.TrainIdx].Pt).ToArray();
-        var pts2 = matches.Select(m => kp1[m.QueryIdx].Pt).ToArray();
+        double matchRatio = (double)matches.Length / Math.Max(kp1.Length, kp2.Length);
+        var templatePoints = matches.Select(m => kp2[m.TrainIdx].Pt).ToArray();
+        var imagePoints = matches.Select(m => kp1[m.QueryIdx].Pt).ToArray();
 
-        // pts1 comes from the template and pts2 from the image, so the matrix maps template
-        // coordinates onto image coordinates. The partial affine model allows only rotation,
+        // The matrix maps template coordinates onto image coordinates. The partial affine model allows only rotation,
         // uniform scale and shift. RANSAC uses a 3 px reprojection threshold, 2000 iterations,
         // 0.99 confidence and 10 refinement iterations.
-        using var m = Cv2.EstimateAffinePartial2D(InputArray.Create(pts1), InputArray.Create(pts2), null, RobustEstimationAlgorithms.RANSAC, 3.0, 2000, 0.99, 10);
+        using var m = Cv2.EstimateAffinePartial2D(InputArray.Create(templatePoints), InputArray.Create(imagePoints), null, RobustEstimationAlgorithms.RANSAC, 3.0, 2000, 0.99, 10);
 
         if (m == null || m.Empty()) { UMat empt = new UMat(); templ.CopyTo(empt); return (empt, 0); }
 
@@ -77,7 +76,7 @@ internal static class ImageAligner
         // Alpha values above 1 become opaque and a 3x3 erosion trims the blended rim left by
         // linear interpolation. Colour is zeroed wherever the result is transparent.
         transparentAround(rotated, 1, 1, 0, true);
-        return (rotated, scale);
+        return (rotated, matchRatio);
     }
 
     public static (UMat aligned, UMat templ, double scaleRatio) AlignWithRegions(UMat image, UMat templ, FeatureMethod method, bool cropToOverlap, Rect? imageROI, Rect? templROI)
@@ -153,40 +152,40 @@ internal static class ImageAligner
         int[] top1 = Enumerable.Range(0, kp1.Length).OrderByDescending(i => kp1[i].Response).Take(maxKp).ToArray();
         int[] top2 = Enumerable.Range(0, kp2.Length).OrderByDescending(i => kp2[i].Response).Take(maxKp).ToArray();
 
-        using var keypointsForMatter = new Mat(top1.Length, descr1.Cols, descr1.Type());
-        KeyPoint[] kpMatter = new KeyPoint[top1.Length];
+        using var imageDescriptors = new Mat(top1.Length, descr1.Cols, descr1.Type());
+        KeyPoint[] imageKeypoints = new KeyPoint[top1.Length];
         if (top1.Length > 0)
         {
             var descrAcc1 = descr1.AsRows<byte>();
-            var dstAcc1 = keypointsForMatter.AsRows<byte>();
+            var dstAcc1 = imageDescriptors.AsRows<byte>();
             for (int i = 0; i < top1.Length; i++)
             {
                 // Keypoint i and descriptor row i are copied in the same order, so the match
                 // indices stay valid against the new kp1.
-                kpMatter[i] = kp1[top1[i]];
+                imageKeypoints[i] = kp1[top1[i]];
                 descrAcc1[top1[i]].CopyTo(dstAcc1[i]);
             }
         }
         // From here kp1 holds only the selected keypoints, which the QueryIdx lookups below rely
         // on.
-        kp1 = kpMatter;
+        kp1 = imageKeypoints;
 
-        using var keypointsForSample = new Mat(top2.Length, descr2.Cols, descr2.Type());
-        KeyPoint[] kpSample = new KeyPoint[top2.Length];
+        using var templateDescriptors = new Mat(top2.Length, descr2.Cols, descr2.Type());
+        KeyPoint[] templateKeypoints = new KeyPoint[top2.Length];
         if (top2.Length > 0)
         {
             var descrAcc2 = descr2.AsRows<byte>();
-            var dstAcc2 = keypointsForSample.AsRows<byte>();
+            var dstAcc2 = templateDescriptors.AsRows<byte>();
             for (int i = 0; i < top2.Length; i++)
             {
-                kpSample[i] = kp2[top2[i]];
+                templateKeypoints[i] = kp2[top2[i]];
                 descrAcc2[top2[i]].CopyTo(dstAcc2[i]);
             }
         }
         // Likewise, kp2 now lines up with the TrainIdx values.
-        kp2 = kpSample;
+        kp2 = templateKeypoints;
 
-        if (keypointsForMatter.Empty() || keypointsForSample.Empty())
+        if (imageDescriptors.Empty() || templateDescriptors.Empty())
         {
             UMat e1 = new UMat(); templ.CopyTo(e1);
             UMat e2 = new UMat(); image.CopyTo(e2);
@@ -198,7 +197,7 @@ internal static class ImageAligner
         using var matcher = new BFMatcher(matchModel, crossCheck: false);
         // This is the 0.75 ratio test. Pairs with fewer than two neighbours are dropped, and so is
         // any match not clearly better than the runner-up.
-        var matches = matcher.KnnMatch(keypointsForMatter, keypointsForSample, 2)
+        var matches = matcher.KnnMatch(imageDescriptors, templateDescriptors, 2)
                              .Where(p => p.Length == 2 && p[0].Distance < 0.75 * p[1].Distance)
                              .Select(p => p[0])
                              .ToArray();
@@ -207,13 +206,13 @@ internal static class ImageAligner
         // than 4 matches counts as failure.
         if (matches.Length < 4) { UMat e1 = new UMat(); templ.CopyTo(e1); UMat e2 = new UMat(); image.CopyTo(e2); return (e1, e2, 0); }
 
-        double scale = (double)matches.Length / Math.Max(kp1.Length, kp2.Length);
-        var pts1 = matches.Select(m => kp2[m.TrainIdx].Pt).ToArray();
-        var pts2 = matches.Select(m => kp1[m.QueryIdx].Pt).ToArray();
+        double matchRatio = (double)matches.Length / Math.Max(kp1.Length, kp2.Length);
+        var templatePoints = matches.Select(m => kp2[m.TrainIdx].Pt).ToArray();
+        var imagePoints = matches.Select(m => kp1[m.QueryIdx].Pt).ToArray();
 
 
         // Only Partial 2D Affine
-        using var m = Cv2.EstimateAffinePartial2D(InputArray.Create(pts1), InputArray.Create(pts2), null, RobustEstimationAlgorithms.RANSAC, 3.0, 2000, 0.99, 10);
+        using var m = Cv2.EstimateAffinePartial2D(InputArray.Create(templatePoints), InputArray.Create(imagePoints), null, RobustEstimationAlgorithms.RANSAC, 3.0, 2000, 0.99, 10);
         if (m == null || m.Empty()) { UMat e1 = new UMat(); templ.CopyTo(e1); UMat e2 = new UMat(); image.CopyTo(e2); return (e1, e2, 0); }
 
         // Save matrix elements into normal doubles immediately
@@ -321,7 +320,7 @@ internal static class ImageAligner
             Cv2.CopyMakeBorder(imageOut, imageOut, 0, finalH - imageOut.Height, 0, finalW - imageOut.Width, BorderTypes.Constant, new Scalar(0, 0, 0, 0));
         }
 
-        return (templOut, imageOut, scale);
+        return (templOut, imageOut, matchRatio);
     }
 
     /// <summary>
@@ -403,13 +402,13 @@ internal static class ImageAligner
         
         if (matches.Length < 4) { UMat e1 = new UMat(); templ.CopyTo(e1); UMat e2 = new UMat(); image.CopyTo(e2); return (e1, e2, 0); }
 
-        double scale = (double)matches.Length / Math.Max(kp1.Length, kp2.Length);
-        var pts1 = matches.Select(m => kp2[m.TrainIdx].Pt).ToArray();
-        var pts2 = matches.Select(m => kp1[m.QueryIdx].Pt).ToArray();
+        double matchRatio = (double)matches.Length / Math.Max(kp1.Length, kp2.Length);
+        var templatePoints = matches.Select(m => kp2[m.TrainIdx].Pt).ToArray();
+        var imagePoints = matches.Select(m => kp1[m.QueryIdx].Pt).ToArray();
 
 
         // Only Partial 2D Affine
-        using var mat = Cv2.EstimateAffinePartial2D(InputArray.Create(pts1), InputArray.Create(pts2), null, RobustEstimationAlgorithms.RANSAC, 3.0, 2000, 0.99, 10);
+        using var mat = Cv2.EstimateAffinePartial2D(InputArray.Create(templatePoints), InputArray.Create(imagePoints), null, RobustEstimationAlgorithms.RANSAC, 3.0, 2000, 0.99, 10);
         if (mat == null || mat.Empty()) { UMat e1 = new UMat(); templ.CopyTo(e1); UMat e2 = new UMat(); image.CopyTo(e2); return (e1, e2, 0); }
 
         // Save matrix elements into normal doubles immediately
@@ -482,6 +481,6 @@ internal static class ImageAligner
             imageOut = img2;
         }
 
-        return (templOut, imageOut, scale);
+        return (templOut, imageOut, matchRatio);
     }
 }
