@@ -14,14 +14,14 @@ using System.Collections.Generic;
 internal abstract class ElementVisualBase : IDisposable
 {
 	protected readonly AnnotationLayer Host;
-	private readonly IAnnotation _Parent;
+	private readonly IAnnotation _model;
 
 	private readonly bool isInteractive = true;
 
-	protected ElementVisualBase(AnnotationLayer host, IAnnotation parent)
+	protected ElementVisualBase(AnnotationLayer host, IAnnotation model)
 	{
 		Host = host;
-		_Parent = parent;
+		_model = model;
 
 		// The model may raise PropertyChanged while this constructor runs. Subclass fields are not
 		// yet initialised at that point, so overrides of OnModelPropertyChanged must tolerate
@@ -45,7 +45,7 @@ internal abstract class ElementVisualBase : IDisposable
 
 	public virtual bool NeedsMoreInput() => false;
 
-	public IAnnotation GetModel() => _Parent;
+	public IAnnotation GetModel() => _model;
 
 	public DrawingPhase GetDrawingPhase() => GetModel().DrawingPhase;
 
