@@ -244,12 +244,7 @@ internal sealed class ImageSelectionControl : Control
         };
         // UpOnly keeps an image from shrinking and DownOnly keeps it from growing, so any scale on
         // the wrong side of 1.0 collapses to 1.0.
-        scale = StretchDirection switch
-        {
-            StretchDirection.UpOnly when scale < 1.0 => 1.0,
-            StretchDirection.DownOnly when scale > 1.0 => 1.0,
-            _ => scale
-        };
+        scale = ClampToDirection(scale);
         double scaleV = Stretch == Stretch.Fill ? ClampToDirection(scaleY) : scale;
         double scaledWidth = imageSize.Width * scale;
         double scaledHeight = imageSize.Height * scaleV;
@@ -319,12 +314,7 @@ internal sealed class ImageSelectionControl : Control
             Stretch.UniformToFill => Math.Max(scaleX, scaleY),
             _ => 1.0
         };
-        scale = StretchDirection switch
-        {
-            StretchDirection.UpOnly when scale < 1.0 => 1.0,
-            StretchDirection.DownOnly when scale > 1.0 => 1.0,
-            _ => scale
-        };
+        scale = ClampToDirection(scale);
 
         double width = imageSize.Width * scale;
         double height = imageSize.Height * (Stretch == Stretch.Fill ? ClampToDirection(scaleY) : scale);
@@ -358,12 +348,7 @@ internal sealed class ImageSelectionControl : Control
                 Stretch.UniformToFill => Math.Max(scaleX, scaleY),
                 _ => 1.0
             };
-            scale = StretchDirection switch
-            {
-                StretchDirection.UpOnly when scale < 1.0 => 1.0,
-                StretchDirection.DownOnly when scale > 1.0 => 1.0,
-                _ => scale
-            };
+            scale = ClampToDirection(scale);
 
             Size scaledSize = new(imageSize.Width * scale,
                 imageSize.Height * (Stretch == Stretch.Fill ? ClampToDirection(scaleY) : scale));
