@@ -76,10 +76,9 @@ namespace Selnemex.VersionManifest
                     writer.WriteStringValue(elem.GetString());
                     break;
                 case JsonValueKind.Number:
-                    // Numbers go through double, so 1.0 and 1 both come out as 1, and digits
-                    // beyond double precision change; signer and verifier agree only because both
-                    // round the same way.
-                    writer.WriteNumberValue(elem.GetDouble());
+                    // Numbers keep their text as written, so every digit is covered by the
+                    // signature; 1.0 and 1 are different content.
+                    writer.WriteRawValue(elem.GetRawText());
                     break;
                 case JsonValueKind.True:
                     writer.WriteBooleanValue(true);

@@ -109,14 +109,19 @@ public class UpdateTests
         var verifier = new VersionManifestVerifier(Encoding.UTF8.GetBytes(rsa.ToXmlString(false)));
         var signature = JsonNode.Parse(signed)!["signature"]!.ToString();
 
-        // Key order, spacing and number form do not change the canonical text.
-        Assert.True(verifier.Verify($"{{ \"a\": {{\"x\":[1,2], \"y\":\"v\"}}, \"signature\":\"{signature}\", \"b\":1 }}", out var manifest, out var error));
+        // Key order and spacing do not change the canonical text.
+        Assert.True(verifier.Verify($"{{ \"a\": {{\"x\":[1,2], \"y\":\"v\"}}, \"signature\":\"{signature}\", \"b\":1.0 }}", out var manifest, out var error));
         Assert.NotNull(manifest);
         Assert.Null(error);
 
         Assert.False(verifier.Verify(signed.Replace("\"v\"", "\"w\""), out manifest, out error));
         Assert.Equal("Signature mismatch.", error);
         Assert.Null(manifest);
+
+        // Every digit is signed, also beyond double precision.
+        var large = new VersionManifestSigner(Encoding.UTF8.GetBytes(rsa.ToXmlString(true))).SignManifest("{\"n\":12345678901234567890}");
+        Assert.True(verifier.Verify(large, out _, out _));
+        Assert.False(verifier.Verify(large.Replace("12345678901234567890", "12345678901234567891"), out _, out error));
 
         Assert.False(verifier.Verify("{\"b\":1,\"a\":{\"y\":\"v\",\"x\":[1,2]}}", out _, out error));
         Assert.Equal("Missing signature.", error);
