@@ -343,7 +343,7 @@ internal sealed partial class ComparisonViewModel2 : ObservableModel
                 // The exporter is chosen by the operating system and the extension of the picked
                 // path. Every path that matches neither branch, including png, gets the animated
                 // GIF exporter.
-                if (OperatingSystem.IsWindows() && file.Path.LocalPath.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
+                if (OperatingSystem.IsWindows() && (file.Path.LocalPath.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || file.Path.LocalPath.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)))
                 {
                     comparer = new TransitionVideoExporter();
                 }
