@@ -92,7 +92,7 @@ internal enum DialogIcon { None, Error, Success, Information, Question, Warning 
 
 internal enum DialogButton { Ok, OkCancel, YesNo, YesNoCancel, AbortRetryIgnore, RetryCancel, Close }
 
-internal enum DialogResult { None, Ok, Cancel, No, Yes }
+internal enum DialogResult { None, Ok, Cancel, No, Yes, Retry }
 
 internal enum RequestStatus { Failure, Success, Unchanged }
 

@@ -244,6 +244,7 @@ internal sealed class SukiDialogService : IDialogService
             SukiMessageBoxResult.Cancel => DialogResult.Cancel,
             SukiMessageBoxResult.No => DialogResult.No,
             SukiMessageBoxResult.Yes => DialogResult.Yes,
+            SukiMessageBoxResult.Retry => DialogResult.Retry,
             SukiMessageBoxResult.Close => DialogResult.None,
             _ => throw new NotImplementedException()
         };

@@ -64,6 +64,18 @@ public class LicensingTests
     }
 
     [AvaloniaFact]
+    public async Task Retry_in_a_retry_box_comes_back_as_the_choice()
+    {
+        var window = ShowMainWindow();
+        using var boxes = new MessageBoxes("Retry");
+
+        var choice = await Container.Resolve<IDialogService>().ChooseAsync("t", "h", null, DialogIcon.Warning, DialogButton.RetryCancel, false);
+
+        Assert.Equal(DialogResult.Retry, choice);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Buy_and_visit_site_hand_their_address_to_the_uri_launcher()
     {
         var uris = new Uris();
