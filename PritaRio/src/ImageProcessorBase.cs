@@ -196,8 +196,12 @@ internal abstract partial class ImageProcessorBase : ObservableObject, IDocument
             _taskForImage = LoadAsync(_cancellationTokenSourceForImage.Token);
             Result<UMat> result = await _taskForImage;
 
+            // As with the altered image, a failed load drops the cached copy.
             if (result.IsFailed)
+            {
+                CachedImage = null;
                 return result;
+            }
             CachedImage = result.Value?.Clone();
             return result;
         }
