@@ -460,7 +460,7 @@ internal sealed partial class TreeViewDragDropBehavior : AvaloniaObject {
         var treeView = sender as TreeView;
 
         try {
-            if (treeView is null || !GetIsPointerDragEnabled(treeView)) {
+            if (treeView is null || !GetIsDropEnabled(treeView)) {
                 return;
             }
 
@@ -495,7 +495,7 @@ internal sealed partial class TreeViewDragDropBehavior : AvaloniaObject {
         var treeView = sender as TreeView;
 
         try {
-            if (treeView is null || !GetIsPointerDragEnabled(treeView)) {
+            if (treeView is null || !GetIsDropEnabled(treeView)) {
                 return;
             }
 
