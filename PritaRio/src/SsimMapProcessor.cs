@@ -114,8 +114,8 @@ internal sealed class SsimMapProcessor : IImageProcessor
                             referenceMean.
                             Val0),
                         referenceCentered);
-                    double c1 = 0.0001;
-                    double c2 = 0.0009;
+                    double c1 = 6.5025;
+                    double c2 = 58.5225;
                     using var sourceSquared = sourceCentered.Mul(
                             sourceCentered);
                     double sourceVariance = OpenCvSharp.Cv2.Mean(
@@ -133,10 +133,10 @@ internal sealed class SsimMapProcessor : IImageProcessor
                         Val0;
                     // Standard SSIM formula applied to one whole block: means, variances and
                     // covariance come from all pixels of the block and are not Gaussian-weighted.
-                    // c1 and c2 are fixed constants and are not scaled to the 0..255 grey range,
-                    // so on flat blocks they barely help. Two flat blocks with means 0 and 100
-                    // give a luminance term of 0.0001/10000.0001, about 0, so the block is treated
-                    // as fully different.
+                    // c1 and c2 are the stabilisers for the 0..255 grey range, (0.01*255)^2 and
+                    // (0.03*255)^2, so slight noise on flat blocks does not count as a difference.
+                    // Two flat blocks with means 0 and 100 still give a luminance term of about 0
+                    // (6.5/10006.5), so that block is treated as fully different.
                     double ssim = (2.0 * sourceMean.Val0 * referenceMean.Val0 + c1) * (2.0 * covariance + c2)
                         / ((sourceMean.Val0 * sourceMean.Val0 + referenceMean.Val0 * referenceMean.Val0 + c1) * (sourceVariance + referenceVariance + c2));
                     // Dissimilarity: 0 for identical blocks. It can go above 1 when the covariance
