@@ -78,8 +78,8 @@ internal static class Geometry
         {
             throw new ArgumentException(EmbeddedStrings.Lookup(-628533217));
         }
-        OpenCvSharp.Mat float1 = new OpenCvSharp.Mat();
-        OpenCvSharp.Mat float2 = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat float1 = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat float2 = new OpenCvSharp.Mat();
         image1.ConvertTo(float1, OpenCvSharp.MatType.CV_32FC1);
         image2.ConvertTo(float2, OpenCvSharp.MatType.CV_32FC1);
         // Gaussian kernel sizes must be odd, and sigma stays 1.5 for every size. Any unlisted mode
@@ -91,24 +91,33 @@ internal static class Geometry
             DiffMode.High => 17, 
             _ => 11, 
         };
-        OpenCvSharp.Mat mu1 = new OpenCvSharp.Mat();
-        OpenCvSharp.Mat mu2 = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat mu1 = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat mu2 = new OpenCvSharp.Mat();
         OpenCvSharp.Cv2.GaussianBlur(float1, mu1, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
         OpenCvSharp.Cv2.GaussianBlur(float2, mu2, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
-        OpenCvSharp.Mat mu1Sq = (OpenCvSharp.Mat)mu1.Mul(mu1, 1.0);
-        OpenCvSharp.Mat mu2Sq = (OpenCvSharp.Mat)mu2.Mul(mu2, 1.0);
-        OpenCvSharp.Mat mu1Mu2 = (OpenCvSharp.Mat)mu1.Mul(mu2, 1.0);
-        OpenCvSharp.Mat sigma1Sq = new OpenCvSharp.Mat();
-        OpenCvSharp.Mat sigma2Sq = new OpenCvSharp.Mat();
-        OpenCvSharp.Mat sigma12 = new OpenCvSharp.Mat();
-        OpenCvSharp.Cv2.GaussianBlur(float1.Mul(float1, 1.0), sigma1Sq, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
+        using OpenCvSharp.Mat mu1Sq = new OpenCvSharp.Mat();
+        OpenCvSharp.Cv2.Multiply(mu1, mu1, mu1Sq);
+        using OpenCvSharp.Mat mu2Sq = new OpenCvSharp.Mat();
+        OpenCvSharp.Cv2.Multiply(mu2, mu2, mu2Sq);
+        using OpenCvSharp.Mat mu1Mu2 = new OpenCvSharp.Mat();
+        OpenCvSharp.Cv2.Multiply(mu1, mu2, mu1Mu2);
+        using OpenCvSharp.Mat sigma1Sq = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat sigma2Sq = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat sigma12 = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat float1Sq = new OpenCvSharp.Mat();
+        OpenCvSharp.Cv2.Multiply(float1, float1, float1Sq);
+        OpenCvSharp.Cv2.GaussianBlur(float1Sq, sigma1Sq, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
         // Variance is computed as E[x^2] - E[x]^2 over the Gaussian window. Float rounding can
         // leave small negative values in flat areas.
-        sigma1Sq = (OpenCvSharp.Mat)(sigma1Sq - mu1Sq);
-        OpenCvSharp.Cv2.GaussianBlur(float2.Mul(float2, 1.0), sigma2Sq, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
-        sigma2Sq = (OpenCvSharp.Mat)(sigma2Sq - mu2Sq);
-        OpenCvSharp.Cv2.GaussianBlur(float1.Mul(float2, 1.0), sigma12, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
-        sigma12 = (OpenCvSharp.Mat)(sigma12 - mu1Mu2);
+        OpenCvSharp.Cv2.Subtract(sigma1Sq, mu1Sq, sigma1Sq);
+        using OpenCvSharp.Mat float2Sq = new OpenCvSharp.Mat();
+        OpenCvSharp.Cv2.Multiply(float2, float2, float2Sq);
+        OpenCvSharp.Cv2.GaussianBlur(float2Sq, sigma2Sq, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
+        OpenCvSharp.Cv2.Subtract(sigma2Sq, mu2Sq, sigma2Sq);
+        using OpenCvSharp.Mat float1Float2 = new OpenCvSharp.Mat();
+        OpenCvSharp.Cv2.Multiply(float1, float2, float1Float2);
+        OpenCvSharp.Cv2.GaussianBlur(float1Float2, sigma12, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
+        OpenCvSharp.Cv2.Subtract(sigma12, mu1Mu2, sigma12);
         // These are the usual SSIM stabilisers for 8-bit data: (0.01*255)^2 and (0.03*255)^2. They
         // assume pixel values in 0..255, so inputs must not be pre-normalised to 0..1.
         double c1 = 6.5025;
@@ -133,7 +142,7 @@ internal static class Geometry
         OpenCvSharp.Cv2.Add(sigmaSqSum, new OpenCvSharp.Scalar(c2), contrastDenominator);
         using OpenCvSharp.Mat denominator = new OpenCvSharp.Mat();
         OpenCvSharp.Cv2.Multiply(luminanceDenominator, contrastDenominator, denominator);
-        OpenCvSharp.Mat ssim = new OpenCvSharp.Mat();
+        using OpenCvSharp.Mat ssim = new OpenCvSharp.Mat();
         OpenCvSharp.Cv2.Divide(numerator, denominator, ssim);
         // Input is single-channel after the grey conversion, so only Val0 carries the score.
         OpenCvSharp.Scalar scalar = ssim.Mean();
@@ -175,8 +184,8 @@ internal static class Geometry
         {
             throw new ArgumentException(EmbeddedStrings.Lookup(-628533217));
         }
-        OpenCvSharp.UMat float1 = new OpenCvSharp.UMat();
-        OpenCvSharp.UMat float2 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat float1 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat float2 = new OpenCvSharp.UMat();
         gray1.ConvertTo(float1, OpenCvSharp.MatType.CV_32FC1);
         gray2.ConvertTo(float2, OpenCvSharp.MatType.CV_32FC1);
         int windowSize = quality switch
@@ -186,55 +195,57 @@ internal static class Geometry
             DiffMode.High => 17, 
             _ => 11, 
         };
-        OpenCvSharp.UMat mu1 = new OpenCvSharp.UMat();
-        OpenCvSharp.UMat mu2 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat mu1 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat mu2 = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.GaussianBlur(float1, mu1, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
         OpenCvSharp.Cv2.GaussianBlur(float2, mu2, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
-        OpenCvSharp.UMat mu1Sq = mu1.Mul(mu1, 1.0);
-        OpenCvSharp.UMat mu2Sq = mu2.Mul(mu2, 1.0);
-        OpenCvSharp.UMat mu1Mu2 = mu1.Mul(mu2, 1.0);
-        OpenCvSharp.UMat float1Sq = float1.Mul(float1, 1.0);
-        OpenCvSharp.UMat float2Sq = float2.Mul(float2, 1.0);
-        OpenCvSharp.UMat float1Float2 = float1.Mul(float2, 1.0);
-        OpenCvSharp.UMat blurred1Sq = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat mu1Sq = mu1.Mul(mu1, 1.0);
+        using OpenCvSharp.UMat mu2Sq = mu2.Mul(mu2, 1.0);
+        using OpenCvSharp.UMat mu1Mu2 = mu1.Mul(mu2, 1.0);
+        using OpenCvSharp.UMat float1Sq = float1.Mul(float1, 1.0);
+        using OpenCvSharp.UMat float2Sq = float2.Mul(float2, 1.0);
+        using OpenCvSharp.UMat float1Float2 = float1.Mul(float2, 1.0);
+        using OpenCvSharp.UMat blurred1Sq = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.GaussianBlur(float1Sq, blurred1Sq, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
-        OpenCvSharp.UMat sigma1Sq = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat sigma1Sq = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Subtract(blurred1Sq, mu1Sq, sigma1Sq);
-        OpenCvSharp.UMat blurred2Sq = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat blurred2Sq = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.GaussianBlur(float2Sq, blurred2Sq, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
-        OpenCvSharp.UMat sigma2Sq = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat sigma2Sq = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Subtract(blurred2Sq, mu2Sq, sigma2Sq);
-        OpenCvSharp.UMat blurred12 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat blurred12 = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.GaussianBlur(float1Float2, blurred12, new OpenCvSharp.Size(windowSize, windowSize), 1.5, 0.0, OpenCvSharp.BorderTypes.Reflect101);
-        OpenCvSharp.UMat sigma12 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat sigma12 = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Subtract(blurred12, mu1Mu2, sigma12);
         double c1 = 6.5025;
         double c2 = 58.5225;
-        OpenCvSharp.UMat twoMu1Mu2 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat twoMu1Mu2 = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Multiply(mu1Mu2, 2.0, twoMu1Mu2);
-        OpenCvSharp.UMat luminanceNumerator = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat luminanceNumerator = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Add(twoMu1Mu2, new OpenCvSharp.Scalar(c1), luminanceNumerator);
-        OpenCvSharp.UMat twoSigma12 = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat twoSigma12 = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Multiply(sigma12, 2.0, twoSigma12);
-        OpenCvSharp.UMat contrastNumerator = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat contrastNumerator = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Add(twoSigma12, new OpenCvSharp.Scalar(c2), contrastNumerator);
-        OpenCvSharp.UMat numerator = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat numerator = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Multiply(luminanceNumerator, contrastNumerator, numerator);
-        OpenCvSharp.UMat muSqSum = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat muSqSum = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Add(mu1Sq, mu2Sq, muSqSum);
-        OpenCvSharp.UMat luminanceDenominator = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat luminanceDenominator = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Add(muSqSum, new OpenCvSharp.Scalar(c1), luminanceDenominator);
-        OpenCvSharp.UMat sigmaSqSum = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat sigmaSqSum = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Add(sigma1Sq, sigma2Sq, sigmaSqSum);
-        OpenCvSharp.UMat contrastDenominator = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat contrastDenominator = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Add(sigmaSqSum, new OpenCvSharp.Scalar(c2), contrastDenominator);
-        OpenCvSharp.UMat denominator = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat denominator = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Multiply(luminanceDenominator, contrastDenominator, denominator);
-        OpenCvSharp.UMat ssim = new OpenCvSharp.UMat();
+        using OpenCvSharp.UMat ssim = new OpenCvSharp.UMat();
         OpenCvSharp.Cv2.Divide(numerator, denominator, ssim);
         OpenCvSharp.Scalar scalar = OpenCvSharp.Cv2.Mean(ssim);
         ssimMap = new OpenCvSharp.UMat();
         ssim.ConvertTo(ssimMap, OpenCvSharp.MatType.CV_8UC1, 255.0);
+        gray1.Dispose();
+        gray2.Dispose();
         return scalar.Val0;
     }
     public static double InterpolateByPercent(double percent, double min, double max)
