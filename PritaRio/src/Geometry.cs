@@ -289,20 +289,23 @@ internal static class Geometry
         };
         // UpOnly never shrinks and DownOnly never enlarges, matching how Avalonia limits the
         // applied scale.
-        double scale = stretchDirection switch
+        double ApplyDirection(double scale) => stretchDirection switch
         {
-            Avalonia.Media.StretchDirection.UpOnly => (baseScale < 1.0) ? 1.0 : baseScale, 
-            Avalonia.Media.StretchDirection.DownOnly => (baseScale > 1.0) ? 1.0 : baseScale, 
-            _ => baseScale, 
+            Avalonia.Media.StretchDirection.UpOnly => (scale < 1.0) ? 1.0 : scale, 
+            Avalonia.Media.StretchDirection.DownOnly => (scale > 1.0) ? 1.0 : scale, 
+            _ => scale, 
         };
-        double scaledWidth = originalSize.Width * scale;
-        double scaledHeight = originalSize.Height * scale;
+        // Fill stretches each axis on its own, so each axis keeps its own scale.
+        double scaleOnX = ApplyDirection(stretch == Avalonia.Media.Stretch.Fill ? scaleX : baseScale);
+        double scaleOnY = ApplyDirection(stretch == Avalonia.Media.Stretch.Fill ? scaleY : baseScale);
+        double scaledWidth = originalSize.Width * scaleOnX;
+        double scaledHeight = originalSize.Height * scaleOnY;
         double offsetX = (contentSize.Width - scaledWidth) / 2.0;
         double offsetY = (contentSize.Height - scaledHeight) / 2.0;
-        double x = (originalRect.X - offsetX) / scale;
-        double y = (originalRect.Y - offsetY) / scale;
-        double width = originalRect.Width / scale;
-        double height = originalRect.Height / scale;
+        double x = (originalRect.X - offsetX) / scaleOnX;
+        double y = (originalRect.Y - offsetY) / scaleOnY;
+        double width = originalRect.Width / scaleOnX;
+        double height = originalRect.Height / scaleOnY;
         // Position is clamped first so the size clamp can use the remaining room. A selection
         // entirely outside the image collapses to zero width or height.
         x = Math.Clamp(x, 0.0, originalSize.Width);
