@@ -282,7 +282,7 @@ internal static class Geometry
         double baseScale = stretch switch
         {
             Avalonia.Media.Stretch.None => 1.0, 
-            Avalonia.Media.Stretch.Fill => Math.Max(scaleX, scaleY), 
+            Avalonia.Media.Stretch.Fill => scaleX, 
             Avalonia.Media.Stretch.Uniform => Math.Min(scaleX, scaleY), 
             Avalonia.Media.Stretch.UniformToFill => Math.Max(scaleX, scaleY), 
             _ => 1.0, 
@@ -295,16 +295,16 @@ internal static class Geometry
             Avalonia.Media.StretchDirection.DownOnly => (scale > 1.0) ? 1.0 : scale, 
             _ => scale, 
         };
-        // Fill stretches each axis on its own, so each axis keeps its own scale.
-        double scaleOnX = ApplyDirection(stretch == Avalonia.Media.Stretch.Fill ? scaleX : baseScale);
-        double scaleOnY = ApplyDirection(stretch == Avalonia.Media.Stretch.Fill ? scaleY : baseScale);
-        double scaledWidth = originalSize.Width * scaleOnX;
+        double scale = ApplyDirection(baseScale);
+        // Fill stretches each axis on its own, so the y axis keeps its own scale.
+        double scaleOnY = stretch == Avalonia.Media.Stretch.Fill ? ApplyDirection(scaleY) : scale;
+        double scaledWidth = originalSize.Width * scale;
         double scaledHeight = originalSize.Height * scaleOnY;
         double offsetX = (contentSize.Width - scaledWidth) / 2.0;
         double offsetY = (contentSize.Height - scaledHeight) / 2.0;
-        double x = (originalRect.X - offsetX) / scaleOnX;
+        double x = (originalRect.X - offsetX) / scale;
         double y = (originalRect.Y - offsetY) / scaleOnY;
-        double width = originalRect.Width / scaleOnX;
+        double width = originalRect.Width / scale;
         double height = originalRect.Height / scaleOnY;
         // Position is clamped first so the size clamp can use the remaining room. A selection
         // entirely outside the image collapses to zero width or height.
