@@ -105,7 +105,8 @@ public class UpdateTests
     public void Signature_covers_the_canonical_content_only()
     {
         using var rsa = RSA.Create(2048);
-        var signed = new VersionManifestSigner(Encoding.UTF8.GetBytes(rsa.ToXmlString(true))).SignManifest("{\"b\":1.0,\"a\":{\"y\":\"v\",\"x\":[1,2]}}");
+        var signer = new VersionManifestSigner(Encoding.UTF8.GetBytes(rsa.ToXmlString(true)));
+        var signed = signer.SignManifest("{\"b\":1.0,\"a\":{\"y\":\"v\",\"x\":[1,2]}}");
         var verifier = new VersionManifestVerifier(Encoding.UTF8.GetBytes(rsa.ToXmlString(false)));
         var signature = JsonNode.Parse(signed)!["signature"]!.ToString();
 
@@ -119,7 +120,7 @@ public class UpdateTests
         Assert.Null(manifest);
 
         // Every digit is signed, also beyond double precision.
-        var large = new VersionManifestSigner(Encoding.UTF8.GetBytes(rsa.ToXmlString(true))).SignManifest("{\"n\":12345678901234567890}");
+        var large = signer.SignManifest("{\"n\":12345678901234567890}");
         Assert.True(verifier.Verify(large, out _, out _));
         Assert.False(verifier.Verify(large.Replace("12345678901234567890", "12345678901234567891"), out _, out error));
 
